@@ -104,6 +104,10 @@ internal static class BodyMesh
     /// <summary>Samples the ground around a coarse square, decides which corners the body
     /// reaches, and packs the answers for <see cref="Compose"/>.</summary>
     internal static Ask Inputs(Record r, int zx, int zz, float built, float wet,
+        Func<int, int, float> ground, Func<float, float, float> natural, Stone stone = null) =>
+        Inputs(r, zx, zz, built, wet, ground, natural, null, null, null, stone);
+
+    internal static Ask Inputs(Record r, int zx, int zz, float built, float wet,
         Func<int, int, float> ground, Func<float, float, float> natural, bool[] foreign,
         WallLine wall, WallLine[] uppers = null, Stone stone = null)
     {
@@ -2422,6 +2426,17 @@ internal static class BodyMesh
     /// </summary>
     internal sealed class Record
     {
+        /// <summary>The height of the 4-unit cell under (x, z), NaN outside or where there is none.</summary>
+        public float Height(float x, float z)
+        {
+            if (E == null || !(x >= X0) || !(z >= Z0)) return float.NaN;
+            var u = (int)((x - X0) / 4f);
+            var v = (int)((z - Z0) / 4f);
+            if (u >= W || v >= H) return float.NaN;
+            var e = E[v * W + u];
+            return e == Never ? float.NaN : H0 + e * Dh;
+        }
+
         public float X0;
         public float Z0;
         public float H0;
@@ -3261,6 +3276,14 @@ internal static class BodyMesh
         public float On;
         public int Run;
         public bool Next;
+
+        /// <summary>The lip's top, x and z, and its floor's height.</summary>
+        public float[] Point => new[] { Top.x, Top.z, Floor };
+
+        /// <summary>How far below the floor the water it falls to lies (0 when not known or above it),
+        /// and how far above it the top stands (m).</summary>
+        public (float LowerEdge, float UpperEdge) Span =>
+            (float.IsNaN(Tail) ? 0f : Math.Min(0f, Tail - Floor), Top.y - Floor);
     }
 
     internal struct Rim

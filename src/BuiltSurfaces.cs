@@ -306,7 +306,7 @@ namespace Dalvavo
                 }
             foreach (var d in dams) changed |= One(d.Key, d, null, allowed, overworld);
             foreach (var q in pools) changed |= One(q.Key, null, q, allowed, overworld);
-            if (groundSpent > 0) Perf.PondGround.Add(groundSpent);
+            if (groundSpent > 0) Perf.PondGround.Add(groundSpent, -1L);
             // ponds is rebuilt only on change. It holds only bodies that are on and have an owned
             // mesh.
             if (changed)
@@ -617,7 +617,7 @@ namespace Dalvavo
                     long spent = Stopwatch.GetTimestamp() - t0;
                     foreignSpent += spent;
                     p.ForeignMs = spent * Perf.MsPerTick;
-                    Perf.BodyForeign.Add(spent);
+                    Perf.BodyForeign.Add(spent, -1L);
                 }
                 if (seen.Item1 != null) foreign[zone] = seen.Item1;
             }

@@ -508,7 +508,7 @@ internal static partial class Cofferdams
         int w = g.W, h = g.H, total = w * h;
         int[] over = g.Over = Wet(g);
         bool[] open = Flood(w, h, c => over[c] < 0 && !g.Blocked[c]);
-        bool[] bare = KeptPoolsServer.Wanted ? Flood(w, h, c => over[c] < 0 && !g.Held![c]) : null;
+        bool[] bare = KeptPoolsServer.Wanted ? Flood(w, h, c => over[c] < 0 && (g.Held == null || !g.Held[c])) : null;
         bool[] seen = new bool[total];
         var queue = new Queue<int>();
         var cells = new List<int>();
@@ -538,7 +538,7 @@ internal static partial class Cofferdams
                     var made = Make(g, cells);
                     // When kept pools are wanted, a pool with no held cell and no sealed record
                     // holding it is dropped.
-                    if (bare != null && !cells.Any(c => g.Held[c]) &&
+                    if (bare != null && (g.Held == null || !cells.Any(c => g.Held[c])) &&
                         !records.Any(hole => hole.Sealed && Hold(hole, cells, made)))
                         continue;
                     into.Add((made, g));

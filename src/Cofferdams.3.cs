@@ -318,8 +318,8 @@ namespace Dalvavo
 
         internal static void SelfTest(Action<bool, string> check)
         {
-            var g1 = Sample(closed: true, slim: false);
-            var g6 = Sample(closed: false, slim: false);
+            var g1 = Sample(joined: true, sealedOld: false);
+            var g6 = Sample(joined: false, sealedOld: false);
             var g7 = Ringed();   // a ring in a river with no pool
 
             const int inside = 129;
@@ -342,7 +342,7 @@ namespace Dalvavo
             Enclose(g6, found);
             Enclosure e = found.Count == 1 ? found[0].Item1 : null;
             var leak = new List<(Enclosure, Raster)>();
-            Enclose(Sample(closed: false, slim: true), leak);
+            Enclose(Sample(joined: false, sealedOld: true), leak);
             float deficit = e != null ? Closest(e, g6, out float closedTop, out float closedWater) : float.NaN;
             Enclosure broke = null;
             if (e != null)
@@ -408,12 +408,12 @@ namespace Dalvavo
             bool fits(float x0, float z0, int w, int h) => w <= MaxSide && h <= MaxSide;
             var laid = new List<List<int>>();
             Parts(items, Enumerable.Range(0, items.Count).ToList(), j, 8f, fits, parts, laid);
-            bool whole = !anf((items.Min(i => i.MinX), items.Max(i => i.MaxX), items.Min(i => i.MinZ), items.Max(i => i.MaxZ), 0));
+            bool whole = !Fits((items.Min(i => i.MinX), items.Max(i => i.MaxX), items.Min(i => i.MinZ), items.Max(i => i.MaxZ), 0));
             var phrase = parts.FirstOrDefault(p => p.MinX <= 1316 && p.MaxX >= 1328
                                                         && p.MinZ <= -232 && p.MaxZ >= -220);
             var ring = parts.FirstOrDefault(p => p.MinX <= 1357 && p.MaxX >= 1365
                                                       && p.MinZ <= -261.25f && p.MaxZ >= -252.75f);
-            bool every = parts.All(anf);
+            bool every = parts.All(Fits);
             bool together = parts.Sum(p => p.Item5) == j;
             var run = new List<(float, float, float, float)>();
             // These are 36 pieces of 4 m laid end to end along x, 144 m in all.
@@ -427,9 +427,9 @@ namespace Dalvavo
                                   && two[0] == null
                                   && laid.All(s => s != null);
             said = FormattableString.Invariant($"Lab6's river 369 pieces over {items.Max(i => i.MaxX) - items.Min(i => i.MinX) + 16f:0} m (too wide whole: {whole}) split into {parts.Count} parts, all fitting ({every}), {parts.Sum(p => p.Item5)} of {j} pieces kept; ")
-                + FormattableString.Invariant($"dam 1's box in a part of {phrase.Item5} pieces ({phrase.Item2 - phrase.Item1:0.0} x {phrase.Item4 - phrase.Item3:0.0} m), the ring in one of {ring.Item5}; a wall of 36 pieces end to end: {runParts.Count} part, fitting {runParts.Count == 1 && anf(runParts[0])}; dam 1 alone laid as it was ({both})");
+                + FormattableString.Invariant($"dam 1's box in a part of {phrase.Item5} pieces ({phrase.Item2 - phrase.Item1:0.0} x {phrase.Item4 - phrase.Item3:0.0} m), the ring in one of {ring.Item5}; a wall of 36 pieces end to end: {runParts.Count} part, fitting {runParts.Count == 1 && Fits(runParts[0])}; dam 1 alone laid as it was ({both})");
             return whole && every && together && phrase.Item5 == 5
-                   && ring.Item5 == 4 && runParts.Count == 1 && !anf(runParts[0])
+                   && ring.Item5 == 4 && runParts.Count == 1 && !Fits(runParts[0])
                    && runParts[0].Item5 == 36 && both;
         }
     }

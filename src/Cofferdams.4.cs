@@ -55,9 +55,9 @@ namespace Dalvavo
             // Only the area is set; volume and outflow stay zero.
             for (int i = 0; i < 200; i++) rise.A[i] = 640f;
 
-            (bool own, int cells, int part) pool = Share(ring, rise, 0, 0);
-            (bool own, int cells, int part) bay = Share(ring, rise, 2, 5);
-            (bool own, int cells, int part) strip = Share(ring, rise, 1, 1);
+            (bool own, int cells, int part) pool = ProbeEdges(0, 0, ring, rise);
+            (bool own, int cells, int part) bay = ProbeEdges(2, 5, ring, rise);
+            (bool own, int cells, int part) strip = ProbeEdges(1, 1, ring, rise);
             // Passes only when the whole pool and the one-cell strip go to the ring, and the bay
             // with 10 of its cells counted does not.
             var win = ring != null && pool.own && !bay.own && strip.own && bay.part == 10 && strip.part == 1;
@@ -115,8 +115,8 @@ namespace Dalvavo
             };
             for (int i = 0; i < 200; i++) rise.A[i] = 640f;
 
-            (bool own, int cells, int part) res = ShoreShare(ring, rise, true, false);
-            (bool own, int cells, int part) bay = ShoreShare(ring, rise, true, true);
+            (bool own, int cells, int part) res = ProbeShore(true, false, ring, rise);
+            (bool own, int cells, int part) bay = ProbeShore(true, true, ring, rise);
             var win = ring != null && Math.Abs(ring.High - 31f) < 0.0001f &&
                 res.own && !bay.own && res.cells == 20 && bay.cells == 30;
             said = ring == null
@@ -476,7 +476,7 @@ namespace Dalvavo
 
             bool Win = true;
 
-            var laid = RingOf(Laid(34.5f, 33.5f, false));
+            var laid = EncloseOne(Laid(34.5f, 33.5f, false));
             if (laid != null) { laid.Id = 1; laid.SealedAt = 0; laid.Start = StartOf(laid, null, true, 0); }
 
             pool.V = curve.VolumeOf(33.5f);
@@ -518,7 +518,7 @@ namespace Dalvavo
 
             // Dam 2's steady level with q pouring in. Fed goes back to 0 from the -q set above.
             float standing = curve.LevelOf(Storage.Steady(curve, q));
-            var closed = RingOf(Laid(34.5f, standing, false));
+            var closed = EncloseOne(Laid(34.5f, standing, false));
             if (closed != null) { closed.SealedAt = 0; closed.Start = StartOf(closed, null, true, 0); }
             pool.V = curve.VolumeOf(standing);
             pool.Fed = 0;

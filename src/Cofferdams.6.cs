@@ -419,7 +419,7 @@ internal static partial class Cofferdams
 
 	/// <summary>Whether a ring holds a small test pool with the given rows and width of edge cells, with the pool's
 	/// cell count and its edge cells.</summary>
-	private static (bool Holds, int Cells, int Edge) ProbeEdges(int rows, int width, Enclosure? ring, float[] curve)
+	private static (bool Holds, int Cells, int Edge) ProbeEdges(int rows, int width, Enclosure? ring, StorageCurve curve)
 	{
 		// The grid is 12 by 5 at 4 m a column, and E holds W*H = 60 bytes. Cells set to 0 are
 		// counted as the pool and all others are set to 255.
@@ -450,7 +450,7 @@ internal static partial class Cofferdams
 
 	/// <summary>Whether a ring holds a small test pool with a shallow shore row and bays, with the pool's cell count
 	/// and the share of its inner cells in percent.</summary>
-	private static (bool Holds, int Cells, int InnerPercent) ProbeShore(bool shore, bool bays, Enclosure? ring, float[] curve)
+	private static (bool Holds, int Cells, int InnerPercent) ProbeShore(bool shore, bool bays, Enclosure? ring, StorageCurve curve)
 	{
 		Storage pool = new() { X0 = 0f, Z0 = 0f, W = 12, H = 5, E = new byte[60], Curve = curve };
 		int cells = 0;
@@ -536,6 +536,9 @@ internal static partial class Cofferdams
 		public float FootAZ;
 		public float FootLength;
 		public float FootWidth;
+
+		/// <summary>The enclosure's number, as its records and the players know it.</summary>
+		public int Number => Id;
 
 		/// <summary>
 		/// BrokenAt starts at -1, so an enclosure is sealed until a breach time is set.

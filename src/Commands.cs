@@ -79,7 +79,7 @@ namespace Dalvavo
       }
       if (DalvavoApi.BestDrop(at, radius, out DropArgs drop))
       {
-        sb.Append(FormattableString.Invariant($"\nbest drop within {radius:0} m: {(drop.Kind == DropKind.Fall ? "down the river" : $"across a {drop.Kind}")}, " +
+        sb.Append(FormattableString.Invariant($"\nbest drop within {radius:0} m: {(drop.Kind == DropKind.Fall ? "down the river" : $"across a {drop.Kind}")}, ") + FormattableString.Invariant(
                   $"in at ({drop.Intake.x:0}, {drop.Intake.z:0}) {drop.Intake.y:0.00}, out at ({drop.Outlet.x:0}, {drop.Outlet.z:0}) {drop.Outlet.y:0.00}: ") +
                   FormattableString.Invariant($"{drop.Flow:0.00} m³/s over {drop.Head:0.000} m, {drop.Power / 1000f:0.00} kW (per in-game second: x48 a real second)"));
       }

@@ -1007,6 +1007,292 @@ internal static partial class CurrentField
         // Entries are null for rivers with no seams.
         f.Seams = seams.Select(l => l?.ToArray()).ToArray();
 
+        // 3: The cross-section at a point, walked across the channel every SectionStep metres:
+        // the wet run holding the line (or the nearest one to it) gives the half-width, the mean
+        // depth and the area; a point with no water near its line is dry.
+        void AreaAt(int k)
+        {
+            var pt = points[k];
+            var along = new Vector2(pt.DX, pt.DZ);
+            if (along.sqrMagnitude < 1e-6f) along = Vector2.right;
+            along.Normalize();
+            var ax = -along.y;
+            var az = along.x;
+            float DepthAcross(float s) => ocean - f.Ground(pt.X + ax * s, pt.Z + az * s);
+            // The wet sample nearest the line, looked for out to the designed width (at least 8 m).
+            var look = Math.Min(SectionReach, Math.Max(8f, pt.Designed));
+            var centre = float.NaN;
+            for (var s = 0f; s <= look && float.IsNaN(centre); s += SectionStep)
+            {
+                if (DepthAcross(s) > 0.05f) centre = s;
+                else if (s > 0f && DepthAcross(-s) > 0.05f) centre = -s;
+            }
+            if (float.IsNaN(centre))
+            {
+                points[k].Dry = true;
+                return;
+            }
+            var lo = centre;
+            var hi = centre;
+            var sum = DepthAcross(centre);
+            while (lo - SectionStep >= -SectionReach && DepthAcross(lo - SectionStep) > 0.05f) { lo -= SectionStep; sum += DepthAcross(lo); }
+            while (hi + SectionStep <= SectionReach && DepthAcross(hi + SectionStep) > 0.05f) { hi += SectionStep; sum += DepthAcross(hi); }
+            var width = hi - lo + SectionStep;
+            points[k].HalfWidth = 0.5f * width;
+            points[k].MeanDepth = sum * SectionStep / width;
+            area[k] = sum * SectionStep;
+        }
+
+        // 5: A river's size (the mean log-area of its wet points, all along it) and each point's
+        // reach (the mean log-area within NearReach along the river either way), and its scale:
+        // the half-width smoothed over five points each way.
+        void SizeAndReach(int i)
+        {
+            var from = first[i];
+            var to = from + count[i];
+            double all2 = 0;
+            var wetCount = 0;
+            for (var k = from; k < to; k++)
+                if (!points[k].Dry) { all2 += logArea[k]; wetCount++; }
+            var river = wetCount > 0 ? (float)(all2 / wetCount) : 0f;
+            // A window sliding along the river keeps the sum of its wet points' log-areas.
+            int a = from, b = from, inWindow = 0;
+            double inSum = 0;
+            for (var k = from; k < to; k++)
+            {
+                size[k] = river;
+                while (b < to && points[b].Along - points[k].Along <= NearReach)
+                {
+                    if (!points[b].Dry) { inSum += logArea[b]; inWindow++; }
+                    b++;
+                }
+                while (a < b && points[k].Along - points[a].Along > NearReach)
+                {
+                    if (!points[a].Dry) { inSum -= logArea[a]; inWindow--; }
+                    a++;
+                }
+                reach[k] = inWindow > 0 ? (float)(inSum / inWindow) : river;
+                var half = 0f;
+                var halves = 0;
+                for (var q = Math.Max(from, k - 5); q <= Math.Min(to - 1, k + 5); q++)
+                    if (!points[q].Dry) { half += points[q].HalfWidth; halves++; }
+                points[k].Scale = Math.Max(1f, halves > 0 ? half / halves : points[k].HalfWidth);
+            }
+        }
+
+        bool IsWet(int k) => !points[k].Dry;
+
+        float SizeOf(int k) => size[k];
+
+        // The mean of values over the wet points within w places either way on river i.
+        float Smoothed(float[] values, int i, int k, int w)
+        {
+            var lo = Math.Max(first[i], k - w);
+            var hi = Math.Min(first[i] + count[i] - 1, k + w);
+            var sum = 0f;
+            var taken = 0;
+            for (var q = lo; q <= hi; q++)
+                if (!points[q].Dry) { sum += values[q]; taken++; }
+            return taken > 0 ? sum / taken : values[k];
+        }
+
+        // The cross-section's area, which turns a speed into a flow.
+        float LeeContours(int k) => area[k];
+
+        bool IsMouth(int i) => count[i] > 0 && joins[i] < 0;
+
+        float MouthFlow(int i) => points[first[i]].Flow;
+
+        // The other rivers a mouth reaches over water within HandOffReach, by their nearest
+        // point and the way there.
+        void FindHandOut(int i)
+        {
+            if (count[i] == 0) return;
+            foreach (var other in HandOffs(f, points, grid, i, first[i]))
+            {
+                var (full, at) = other.Value;
+                if (points[at].Dry) continue;
+                found.Add((i, at, full - points[at].Along, other.Key));
+            }
+        }
+
+        // A river's mouth head, if lower than what it has: where it comes from (the river it is
+        // handed to or joins, and the point there) and queued for the walk.
+        void Seed(int i, float head, int from, int via)
+        {
+            if (!(head < mouthHead[i])) return;
+            mouthHead[i] = head;
+            parent[i] = from;
+            handTo[i] = via;
+            heap.Push(head, i);
+        }
+
+        // Lowest mouth heads first: a river settled passes its head on to the rivers joining it
+        // and to the mouths handed out to it.
+        void Walk()
+        {
+            while (heap.Count > 0)
+            {
+                var at = heap.Pop(out var head);
+                if (done[at] || head > mouthHead[at]) continue;
+                done[at] = true;
+                if (children[at] != null)
+                    foreach (var side in children[at])
+                        if (count[side] > 0) Seed(side, head + points[joins[side]].Along, at, joins[side]);
+                for (var o = 0; o < r; o++)
+                    if (handOut[o] != null && !done[o])
+                        foreach (var (to, height, toRiver) in handOut[o])
+                            if (toRiver == at) Seed(o, head + points[to].Along + height, at, to);
+            }
+        }
+
+        // Links to other rivers' points within JoinDistance over water, nearest per river.
+        void LinksAt(int i)
+        {
+            var pt = points[i];
+            if (pt.Dry) return;
+            Dictionary<int, (int to, float head)> best = null;
+            var gx0 = (int)Math.Floor((pt.X - JoinDistance) / 64f);
+            var gx1 = (int)Math.Floor((pt.X + JoinDistance) / 64f);
+            var gz0 = (int)Math.Floor((pt.Z - JoinDistance) / 64f);
+            var gz1 = (int)Math.Floor((pt.Z + JoinDistance) / 64f);
+            for (var gx = gx0; gx <= gx1; gx++)
+                for (var gz = gz0; gz <= gz1; gz++)
+                {
+                    if (!grid.TryGetValue(Key(gx, gz), out var ids)) continue;
+                    foreach (var j in ids)
+                    {
+                        var o = points[j];
+                        if (o.River == pt.River || o.Dry) continue;
+                        var d = Mathf.Sqrt((o.X - pt.X) * (o.X - pt.X) + (o.Z - pt.Z) * (o.Z - pt.Z));
+                        if (d > JoinDistance || best != null && best.TryGetValue(o.River, out var had) && had.head <= d) continue;
+                        if (!WetBetween(f, pt.X, pt.Z, o.X, o.Z)) continue;
+                        (best ??= new Dictionary<int, (int, float)>())[o.River] = (j, d);
+                    }
+                }
+            if (best != null) links[i] = best.OrderBy(b => b.Key).Select(b => b.Value).ToList();
+        }
+
+        bool Wadeable(int i) => i >= 0 && points[i].Lake && !points[i].Dry;
+
+        // The lake a point belongs to: the root of its set, halving the path on the way.
+        int Lake(int i)
+        {
+            while (parentOf[i] != i)
+            {
+                parentOf[i] = parentOf[parentOf[i]];
+                i = parentOf[i];
+            }
+            return i;
+        }
+
+        bool Wet(int cx, int cz) => f.Ground((cx + 0.5f) * 16f, (cz + 0.5f) * 16f) < ocean - 0.05f;
+
+        // The point just upstream on the same river, or -1 at its source.
+        int Riverside(int i) => i + 1 < n && points[i + 1].Next == i ? i + 1 : -1;
+
+        void Knock(int to, float head, int from)
+        {
+            if (!(head < through[to])) return;
+            through[to] = head;
+            lowerer[to] = from;
+            queue2.Push(head, to);
+        }
+
+        float Gap(int i, int s) => Mathf.Sqrt((points[i].X - points[s].X) * (points[i].X - points[s].X) + (points[i].Z - points[s].Z) * (points[i].Z - points[s].Z));
+
+        // Where a point's water goes: through the point that lowered its head, else on down its
+        // own way (up the river where it is turned), and past a mouth into the river it joins.
+        int Downhill(int j)
+        {
+            if (lowerer[j] >= 0) return lowerer[j];
+            if (back[j]) return Riverside(j);
+            return points[j].Next >= 0 ? points[j].Next : joins[points[j].River];
+        }
+
+        bool Still(int k) => points[k].Dry || points[k].Lake;
+
+        // How hard the water finds the way between two points: length over the square of the
+        // section's area and the depth's 4/3 power (Manning), so a broad deep way costs little.
+        double Cost(int a, int b)
+        {
+            if (a < 0 || b < 0 || a == b) return 0d;
+            var pa = points[a];
+            var pb = points[b];
+            var length = Math.Sqrt((pa.X - pb.X) * (pa.X - pb.X) + (pa.Z - pb.Z) * (pa.Z - pb.Z));
+            var depth = Math.Max(0.1, 0.5 * (pa.MeanDepth + pb.MeanDepth));
+            var section = Math.Max(0.5, pa.HalfWidth + pb.HalfWidth) * depth;
+            return length / (section * section * Math.Pow(depth, 4d / 3d));
+        }
+
+        // The water surface's slope at a point standing rise above the sea (Manning, n 0.035):
+        // deeper water runs the same speed down a gentler slope. Lakes and dry points are level.
+        double Slope(int k, double rise)
+        {
+            var pt = points[k];
+            if (pt.Dry || pt.Lake) return 0d;
+            var deep = Math.Min(Math.Max(ocean + rise - f.Ground(pt.X, pt.Z), 0.3), 20d);
+            var v = pt.Speed * Speed.Value * 0.035;
+            return Math.Min(v * v / Math.Pow(deep, 4d / 3d), 0.05);
+        }
+
+        bool IsTop(int i) => count[i] > 0;
+
+        Point TopPoint(int i) => points[first[i] + count[i] - 1];
+
+        float DrainKey(int k) => points[k].Head;
+
+        int RiverOf(int k) => points[k].River;
+
+        bool CarriesWater(int k) => points[k].Fed;
+
+        // In water another river holds: a point touching a lake it doesn't run through, or one
+        // inside a wider river's width.
+        void ShadowAt(int i)
+        {
+            var pt = points[i];
+            if (pt.Dry) return;
+            if (holding[i] >= 0) { shadow[i] = true; return; }
+            var gx0 = (int)Math.Floor(pt.X / 64f);
+            var gz0 = (int)Math.Floor(pt.Z / 64f);
+            for (var gx = gx0 - 1; gx <= gx0 + 1; gx++)
+                for (var gz = gz0 - 1; gz <= gz0 + 1; gz++)
+                {
+                    if (!grid.TryGetValue(Key(gx, gz), out var ids)) continue;
+                    foreach (var j in ids)
+                    {
+                        var o = points[j];
+                        if (o.River == pt.River || o.Dry || o.HalfWidth <= pt.HalfWidth) continue;
+                        if ((o.X - pt.X) * (o.X - pt.X) + (o.Z - pt.Z) * (o.Z - pt.Z) < o.HalfWidth * o.HalfWidth)
+                        {
+                            shadow[i] = true;
+                            return;
+                        }
+                    }
+                }
+        }
+
+        bool Flowing(int k) => !points[k].Lake && !points[k].Shadowed && points[k].Speed > 0.05f;
+
+        // The median speed of the flowing points of a half-width band, or "-".
+        string SpeedBand(float lo, float hi)
+        {
+            var band = live.Where(k => points[k].HalfWidth >= lo && points[k].HalfWidth < hi).Select(k => points[k].Speed * Speed.Value).OrderBy(v => v).ToArray();
+            return band.Length == 0 ? "-" : FormattableString.Invariant($"{band[band.Length / 2]:0.00}");
+        }
+
+        bool Narrow(int k) => squeezes[k] > 1.2f;
+
+        bool Broad(int k) => squeezes[k] < 0.8f;
+
+        bool AtCap(int k) => points[k].Speed >= 1.999f * rivers[points[k].River].SpeedScale;
+
+        int Percent(int part) => part * 100 / Math.Max(1, n);
+
+        // A point's heading as its river runs, before turning.
+        Vector2 Heading(int k) => new Vector2(points[k].DX, points[k].DZ) * (back[k] ? -1f : 1f);
+
+
         string Rivers(SortedSet<int> set)
         {
             if (set.Count == 0) return "none";

@@ -127,7 +127,7 @@ namespace Dalvavo
 
         // The strongest tidal races within reach of a point, and the
         // whirlpools nearby, as text.
-        internal static string Races(Vector3 around, float reach)
+        internal static string Races(Vector3 around, float reach = 1000f)
         {
             Field live = Live;
             if (live == null || live.Sea == null) return "the sea isn't solved yet (it takes a few seconds after loading)";
@@ -445,8 +445,8 @@ namespace Dalvavo
             int cx = (int)Math.Floor(gx / 64.0), cz = (int)Math.Floor(gz / 64.0);
             Vector2 flow = Current(f, own, gx - own.X0, gz - own.Z0);
             if (float.IsNaN(flow.x)) return flow;
-            ValueTuple<int, float> acrossX = Seam(gx - cx * CoreCells, cx);
-            ValueTuple<int, float> acrossZ = Seam(gz - cz * CoreCells, cz);
+            ValueTuple<int, float> acrossX = EdgeBlend(gx - cx * CoreCells, cx);
+            ValueTuple<int, float> acrossZ = EdgeBlend(gz - cz * CoreCells, cz);
             float shareX = acrossX.Item2, shareZ = acrossZ.Item2;
             if (shareX <= 0f && shareZ <= 0f) return flow;
             // The own flow and the three neighbours across the seams get bilinear shares. A

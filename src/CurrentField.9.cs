@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
@@ -89,6 +90,23 @@ namespace Dalvavo
             public byte Split;
             public float Rise;
             public float Flow;
+
+            /// <summary>
+            /// The flow a flood brings past this point at its peak (m³/s); nothing on dry ground.
+            /// </summary>
+            public float Peak => Dry ? 0f : Flow;
+
+            /// <summary>
+            /// How wide that peak spreads: the channel's own flow width where it is known, else
+            /// its width.
+            /// </summary>
+            public float PeakSpan => Math.Max(FlowWidth, 2f * HalfWidth);
+
+            /// <summary>
+            /// The share of the river's speed an unfed stretch drifts at over its sill; 0 where
+            /// the water runs through or on dry ground.
+            /// </summary>
+            public float SillStep => Dry || Fed ? 0f : DriftShare;
         }
     }
 }

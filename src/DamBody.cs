@@ -634,6 +634,22 @@ namespace Dalvavo
         /// <summary>A zone's key: its x in the high half, its z in the low.</summary>
         internal static long Key(int zx, int zz) => (long)zx << 32 | (uint)zz;
 
+        /// <summary>A zone key's x, its high half.</summary>
+        internal static int X(long key) => (int)(key >> 32);
+
+        /// <summary>A zone key's z, its low half read back as signed.</summary>
+        internal static int Z(long key) => (int)key;
+
+        internal static int Kx(long key) => X(key);
+
+        internal static int Kz(long key) => Z(key);
+
+        /// <summary>The floor of a bowl, the test walls' base (m).</summary>
+        internal const float BowlFloor = 29.6f;
+
+        /// <summary>The ground of a bowl at d past its floor's edge: flat inside, rising 1 in 2 up to reach out (m).</summary>
+        internal static float Bowl(float reach, float d) => BowlFloor + 0.5f * Mathf.Clamp(d, 0f, Math.Max(reach, 0f));
+
         /// <summary>The 64 m zone a coordinate falls in, zones centred on multiples of 64.</summary>
         internal static int ZoneOf(float v) => (int)Math.Floor((v + 32f) / 64f);
 
@@ -720,6 +736,8 @@ namespace Dalvavo
             /// </summary>
             public bool Whole = true;
             public float CrestLow = float.PositiveInfinity;
+            /// <summary>The wall's straight segment, end to end (m).</summary>
+            public (float X0, float Z0, float X1, float Z1) Seg;
         }
 
         /// <summary>One level marching downstream into its crossings' own settings, and what it comes to:

@@ -10,6 +10,8 @@ internal static partial class Dams
 {
     private static bool NearestBack(Dam d, float x, float z, float reach, out float fx, out float fz)
     {
+        // A cell of the box on the pool's side: neither wall nor below it.
+        bool Wet(int col, int row) => col >= 0 && row >= 0 && col < d.BW && row < d.BH && !d.Wall[row * d.BW + col] && !d.Below[row * d.BW + col];
         fx = fz = 0f;
         // Starting at reach² keeps only cells strictly nearer than reach, which trims the square
         // search to a circle.

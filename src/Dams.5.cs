@@ -176,7 +176,7 @@ namespace Dalvavo
       {
         // Points are 8 m apart, so born: 20 rejoins 160 m down. The 8 m³/s taken at the dam
         // returns there, and below it the share must be back to 1 with no surge.
-        var long2 = Straight(101, k => 26.9f, born: 20);
+        var long2 = Straight(101, k => 26.9f, from: 20);
         var Along = Stepped(100, -8, -8, double.PositiveInfinity);
         var Side = Stepped(100, 8, 8, double.PositiveInfinity);
         var was = WaterNet.SharesAlong(new[] { (thirty, Along, false), (long2, Side, false) }, 400, false);
@@ -237,7 +237,7 @@ namespace Dalvavo
       check(fit,
         FormattableString.Invariant($"(w) a bore's shape: a 1.20 m front on 3.00 m of water is undular (Froude {Bore.Froude(1.2f, 3f):0.000}, whelps {Bore.Wavelength(1.2f, 3f):0.00} m long): {got[0]:0.000} at its toe, {got[1]:0.000} a quarter-wave behind, {got[2]:0.000} at its crest, {got[3]:0.000} at the trough, {got[4]:0.000} at the next crest, {got[5]:0.000} past its whelps ") +
         FormattableString.Invariant($"({want[3]:0.000} and {want[4]:0.000} by the closed form); on 1.00 m it breaks (Froude {Bore.Froude(1.2f, 1f):0.000}): {toe:0.000} half up its 2.40 m face, {top:0.000} at its top, {roller:0.000} on its roller, white {b1:0.00}; a 0.32 m drawdown 30 s out is half down {0.5 * dq:0.0} m behind its toe ({down:0.000})"));
-      var thirty = Straight(101, k => 26.9f, born: 0);
+      var thirty = Straight(101, k => 26.9f, from: 0);
       var step = Stepped(100, 0, 17.7f, double.PositiveInfinity);
       // The step from t = 100 reaches point 50 (400 m) here. Samples 2 m ahead of the toe must be
       // 0, and 200 m behind it the rise must be the plain 17.7 * Height.

@@ -322,19 +322,19 @@ namespace Dalvavo
       double slant = Math.Sqrt(2.07 * 2.07 + 0.3 * 0.3);
       // The downward part of the draw toward the hole, 2.07 m below and 0.3 m across, faded past 2
       // m by Ease.
-      double sink = -2.07 / slant * HoleDraw(slant, inflow, most) * (1d - Ease(slant - 2d));
-      check(Math.Abs(inflow - rough) < 0.01 * rough && held && Math.Abs(hold.Hold - (1d - Ease(0.9))) < 1e-3 && !hold.Through && !beyond
+      double sink = -2.07 / slant * HoleDraw(slant, inflow, most) * (1d - Smoothstep(slant - 2d));
+      check(Math.Abs(inflow - rough) < 0.01 * rough && held && Math.Abs(hold.Hold - (1d - Smoothstep(0.9))) < 1e-3 && !hold.Through && !beyond
           && pulled && pull.Through && Math.Abs(pull.Pull.z - HoleDraw(0.5, inflow, most)) < 1e-3 && (pull.Out - new Vector3(0f, 29.9f, 1.75f)).magnitude < 1e-3f
           && sunk && !surface.Through && Math.Abs(surface.Pull.y - sink) < 1e-3
           && small && against.Small && !against.Through && !off && !dry,
-        FormattableString.Invariant($"(ah) a 2 m hole drowned 2.57 m deep, passing {inflow:0.00} m³/s: 2.9 m off it holds a swimmer {hold.Hold:0.000} ({1d - Ease(0.9):0.000}), 3.1 m off not at all ({!beyond}); 0.5 m off it draws them {pull.Pull.z:0.00} m/s ({HoleDraw(0.5, inflow, most):0.00}: Q / (A + pi R²) at most MaxSpeed) ")
+        FormattableString.Invariant($"(ah) a 2 m hole drowned 2.57 m deep, passing {inflow:0.00} m³/s: 2.9 m off it holds a swimmer {hold.Hold:0.000} ({1d - Smoothstep(0.9):0.000}), 3.1 m off not at all ({!beyond}); 0.5 m off it draws them {pull.Pull.z:0.00} m/s ({HoleDraw(0.5, inflow, most):0.00}: Q / (A + pi R²) at most MaxSpeed) ")
         + FormattableString.Invariant($"and takes them through ({pull.Through}) to ({pull.Out.x:0.00}, {pull.Out.y:0.00}, {pull.Out.z:0.00}); at the surface over it they sink {-surface.Pull.y:0.000} m/s ({-sink:0.000}); a hole 0.5 m high holds them against it ({against.Small}), never through ({!against.Through}), ")
         + FormattableString.Invariant($"and 0.8 m off hasn't them ({!off}); with the pool under its soffit nothing drags ({!dry})"));
 
       // The 2 m by 2 m hole has an area of 4 m².
       double speed = inflow / 4d;
       double critical = 0.724 * speed * Math.Sqrt(2d);
-      double eye = 1d - Ease((2.57 - 0.5 * critical) / (0.5 * critical));
+      double eye = 1d - Smoothstep((2.57 - 0.5 * critical) / (0.5 * critical));
       double radius = Math.Min(Math.Max(1.6425, 0.5), 2.5);
       double spin = eye * Math.Min(most, 2d * Math.Min(speed, inflow / ((2d + Math.PI * radius) * (33.47 - 30.05))));
       double jet = Math.Sqrt(2d * graph * (33.47 - 30.77));

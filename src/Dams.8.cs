@@ -291,19 +291,19 @@ internal static partial class Dams
         for (int i = 0; i < h.Ago.Length; i++) { p.Write(h.Ago[i]); p.Write(h.Was[i]); }
         return p.GetArray();
     }
-    private static StorageCurve Flat(float area, float h0, float width, float sill, float tail, float soffit = 0f)
+    private static StorageCurve Flat(float length, float level, float width, float sill, float tail, float soffit = 0f)
     {
         const int N = 200;
         // 200 levels MinDrift apart. Volume grows linearly with depth at a constant area.
-        var c = new StorageCurve { H0 = h0, Dh = MinDrift, V = new float[N], A = new float[N], Out = new float[N] };
+        var c = new StorageCurve { H0 = level, Dh = MinDrift, V = new float[N], A = new float[N], Out = new float[N] };
         // A soffit above the sill makes a gap with a top; otherwise the element is an open crest.
         var el = soffit > sill ? new Element { Kind = ElementKind.Gap, Sill = sill, Soffit = soffit, Width = width, Opening = 1 } : new Element { Kind = ElementKind.Crest, Sill = sill, Width = width };
         for (int i = 0; i < N; i++)
         {
-            c.V[i] = area * (i * MinDrift);
-            c.A[i] = area;
+            c.V[i] = length * (i * MinDrift);
+            c.A[i] = length;
             // Zero width means no outflow, and negative element flows are clamped to 0.
-            c.Out[i] = width > 0 ? Math.Max(0, el.Flow(h0 + i * MinDrift, tail)) : 0;
+            c.Out[i] = width > 0 ? Math.Max(0, el.Flow(level + i * MinDrift, tail)) : 0;
         }
         return c;
     }
@@ -626,7 +626,7 @@ internal static partial class Dams
         d.CrestPass = crest.Select(c => c.Item3).ToArray();
         return d;
     }
-    internal static List<(int, int, float)> TestCrest(int low = -1)
+    internal static List<(int, int, float)> Open(int low = -1)
     {
         var crest = new List<(int, int, float)>();
         // Twenty crest cells lie at x 8. The default low of -1 matches no row, so all stay at
@@ -634,7 +634,7 @@ internal static partial class Dams
         for (int gz = 4; gz < 24; gz++) crest.Add((8, gz, gz == low ? 34.36f : 36.36f));
         return crest;
     }
-    private static int StepsToSill(StorageCurve c, float start)
+    private static int HalfwaySteps(StorageCurve c, float start)
     {
         float h = start;
         // Zero inflow, one step at a time, for at most 4800 steps. It returns -1 if the level
@@ -656,7 +656,7 @@ internal static partial class Dams
         got = default(Draw);
         return Draws(d, at, ref best, ref got);
     }
-    private static double CrackSpread(double r, double qh, double most)
+    private static double HoleDraw(double r, double qh, double most)
     {
         // Capped at most. With qh 8 and r 1 this gives 8 / (4 + π), about 1.12.
         return Math.Min(Math.Min(qh / 4, qh / (4 + Math.PI * r * r)), most);
@@ -668,7 +668,7 @@ internal static partial class Dams
         // At t 0.5 this gives 0.5, and values outside 0..1 clamp.
         return t * t * (3 - 2 * t);
     }
-    private static double BoilAt(double r, double boil, double reach)
+    private static double BoilPush(double r, double boil, double reach)
     {
         // Ramps in over the first 1.5 of r and fades to zero at reach. At r 0.75 the ramp is 0.5.
         return boil * Smoothstep(r / 1.5) * (1 - Smoothstep(r / reach));

@@ -93,7 +93,7 @@ namespace Dalvavo
                 Changed(was);
             }
         }
-        internal enum Verdict : byte { Judged, Bypassed, TooBig, Tidal, Flooding, Failed }
+        internal enum Verdict : byte { Judged, Bypassed, TooBig, Tidal, Flooding, Failed, Unknown, Holding = Judged }
         internal enum Over : byte { Wall, Bank, Ground, Banks, Round }
         internal struct Spot { public Over Kind; public float Level, X, Z, Top, Off; }
         internal struct Fall

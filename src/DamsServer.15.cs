@@ -606,7 +606,7 @@ namespace Dalvavo
             }
         }
 
-        private sealed partial class qe
+        private sealed partial class LabTask
         {
             public Dictionary<long, DamsSearch.Area> read;
             public WorldGenerator wg;
@@ -628,7 +628,7 @@ namespace Dalvavo
             public float from;
             public float soffit;
 
-            internal bool Unread(long zone)
+            internal bool InReach(long zone)
             {
                 // Returns true when the zone has not been read yet.
                 return !read.ContainsKey(zone);

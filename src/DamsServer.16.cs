@@ -9,9 +9,9 @@ namespace Dalvavo
 {
     internal static partial class DamsServer
     {
-        private sealed partial class qe
+        private sealed partial class LabTask
         {
-            internal void dqt()
+            internal void Run()
             {
                 var axis = default(Axis);
                 try
@@ -282,13 +282,13 @@ namespace Dalvavo
                 return true;
             }
         }
-        private sealed class rr
+        private sealed class PastScene
         {
             public List<Site> feeders;
             public List<(int, float)> pools;
             public Dictionary<int, int[]> walks;
 
-            internal float dsf((int, float) back)
+            internal float Past((int, float) back)
             {
                 var result = new float[1];
                 // result is a one-element array that RoundPast writes into. Every point gets the
@@ -364,12 +364,12 @@ namespace Dalvavo
             public float cz;
             public float crestLevel;
         }
-        [StructLayout(LayoutKind.Auto)] private struct ro
+        [StructLayout(LayoutKind.Auto)] private struct OpenScene
         {
             public Storage.Flooded flood;
             public WaterKey key;
             public long belowKey;
-            public Storage.Footprint f;
+            public Storage.Footprint footprint;
         }
     }
 }

@@ -80,7 +80,17 @@ namespace Dalvavo
         private const int MostWays = 16;
         internal const int MostCourse = 512;
 
-        internal enum Phase : byte { Held, Joined, Moving }
+        /// <summary>
+        /// Held keeps its own level, Joined is the water outside's, Moving fills or drains toward
+        /// it. The other names are the same states as some callers speak of them: a held pool is
+        /// still (resting, or pending once cut off), and a moving one leaves (or is being placed).
+        /// </summary>
+        internal enum Phase : byte
+        {
+            Held, Joined, Moving,
+            Still = Held, Resting = Held, Pending = Held,
+            Leaves = Moving, Placing = Moving,
+        }
 
         internal struct Way
         {
@@ -178,6 +188,8 @@ namespace Dalvavo
             /// </summary>
             public bool Stores { get { return Curve != null && (State == Phase.Held || (State == Phase.Moving && !Merging)); } }
             public bool Flows { get { return Curve != null && State == Phase.Moving && !Merging; } }
+            /// <summary>A pool with a level of its own, over the water outside; a joined pool's is the river's.</summary>
+            public bool Lifted { get { return State != Phase.Joined; } }
 
             /// <summary>
             /// MemberwiseClone shares Cells, Curve, Course, Nodes and every other array with the

@@ -48,7 +48,7 @@ namespace Dalvavo
 
                 reach[c] = g.Outside[c];
                 origin[c] = c;
-                _ = open.Push(-reach[c], c);
+                open.Push(-reach[c], c);
             }
 
             while (open.Count > 0)
@@ -102,7 +102,7 @@ namespace Dalvavo
                     // A cell reached through plain flooding keeps the origin of the cell that
                     // flooded it.
                     origin[nn] = lipNat ? nn : origin[c];
-                    _ = open.Push(-via, nn);
+                    open.Push(-via, nn);
                 }
             }
         }
@@ -127,7 +127,7 @@ namespace Dalvavo
                     m[c] = g.Ground[c];
                     crestAt[c] = c;
                     mouth[c] = origin[c] >= 0 ? origin[c] : c;
-                    _ = open.Push(m[c], c);
+                    open.Push(m[c], c);
                     hasRef = true;
                 }
             }
@@ -149,7 +149,7 @@ namespace Dalvavo
                         m[c] = g.Ground[c];
                         crestAt[c] = c;
                         mouth[c] = c;
-                        _ = open.Push(m[c], c);
+                        open.Push(m[c], c);
                     }
                 }
             }
@@ -193,7 +193,7 @@ namespace Dalvavo
                     // here is lower, the crest is inherited from the cell the path came from.
                     crestAt[nn] = g.Ground[nn] >= top ? nn : crestAt[c];
                     mouth[nn] = mouth[c];
-                    _ = open.Push(via, nn);
+                    open.Push(via, nn);
                 }
             }
         }

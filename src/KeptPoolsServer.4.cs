@@ -80,7 +80,7 @@ internal static partial class KeptPoolsServer
             k.State = KeptPools.Phase.Moving;
             k.Curve = s.Curve;
             k.Ground = s.Hash;
-            k.Ways = s.P.Ways.Where(o => o.E >= 0).ToArray();
+            k.Ways = s.P.Ways.Where(o => o.E.Width > 0).ToArray();
             for (int x = 0; x < k.Ways.Length; x++) k.Ways[x].Flow = Table(s.Curve, k.Ways[x].E, k.Ways[x].Tail);
             k.Ago = new float[0];
             k.Was = new float[0];

@@ -680,7 +680,7 @@ namespace Dalvavo
             KeptPoolsServer.dirty = true;
         }
 
-        private static void Replace(KeptPools.Pool was, KeptPools.Pool now, string why,
+        private static void Replace(KeptPools.Pool was, KeptPools.Pool now, string why = null,
             float came = 0f, float went = 0f)
         {
             var records = KeptPools.Records;

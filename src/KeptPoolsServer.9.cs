@@ -16,10 +16,10 @@ namespace Dalvavo
         /// </summary>
         private static readonly bool crest = Chainloader.PluginInfos.ContainsKey("com.norger.valheim.water");
         // A pool's dug ground, and the diff each hold laid on top.
-        private static readonly Dictionary<long, (float[] Before, int[] Diff)> dug = new Dictionary<long, (float[], int[])>();
-        private static readonly List<(float X, float Z, string What)> looked = new List<(float, float, string)>();
+        private static readonly Dictionary<long, (float[] first, int[] done)> dug = new Dictionary<long, (float[], int[])>();
+        private static readonly List<(float x, float z, string note)> looked = new List<(float, float, string)>();
         private static readonly Dictionary<long, string> said = new Dictionary<long, string>();
-        private static readonly Dictionary<long, (int Id, string Name)> laid = new Dictionary<long, (int, string)>();
+        private static readonly Dictionary<long, (int key, string note)> laid = new Dictionary<long, (int, string)>();
         private static readonly HashSet<WaterKey> judged = new HashSet<WaterKey>();
         private static readonly HashSet<WaterKey> far = new HashSet<WaterKey>();
         private static int nextId = 1;
@@ -38,6 +38,13 @@ namespace Dalvavo
             public float Z0;
             public int W, H;
             public float[] Ground, Made, River, Outside, Tide;
+            /// <summary>
+            /// The water level each cell stands under (the open sea's where the sea reaches it), and
+            /// what makes a cell unsafe to count as open water (0 for nothing); Hazard may be left
+            /// out, and then no cell has one.
+            /// </summary>
+            public float[] Sea;
+            public byte[] Hazard;
 
             /// <summary>
             /// The far edge is W cells of 0.5 m on, so W = 4 ends 2 m past X0.
@@ -69,7 +76,7 @@ namespace Dalvavo
             internal static Patch Of(float x0, float z0, int w, int h)
             {
                 int n = w * h;
-                return new Patch { X0 = x0, Z0 = z0, W = w, H = h, Ground = new float[n], Made = new float[n], River = new float[n], Outside = new float[n], Tide = new float[n] };
+                return new Patch { X0 = x0, Z0 = z0, W = w, H = h, Ground = new float[n], Made = new float[n], River = new float[n], Outside = new float[n], Tide = new float[n], Sea = new float[n] };
             }
         }
 

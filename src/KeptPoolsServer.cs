@@ -501,6 +501,7 @@ static partial class KeptPoolsServer
             if (float.IsNaN(rise)) { whole = false; continue; }
             Cofferdams.GroundsAt(x, z, out g.Ground[c], out g.Made[c]);
             g.River[c] = sea + rise;
+            g.Sea[c] = g.River[c];
             g.Outside[c] = g.River[c] + (dams ? DamsServer.UpAt(x, z, g.River[c]) : 0);
             g.Tide[c] = Cofferdams.TideAllowance(x, z);
         }

@@ -17,6 +17,11 @@ namespace Dalvavo
         internal static ConfigEntry<bool> Enabled;
 
         private const float Range = 70f, Cell = 16f;
+        /// <summary>
+        /// The most a wide lake's zone lets its water stand over its usual level, times, in place of
+        /// a river zone's 2.25: a broad pond spreads its flood.
+        /// </summary>
+        internal const float PondFlow = 1.5f;
         private const float Influence = 4f;
         private const float WakeWidths = 4f;
         private const float Eddy = 2f;
@@ -482,7 +487,7 @@ namespace Dalvavo
                 if (views.Count > 20000) views.Clear();
                 views[id] = view;
             }
-            return view != null && Screens.Of(view, level, out open, out Vector2 _);
+            return view != null && Screens.Of(view, level, out open, out float _);
         }
 
         /// <summary>Water, boats, vehicles, creatures and whatever else is under way: not standing things.</summary>

@@ -34,7 +34,7 @@ internal static class RiversAndLakes {
             getBodies = !ReferenceEquals(t, null) ? AccessTools.Method(t, "GetBodies") : null;
             // The message is written only when the plugin is installed but the method is not
             // found.
-            if (ReferenceEquals(getBodies, null) && Chainloader.PluginInfos.ContainsKey("com.modmaker.riversandlakes"))
+            if (ReferenceEquals(getBodies, null) && Chainloader.PluginInfos.ContainsKey(RiverSources.RiversAndLakesGuid))
                 Status.Write("Rivers and Lakes is here, but not yet the version that shares its water with other mods (coming in its next update): its streams and lakes run as it draws them, without Dalvavo's currents in them for now. Everything else is unaffected.");
         }
         if (ReferenceEquals(getBodies, null) || ReferenceEquals(WorldGenerator.instance, null)) return null;

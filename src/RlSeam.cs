@@ -543,7 +543,7 @@ namespace Dalvavo
                 }
                 if (now < next) return;
                 next = now + 1f;
-                RiversAndLakes.Water water = RiversAndLakes.Recent(now);
+                RiversAndLakes.Water water = RiversAndLakes.Recent(now, 30f);
                 if (water == null) { if (planned.Length > 0 || live.Length > 0) Drop(); return; }
                 Vector3 at = player.transform.position;
                 // Bodies are read afresh when R&L's water changed, the world generator is a new
@@ -932,7 +932,7 @@ namespace Dalvavo
             if (Crest) return b.Append("off: NorgerWater draws the sea").ToString();
             if (failed) return b.Append("off after an error (Dalvavo-stream.txt)").ToString();
             if (!(held ?? true)) return b.Append("off in this game (`dalvavo seam on`)").ToString();
-            if (RiversAndLakes.Recent(Time.realtimeSinceStartup) == null) return b.Append("no Rivers and Lakes water to meet (not installed, or a version without its API)").ToString();
+            if (RiversAndLakes.Recent(Time.realtimeSinceStartup, 30f) == null) return b.Append("no Rivers and Lakes water to meet (not installed, or a version without its API)").ToString();
             b.Append(lastBuild).Append(Lid() != null ? $"; lids with the ships' mask at queue {Queue}" : "; no ships' mask found: the field only, R&L's surface still drawn").Append(show ? "; shown" : "");
             b.Append(FormattableString.Invariant($"; the ground under them: {Cast} rays cast, {Kept} heights read again from what was kept ({grounds.Count} zones kept); {queue.Count} seams waiting to be planned again"));
             foreach (Seam s in live) b.Append(FormattableString.Invariant($"\n  {s.Name}: {s.Inside} m² of grid where ours is the water, {s.X0:0}..{s.X0 + (s.NX - 1) * Step:0} x {s.Z0:0}..{s.Z0 + (s.NZ - 1) * Step:0}, lid {s.Triangles} triangles") + (s.Unread > 0 ? FormattableString.Invariant($", {s.Unread} points of ground not loaded yet") : ""));

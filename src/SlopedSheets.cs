@@ -8,7 +8,7 @@ using System.Text;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using static Dams;
+using static Dalvavo.Dams;
 
 namespace Dalvavo
 {

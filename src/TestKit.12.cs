@@ -19,7 +19,6 @@ using Random = UnityEngine.Random;
 
 internal static partial class TestKit
 {
-    private static Run running;
     /// <summary>
     /// Script numbers such as 0.5 are read with this culture, so they parse the same in every
     /// locale.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Dalvavo.Api;
 using UnityEngine;
+using Random = System.Random;
 
 namespace Dalvavo
 {

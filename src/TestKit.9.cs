@@ -5,10 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using UnityEngine;
 using static System.FormattableString;
-using static Dalvavo.Dalvavo;
 using static Dalvavo.Diagnostics;
-using static Dalvavo.Levels;
-using static Dalvavo.References;
 
 namespace Dalvavo;
 

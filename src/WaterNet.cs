@@ -144,6 +144,31 @@ namespace Dalvavo
 
         internal static float Natural(Vector3 at) { return TideLevels.SheetAt(at) + RiverLevels.Here(at.x, at.z); }
 
+        /// <summary>Whose rivers the world's lengths and levels are measured by.</summary>
+        internal enum Lengths { Valheim, Riverheim }
+
+        /// <summary>Riverheim's where it made this world's rivers, Valheim's otherwise.</summary>
+        internal static Lengths DefinitionNow
+        {
+            get { return RiverSources.MadeByRiverheim(WorldGenerator.instance) ? Lengths.Riverheim : Lengths.Valheim; }
+        }
+
+        /// <summary>The open sea's level: what a cell's sea reads where no river rises over it.</summary>
+        internal static float OpenSea
+        {
+            get { return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f; }
+        }
+
+        /// <summary>
+        /// The share of a river's speed its water drifts at over a sill: how far its top stands
+        /// over the higher of its bed and the sill, against the reach it has to drift over, 0..1.
+        /// </summary>
+        internal static float DriftShare(float bed, float sill, float top, float reach)
+        {
+            if (!(reach > 0f)) return 0f;
+            return Mathf.Clamp01((top - Math.Max(bed, sill)) / reach);
+        }
+
         internal static float Up(float x, float z)
         {
             float pool = Pool(x, z);

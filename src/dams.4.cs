@@ -44,7 +44,7 @@ static partial class Dams
             // z below 0, so only the ground height sets E.
             float x = dam.Pool.X0 + (j % 20 + 0.5f) * 4f;
             float z = dam.Pool.Z0 + (j / 20 + 0.5f) * 4f;
-            dam.Pool.E[j] = z < 0f && GroundAt(x, z) < 39.35f ? (byte)0 : (byte)255;
+            dam.Pool.E[j] = z < 0f && TestGround(x, z) < 39.35f ? (byte)0 : (byte)255;
         }
         dam.Reach = new float[200];
         Derive(dam);
@@ -275,19 +275,19 @@ static partial class Dams
     internal static bool LeakTest(out string said)
     {
         string Say(Dam r) => Leak(r, "spills") ?? "none: over its wall";
-        Dam r00_0 = Stands([34.36f, 36.36f], [(4.25f, 6.25f), (4.25f, 7f)], Open(10));
+        Dam r00_0 = TestDam([34.36f, 36.36f], [(4.25f, 6.25f), (4.25f, 7f)], Open(10));
         var bank0 = Open(-1);
         bank0.Add((8, 3, 34.371f));
         bank0.Add((7, 3, 34.4f));
-        Dam r00_1 = Stands([34.37f, 34.4f, 36.36f], [(4.25f, 1.75f), (3.75f, 1.75f), (4.25f, 7f)], bank0);
+        Dam r00_1 = TestDam([34.37f, 34.4f, 36.36f], [(4.25f, 1.75f), (3.75f, 1.75f), (4.25f, 7f)], bank0);
         var bank1 = Open(-1);
         bank1.Add((8, 3, 34.372f));
         bank1.Add((8, 1, 34.371f));
         bank1.Add((7, 30, 34.374f));
-        Dam r01 = Stands([34.37f, 36.36f], [(4.1f, 5.9f), (4.25f, 7f)], bank1),
-            r02 = Stands([34.37f, 36.36f], [(4.5f, -12f), (4.25f, 7f)], Open(-1)),
-            r03 = Stands([34.37f, 36.36f], [(4.5f, 7f), (4.25f, 7f)], Open(-1)),
-            r04 = Stands([36.36f], [(4.25f, 7f)], Open(-1), 35.35f);
+        Dam r01 = TestDam([34.37f, 36.36f], [(4.1f, 5.9f), (4.25f, 7f)], bank1),
+            r02 = TestDam([34.37f, 36.36f], [(4.5f, -12f), (4.25f, 7f)], Open(-1)),
+            r03 = TestDam([34.37f, 36.36f], [(4.5f, 7f), (4.25f, 7f)], Open(-1)),
+            r04 = TestDam([36.36f], [(4.25f, 7f)], Open(-1), 35.35f);
         List<Spot> s0 = Spots(r00_0), s1 = Spots(r00_1), s2 = Spots(r01), s3 = Spots(r02), s4 = Spots(r03), s5 = Spots(r04);
         // From (20, 10) to the spot at (4.25, 1.75) is about 15.75 west and 8.25 south, √316 ≈
         // 17.8, printed as 18 m SW.

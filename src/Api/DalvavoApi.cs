@@ -715,7 +715,7 @@ namespace Dalvavo.Api
                                      || EnvMan.instance == null) return 0f;
             Vector3 wind = EnvMan.instance.GetWindDir();
             return sea.SurfAt(p.x, p.z, new Vector2(wind.x, wind.z).normalized,
-                EnvMan.instance.GetWindIntensity(), CurrentField.Clock, CurrentField.Rips.Value)
+                EnvMan.instance.GetWindIntensity(), CurrentField.Clock, CurrentField.Rips.Value, 0f)
                    .magnitude;
         }
 

@@ -1,0 +1,175 @@
+// Stands in for the game's own start-up (what its menu and loading do): GameStart makes a world to play in.
+//
+//   GameStart.Setup(seed, server: true, dedicated: false, player: new Vector2(x, z))
+//     - World from the seed (an empty seed takes World.GenerateSeed(), as a new world does), then
+//       WorldGenerator.Initialize(world), ZDOMan (session id 1 on a server, 2 on a client), ZRoutedRpc;
+//     - one root object "_NetworkRoot" with ZNet (server or client, dedicated flag), ZNetScene (the basic
+//       prefabs, by name: Player, FirTree_log, Wood, Pickable_*, stone_wall_*, wood_gate, wood_door, Karve,
+//       Raft, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan;
+//     - a camera with GameCamera, and with `player` the local Player standing on the ground at (x, z),
+//       with the zones around it loaded.
+//   GameStart.Terminal() makes the Console (its Awake runs Terminal.InitTerminal); a line then runs with
+//   Console.instance.TryRunCommand("dalvavo here"), and replies are printed to standard output.
+//   GameStart.Join(name, x, z) connects a player to this server in-process (ZNet.OnNewConnection, PeerInfo).
+//   GameStart.Forget() destroys everything made here.
+// Frames are run by the host with UnityEngine.Loop.Frame(seconds).
+using UnityEngine;
+
+public static class GameStart
+{
+    public static GameObject Root;
+    private static GameObject s_prefabs;
+
+    public static World Setup(string seed, bool server = true, bool dedicated = false, Vector2? player = null, string worldName = "Dalvavo")
+    {
+        var world = new World(worldName, seed);
+        WorldGenerator.Initialize(world);
+        TerrainComp.ForgetAll();
+        ZNet.m_isServer = server;
+        ZNet.m_isDedicated = dedicated;
+        ZNet.m_world = world;
+        new ZDOMan(server ? 1L : 2L);
+        new ZRoutedRpc(server);
+
+        Root = new GameObject("_NetworkRoot");
+        Object.DontDestroyOnLoad(Root);
+        ZNet net = Root.AddComponent<ZNet>();
+        ZNetScene scene = Root.AddComponent<ZNetScene>();
+        MakePrefabs(scene);
+        Root.AddComponent<ObjectDB>();
+        Root.AddComponent<ZoneSystem>();
+        Root.AddComponent<EnvMan>();
+        Game game = Root.AddComponent<Game>();
+        game.m_playerPrefab = scene.GetPrefab("Player");
+        Root.AddComponent<MessageHud>();
+        Root.AddComponent<Minimap>();
+        Root.AddComponent<AudioMan>();
+        if (!server) net.ConnectToServer("server.local");
+
+        var camera = new GameObject("Main Camera");
+        camera.transform.SetParent(Root.transform);
+        camera.tag = "MainCamera";
+        camera.AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
+
+        if (player is Vector2 at) SpawnPlayer(at.x, at.y);
+        return world;
+    }
+
+    public static Player SpawnPlayer(float x, float z)
+    {
+        var at = new Vector3(x, 0f, z);
+        ZNet.instance.SetReferencePosition(at);
+        ZoneSystem.instance.UpdateZones(at);
+        at.y = ZoneSystem.instance.GetGroundHeight(at);
+        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
+        go.SetActive(true);
+        Player p = go.GetComponent<Player>();
+        p.SetPlayerID(ZDOMan.GetSessionID() * 1000 + 1);
+        Player.m_localPlayer = p;
+        return p;
+    }
+
+    public static Console Terminal()
+    {
+        var go = new GameObject("Console");
+        if (Root != null) go.transform.SetParent(Root.transform);
+        return go.AddComponent<Console>();
+    }
+
+    public static ZNetPeer Join(string name, float x, float z)
+    {
+        var at = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z);
+        return ZNet.instance.Connect(name, at, ZNet.instance.GetPeers().Count + 100L);
+    }
+
+    public static void Forget()
+    {
+        if (Root != null) Object.Destroy(Root);
+        if (s_prefabs != null) Object.Destroy(s_prefabs);
+        Root = s_prefabs = null;
+        Player.m_localPlayer = null;
+        WorldGenerator.Deinitialize();
+        ZDOMan.instance = null;
+        ZRoutedRpc.instance = null;
+    }
+
+    // The prefabs are kept under one inactive holder, so none wakes until a copy is made.
+    private static void MakePrefabs(ZNetScene scene)
+    {
+        s_prefabs = new GameObject("_Prefabs");
+        s_prefabs.SetActive(false);
+        Object.DontDestroyOnLoad(s_prefabs);
+
+        GameObject player = Prefab(scene, "Player", ZDO.ObjectType.Default);
+        player.AddComponent<Rigidbody>();
+        CapsuleCollider capsule = player.AddComponent<CapsuleCollider>();
+        capsule.radius = 0.5f;
+        capsule.height = 1.8f;
+        player.AddComponent<Player>();
+        player.AddComponent<ZSyncTransform>();
+
+        GameObject log = Prefab(scene, "FirTree_log", ZDO.ObjectType.Default);
+        log.AddComponent<Rigidbody>();
+        log.AddComponent<CapsuleCollider>();
+        log.AddComponent<Floating>();
+        log.AddComponent<TreeLog>();
+        log.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
+        log.AddComponent<ImpactEffect>();
+
+        GameObject wood = Prefab(scene, "Wood", ZDO.ObjectType.Default);
+        wood.AddComponent<Rigidbody>();
+        wood.AddComponent<BoxCollider>();
+        wood.AddComponent<Floating>();
+        wood.AddComponent<ItemDrop>().m_itemData.m_name = "$item_wood";
+        wood.AddComponent<ZSyncTransform>();
+
+        foreach (string name in new[] { "Pickable_Branch", "Pickable_Stone", "Pickable_Flint" })
+        {
+            GameObject pick = Prefab(scene, name, ZDO.ObjectType.Default);
+            pick.AddComponent<Pickable>().m_itemPrefabName = name.Substring("Pickable_".Length);
+        }
+
+        foreach (string name in new[] { "stone_wall_4x2", "stone_wall_2x1", "stone_wall_1x1" })
+        {
+            GameObject wall = Prefab(scene, name, ZDO.ObjectType.Solid);
+            wall.AddComponent<BoxCollider>();
+            wall.AddComponent<Piece>().m_name = name;
+            wall.AddComponent<WearNTear>().m_health = 1500f;
+        }
+
+        foreach (string name in new[] { "wood_gate", "wood_door" })
+        {
+            GameObject door = Prefab(scene, name, ZDO.ObjectType.Default);
+            door.AddComponent<BoxCollider>();
+            door.AddComponent<Piece>().m_name = name;
+            door.AddComponent<WearNTear>().m_health = 400f;
+            door.AddComponent<Door>().m_name = name;
+        }
+
+        foreach (string name in new[] { "Karve", "Raft" })
+        {
+            GameObject ship = Prefab(scene, name, ZDO.ObjectType.Default);
+            ship.AddComponent<Rigidbody>();
+            ship.AddComponent<BoxCollider>();
+            ship.AddComponent<Ship>();
+            ship.AddComponent<Piece>().m_name = name;
+            ship.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
+        }
+
+        GameObject rock = Prefab(scene, "rock1", ZDO.ObjectType.Default);
+        rock.GetComponent<ZNetView>().m_syncInitialScale = true;
+        rock.AddComponent<BoxCollider>();
+        rock.AddComponent<Destructible>();
+    }
+
+    private static GameObject Prefab(ZNetScene scene, string name, ZDO.ObjectType type)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(s_prefabs.transform);
+        ZNetView view = go.AddComponent<ZNetView>();
+        view.m_type = type;
+        scene.AddPrefab(go);
+        return go;
+    }
+}
