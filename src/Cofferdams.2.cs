@@ -244,7 +244,7 @@ internal static partial class Cofferdams
                             if (e.D == jam)
                                 way = Math.Max(way, e1);
                         }
-                        var mine = atD.TryGetValue(jam, out var made)
+                        (Doorway R, double A, double B, int CA, double AT, int CT) mine = atD.TryGetValue(jam, out var made)
                             ? made : (doors[jam - 1].Copy(), 0.0, 0.0, 0, 0.0, 0);
                         mine.R.Cells.Add(at);
                         // The door's top counts only where it is itself the crest of the shut

@@ -564,6 +564,8 @@ namespace Dalvavo
 
             internal float Flow(int i) => points[i].Flow;
 
+            internal float Speed(int i) => points[i].Speed;
+
             /// <summary>
             /// Points no line runs through: dry ground, and water another river holds.
             /// </summary>

@@ -234,7 +234,7 @@ namespace Dalvavo
                 plan.ZoneBand[i] = (byte)band; plan.ZoneBlend[i] = blend;
             }
             for (int i = 0; i < plan.Zones.Length; i++) plan.Index[plan.Zones[i]] = i;
-            plan.OwnerAt = (x, z) => { Channel o = Rivers.OwnerAt(x, z); return o != null ? o.Id : -1; };
+            plan.OwnerAt = (x, z) => CurrentField.Nearest(f, x, z, CurrentField.NearReach, k => !points[k].Dry, false).Item2;
             // Null Below and Order become empty arrays, which the per-point loop reads as having
             // no point below.
             plan.Below = f.Below ?? new int[0];

@@ -127,7 +127,7 @@ internal static partial class CurrentField
   /// <summary>
   /// A field built for an earlier world is never handed out, even before Stop runs.
   /// </summary>
-  static Field Live => field is { } f && f.World == WorldGenerator.instance ? f : null;
+  static Field Live => CurrentField.field is { } f && f.World == WorldGenerator.instance ? f : null;
   internal static RiverLevels.Plan LevelPlan => Live is { Ready: true } f ? f.Levels : null;
 
   /// <summary>

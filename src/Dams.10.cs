@@ -255,20 +255,35 @@ namespace Dalvavo
                 if (!float.IsNaN(d.WayRound)) spots.Add(RoundSpot(d, d.WayRound));
                 return spots;
             }
+            // The wall's lowest top: the lowest pass of the crest's cells on the wall, else the
+            // lowest run standing over the wall.
             float top = float.PositiveInfinity;
-            for (int r = 0; r < d.RunLevel.Length; r++)
-                if (d.Wall != null && WallAt(d, d.RunX[r], d.RunZ[r])) top = Math.Min(top, d.RunLevel[r]);
+            bool crested = d.CrestCell != null && d.CrestPass != null && d.Wall != null;
+            if (crested)
+                for (int k = 0; k < d.CrestCell.Length && k < d.CrestPass.Length; k++)
+                {
+                    int c = d.CrestCell[k];
+                    if (c >= 0 && c < d.Wall.Length && d.Wall[c]) top = Math.Min(top, d.CrestPass[k]);
+                }
+            if (float.IsInfinity(top))
+                for (int r = 0; r < d.RunLevel.Length; r++)
+                    if (d.Wall != null && WallCell(d, d.RunX[r], d.RunZ[r])) top = Math.Min(top, d.RunLevel[r]);
             if (float.IsInfinity(top)) top = d.RunLevel.Max();
             float low = d.RunLevel[0];
             if (!float.IsNaN(d.WayRound) && d.WayRound < low - 0.005f)
             {
-                Spot round = RoundSpot(d, top);
-                round.Level = d.WayRound;
-                spots.Add(round);
+                spots.Add(RoundSpot(d, top));
                 return spots;
             }
-            // The crest's cells off the wall, lowest first, taken as places apart SpotApart.
-            if (d.CrestCell != null && d.CrestPass != null && d.Wall != null)
+            float x = d.RunX[0], z = d.RunZ[0];
+            if (low >= top - 0.005f && (d.Wall == null || WallCell(d, x, z)))
+            {
+                spots.Add(new Spot { Kind = Over.Wall, Level = low, X = x, Z = z, Top = top, Off = 0f });
+                return spots;
+            }
+            // The crest's cells off the wall under its top, lowest first, each place SpotApart
+            // from the last.
+            if (crested)
             {
                 var off = new List<(float X, float Z, float Level)>();
                 for (int k = 0; k < d.CrestCell.Length && k < d.CrestPass.Length; k++)
@@ -279,22 +294,23 @@ namespace Dalvavo
                 }
                 foreach (var cell in off.OrderBy(o => o.Level))
                 {
-                    if (spots.Any(s => Math.Abs(s.X - cell.X) <= SpotApart && Math.Abs(s.Z - cell.Z) <= SpotApart)) continue;
+                    if (spots.Any(o => Math.Abs(o.X - cell.X) <= SpotApart && Math.Abs(o.Z - cell.Z) <= SpotApart)) continue;
                     spots.Add(new Spot { Kind = Over.Bank, Level = cell.Level, X = cell.X, Z = cell.Z, Top = top, Off = WallOff(d, cell.X, cell.Z) });
                 }
-                if (spots.Count > 0)
-                {
-                    // Places a metre apart and more stand apart; each as it was found, by the box.
-                    spots.Sort((a, b) => a.Z.CompareTo(b.Z));
-                    return spots;
-                }
+                if (spots.Count > 0) return spots;
             }
-            float x = d.RunX[0], z = d.RunZ[0];
-            Over kind = d.Wall != null && WallAt(d, x, z) ? Over.Wall
-                : x < d.BX0 || z < d.BZ0 || x >= d.BMaxX || z >= d.BMaxZ ? Over.Ground
-                : Over.Banks;
-            spots.Add(new Spot { Kind = kind, Level = low, X = x, Z = z, Top = top, Off = kind == Over.Wall ? 0f : WallOff(d, x, z) });
+            // Past the box the water goes over the ground beyond its end; within it, a run the wall
+            // doesn't stand under goes round both its ends.
+            bool past = x < d.BX0 || z < d.BZ0 || x >= d.BX0 + d.BW * CellSize || z >= d.BZ0 + d.BH * CellSize;
+            spots.Add(new Spot { Kind = past ? Over.Ground : Over.Banks, Level = low, X = x, Z = z, Top = top, Off = WallOff(d, x, z) });
             return spots;
+        }
+
+        // Whether (x, z) falls on a wall cell of the dam's box, by its cells alone.
+        private static bool WallCell(Dam d, float x, float z)
+        {
+            int col = (int)Math.Floor((x - d.BX0) / CellSize), row = (int)Math.Floor((z - d.BZ0) / CellSize);
+            return col >= 0 && row >= 0 && col < d.BW && row < d.BH && d.Wall[row * d.BW + col];
         }
 
         private static Spot RoundSpot(Dam d, float top)

@@ -649,7 +649,7 @@ internal static partial class Dams
     {
         return Math.Min(leaves, q3 / ((3 + Math.PI * r) * d3));
     }
-    internal static bool DrawsAt(Dam d, Vector3 at, out Draw got)
+    internal static bool Draws(Dam d, Vector3 at, out Draw got)
     {
         // Starting at MaxValue lets any draw found be taken.
         float best = float.MaxValue;

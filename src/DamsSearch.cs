@@ -210,8 +210,9 @@ namespace Dalvavo
             read = reread = 0;
         }
 
-        /// <summary>The zone's solids and dug ground as they stand now; null without a world.</summary>
-        private static Area Read(long key)
+        /// <summary>The zone's solids and dug ground as they stand now (with `dug` false, the
+        /// ground's edit stamp alone); null without a world.</summary>
+        private static Area Read(long key, bool dug = true)
         {
             if (ZDOMan.instance == null || WorldGenerator.instance == null) return null;
             int zx = (int)(key >> 32), zz = (int)key;
@@ -234,7 +235,7 @@ namespace Dalvavo
             if (terrain != null && map != null)
             {
                 stamp = edits != null ? (uint)edits(terrain) : 1u;
-                for (int j = 0; j < Side; j++)
+                for (int j = 0; j < Side && dug; j++)
                     for (int i = 0; i < Side; i++)
                     {
                         var p = new Vector3(centre.x - 32f + i, 0f, centre.z - 32f + j);
@@ -243,7 +244,7 @@ namespace Dalvavo
                     }
             }
             hash ^= stamp;
-            read++;
+            if (dug) read++;
             Area area = Area.Of(solids.ToArray(), delta, ZDOID.None, stamp);
             area.Hash = hash;
             return area;
@@ -284,7 +285,7 @@ namespace Dalvavo
         /// reads that give the same number saw the same pieces and the same ground.</summary>
         internal static ulong Relevant(long zone, float[] own)
         {
-            Area a = Read(zone);
+            Area a = Read(zone, false);
             if (a == null) return 0UL;
             ulong h = 14695981039346656037UL ^ a.Stamp;
             foreach (Solid s in a.Solids)

@@ -268,11 +268,11 @@ namespace Dalvavo
             for (int c = 0; c < n; c++)
             {
                 raster.Datum[c] = datum;
-                raster.Ground[c] = raster.Made[c] = GroundAt(XOf(c), ZOf(c));
+                raster.Ground[c] = raster.Made[c] = BankGround(XOf(raster, c), ZOf(raster, c));
                 // With a ring the dam 1 wall takes dam 2's top; a shut height never sits under the
                 // ground.
-                raster.Shut[c] = OnWall(XOf(c), ZOf(c)) ? Math.Max(ring ? top2 : top1, raster.Ground[c])
-                    : OnRing(XOf(c), ZOf(c)) ? Math.Max(top2, raster.Ground[c]) : raster.Ground[c];
+                raster.Shut[c] = Sluice(XOf(raster, c), ZOf(raster, c)) ? Math.Max(ring ? top2 : top1, raster.Ground[c])
+                    : OnRing(XOf(raster, c), ZOf(raster, c)) ? Math.Max(top2, raster.Ground[c]) : raster.Ground[c];
             }
             var batches = new List<List<Step>>();
             batches.Add(LineAcross(raster, 0.25f));

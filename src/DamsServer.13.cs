@@ -32,7 +32,7 @@ namespace Dalvavo
             return 27f;
         }
 
-        internal static float RouteAt(float x)
+        internal static float LevelAt(float x)
         {
             if (x < 0f)
             {
@@ -54,7 +54,7 @@ namespace Dalvavo
             return Math.Abs(z) < 8f;
         }
 
-        private static Storage BowlPool(Fine fine)
+        private static Storage Wet(Fine fine)
         {
             // Uses 4 m cells, 40×8, covering x from -120 to 40 and z from -16 to 16. The
             // off-channel floor of 38 lies above Stop at 36, so those cells never flood. Start
@@ -92,7 +92,7 @@ namespace Dalvavo
             return Storage.Make(f, Storage.Flood(f, true), f.Start, f.Stop);
         }
 
-        internal static float DryFrom(Storage pool)
+        internal static float EndX(Storage pool)
         {
             // Walks upstream in .5 steps from 14.75 and returns the first x the pool does not
             // cover. It returns -infinity if every point down to -120 is covered.
@@ -101,12 +101,12 @@ namespace Dalvavo
             return float.NegativeInfinity;
         }
 
-        internal static string Describe(float x, float water)
+        internal static string Place(float x, float water)
         {
             return FormattableString.Invariant($"{x:0.00} (the river {water:0.00} there, {Math.Abs(32.19f - water):0.00} {(water < 32.19f ? "under" : "over")} it; the bed {Bed(x):0.00})");
         }
 
-        private static Spec FieldSpec(float upperTop, ulong hash)
+        private static Spec SpecOf(float upperTop, ulong hash)
         {
             var fine = new Fine
             {
@@ -135,7 +135,7 @@ namespace Dalvavo
             };
         }
 
-        internal static float LowestPass(Dams.Dam d)
+        internal static float WallTop(Dams.Dam d)
         {
             float g = float.PositiveInfinity;
 
@@ -145,7 +145,7 @@ namespace Dalvavo
             return g;
         }
 
-        internal static string TwoPlaces(float v)
+        internal static string Level(float v)
         {
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
@@ -155,14 +155,14 @@ namespace Dalvavo
             return !some.Any() ? "none" : string.Join(", ", some.Select(s => "dam " + s.Dam.Id));
         }
 
-        internal static float Ground(float x, float z)
+        internal static float FirstGround(float x, float z)
         {
             // Within |z|<6 the channel rises .4 per metre upstream of x -4. Beyond that, banks
             // rise from 35 by .3 per metre.
             return Math.Abs(z) < 6f ? 27.5f + .4f * Math.Max(0f, -4f - x) : 35f + .3f * (Math.Abs(z) - 6f);
         }
 
-        internal static float CrestAt(float x, float z)
+        internal static float FirstTop(float x, float z)
         {
             // The upper crest is 34.1 in 10≤x<11 and the lower is 33.09 in 30≤x<31, both within
             // |z|<7. Elsewhere, -infinity means no crest.
@@ -176,12 +176,12 @@ namespace Dalvavo
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
-        internal static bool PoolHolds(Dams.Dam d, float x)
+        internal static bool PoolReaches(Dams.Dam d, float x)
         {
             return d.Pool.Covers(x, .25f, d.CrestLow - TailMoved);
         }
 
-        internal static float Banks(float x, float z)
+        internal static float RingGround(float x, float z)
         {
             if (Math.Abs(z) < 5f) return 27.5f;
             // The channel is 27.5 out to |z| 5, then a berm at 30 out to |z| 9, then banks rising
@@ -189,43 +189,43 @@ namespace Dalvavo
             return Math.Abs(z) < 9f ? 30f : 35f + .3f * (Math.Abs(z) - 9f);
         }
 
-        internal static bool Gate(float x, float z)
+        internal static bool RingUpstream(float x, float z)
         {
             return 10f <= x && x < 11f && Math.Abs(z) < 10f;
         }
 
-        internal static bool Enclosed(float x, float z)
+        internal static bool OnRing(float x, float z)
         {
             // The sluice line, the lower wall and the side strips at 5≤|z|<6 form a closed ring
             // around 11≤x<30, |z|<5.
-            return Gate(x, z) || 30f <= x && x < 31f && Math.Abs(z) < 6f || 10f <= x && x < 31f && Math.Abs(z) >= 5f && Math.Abs(z) < 6f;
+            return RingUpstream(x, z) || 30f <= x && x < 31f && Math.Abs(z) < 6f || 10f <= x && x < 31f && Math.Abs(z) >= 5f && Math.Abs(z) < 6f;
         }
 
-        internal static string AsMetres(float v)
+        internal static string Metres(float v)
         {
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
-        internal static int CountTrue(bool[] cells)
+        internal static int WallCells(bool[] cells)
         {
             return cells.Count(v => v);
         }
 
-        private static (float x, float z) Rotated(int a, int b, ref od c)
+        private static (float x, float z) Turned(int a, int b, float rad)
         {
             // The grid is 100×100 cells of .5 centred on the origin, so index 50 maps to .25.
             float x = (a - 50 + .5f) * .5f, z = (b - 50 + .5f) * .5f;
-            return (x * Mathf.Cos(c.rad) + z * Mathf.Sin(c.rad), z * Mathf.Cos(c.rad) - x * Mathf.Sin(c.rad));
+            return (x * Mathf.Cos(rad) + z * Mathf.Sin(rad), z * Mathf.Cos(rad) - x * Mathf.Sin(rad));
         }
 
-        internal static float Outflow(float[] level, float[] width, float h)
+        internal static float PassedAt(float[] level, float[] width, float h)
         {
             // A throwaway dam that holds only the run. The tail level is fixed at 31.05.
             var run = ConnectionOf(new Dams.Dam { RunLevel = level, RunWidth = width, RunX = new float[level.Length], RunZ = new float[level.Length] });
             return run.Flow(h, _ => 31.05f, default(WaterKey));
         }
 
-        internal static float HeadFor(float[] level, float[] width)
+        internal static float PondLevel(float[] level, float[] width)
         {
             // Bisects for the head at which the run passes 26.9, which assumes Outflow rises with
             // h. Fifty halvings of the 6 m interval go past float resolution. If 26.9 is never
@@ -235,18 +235,18 @@ namespace Dalvavo
             for (int i = 0; i < 50; i++)
             {
                 float m = .5f * (lo + hi);
-                if (Outflow(level, width, m) < 26.9f) lo = m;
+                if (PassedAt(level, width, m) < 26.9f) lo = m;
                 else hi = m;
             }
             return .5f * (lo + hi);
         }
 
-        internal static string AsReading(float v)
+        internal static string CrestText(float v)
         {
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
-        internal static (float, float, float, float, bool, bool, float, float) TwoDams(bool hand, bool own)
+        internal static (float, float, float, float, bool, bool, float, float) Breach(bool hand, bool own)
         {
             var a = new oq();
             sites.Clear();
@@ -408,7 +408,7 @@ namespace Dalvavo
             return s;
         }
 
-        internal static string AsFixed(float v)
+        internal static string SillText(float v)
         {
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
@@ -423,7 +423,7 @@ namespace Dalvavo
             return p.Z0 + (c / p.W + .5f) * .5f;
         }
 
-        internal static string AsText(float v)
+        internal static string LevelText(float v)
         {
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }

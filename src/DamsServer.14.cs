@@ -41,6 +41,13 @@ namespace Dalvavo
             public sbyte[] Side;
             public bool[] Wall;
             public readonly List<int> Seeds = new List<int>();
+            /// <summary>
+            /// The 4 m cells the seeds were laid on, the water's way up to the wall: filled by Seed,
+            /// so a footprint laid before the first Seed has none.
+            /// </summary>
+            public readonly HashSet<int> Approach = new HashSet<int>();
+            /// <summary>Whether a footprint cell is not one the water comes up to the wall by.</summary>
+            public bool NotApproach(int c) { return !Approach.Contains(c); }
             public int CellAt(float x, float z)
             {
                 // Cells are 0.5m wide, and -1 means outside the grid. With X0=10, x=11.2 falls in
@@ -68,7 +75,7 @@ namespace Dalvavo
                     if (i < 0 || j < 0 || i >= f.W || j >= f.H) continue;
                     // A seed counts only if the fine cell under its 4m cell's centre lies on side
                     // 1, so a seed near the edge of its coarse cell can be dropped.
-                    int k = CellAt(f.X0 + (i + 0.5f) * 4f, f.Z0 + (j + 0.5f) * 4f); if (k >= 0 && Side[k] == 1) f.Seeds.Add(j * f.W + i);
+                    int k = CellAt(f.X0 + (i + 0.5f) * 4f, f.Z0 + (j + 0.5f) * 4f); if (k >= 0 && Side[k] == 1) { f.Seeds.Add(j * f.W + i); Approach.Add(j * f.W + i); }
                 }
             }
         }

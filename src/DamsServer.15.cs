@@ -101,7 +101,7 @@ namespace Dalvavo
                         // At 900 asg is applied to dam 2, so the readings at 898 are the last ones
                         // before that.
                         if (Math.Abs(t - 900d) < 1e-06)
-                            asg(dam2, t);
+                            Breach(dam2, t);
                         Coffered(t);
                         Cofferdams.Enclosure held = Cofferdams.Holding(dam2, t);
                         // The balance baselines are taken at the first look where a transfer
@@ -185,14 +185,14 @@ namespace Dalvavo
                                 List<Cofferdams.Enclosure> parsed = Cofferdams.ParseBody(new ZPackage(bytes));
                                 List<Cofferdams.Enclosure> now = EnclosuresOf(new string[] { CofferLine(held, null) }, t, t, out _, out _);
                                 List<Cofferdams.Enclosure> later = EnclosuresOf(new string[] { CofferLine(held, null) }, t, t + 5d, out _, out _);
-                                float expected = ash(held, t + 0.01);
+                                float expected = DeficitOf(held, t + 0.01);
                                 // The parsed record and the one read now must give bit-identical
                                 // values. The record read 5 s on is compared at a time 5 s earlier
                                 // and allowed 0.0001.
                                 readBack = parsed != null && parsed.Count == 1 && now.Count == 1 && later.Count == 1
-                                    && Bits(ash(parsed[0], t + 0.01)) == Bits(expected)
-                                    && Bits(ash(now[0], t + 0.01)) == Bits(expected)
-                                    && Math.Abs(ash(later[0], t + 0.01 - 5d) - expected) < 0.0001f;
+                                    && Bits(DeficitOf(parsed[0], t + 0.01)) == Bits(expected)
+                                    && Bits(DeficitOf(now[0], t + 0.01)) == Bits(expected)
+                                    && Math.Abs(DeficitOf(later[0], t + 0.01 - 5d) - expected) < 0.0001f;
                                 // the length-prefixed "fill" block, as an older game's record lacks it
                                 byte[] marker = { 4, 102, 105, 108, 108 };
                                 // cut stays at bytes.Length when the block is not found, and
@@ -218,7 +218,7 @@ namespace Dalvavo
                             handed = t;
                             handedAt = LevelNow(dam2, t);
                         }
-                        asf(upper, lower, t);
+                        PassOn(upper, lower, t);
                         float level1 = LevelNow(dam1, t);
                         float level2 = lower.Coffer < 0 ? LevelNow(dam2, t) : float.NaN;
                         // Skips the first look and any zero-length step, so the fall rate never
@@ -301,18 +301,18 @@ namespace Dalvavo
                 bool fell = !float.IsNaN(end2) && end2 <= 31.6f
                     && (hole ? end1 >= end2 - FedStep && end1 < atBreak1 - 1f : end1 - end2 <= Margin);
                 bool reckoned = hole
-                    ? !float.IsNaN(firstFill) && Math.Abs(firstFill - asi(firstPond, 0f)) <= FedStep * asi(firstPond, 0f)
-                      && !float.IsNaN(drownedFill) && Math.Abs(drownedFill - asi(drownedPond, drownedRing)) <= FedStep * asi(drownedPond, drownedRing)
-                    : !float.IsNaN(firstFill) && Math.Abs(firstFill - asj(firstPond)) <= FedStep * asj(firstPond);
+                    ? !float.IsNaN(firstFill) && Math.Abs(firstFill - Outrush(firstPond, 0f)) <= FedStep * Outrush(firstPond, 0f)
+                      && !float.IsNaN(drownedFill) && Math.Abs(drownedFill - Outrush(drownedPond, drownedRing)) <= FedStep * Outrush(drownedPond, drownedRing)
+                    : !float.IsNaN(firstFill) && Math.Abs(firstFill - Overflow(firstPond)) <= FedStep * Overflow(firstPond);
 
                 words = float.IsNaN(firstFill)
-                    ? FormattableString.Invariant($"nothing reckoned into the ring from dam 1 (what came the look before: {asd(lower.Coming)} m³/s); ")
+                    ? FormattableString.Invariant($"nothing reckoned into the ring from dam 1 (what came the look before: {AsLevel(lower.Coming)} m³/s); ")
                     : hole
-                        ? FormattableString.Invariant($"into the ring at the first look {firstFill:0.0} m³/s (the orifice to the hole's middle from the pond at {asd(firstPond)}: {asi(firstPond, 0f):0.0}), ")
+                        ? FormattableString.Invariant($"into the ring at the first look {firstFill:0.0} m³/s (the orifice to the hole's middle from the pond at {AsLevel(firstPond)}: {Outrush(firstPond, 0f):0.0}), ")
                           + (float.IsNaN(drownedFill)
                               ? "never reckoned again with the ring's water over the hole; "
-                              : FormattableString.Invariant($"with the ring's water over the hole's top at {asd(drownedRing)} {drownedFill:0.0} (drowned, to the ring's water: {asi(drownedPond, drownedRing):0.0}); "))
-                        : FormattableString.Invariant($"into the ring at the first look {firstFill:0.0} m³/s (the weir over the gap from the pond at {asd(firstPond)}: {asj(firstPond):0.0}); ");
+                              : FormattableString.Invariant($"with the ring's water over the hole's top at {AsLevel(drownedRing)} {drownedFill:0.0} (drowned, to the ring's water: {Outrush(drownedPond, drownedRing):0.0}); "))
+                        : FormattableString.Invariant($"into the ring at the first look {firstFill:0.0} m³/s (the weir over the gap from the pond at {AsLevel(firstPond)}: {Overflow(firstPond):0.0}); ");
 
                 // The full transfer is Area × min(From, 31.26 − Bed). With these values that is
                 // 256 × min(12.628, 4.284) ≈ 1097 m³.
@@ -326,14 +326,14 @@ namespace Dalvavo
 
                 words = words
                     + (double.IsNaN(handed)
-                        ? FormattableString.Invariant($"the ring never full (its water as drawn {asd(ringAt60)} a minute on, {asd(ringPeak)} at most: under its bed at {asd(ring.Bed)}, dry), dam 2's pool never its own: dam 1 down to {asd(end1)} (its river's tail {asd(31.27f)})")
-                        : FormattableString.Invariant($"the ring full and dam 2's pool its own {handed - 600d:0} s after the breach, from {asd(handedAt)} (the river at its face {asd(31.26f)}); ")
+                        ? FormattableString.Invariant($"the ring never full (its water as drawn {AsLevel(ringAt60)} a minute on, {AsLevel(ringPeak)} at most: under its bed at {AsLevel(ring.Bed)}, dry), dam 2's pool never its own: dam 1 down to {AsLevel(end1)} (its river's tail {AsLevel(31.27f)})")
+                        : FormattableString.Invariant($"the ring full and dam 2's pool its own {handed - 600d:0} s after the breach, from {AsLevel(handedAt)} (the river at its face {AsLevel(31.26f)}); ")
                           + (hole
-                              ? FormattableString.Invariant($"dam 1 settled {atBreak1 - atBreak2:0.00} m over it before dam 2 broke (where its hole passes its river's {26.9f:0.0} m³/s: {holeHead:0.00}): {asd(atBreak1)} and {asd(atBreak2)} (dam 2's crest {asd(33.1f)}), never more than {worstUnder * 100f:0} cm under it, its tail turned back up {turns} times as it fell; ")
-                              : FormattableString.Invariant($"dam 1 come level with it before dam 2 broke: {asd(atBreak1)} and {asd(atBreak2)} (dam 2's crest {asd(33.1f)}), never more than {worstUnder * 100f:0} cm under it, its tail turned back up {turns} times as it fell; "))
+                              ? FormattableString.Invariant($"dam 1 settled {atBreak1 - atBreak2:0.00} m over it before dam 2 broke (where its hole passes its river's {26.9f:0.0} m³/s: {holeHead:0.00}): {AsLevel(atBreak1)} and {AsLevel(atBreak2)} (dam 2's crest {AsLevel(33.1f)}), never more than {worstUnder * 100f:0} cm under it, its tail turned back up {turns} times as it fell; ")
+                              : FormattableString.Invariant($"dam 1 come level with it before dam 2 broke: {AsLevel(atBreak1)} and {AsLevel(atBreak2)} (dam 2's crest {AsLevel(33.1f)}), never more than {worstUnder * 100f:0} cm under it, its tail turned back up {turns} times as it fell; "))
                           + (hole
-                              ? FormattableString.Invariant($"dam 2 broken: dam 2 down to {asd(end2)} (the river below dam 2 {asd(31.25f)}), dam 1 down with it to {asd(end1)}")
-                              : FormattableString.Invariant($"dam 2 broken: both down to {asd(end1)} and {asd(end2)} (the river below dam 2 {asd(31.25f)})")))
+                              ? FormattableString.Invariant($"dam 2 broken: dam 2 down to {AsLevel(end2)} (the river below dam 2 {AsLevel(31.25f)}), dam 1 down with it to {AsLevel(end1)}")
+                              : FormattableString.Invariant($"dam 2 broken: both down to {AsLevel(end1)} and {AsLevel(end2)} (the river below dam 2 {AsLevel(31.25f)})")))
                     + (filled
                         ? FormattableString.Invariant($"; the ring mid-fill through the package and the world's file (one written 5 s after the world saved too): the same water ({readBack}), {sent}, the records before it an older game's ({sameBytes})")
                         : "");
@@ -419,7 +419,7 @@ namespace Dalvavo
                         for (double t = 600d; t < 602.999999; t += 0.25)
                         {
                             Coffered(t);
-                            asf(again1, again2, t);
+                            PassOn(again1, again2, t);
                         }
                         Transfer first = again2.Moving;
                         // other is installed only inside this call. Moving dam 2 onto it at 603
@@ -477,7 +477,7 @@ namespace Dalvavo
                 low.GapX = 1336f;
                 low.GapZ = -224.25f;
                 low.InZ = -1f;
-                asg(whole2.Dam, 600d);
+                Breach(whole2.Dam, 600d);
                 whole2.Coffer = low.Id;
                 whole2.CofferOver = Cofferdams.WaterOver(low, 598d);
                 whole2.Coming = Margin;
@@ -493,14 +493,14 @@ namespace Dalvavo
                             lowAt60 = 31.26f + Cofferdams.WaterOver(held, t);
                         if (held == null && whole2.Coffer < 0)
                             fromBelow = t;
-                        asf(whole1, whole2, t);
+                        PassOn(whole1, whole2, t);
                     }
                     return true;
                 });
                 // Passes only if the ring is handed over from below by 900.
                 bool filledFromBelow = !double.IsNaN(fromBelow) && fromBelow <= 900d;
                 words += double.IsNaN(fromBelow)
-                    ? FormattableString.Invariant($"; dam 2 broken first instead, dam 1 whole: the ring never full from the river below (its water as drawn {asd(lowAt60)} a minute on)")
+                    ? FormattableString.Invariant($"; dam 2 broken first instead, dam 1 whole: the ring never full from the river below (its water as drawn {AsLevel(lowAt60)} a minute on)")
                     : FormattableString.Invariant($"; dam 2 broken first instead, dam 1 whole: the ring full from the river below over dam 2's gap and its pool its own {fromBelow - 600d:0} s on");
 
                 sites.Clear();
@@ -524,7 +524,7 @@ namespace Dalvavo
                         above.Dam.Tail = tail;
                         Checkpoint(above.Dam, t, above.Dam.Pool.Q, null, float.NaN);
                     }
-                    asf(above, below, t);
+                    PassOn(above, below, t);
                     float change = above.Dam.Tail - tailBefore;
                     int way = change > 0.05f ? 1 : change < -0.05f ? -1 : 0;
                     if (way != 0)
@@ -544,9 +544,9 @@ namespace Dalvavo
 
             internal (Site, Site) Pair(double at, float level, float level2, bool broken = true)
             {
-                Site upper = ase(1, -241f, 39.1f, 49f, 47000f, 31.27f, 31.27f, 1230f, -441f, 50, 50,
+                Site upper = MakeSite(1, -241f, 39.1f, 49f, 47000f, 31.27f, 31.27f, 1230f, -441f, 50, 50,
                     (x, z) => (byte)Math.Min(254, Mathf.CeilToInt(Math.Max(0f, Math.Abs(x - 1330f) - 8f) / 4f) * 10));
-                Site lower = ase(2, -222f, 33.1f, 25.5f, 256f, 31.26f, 31.25f, 1322f, -240f, 4, 4,
+                Site lower = MakeSite(2, -222f, 33.1f, 25.5f, 256f, 31.26f, 31.25f, 1322f, -240f, 4, 4,
                     (x, z) => 0);
                 Dams.Dam dam1 = upper.Dam;
                 Dams.Dam dam2 = lower.Dam;

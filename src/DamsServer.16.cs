@@ -246,7 +246,7 @@ namespace Dalvavo
                         vBroke = stored;
                         // With no enclosure, deficit0 is NaN but deficit1 below is 0.
                         deficit0 = held != null ? Cofferdams.Deficit(held, t, out _) : float.NaN;
-                        freeEnd = DamsServer.aps(dam, stored, 12d);
+                        freeEnd = DamsServer.FreeLevel(dam, stored, 12d);
                     }
                     // Rates are set for steps in [604, 616) but summed in (604, 616], so each
                     // quarter step adds the rate read one step earlier. That is a left-rectangle
@@ -271,7 +271,7 @@ namespace Dalvavo
                     {
                         full = t;
                         fullAt = level;
-                        fullFree = DamsServer.aps(dam, stored, 8d);
+                        fullFree = DamsServer.FreeLevel(dam, stored, 8d);
                     }
                     // full is on the 0.25 grid, so full + 8 is hit exactly.
                     if (!double.IsNaN(full) && Math.Abs(t - (full + 8d)) < 1e-06) fullEnd = level;

@@ -107,8 +107,11 @@ namespace Dalvavo
             dirty = false;
             looks++;
             Fielded();
+            CurrentField.Lines net = CurrentField.Lines.For(WorldGenerator.instance);
             foreach (Site s in sites.ToList())
             {
+                // The walk down the river from the cut feeds the pools below.
+                if (net != null && s.Below >= 0 && s.Below < net.Count) WalkOf(s, net);
                 if (s.Lost)
                 {
                     Drop(s, "read back from the world's file, but none of its wall stands where it was");
@@ -262,7 +265,7 @@ namespace Dalvavo
             {
                 // The survey's snapshot covers the spec's reach; a pool that needs more sends the
                 // site back for a bigger survey.
-                Built built = Search(512f, spec.Crest, r => r <= spec.Reach || spec.Topology == null,
+                Built built = Search(512f, spec.Crest, r => spec.Topology == null || r <= spec.Reach || spec.Topology.X1 - spec.X >= r,
                     r =>
                     {
                         var foot = Footprint(spec, r, out Joined joined, out DamsSearch.Laid laid);
@@ -538,8 +541,15 @@ namespace Dalvavo
             float carried = float.NaN, float tail = float.NaN, Storage old = null, Dams.Dam was = null, bool rejudged = false)
         {
             ReconcileChecks++;
-            if (d == null || !d.Holds) return 0;
             var broken = new List<(int, string)>();
+            // A pool held off at a wall whose dam has no pond to hand over is held by nothing.
+            Site by = s?.HeldBy?.FirstOrDefault(o => o.Dam.State == Dams.Verdict.Bypassed || !o.Dam.Holds && o.Dam.Pool == null);
+            if (by != null) broken.Add((7, Invariant($"held off at dam {by.Dam.Id}'s wall, which holds no pond to hand over ({by.Dam.State})")));
+            if (d == null || !d.Holds)
+            {
+                foreach (var (n, what) in broken) Failed(n, after, d, what);
+                return broken.Count;
+            }
             Storage pool = d.Pool;
             if (!float.IsNaN(before.Level) && before.Level > pool.Top + TailMoved)
                 broken.Add((1, Invariant($"its water at {before.Level:0.00} over its tables' top {pool.Top:0.00}")));
@@ -562,14 +572,18 @@ namespace Dalvavo
                 if (!(pool.Curve.V[i] > pool.Curve.V[i - 1])) { broken.Add((4, Invariant($"its curve falls at row {i}"))); break; }
             string open = OpenOver(d);
             if (open != null) broken.Add((7, open));
-            foreach (var (n, what) in broken)
-            {
-                ReconcileFailed++;
-                reconciled.Add(Invariant($"reconcile: invariant {n} failed after {after} on dam {d.Id}: {what}"));
-                if (reconciled.Count > ReconciledKept) reconciled.RemoveAt(0);
-                if (!testing) Status.Write(reconciled[reconciled.Count - 1]);
-            }
+            foreach (var (n, what) in broken) Failed(n, after, d, what);
             return broken.Count;
+        }
+
+        /// <summary>An invariant broken after a step: counted, kept for the self-test's report,
+        /// and written to the log.</summary>
+        internal static void Failed(int n, string after, Dams.Dam d, string why)
+        {
+            ReconcileFailed++;
+            reconciled.Add(Invariant($"reconcile: invariant {n} failed after {after} on dam {d?.Id ?? 0}: {why}"));
+            if (reconciled.Count > ReconciledKept) reconciled.RemoveAt(0);
+            if (!testing) Status.Write(reconciled[reconciled.Count - 1]);
         }
 
         /// <summary>
@@ -608,7 +622,8 @@ namespace Dalvavo
             pool.Kind = StorageKind.Reservoir;
             pool.T = clock;
             pool.Q = q;
-            float carried = old.Holds ? Carried(old, pool, clock) : 0f;
+            // A new pool starts from the river standing at the dam as it was.
+            float carried = old.Holds ? Carried(old, pool, clock) : pool.VolumeAt(Math.Max(changed.Floor, pool.Curve.H0));
             pool.Fed = old.Holds ? old.Pool.Fed : 0f;
             Site took = Handed(s, pool, old, clock, out float both);
             if (took != null) carried = both;
@@ -731,10 +746,11 @@ namespace Dalvavo
             foreach (Site s in sites.ToList())
             {
                 if (s.Coffer < 0) continue;
-                Cofferdams.Enclosure e = Cofferdams.Holding(s.Dam, clock);
-                if (e == null || e.Id != s.Coffer)
+                // The ring as it stands while it isn't full again (a full one is spent).
+                Cofferdams.Enclosure e = Cofferdams.Sent().FirstOrDefault(r => r.Id == s.Coffer);
+                if (e == null)
                 {
-                    // The ring gone or let go: the pool is its own again.
+                    // The ring full again, or gone: the pool is its own again.
                     s.Coffer = -1;
                     s.Moving = null;
                     if (s.Dam.Holds)
@@ -745,7 +761,7 @@ namespace Dalvavo
                     changed = true;
                     continue;
                 }
-                if (e.BrokenAt < 0 || e.BrokenAt > clock) continue;
+                if (e.Sealed || e.BrokenAt > clock) continue;
                 float left = Remaining(e, e.Usual, clock);
                 if (left <= 0f)
                 {
@@ -960,6 +976,8 @@ namespace Dalvavo
                 return false;
             }
             Dams.Dam d = judged.Dam;
+            // Judged once its pool is worked out; till then the kit and the clients see it flooding.
+            d.State = Dams.Verdict.Flooding;
             int river = net.River(segment);
             d.Key = site != null ? site.Dam.Key : key;
             d.WallKey = key;
@@ -972,6 +990,13 @@ namespace Dalvavo
             d.Along = along;
             d.ReachKey = WaterKey.Of("RV", new long[] { net.Seed, river, WaterKey.Cell(x + 8f * d.DownX, 8f), WaterKey.Cell(z + 8f * d.DownZ, 8f) });
             d.Q0 = net.Flow(segment);
+            // The river's size and snow share at the cut shape its inflow through the seasons.
+            Front reach = net.Walk(segment);
+            if (reach != null && reach.Points.Length > 0 && reach.Half != null && reach.Melt != null)
+            {
+                d.Size = reach.Half[0];
+                d.Melt = reach.Melt[0];
+            }
             var raster = new bool[g.W * g.H];
             for (int i = 0; i < d.Wall.Length; i++)
             {
@@ -1176,7 +1201,5 @@ namespace Dalvavo
             }
         }
 
-        /// <summary>The cells of a wall.</summary>
-        private static int WallCells(bool[] wall) => wall == null ? 0 : wall.Count(v => v);
     }
 }

@@ -525,7 +525,7 @@ namespace Dalvavo
             return lines;
         }
 
-        internal static List<(int, int, HashSet<int>, int, float, float, float, bool, bool)> Cuts(List<List<Step>> lines, Func<int, (float, float, float, float)> segment, int[] body, bool[] barrier, bool[] natural, HashSet<int> claimed, bool[] edge)
+        internal static List<(int Ditch, int Barrier, HashSet<int> Cross, int Segment, float Along, float X, float Z, bool Held, bool Fenced)> Cuts(List<List<Step>> lines, Func<int, (float, float, float, float)> segment, int[] body, bool[] barrier, bool[] natural, HashSet<int> claimed, bool[] edge)
         {
             List<(int, int, HashSet<int>, int, float, float, float, bool, bool)> cuts = new List<(int, int, HashSet<int>, int, float, float, float, bool, bool)>();
             List<int> bodies = new List<int>();

@@ -157,7 +157,7 @@ namespace Dalvavo
 
         // Every edge between a cell above and a reachable cell not above, with
         // the higher of the two route levels across it.
-        internal static IEnumerable<ValueTuple<int, int, int, int, float>> CrestEdges(int w, int h, sbyte[] side, float[] mU, float[] mD)
+        internal static IEnumerable<(int, int, int, int, float Z)> CrestEdges(int w, int h, sbyte[] side, float[] mU, float[] mD)
         {
             // Each edge is yielded once, from its upper cell, and the grids are read lazily. With
             // mU 10.2 and mD 10.5 the crest is 10.5.

@@ -266,12 +266,9 @@ namespace Dalvavo
                     && back != null && back.Key.Equals(keyA) && back.Walls == 3
                     && back.WallKey.Equals(carried[2]);
                 words = FormattableString.Invariant(
-                    $"the body {keyA}: its wall taken down, its pool at {levels[0]:0.000} 2 s later (not drained: it stays) when " +
-                    $"a second wall closes it 4 m above ({carried[1]}); taken down again, at {levels[1]:0.000} 2 s later when a third " +
-                    $"closes it where the first stood ({carried[2]}, its 8 m cell the body's own, counted on); ") +
+                    $"the body {keyA}: its wall taken down, its pool at {levels[0]:0.000} 2 s later (not drained: it stays) when a second wall closes it 4 m above ({carried[1]}); taken down again, at {levels[1]:0.000} 2 s later when a third closes it where the first stood ({carried[2]}, its 8 m cell the body's own, counted on); ") +
                     FormattableString.Invariant(
-                    $"one record throughout ({sites.Count}), its key {dam.Key}, {dam.Walls} walls, each wall's key its own " +
-                    $"({carried.Distinct().Count()} of {carried.Count}); read back: {back?.Walls} walls, the last {back?.WallOrKey}");
+                    $"one record throughout ({sites.Count}), its key {dam.Key}, {dam.Walls} walls, each wall's key its own ({carried.Distinct().Count()} of {carried.Count}); read back: {back?.Walls} walls, the last {back?.WallOrKey}");
                 return ok;
             });
             said = words;
@@ -283,11 +280,11 @@ namespace Dalvavo
         {
             var notes = new bool[3];
             // 21 m of water between them: a cut over each pair.
-            var one = Split(new List<int> { 0, 1, 2 }, aqn(), new List<int> { 20, 42, 28 }, notes);
+            var one = Split(new List<int> { 0, 1, 2 }, Outfalls(), new List<int> { 20, 42, 28 }, notes);
             // 3 m: one cut over the barrier between them.
-            var close = Split(new List<int> { 0, 1, 2 }, aqn(), new List<int> { 20, 6, 28 }, notes);
+            var close = Split(new List<int> { 0, 1, 2 }, Outfalls(), new List<int> { 20, 6, 28 }, notes);
             // Back to the water it left: no cut.
-            var parts = Split(new List<int> { 0, 1, 0 }, aqn(), new List<int> { 20, 42, 20 }, notes);
+            var parts = Split(new List<int> { 0, 1, 0 }, Outfalls(), new List<int> { 20, 42, 20 }, notes);
             // With 21 m between them, each neighbouring pair gets its own cut and the first
             // crosses no other dam. With 3 m there is one cut from 0 to 2, crossing 1. Returning
             // to 0 gives none.

@@ -48,8 +48,8 @@ namespace Dalvavo
                 live.Hide();
                 return "flow overlay off";
             }
-            return FormattableString.Invariant($"flow overlay on: the water's flow within {Extent():0} m of you, blue where it's still, green, yellow and white at {CurrentField.MaxSpeed.Value:0.#} m/s and over" +
-                (Shaders.Overlay == null ? " (plain colours: " + (Shaders.Why ?? "no overlay shader") + ")" : "") + "; `dalvavo overlay` again to hide it");
+            return FormattableString.Invariant($"flow overlay on: the water's flow within {Extent():0} m of you, blue where it's still, green, yellow and white at {CurrentField.MaxSpeed.Value:0.#} m/s and over")
+                + (Shaders.Overlay == null ? " (plain colours: " + (Shaders.Why ?? "no overlay shader") + ")" : "") + "; `dalvavo overlay` again to hide it";
         }
 
         /// <summary>

@@ -216,7 +216,7 @@ namespace Dalvavo
                 // water's own knot arrays untouched.
                 if (k[0].y < k[k.Length - 1].y)
                 {
-                    rivers[r] = k = k.Reverse().ToArray();
+                    rivers[r] = k = Enumerable.Reverse(k).ToArray();
                 }
 
                 Vector3 mouth = tip[r] = k[k.Length - 1];

@@ -865,7 +865,7 @@ internal static class SheetMesh
             for (int j = 0; j + 1 < m; j++)
             {
                 int a = k * m + j, b = a + 1, c = a + m, d = c + 1;
-                triangles.AddRange(new[] { a, c, b, b, c, d });
+                triangles.AddRange(new[] { a, b, c, b, d, c });
             }
         var normals = new Vector3[n * m];
         var tangents = new Vector4[n * m];

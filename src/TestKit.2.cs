@@ -17,11 +17,11 @@ namespace Dalvavo
             // Dams, walls, kept pools and cofferdams must each be unique by key or number. Every
             // duplicate group is reported with its size.
             foreach (var g in live.GroupBy(d => d.Key).Where(o => o.Count() > 1))
-                list.Add($"{g.Count()} dams share the key {new WaterKey(g.Key)}");
+                list.Add($"{g.Count()} dams share the key {g.Key}");
             foreach (var g in live.GroupBy(d => d.WallKey).Where(o => o.Count() > 1))
-                list.Add($"{g.Count()} dams share the wall key {new WaterKey(g.Key)}");
+                list.Add($"{g.Count()} dams share the wall key {g.Key}");
             foreach (var g in KeptPools.Live.Where(p => p != null).GroupBy(p => p.Key).Where(o => o.Count() > 1))
-                list.Add($"{g.Count()} kept pools share the key {new WaterKey(g.Key)}");
+                list.Add($"{g.Count()} kept pools share the key {g.Key}");
             foreach (var g in Cofferdams.Live.Where(e => e != null).GroupBy(e => e.Number).Where(o => o.Count() > 1))
                 list.Add($"{g.Count()} cofferdams share the number {g.Key}");
             string d2;

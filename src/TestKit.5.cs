@@ -72,7 +72,7 @@ static partial class TestKit
                     var pond = PondNear(w, double.NaN);
                     var dam = DamFor(plan, w.Before);
                     string look = "no pond";
-                    Action<Json> cells = j => j.Pair("pond", false);
+                    Action<SceneDump.Json> cells = j => j.Pair("pond", false);
                     if (pond != null && dam?.Pool is { E: not null } s)
                     {
                         int all = 0, under = 0, over = 0, never = 0;
@@ -180,7 +180,7 @@ static partial class TestKit
     {
         // Each point goes to the lower of the floor and its own height, so ground already under
         // the floor is never raised.
-        foreach (var wait in Dig(op, strokes, (p, was) => Math.Min(floor, was), id))
+        foreach (var wait in Dig(op, strokes, (p, was) => Math.Min(floor, was), id, true))
             yield return wait;
     }
 

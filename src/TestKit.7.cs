@@ -220,7 +220,7 @@ namespace Dalvavo
         // The server dam a built wall of this plan belongs to: the nearest one with a wall that
         // wasn't there before the build, cut within 4 m of the wall's line or with a stamped wall
         // along it. Flat distances.
-        private static Dams.Dam DamFor(DamPlan plan, ICollection<(WaterKey, WaterKey)> before)
+        private static Dams.Dam DamFor(DamPlan plan, ICollection<(WaterKey, WaterKey)> before = null)
         {
             (Vector2 from, Vector2 to) = TestKit.Line(plan);
 

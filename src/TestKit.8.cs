@@ -12,7 +12,7 @@ namespace Dalvavo
   {
     // ------------------------------------------------------------------ the command
 
-    private static string GateOn(List<Part> dam, Part looked)
+    private static string GateOn(List<Part> dam, Part looked = null)
     {
       var wall = dam.Where(p => p.Kind == Wall).ToList();
       // The first wall piece's shape stands for every wall piece of the dam.
@@ -253,7 +253,7 @@ namespace Dalvavo
     /// Takes it away: when it's loaded here, through its own WearNTear.Remove (dropping its resources
     /// with `drop`) or by destroying its instance; else by taking ownership of its ZDO and destroying that.
     /// </summary>
-    private static void Remove(ZDO zdo, bool drop)
+    private static void Remove(ZDO zdo, bool drop = false)
     {
       var instance = ZNetScene.instance.FindInstance(zdo);
       if (instance != null && instance.IsValid())

@@ -5,7 +5,8 @@
 //       WorldGenerator.Initialize(world), ZDOMan (session id 1 on a server, 2 on a client), ZRoutedRpc;
 //     - one root object "_NetworkRoot" with ZNet (server or client, dedicated flag), ZNetScene (the basic
 //       prefabs, by name: Player, FirTree_log, Wood, Pickable_*, stone_wall_*, wood_gate, wood_door, Karve,
-//       Raft, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan;
+//       Raft, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan, and under it the
+//       far water plane (a FollowPlayer carrying a Water surface at the water level);
 //     - a camera with GameCamera, and with `player` the local Player standing on the ground at (x, z),
 //       with the zones around it loaded.
 //   GameStart.Terminal() makes the Console (its Awake runs Terminal.InitTerminal); a line then runs with
@@ -45,6 +46,7 @@ public static class GameStart
         Root.AddComponent<Minimap>();
         Root.AddComponent<AudioMan>();
         if (!server) net.ConnectToServer("server.local");
+        MakeFarPlane();
 
         var camera = new GameObject("Main Camera");
         camera.transform.SetParent(Root.transform);
@@ -54,6 +56,26 @@ public static class GameStart
 
         if (player is Vector2 at) SpawnPlayer(at.x, at.y);
         return world;
+    }
+
+    // The sea beyond the loaded zones: one wide sheet at the water level that keeps over the player.
+    private static void MakeFarPlane()
+    {
+        var plane = new GameObject("WaterPlane");
+        plane.transform.SetParent(Root.transform);
+        plane.transform.position = new Vector3(0f, ZoneSystem.instance.m_waterLevel, 0f);
+        plane.AddComponent<FollowPlayer>();
+        var surface = new GameObject("watersurface");
+        surface.SetActive(false);
+        surface.transform.SetParent(plane.transform, false);
+        surface.transform.localScale = new Vector3(4000f, 1f, 4000f);
+        var mesh = new Mesh { name = "far plane" };
+        mesh.vertices = new[] { new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(-1f, 0f, 1f), new Vector3(1f, 0f, 1f) };
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+        surface.AddComponent<MeshFilter>().sharedMesh = mesh;
+        surface.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Water"));
+        surface.AddComponent<Water>();
+        surface.SetActive(true);
     }
 
     public static Player SpawnPlayer(float x, float z)

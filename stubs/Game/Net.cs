@@ -310,7 +310,7 @@ public class ZNetPeer
     public Vector3 GetRefPos() { return m_refPos; }
 }
 
-// Routed calls by name; every handler lives in this process, so a call runs the handlers registered for it.
+// Routed calls by name: the handlers registered here run for calls meant for this peer or for everybody.
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
@@ -327,8 +327,15 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(Everybody, methodName, parameters); }
 
+    // Meant for this peer or everybody: run here. Meant for another peer: that peer's end prints it.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        ZNetPeer peer = targetPeerID != Everybody && targetPeerID != ZDOMan.GetSessionID() ? ZNet.instance?.GetPeer(targetPeerID) : null;
+        if (peer != null)
+        {
+            System.Console.WriteLine("[" + peer.m_playerName + "] " + methodName + ": " + string.Join(", ", parameters));
+            return;
+        }
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Action<long, object[]> f)) f(ZDOMan.GetSessionID(), parameters);
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's things in the world: Character, Humanoid, Player, SEMan, BaseAI, Fish, RandomFlyingBird, Raven, SpawnSystem, Pathfinding, Ship, Floating, ItemDrop, WaterVolume, LiquidType, Vagon, TreeLog, TreeBase, Piece, WearNTear, Door, PrivateArea, Container, Destructible, MineRock, MineRock5, HitData, ImpactEffect, Pickable.
+// Stands in for the game's things in the world: Character, Humanoid, Player, SEMan, BaseAI, Fish, RandomFlyingBird, Raven, SpawnSystem, Pathfinding, Ship, Floating, ItemDrop, WaterVolume, Water, LiquidType, Vagon, TreeLog, TreeBase, Piece, WearNTear, Door, PrivateArea, Container, Destructible, MineRock, MineRock5, HitData, ImpactEffect, Pickable.
 // Characters, ships and floating things are moved in FixedUpdate by their per-frame methods, as the game
 // calls them, over the stand-in's ground and the zones' water.
 using System;
@@ -120,6 +120,16 @@ public class WaterVolume : MonoBehaviour
         float b = 0.4f * Mathf.Sin((worldPos.x + worldPos.z) * 0.23f + waterTime * 2.1f);
         return (a + b) * 0.5f * height * depth * waveFactor * northFade;
     }
+}
+
+// A water surface's renderer (a zone's sea sheet, the far plane): every enabled one is listed.
+public class Water : MonoBehaviour
+{
+    public static List<Water> Instances = new List<Water>();
+
+    private void OnEnable() { if (!Instances.Contains(this)) Instances.Add(this); }
+    private void OnDisable() { Instances.Remove(this); }
+    private void OnDestroy() { Instances.Remove(this); }
 }
 
 public class Floating : MonoBehaviour
@@ -587,6 +597,7 @@ public class Piece : MonoBehaviour
     private ZNetView m_nview;
     private long m_creator;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         s_allPieces.Add(this);
@@ -594,6 +605,7 @@ public class Piece : MonoBehaviour
         if (m_nview != null && m_nview.GetZDO() != null) m_creator = m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { s_allPieces.Remove(this); }
 
     public long GetCreator() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator; }

@@ -1,6 +1,6 @@
 // Stands in for the game's zone and scene classes: ZoneSystem (+ ZoneLocation, LocationInstance), ZNetView, ZNetScene, ZSyncTransform, ObjectDB.
 // Zones (64 m) load around the reference position as frames run: each gets a Heightmap, a TerrainComp and
-// a sea sheet (WaterVolume); ZNetScene makes an object for every ZDO in a loaded zone and drops the rest.
+// a sea sheet (a WaterVolume and its Water surface); ZNetScene makes an object for every ZDO in a loaded zone and drops the rest.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -63,7 +63,13 @@ public class ZoneSystem : MonoBehaviour
         PlaceLocations();
     }
 
-    private void OnDestroy() { if (m_instance == this) m_instance = null; }
+    // The zones go with the zone system.
+    private void OnDestroy()
+    {
+        foreach (GameObject zone in m_zones.Values) UnityEngine.Object.Destroy(zone);
+        m_zones.Clear();
+        if (m_instance == this) m_instance = null;
+    }
 
     // Each location goes where its rules first hold, looking outward zone by zone from the centre.
     private void PlaceLocations()
@@ -139,14 +145,40 @@ public class ZoneSystem : MonoBehaviour
         var water = new GameObject("WaterVolume");
         water.transform.SetParent(root.transform, false);
         water.transform.localPosition = new Vector3(0f, m_waterLevel, 0f);
-        water.AddComponent<MeshFilter>();
+        water.AddComponent<MeshFilter>().sharedMesh = SheetMesh();
         MeshRenderer surface = water.AddComponent<MeshRenderer>();
         surface.sharedMaterial = new Material(Shader.Find("Custom/Water"));
         WaterVolume volume = water.AddComponent<WaterVolume>();
         volume.m_waterSurface = surface;
         volume.m_heightmap = hm;
+        water.AddComponent<Water>();
         root.SetActive(true);
         return root;
+    }
+
+    // The sea sheet every zone shares: a flat grid over the zone, 4 m between its points.
+    private static Mesh s_sheet;
+    private static Mesh SheetMesh()
+    {
+        if (s_sheet != null) return s_sheet;
+        const int n = 16;
+        float half = c_ZoneSize / 2f, step = c_ZoneSize / n;
+        var points = new Vector3[(n + 1) * (n + 1)];
+        for (int y = 0; y <= n; y++)
+            for (int x = 0; x <= n; x++) points[y * (n + 1) + x] = new Vector3(-half + x * step, 0f, -half + y * step);
+        var triangles = new int[n * n * 6];
+        int t = 0;
+        for (int y = 0; y < n; y++)
+            for (int x = 0; x < n; x++)
+            {
+                int a = y * (n + 1) + x;
+                triangles[t++] = a; triangles[t++] = a + n + 1; triangles[t++] = a + 1;
+                triangles[t++] = a + 1; triangles[t++] = a + n + 1; triangles[t++] = a + n + 2;
+            }
+        s_sheet = new Mesh { name = "water sheet" };
+        s_sheet.vertices = points;
+        s_sheet.triangles = triangles;
+        return s_sheet;
     }
 
     public bool GetGroundHeight(Vector3 p, out float height)

@@ -117,6 +117,7 @@ public class WorldGenerator
     private readonly Dictionary<(int, int), BiomeSector> m_sectors = new Dictionary<(int, int), BiomeSector>();
     private const float SectorSize = 512f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public WorldGenerator(World world)
     {
         m_world = world;
@@ -188,6 +189,7 @@ public class WorldGenerator
         return 29.7f + (a - half) * 0.5f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetHeight(float x, float z)
     {
         float h = Natural(x, z);

@@ -1,4 +1,4 @@
-// Stand-in of Riverheim's plugin: its BepInEx entry, its own way of binding a world (1.2), and its generator as Worldhalla registers it (1.3).
+// Stand-in of Riverheim 1.2's plugin: its BepInEx entry and its own way of binding a world, and the ground cutting Riverheim 1.3 (stubs/Riverheim13) shares.
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -7,12 +7,6 @@ using HarmonyLib;
 using Riverheim.Configuration;
 using Riverheim.Rendering;
 using Riverheim.World;
-using Worldhalla.API;
-using Worldhalla.API.Attributes;
-using Worldhalla.API.Settings;
-using Worldhalla.API.World;
-using Worldhalla.Plugin.Core;
-using Worldhalla.Plugin.Core.Extensions;
 
 namespace Riverheim.Plugin
 {
@@ -22,21 +16,34 @@ namespace Riverheim.Plugin
         public const string Guid = "dev.gurebu.riverheim.stable";
 
         private static bool patched;
+        private static bool cut;
 
         private void Awake()
         {
-            Registry.Register(new RiverheimGenerator());
             lock (typeof(RiverheimPlugin))
             {
+                CutRivers();
                 if (patched) return;
                 patched = true;
-                var harmony = new Harmony(Guid);
-                harmony.Patch(AccessTools.Method(typeof(WorldGenerator), nameof(WorldGenerator.GetHeight), new[] { typeof(float), typeof(float) }),
-                    postfix: new HarmonyMethod(typeof(RiverheimPlugin), nameof(Rendered)));
                 var made = AccessTools.Constructor(typeof(WorldGenerator), new[] { typeof(global::World) });
-                if (made != null) harmony.Patch(made, postfix: new HarmonyMethod(typeof(RiverheimPlugin), nameof(Made)));
+                if (made != null) new Harmony(Guid).Patch(made, postfix: new HarmonyMethod(typeof(RiverheimPlugin), nameof(Made)));
             }
         }
+
+        /// <summary>Patches the game's ground, once, so a world Riverheim made (either way) has its rivers cut into it.</summary>
+        internal static void CutRivers()
+        {
+            lock (typeof(RiverheimPlugin))
+            {
+                if (cut) return;
+                cut = true;
+                new Harmony(Guid).Patch(AccessTools.Method(typeof(WorldGenerator), nameof(WorldGenerator.GetHeight), new[] { typeof(float), typeof(float) }),
+                    postfix: new HarmonyMethod(typeof(RiverheimPlugin), nameof(Rendered)));
+            }
+        }
+
+        /// <summary>The state and renderer of a world Riverheim's generator made under Worldhalla (1.3), set by that version's plugin.</summary>
+        internal static Func<WorldGenerator, (WorldState state, WorldRenderer renderer)> Hosted = generator => default;
 
         /// <summary>A world of Riverheim's own (1.2) has its rivers worked out as soon as its generator is made.</summary>
         private static void Made(WorldGenerator __instance)
@@ -57,14 +64,14 @@ namespace Riverheim.Plugin
             if (generator == null || reading.TryGetValue(generator, out _)) return null;
             GeneratedWorld own = WorldGeneratorExtensions.Made(generator);
             if (own != null) return own.renderer;
-            return (generator.GetState()?.State as RiverheimWorldState)?.renderer;
+            return Hosted(generator).renderer;
         }
 
         public static WorldState StateOf(WorldGenerator generator)
         {
             if (generator == null) return null;
             return WorldGeneratorExtensions.Made(generator)?.state
-                ?? (generator.GetState()?.State as RiverheimWorldState)?.state;
+                ?? Hosted(generator).state;
         }
 
         internal static float WaterLevel => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
@@ -155,49 +162,6 @@ namespace Riverheim.Plugin
                 made.Add(generator, world);
                 return world;
             }
-        }
-    }
-
-    public sealed class RiverheimSettings : ISettings
-    {
-        public readonly WorldSettings settings;
-
-        public RiverheimSettings(WorldSettings settings) { this.settings = settings; }
-    }
-
-    public sealed class RiverheimWorldState : IWorldState
-    {
-        public readonly WorldState state;
-        public readonly WorldRenderer renderer;
-
-        public RiverheimWorldState(WorldState state, WorldRenderer renderer)
-        {
-            this.state = state;
-            this.renderer = renderer;
-        }
-    }
-
-    /// <summary>Riverheim's generator as Worldhalla knows it (1.3).</summary>
-    [WorldhallaWorldGenerator(Guid)]
-    public sealed class RiverheimGenerator : IWorldGenerator
-    {
-        public const string Guid = "dev.gurebu.riverheim";
-
-        public ISettings DefaultSettings => new RiverheimSettings(WorldSettings.Default);
-
-        public IWorldState Generate(int seed, ISettings settings, IProgress<float> progress, CancellationToken cancel)
-        {
-            WorldSettings chosen = (settings as RiverheimSettings)?.settings ?? WorldSettings.Default;
-            WorldState state = RiverheimPlugin.Generate(Terrain(seed), seed, chosen, progress, cancel);
-            return new RiverheimWorldState(state, new WorldRenderer(state, RiverheimPlugin.WaterLevel));
-        }
-
-        /// <summary>The game's terrain for a seed: the live generator's when it is that seed's, else one made for it.</summary>
-        private static WorldGenerator Terrain(int seed)
-        {
-            WorldGenerator live = WorldGenerator.instance;
-            if (live?.m_world != null && live.m_world.m_seed == seed) return live;
-            return new WorldGenerator(new global::World { m_seed = seed });
         }
     }
 }

@@ -8,34 +8,29 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
     public static class Loop
     {
-        static readonly List<(float At, Action Do)> later = new List<(float, Action)>();
-        internal static void Later(float at, Action action) => later.Add((at, action));
-
         public static void Frame(float seconds)
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = seconds;
-            Time.unscaledTimeAsDouble += seconds;
             Time.deltaTime = seconds * Time.timeScale;
             Time.timeAsDouble += Time.deltaTime;
             Time.inFixedTimeStep = true;
             while (Time.fixedDeltaTime > 0f && Time.fixedTimeAsDouble + Time.fixedDeltaTime <= Time.timeAsDouble)
             {
                 Time.fixedTimeAsDouble += Time.fixedDeltaTime;
-                Life.Each("FixedUpdate", false);
+                Life.Each("FixedUpdate");
                 Physics.Simulate(Time.fixedDeltaTime);
             }
             Time.inFixedTimeStep = false;
-            Life.Each("Update", true);
-            Life.Each("LateUpdate", false);
+            Life.Each("Update");
+            Life.Each("LateUpdate");
             ParticleSystem.StepAll(Time.deltaTime);
-            if (later.Count > 0)
-                foreach (var l in later.Where(l => l.At <= Time.time).ToList()) { later.Remove(l); l.Do(); }
         }
 
         public static void Quit()
@@ -46,10 +41,9 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var go in Object.live.OfType<GameObject>().Where(g => g.transform.parent == null).ToArray()) Object.Destroy(go);
-            later.Clear();
             Life.behaviours.RemoveAll(b => b.destroyed);
             Time.frameCount = 0;
-            Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = 0;
+            Time.timeAsDouble = Time.fixedTimeAsDouble = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 0f;
         }
     }
@@ -80,15 +74,15 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
-        internal static void Each(string name, bool start)
+        // Start runs once, before the behaviour's first FixedUpdate or Update.
+        internal static void Each(string name)
         {
             behaviours.RemoveAll(b => b.destroyed);
             foreach (var b in behaviours.ToArray())
             {
-                if (b.destroyed || !b.isActiveAndEnabled) continue;
-                if (!b.awoken) continue;
-                if (!b.started) { b.started = true; Send(b, "Start"); if (b.destroyed || !b.isActiveAndEnabled) continue; }
-                if (start || Find(b.GetType(), name) != null) Send(b, name);
+                if (!b.isActiveAndEnabled || !b.awoken) continue;
+                if (!b.started) { b.started = true; Send(b, "Start"); if (!b.isActiveAndEnabled) continue; }
+                Send(b, name);
             }
         }
     }
@@ -110,7 +104,6 @@ namespace UnityEngine
         public static bool inFixedTimeStep { get; internal set; }
         public static double timeAsDouble { get; set; }
         public static float time { get => (float)timeAsDouble; set => timeAsDouble = value; }
-        public static double unscaledTimeAsDouble { get; set; }
         public static double fixedTimeAsDouble { get; set; }
         public static float fixedTime { get => (float)fixedTimeAsDouble; set => fixedTimeAsDouble = value; }
         // Wall-clock seconds since start; a host may set it (it then runs on from the value set).
@@ -127,8 +120,8 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isBatchMode { get; set; }
-        public static RuntimePlatform platform { get; set; } = Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer
-            : Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.WindowsPlayer;
+        public static RuntimePlatform platform { get; set; } = RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
+            : RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         public static string unityVersion { get; set; } = "2022.3.17f1";
     }
 

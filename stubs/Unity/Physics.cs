@@ -7,9 +7,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
@@ -21,27 +18,15 @@ namespace UnityEngine
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float maxAngularVelocity { get; set; } = 7f;
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
         public bool IsSleeping() => sleeping;
         public void Sleep() { sleeping = true; linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
 
         Vector3 Change(Vector3 f, ForceMode mode)
         {
@@ -60,8 +45,7 @@ namespace UnityEngine
             sleeping = false;
             linearVelocity += Change(force, mode);
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
             sleeping = false;
@@ -74,20 +58,19 @@ namespace UnityEngine
         }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
-        // One fixed step: gravity, damping, and the move.
+        // One fixed step: gravity, then the move and the turn.
         internal void Step(float dt)
         {
             if (isKinematic || sleeping || !gameObject.activeInHierarchy) return;
             if (useGravity) linearVelocity += Physics.gravity * dt;
-            if (linearDamping > 0f) linearVelocity *= Math.Max(0f, 1f - linearDamping * dt);
-            if (angularDamping > 0f) angularVelocity *= Math.Max(0f, 1f - angularDamping * dt);
-            if (angularVelocity.magnitude > maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
             transform.position += linearVelocity * dt;
+            // the engine's default angular damping (0.05) and top spin (7 rad/s)
+            angularVelocity *= Math.Max(0f, 1f - 0.05f * dt);
+            if (angularVelocity.magnitude > 7f) angularVelocity = angularVelocity.normalized * 7f;
             float w = angularVelocity.magnitude;
             if (w > 0f) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
         }
         internal override void Gone() { all.Remove(this); base.Gone(); }
-        internal override Component CloneFor(GameObject owner) { var c = (Rigidbody)base.CloneFor(owner); all.Add(c); return c; }
     }
 
     public struct RaycastHit
@@ -96,15 +79,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-    }
-
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public abstract class Collider : Component
@@ -113,8 +87,6 @@ namespace UnityEngine
         protected Collider() { all.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
         public abstract Bounds bounds { get; }
         public abstract Vector3 ClosestPoint(Vector3 position);
@@ -128,7 +100,6 @@ namespace UnityEngine
         }
         internal bool Live => this && enabled && gameObject.activeInHierarchy;
         internal override void Gone() { all.Remove(this); base.Gone(); }
-        internal override Component CloneFor(GameObject owner) { var c = (Collider)base.CloneFor(owner); all.Add(c); return c; }
 
         // World bounds of local corners.
         protected Bounds BoundsOf(Vector3 center, Vector3 size)
@@ -140,15 +111,17 @@ namespace UnityEngine
                 b.Encapsulate(m.MultiplyPoint3x4(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
             return b;
         }
+        // A ray from inside a collider does not hit it, as in the engine.
+        protected static bool Miss(out float t, out Vector3 normal) { t = 0f; normal = Vector3.zero; return false; }
         protected static bool SphereHit(Vector3 o, Vector3 d, Vector3 c, float r, out float t)
         {
             Vector3 m = o - c;
             float b = Vector3.Dot(m, d), cc = Vector3.Dot(m, m) - r * r;
             t = 0f;
-            if (cc > 0f && b > 0f) return false;
+            if (cc <= 0f || b > 0f) return false;
             float disc = b * b - cc;
             if (disc < 0f) return false;
-            t = Math.Max(0f, -b - (float)Math.Sqrt(disc));
+            t = -b - (float)Math.Sqrt(disc);
             return true;
         }
         protected static bool BoxHit(Vector3 o, Vector3 d, Vector3 min, Vector3 max, out float t, out Vector3 n)
@@ -166,8 +139,8 @@ namespace UnityEngine
                 if (b < t1) t1 = b;
                 if (t0 > t1) return false;
             }
-            if (t1 < 0f) return false;
-            t = Math.Max(0f, t0);
+            if (t0 < 0f) return false;
+            t = t0;
             n = near;
             return true;
         }
@@ -261,6 +234,7 @@ namespace UnityEngine
         internal override bool Hit(Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
         {
             Segment(out var a, out var b, out float r);
+            if ((o - OnSegment(a, b, o)).sqrMagnitude <= r * r) return Miss(out t, out normal);
             t = float.PositiveInfinity;
             if (SphereHit(o, d, a, r, out float ta)) t = ta;
             if (SphereHit(o, d, b, r, out float tb) && tb < t) t = tb;
@@ -272,8 +246,7 @@ namespace UnityEngine
                 var m = o - a;
                 var dp = d - w * Vector3.Dot(d, w); var mp = m - w * Vector3.Dot(m, w);
                 float A = Vector3.Dot(dp, dp), B = 2f * Vector3.Dot(dp, mp), C = Vector3.Dot(mp, mp) - r * r;
-                if (C <= 0f) { float s = Vector3.Dot(m, w); if (s >= 0f && s <= len) t = 0f; }
-                else if (A > 1e-12f)
+                if (C > 0f && A > 1e-12f)
                 {
                     float disc = B * B - 4f * A * C;
                     if (disc >= 0f)
@@ -324,7 +297,8 @@ namespace UnityEngine
                 Vector3 a = m.MultiplyPoint3x4(v[tri[i]]), b = m.MultiplyPoint3x4(v[tri[i + 1]]), c = m.MultiplyPoint3x4(v[tri[i + 2]]);
                 Vector3 e1 = b - a, e2 = c - a, pv = Vector3.Cross(d, e2);
                 float det = Vector3.Dot(e1, pv);
-                if (Math.Abs(det) < 1e-12f) continue;
+                // only front faces are hit, as in the engine
+                if (det < 1e-12f) continue;
                 float inv = 1f / det;
                 Vector3 tv = o - a;
                 float u = Vector3.Dot(tv, pv) * inv;
@@ -336,7 +310,6 @@ namespace UnityEngine
                 if (tt >= 0f && tt < best) { best = tt; normal = Vector3.Cross(e1, e2).normalized; }
             }
             if (best > max) return false;
-            if (Vector3.Dot(normal, d) > 0f) normal = -normal;
             t = best;
             return true;
         }
@@ -345,11 +318,8 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         static readonly bool[,] ignored = new bool[32, 32];
         public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { ignored[a, b] = ignore; ignored[b, a] = ignore; }
         public static bool GetIgnoreLayerCollision(int a, int b) => ignored[a, b];
@@ -364,7 +334,7 @@ namespace UnityEngine
             return Collider.all.ToArray().Where(c => c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
         }
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var d = direction.normalized;
             var list = new List<RaycastHit>();
@@ -381,8 +351,6 @@ namespace UnityEngine
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(origin, direction, out _, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var all = RaycastAll(origin, direction, maxDistance, layerMask, q);
@@ -392,18 +360,14 @@ namespace UnityEngine
         }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(start, end - start, out _, (end - start).magnitude, layerMask, q);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, q).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, q), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, q).Length > 0;
 
         // A box query: the box's world-aligned bounds against each collider's bounds.
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var m = Matrix4x4.TRS(center, orientation, Vector3.one);
             var box = new Bounds(center, Vector3.zero);
@@ -411,13 +375,10 @@ namespace UnityEngine
                 box.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z)));
             return Candidates(layerMask, q).Where(c => c.bounds.Intersects(box)).ToArray();
         }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapBox(center, halfExtents, orientation, mask, q), results);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-            => OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
 
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             Vector3 Near(Vector3 p) { var ab = point1 - point0; float l = Vector3.Dot(ab, ab); return l < 1e-12f ? point0 : point0 + ab * Mathf.Clamp01(Vector3.Dot(p - point0, ab) / l); }
             return Candidates(layerMask, q).Where(c =>

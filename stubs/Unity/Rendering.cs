@@ -15,12 +15,19 @@ namespace UnityEngine
         int[] m_Triangles = new int[0];
         // uv channels 0..7, each kept as Vector4 (channel 0 read back as .uv)
         readonly Dictionary<int, Vector4[]> uvs = new Dictionary<int, Vector4[]>();
+        protected override Object Clone()
+        {
+            var m = new Mesh { m_Vertices = m_Vertices, m_Normals = m_Normals, m_Tangents = m_Tangents, m_Colors = m_Colors, m_Triangles = m_Triangles, indexFormat = indexFormat, bounds = bounds };
+            foreach (var kv in uvs) m.uvs[kv.Key] = kv.Value;
+            return m;
+        }
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public bool isReadable { get; private set; } = true;
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
+        public Color32[] colors32 { get => m_Colors.Select(c => (Color32)c).ToArray(); set => m_Colors = (value ?? new Color32[0]).Select(c => (Color)c).ToArray(); }
         public Vector2[] uv
         {
             get => uvs.TryGetValue(0, out var u) ? u.Select(v => new Vector2(v.x, v.y)).ToArray() : new Vector2[0];
@@ -60,6 +67,8 @@ namespace UnityEngine
             if (!known.TryGetValue(name, out var s) || !s) known[name] = s = new Shader { name = name };
             return s;
         }
+        // A shader runs where there is a graphics device.
+        public bool isSupported => SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null;
         public static int PropertyToID(string name)
         {
             if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
@@ -86,6 +95,7 @@ namespace UnityEngine
         protected override Object Clone() => new Material(this);
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
+        public Color color { get => props.Get(Shader.PropertyToID("_Color"), Color.white); set => props.Set(Shader.PropertyToID("_Color"), value); }
         public Texture mainTexture { get => props.Get<Texture>(Shader.PropertyToID("_MainTex"), null); set => props.Set(Shader.PropertyToID("_MainTex"), value); }
         // A property exists once it is set (the shader's own list is not known here).
         public bool HasProperty(string name) => props.values.ContainsKey(Shader.PropertyToID(name));
@@ -97,6 +107,8 @@ namespace UnityEngine
         public void SetInt(string name, int v) => props.Set(Shader.PropertyToID(name), (float)v);
         public void SetInt(int id, int v) => props.Set(id, (float)v);
         public void SetFloatArray(string name, float[] v) => props.Set(Shader.PropertyToID(name), (float[])v.Clone());
+        public void SetFloatArray(int id, float[] v) => props.Set(id, (float[])v.Clone());
+        public float[] GetFloatArray(int id) => (float[])props.Get<float[]>(id, null)?.Clone();
         public void SetColor(string name, Color c) => props.Set(Shader.PropertyToID(name), c);
         public void SetColor(int id, Color c) => props.Set(id, c);
         public Color GetColor(string name) => props.Get(Shader.PropertyToID(name), default(Color));
@@ -124,6 +136,8 @@ namespace UnityEngine
         PropertyValues block = new PropertyValues();
         bool owned;
         public bool enabled { get; set; } = true;
+        // The engine marks a renderer visible when a camera drew it; nothing is drawn here.
+        public bool isVisible => false;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
@@ -163,7 +177,6 @@ namespace UnityEngine
         }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties.props.Copy(); }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.props = block.Copy(); }
-        internal override Component CloneFor(GameObject owner) { var c = (Renderer)base.CloneFor(owner); c.m_Materials = (Material[])m_Materials.Clone(); c.owned = false; return c; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -197,7 +210,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        internal override Component CloneFor(GameObject owner) { var c = (LineRenderer)base.CloneFor(owner); c.points = (Vector3[])points.Clone(); return c; }
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RHalf = 15, RFloat = 18, RGBAHalf = 17, RGBAFloat = 20 }
@@ -242,7 +254,6 @@ namespace UnityEngine
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         internal override void Gone() { cameras.Remove(this); base.Gone(); }
-        internal override Component CloneFor(GameObject owner) { var c = base.CloneFor(owner); cameras.Add((Camera)c); return c; }
     }
 
     public static class RenderSettings
@@ -289,6 +300,8 @@ namespace UnityEngine
     {
         // Asset bundles are the engine's own format, which this stand-in cannot read: as the engine does with bytes it cannot read, it gives null.
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
+        public T[] LoadAllAssets<T>() where T : Object => new T[0];
+        public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
     }
 }
 

@@ -1,0 +1,1 @@
+namespace Dalvavo { static partial class LogDrive {} }

@@ -1,0 +1,74 @@
+// The plugin's start outside the game: makes the game stand-in's world, loads the plugins as BepInEx
+// would, and runs frames in real time, reading console lines from standard input.
+//
+//   dotnet run --project host -- SEED [--at X Z | --server] [--riverheim] [--rivers-and-lakes]
+//
+// --at X Z: the game hosts its own world and the local player stands at (X, Z) (default 0 0).
+// --server: a dedicated server in batch mode, with no player and nothing drawn.
+// --riverheim / --rivers-and-lakes: those mods' stand-ins are loaded before the plugin.
+// Each line read is typed into the console; the console's replies and the log's lines are printed.
+// A server command is given as in the game: save [Diagnostics] WorldGenCommand in
+// BepInEx/config/solletec.dalvavo.cfg (under the working directory) while the host runs.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Threading;
+using Dalvavo;
+using UnityEngine;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        if (args.Length == 0 || args[0].StartsWith("--"))
+        {
+            System.Console.Error.WriteLine("usage: Dalvavo.Host SEED [--at X Z | --server] [--riverheim] [--rivers-and-lakes]");
+            return 2;
+        }
+        string seed = args[0];
+        bool server = Array.IndexOf(args, "--server") >= 0;
+        Vector2 at = Vector2.zero;
+        int a = Array.IndexOf(args, "--at");
+        if (a >= 0 && a + 2 < args.Length)
+            at = new Vector2(float.Parse(args[a + 1], CultureInfo.InvariantCulture), float.Parse(args[a + 2], CultureInfo.InvariantCulture));
+
+        Application.isBatchMode = server;
+        // BepInEx loads the plugins as the game starts, the river mods first (Dalvavo soft-depends on them).
+        if (Array.IndexOf(args, "--riverheim") >= 0) Load<Riverheim.Plugin.RiverheimPlugin>();
+        if (Array.IndexOf(args, "--rivers-and-lakes") >= 0) Load<RiversAndLakes.RiversAndLakesPlugin>();
+        Load<DalvavoPlugin>();
+
+        World world = GameStart.Setup(seed, server: true, dedicated: server, player: server ? (Vector2?)null : at);
+        if (Array.IndexOf(args, "--riverheim") >= 0)
+        {
+            Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(world, true);
+            Riverheim.Plugin.WorldGeneratorExtensions.GetRenderer(WorldGenerator.instance);
+        }
+        Terminal terminal = GameStart.Terminal();
+
+        var lines = new BlockingCollection<string>();
+        new Thread(() => { string l; while ((l = System.Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+        var clock = Stopwatch.StartNew();
+        double last = 0;
+        while (!lines.IsCompleted)
+        {
+            while (lines.TryTake(out string line)) terminal.TryRunCommand(line);
+            Thread.Sleep(15);
+            double now = clock.Elapsed.TotalSeconds;
+            Loop.Frame((float)(now - last));
+            last = now;
+        }
+        // What the last lines queued is answered on the next frames.
+        for (int i = 0; i < 3; i++) Loop.Frame(0.02f);
+        Loop.Quit();
+        return 0;
+    }
+
+    static T Load<T>() where T : BepInEx.BaseUnityPlugin
+    {
+        var go = new GameObject(typeof(T).Name);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        return go.AddComponent<T>();
+    }
+}
