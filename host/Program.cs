@@ -1,11 +1,12 @@
 // The plugin's start outside the game: makes the game stand-in's world, loads the plugins as BepInEx
 // would, and runs frames in real time, reading console lines from standard input.
 //
-//   dotnet run --project host -- SEED [--at X Z | --server] [--riverheim] [--rivers-and-lakes]
+//   dotnet run --project host -- SEED [--at X Z | --server] [--riverheim | --riverheim13] [--rivers-and-lakes]
 //
 // --at X Z: the game hosts its own world and the local player stands at (X, Z) (default 0 0).
 // --server: a dedicated server in batch mode, with no player and nothing drawn.
-// --riverheim / --rivers-and-lakes: those mods' stand-ins are loaded before the plugin.
+// --riverheim: Riverheim 1.2 (its own way in); --riverheim13: Riverheim 1.3 through Worldhalla;
+// --rivers-and-lakes: Rivers and Lakes. Those mods' stand-ins are loaded before the plugin.
 // Each line read is typed into the console; the console's replies and the log's lines are printed.
 // A server command is given as in the game: save [Diagnostics] WorldGenCommand in
 // BepInEx/config/solletec.dalvavo.cfg (under the working directory) while the host runs.
@@ -23,7 +24,7 @@ static class Program
     {
         if (args.Length == 0 || args[0].StartsWith("--"))
         {
-            System.Console.Error.WriteLine("usage: Dalvavo.Host SEED [--at X Z | --server] [--riverheim] [--rivers-and-lakes]");
+            System.Console.Error.WriteLine("usage: Dalvavo.Host SEED [--at X Z | --server] [--riverheim | --riverheim13] [--rivers-and-lakes]");
             return 2;
         }
         string seed = args[0];
@@ -35,15 +36,27 @@ static class Program
 
         Application.isBatchMode = server;
         // BepInEx loads the plugins as the game starts, the river mods first (Dalvavo soft-depends on them).
-        if (Array.IndexOf(args, "--riverheim") >= 0) Load<Riverheim.Plugin.RiverheimPlugin>();
+        bool riverheim = Array.IndexOf(args, "--riverheim") >= 0, riverheim13 = Array.IndexOf(args, "--riverheim13") >= 0;
+        if (riverheim) Load<Riverheim.Plugin.RiverheimPlugin>();
+        if (riverheim13) { Load<Worldhalla.Plugin.WorldhallaPlugin>(); Load<Riverheim.Plugin.RiverheimWorldhallaPlugin>(); }
         if (Array.IndexOf(args, "--rivers-and-lakes") >= 0) Load<RiversAndLakes.RiversAndLakesPlugin>();
         Load<DalvavoPlugin>();
 
         World world = GameStart.Setup(seed, server: true, dedicated: server, player: server ? (Vector2?)null : at);
-        if (Array.IndexOf(args, "--riverheim") >= 0)
+        // The world is made Riverheim's as the game's world menu does: its own way (1.2), or bound to
+        // Riverheim's generator through Worldhalla's API (1.3).
+        if (riverheim)
         {
             Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(world, true);
             Riverheim.Plugin.WorldGeneratorExtensions.GetRenderer(WorldGenerator.instance);
+        }
+        if (riverheim13)
+        {
+            Worldhalla.Plugin.Core.Registry.FindByGuid(Riverheim.Plugin.RiverheimGenerator.Guid, out var generator);
+            Worldhalla.Plugin.Core.Extensions.WorldExtension.SetGenerator(world,
+                new Worldhalla.Plugin.Core.CompatibleGeneratorBinding(generator, Worldhalla.Plugin.Core.WorldhallaSettings.Default, generator.DefaultSettings));
+            Worldhalla.Plugin.Core.Extensions.WorldGeneratorExtension.SetState(WorldGenerator.instance,
+                Worldhalla.Plugin.Core.WorldStateWrapper.Of(generator, generator.Generate(world.m_seed, generator.DefaultSettings, null, CancellationToken.None)));
         }
         Terminal terminal = GameStart.Terminal();
 

@@ -52,7 +52,8 @@ internal static class Atlas
 
   /// <summary>
   /// Whether whoever starts the atlas here has the rights (devcommands, or a server's admins):
-  /// without them it makes no map of the world being played (@here), only of seeds asked for.
+  /// without them, on a game that doesn't host the world, it makes no map of the world being
+  /// played (@here), only of seeds asked for.
   /// </summary>
   internal static void AllowHere(bool allowed)
   {
@@ -88,7 +89,7 @@ internal static class Atlas
       CancellationToken token = cancel.Token;
       _ = Task.Run(() => Listen(on, token));
       string line = $"atlas: running on {Address} (its key is in {KeyPath}; " +
-        (allowedHere ? "@here and any seed" : "any seed, not @here without devcommands or a server's admins") + ")";
+        (allowedHere || ZNet.instance == null || ZNet.instance.IsServer() ? "@here and any seed" : "any seed, not @here without devcommands or a server's admins") + ")";
       Status.Write(line);
       return line;
     }
@@ -113,73 +114,75 @@ internal static class Atlas
   }
 
   /// <summary>
-  /// Each frame: the next ask is taken up when no map is being made. What belongs to the game is
-  /// read here, on the main thread; the map itself is made on a worker.
+  /// Each frame: the next ask is taken up when no map is being made. What the world being played
+  /// holds is read here, on the main thread; a seed's world and the map are made on a worker.
   /// </summary>
   internal static void Pump()
   {
     if (listener == null || busy || !asks.TryDequeue(out Ask ask)) return;
     CancellationToken token = cancel.Token;
-    try
+    WorldGenerator here = null;
+    string world = null, seed = null, preset = null, from = null;
+    Channel[] rivers = null;
+    if (ask.Seed == Here)
     {
-      WorldGenerator wg;
-      string world, from, seed, preset;
-      Channel[] rivers = null;
-      bool riverheim = false;
-      if (ask.Seed == Here)
+      here = ZNet.instance != null ? WorldGenerator.instance : null;
+      if (here == null) { Answer(ask.Context, 404, "@here: no world is being played"); return; }
+      // The game hosting the world holds it already; others need the rights.
+      if (!allowedHere && !ZNet.instance.IsServer()) { Answer(ask.Context, 403, "@here: needs devcommands, or to be one of the server's admins"); return; }
+      try
       {
-        wg = ZNet.instance != null ? WorldGenerator.instance : null;
-        if (wg == null) { Answer(ask.Context, 404, "@here: no world is being played"); return; }
-        if (!allowedHere) { Answer(ask.Context, 403, "@here: needs devcommands, or to be one of the server's admins"); return; }
-        World w = wg.m_world;
+        World w = here.m_world;
         world = ZNet.instance.GetWorldName();
         seed = w != null ? w.m_seedName : null;
         preset = RiverSources.Preset(w);
         from = RiverSources.Name;
         rivers = RiverSources.Current();
       }
-      else
+      catch (Exception e)
       {
-        var w = new World("atlas " + ask.Seed, ask.Seed);
-        // A world of its own for the atlas: Riverheim's when Riverheim would make it.
-        riverheim = RiverSources.ByRiverheim(w);
-        if (!WorldExtent.MakeBeside(() => new WorldGenerator(w), out wg))
-        {
-          Answer(ask.Context, 409, ask.Seed + ": no world is made for a seed while a world is being played here (@here still works)");
-          return;
-        }
-        world = ask.Seed;
-        seed = w.m_seedName;
-        preset = RiverSources.Preset(w);
-        from = riverheim ? "Riverheim's" : "Valheim's";
+        Answer(ask.Context, 500, "couldn't read the world being played (" + e.GetBaseException().Message + ")");
+        return;
       }
-      busy = true;
-      _ = Task.Run(() =>
-      {
-        try
-        {
-          // Riverheim's rivers for a world made here are built before they are read.
-          if (riverheim && !RiverSources.Build(wg, token)) token.ThrowIfCancellationRequested();
-          Channel[] read = rivers ?? RiverSources.For(wg);
-          string json = CurrentField.AtlasMap(wg, read, world, from, seed, preset);
-          token.ThrowIfCancellationRequested();
-          Answer(ask.Context, 200, json, "application/json");
-          Status.Write($"atlas: map of {(ask.Seed == Here ? "the world being played" : "seed " + ask.Seed)} made ({json.Length / 1024} KB)");
-        }
-        catch (OperationCanceledException) { Answer(ask.Context, 503, "the atlas stopped"); }
-        catch (Exception e)
-        {
-          Answer(ask.Context, 500, "couldn't make the map (" + e.GetBaseException().Message + ")");
-          Status.Write("atlas: the map of " + ask.Seed + " couldn't be made (" + e.GetBaseException().Message + ")");
-        }
-        finally { busy = false; }
-      });
     }
-    catch (Exception e)
+    busy = true;
+    _ = Task.Run(() =>
     {
-      Answer(ask.Context, 500, "couldn't make the world (" + e.GetBaseException().Message + ")");
-      Status.Write("atlas: the world of " + ask.Seed + " couldn't be made (" + e.GetBaseException().Message + ")");
-    }
+      try
+      {
+        WorldGenerator wg = here;
+        if (wg == null)
+        {
+          // A world of its own for the atlas, made beside the one being played: Riverheim's when
+          // Riverheim would make it, its rivers built before they are read.
+          var w = new World("atlas " + ask.Seed, ask.Seed);
+          bool riverheim = RiverSources.ByRiverheim(w);
+          if (!WorldExtent.MakeBeside(() => new WorldGenerator(w), out wg))
+          {
+            Answer(ask.Context, 409, ask.Seed + ": no world is made for a seed while a world is being played here (@here still works)");
+            return;
+          }
+          if (riverheim && !RiverSources.Build(wg, token)) token.ThrowIfCancellationRequested();
+          world = ask.Seed;
+          seed = w.m_seedName;
+          preset = RiverSources.Preset(w);
+          from = riverheim ? "Riverheim's" : "Valheim's";
+          rivers = RiverSources.For(wg);
+        }
+        token.ThrowIfCancellationRequested();
+        string json = CurrentField.AtlasMap(wg, rivers, world, from, seed, preset);
+        token.ThrowIfCancellationRequested();
+        Answer(ask.Context, 200, json, "application/json");
+        Status.Write($"atlas: map of {(ask.Seed == Here ? "the world being played" : "seed " + ask.Seed)} made ({json.Length / 1024} KB)");
+      }
+      catch (OperationCanceledException) { Answer(ask.Context, 503, "the atlas stopped"); }
+      catch (Exception e)
+      {
+        Answer(ask.Context, 500, "couldn't make the map (" + e.GetBaseException().Message + ")");
+        Status.Write("atlas: the map of " + ask.Seed + " couldn't be made (" + e.GetBaseException().Message + ")");
+      }
+      finally { busy = false; }
+    });
   }
 
   /// <summary>

@@ -33,7 +33,40 @@ namespace Dalvavo
                 H0 = 30.554f, Dh = 0.07f
             };
             var stone = new BodyMesh.Stone(boxes);
-
+            var standing = new cj { boxes = boxes };
+            bool Standing(float x, float z, float margin) => standing.InBox(x, z, margin);
+            // How far past the wall's back a point lies (the pond's side negative), off the nearest
+            // piece, and how far along that piece it is.
+            float Row(float x, float z, out float along)
+            {
+                var p = new Vector2(x, z);
+                float best = float.MaxValue, row = 0f;
+                along = 0f;
+                foreach (var b in boxes)
+                {
+                    var dir = new Vector2(b.AX, b.AZ);
+                    var past = new Vector2(b.AZ, -b.AX);
+                    float a = Vector2.Dot(p - new Vector2(b.X, b.Z), dir);
+                    float off = Vector2.Dot(p - new Vector2(b.X, b.Z), past);
+                    float far = Math.Max(0f, Math.Abs(a) - b.HalfLength);
+                    float d = far * far + off * off;
+                    if (d < best) { best = d; row = off - b.HalfWidth; along = a; }
+                }
+                return row;
+            }
+            // The ground: the way round at the pieces' base, 35.15, 3 m either side of the wall;
+            // the pond's floor at 34.5 before it; past it, rising 0.6 a metre out of the pond's
+            // reach; and high ground past the wall's ends.
+            float Bed(float x, float z)
+            {
+                float row = Row(x, z, out float along);
+                if (x > 9f || x < -19f) return 39.5f;
+                if (row < -3f) return 34.5f;
+                return 35.15f + 0.6f * Math.Max(0f, row - 3f);
+            }
+            byte Level(float h) => LevelByte(h);
+            // A cell of the record the pond stands in, not one the wall runs through.
+            bool Opens(int cx, int cz) => cx >= 0 && cz >= 0 && cx < 24 && cz < 24 && record.E[cz * 24 + cx] != 255;
             var coded = new List<(int index, int rings)>();
             for (int z = 0; z < record.E.Length; z++)
             {
@@ -80,6 +113,36 @@ namespace Dalvavo
             if (spill >= 0) record.E[spill] = Level(38.81f);
 
             int judged = 0;
+            // The body over the record at the pond's level, with the pieces' stone or without it: of
+            // the points within 6 m of the wall, those on the pond's side not drawn (returned), those
+            // past it drawn, the body's points standing in the pieces, and its triangles.
+            int TestRange(BodyMesh.Stone with, out int past, out int inAir, out int triangles)
+            {
+                var chunks = new Dictionary<long, DamBody.Chunk>();
+                foreach (long zone in ZonesOver(record.X0, record.Z0, record.X0 + 4f * 24, record.Z0 + 4f * 24))
+                    chunks[zone] = DamBody.DamChunk(record, DamBody.X(zone), DamBody.Z(zone), 38.41f, 38.51f,
+                        (x, z) => Bed(x, z), (x, z) => float.NaN, null, null, null, with);
+                int notDrawn = 0;
+                past = inAir = triangles = 0;
+                for (float z = -20f; z <= 20f; z += 0.25f)
+                    for (float x = -24f; x <= 12f; x += 0.25f)
+                    {
+                        float row = Row(x, z, out _);
+                        if (Math.Abs(row) > 6f || Standing(x, z, 0.25f) || Bed(x, z) >= 38.41f) continue;
+                        judged++;
+                        bool drawn = DrawnAt(chunks, x, z);
+                        if (row < -0.25f) { if (!drawn) notDrawn++; }
+                        else if (row > 0.25f && drawn) past++;
+                    }
+                foreach (var c in chunks.Values)
+                {
+                    if (c.Piece == null) continue;
+                    triangles += c.Piece.Triangles.Length / 3;
+                    foreach (var v in c.Piece.Points)
+                        if (Standing(c.Piece.X0 + v.x, c.Piece.Z0 + v.z, -0.05f)) inAir++;
+                }
+                return notDrawn;
+            }
             int free = TestRange(null, out int freePast, out int freeInAir, out int freeTriangles);
             int held = TestRange(stone, out int heldPast, out int heldInAir, out int heldTriangles);
             int counted = judged;
@@ -186,6 +249,31 @@ namespace Dalvavo
                 Raster = new SheetMesh.Raster { X0 = 1311f, Z0 = -231f, W = WW, H = WH, Wall = wallCells, Below = below, Crest = crest, Pass = pass },
                 Record = record
             };
+            // The ground as the record holds it (its pond's floor and the high ground by it), and on
+            // the dry side past the wall and the wing, where the record holds nothing, at 32: under
+            // the pond's level too.
+            float GroundAt(float x, float z)
+            {
+                float h = record.Height(x, z);
+                return float.IsNaN(h) ? 32f : h;
+            }
+            var built = new cj { walls = walls, boxes = boxes, record = record };
+            bool CastDown(Vector3 from, Vector3 way, float reach, out Vector3 point, out Vector3 normal) => built.Ray(from, way, reach, out point, out normal);
+            // What is solid: a piece's top inside it, the ground elsewhere.
+            float HeightAt(float x, float z)
+            {
+                float top = float.NegativeInfinity;
+                foreach (var b in boxes)
+                {
+                    float dx = x - b.X, dz = z - b.Z;
+                    if (Math.Abs(dx * b.AX + dz * b.AZ) <= b.HalfLength && Math.Abs(dz * b.AX - dx * b.AZ) <= b.HalfWidth) top = Math.Max(top, b.Y1);
+                }
+                return float.IsNegativeInfinity(top) ? GroundAt(x, z) : top;
+            }
+            float ChunkHeight(int x, int z) => GroundAt(x, z);
+            bool AlongWing(SheetMesh.Stretch st) => Math.Abs(Vector2.Dot(st.Along, wingAlong)) > 0.9f;
+            bool NearWall(float x, float z, float margin) => built.InBox(x, z, margin);
+            bool Land(float x, float z) => built.InField(x, z);
             var fit = DamBody.Fit(dam, 34.041f, new SheetMesh.Ray(CastDown), new SheetMesh.Height(HeightAt));
             var line = BodyMesh.WallLine.Make(fit, 34.041f, null, null, null);
 
@@ -195,6 +283,7 @@ namespace Dalvavo
 
             var stone = new BodyMesh.Stone(boxes);
             var chunks = new List<DamBody.Chunk>();
+            built.chunks = chunks;
             foreach (var (cx, cz) in new[] { (20, -4), (21, -4), (20, -3), (21, -3) })
                 chunks.Add(DamBody.DamChunk(record, cx, cz, 34.041f, 34.141f, ChunkHeight,
                     (x, z) => float.NaN, null, line, null, stone));

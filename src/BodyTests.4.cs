@@ -135,6 +135,15 @@ namespace Dalvavo
                 Outlets = new[] { new DamBody.Outlet { Q = 66.11f, Sill = 32.15f } },
                 CrestLow = 32.15f,
             };
+            // What the case reads of its walls, their stones and the river under them.
+            var river = new cj { walls = walls, boxes = boxes, cut = a, axis = axis, wallDown = d2, record = record };
+            bool PondToNorth(Vector3 from, Vector3 way, float reach, out Vector3 point, out Vector3 normal) => river.Ray(from, way, reach, out point, out normal);
+            float PondDepth(float x, float z) => river.Floor(x, z);
+            float PondSurfaceAt(Vector2 at) => river.SolidAt(at);
+            bool Below(float x, float z, float margin) => river.InBox(x, z, margin);
+            bool AgainstTheWest(Vector2 p) => river.Covered(p);
+            bool Shut(float x, float z) => river.InField(x, z);
+            float HeightOf(float x, float z) => river.Top(x, z);
             SheetMesh.Face face = DamBody.Fit(dam, 33.03f, new SheetMesh.Ray(PondToNorth), PondDepth);
             List<SheetMesh.Pour> moved = DamBody.Pours(dam, face, 33.03f, PondSurfaceAt, (at, way, width) => 30.11f, out DamBody.Sums sums, null);
             BodyMesh.WallLine saw = BodyMesh.WallLine.Make(face, 33.03f, moved);
@@ -142,6 +151,7 @@ namespace Dalvavo
             SheetMesh.Stretch back = face.Stretches.OrderByDescending(st => st.Length).FirstOrDefault();
             var stone = new BodyMesh.Stone(boxes);
             var chunks = new List<DamBody.Chunk>();
+            river.chunks = chunks;
             foreach ((int cx, int cz) in new[] { (-8, 36), (-7, 36), (-8, 37), (-7, 37) })
                 chunks.Add(DamBody.DamChunk(record, cx, cz, 33.03f, 33.03f + 0.1f, (x, z) => PondSurfaceAt(new Vector2(x, z)),
                     (x, z) => float.NaN, null, saw, null, stone));
@@ -209,6 +219,20 @@ namespace Dalvavo
             // Once westLoaded is set, every zone reads as loaded, so LayAgain sees all owed zones
             // present.
             bool Loaded(long zone) => westLoaded || !unread.Contains(zone);
+            // Everything east of -480 is loaded; a read west of it, before it loads, books its zone.
+            bool LoadedAt(float x, float z)
+            {
+                if (westLoaded || x >= -480f) return true;
+                unread.Add(DamBody.Key(DamBody.ZoneOf(x), DamBody.ZoneOf(z)));
+                return false;
+            }
+            // The water below where the pours land, and what is solid, each unknown where not loaded.
+            float SurfAfterLay(Vector2 at, Vector2 down, float width)
+            {
+                Vector2 p = DamBody.TailPoint(at, down, width);
+                return LoadedAt(p.x, p.y) ? DamBody.TailOver(30.11f, t.BedAt(p.x, p.y)) : float.NaN;
+            }
+            float LayDepth(float x, float z) => LoadedAt(x, z) ? t.Solid(x, z) : float.NaN;
             SpillResult off = SpillCase("(ag) laid", t, 33.03f, 30.11f, true, true, SurfAfterLay, LayDepth);
             long[] owed = unread.ToArray();
             // A column whose Tail is NaN was laid with no water below known.

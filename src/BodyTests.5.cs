@@ -12,7 +12,7 @@ namespace Dalvavo
         /// infinities, so a result with no drape or no lips returns them unchanged and a caller can
         /// tell that nothing was measured.
         /// </summary>
-        internal static TopDrawn WallTopDrawn(SpillResult r, float crest, IEnumerable<(float A, float B, float Y)> steps = null)
+        internal static TopDrawn WallTopDrawn(SpillResult r, float crest, params (float A, float B, float Y)[] steps)
         {
             var drawn = new TopDrawn { Across = float.NegativeInfinity, Falls = float.PositiveInfinity, Lowest = float.PositiveInfinity };
             TestDam T = r.T;
@@ -210,6 +210,14 @@ namespace Dalvavo
             SheetMesh.Stretch top = face.Stretches.OrderByDescending(x => x.Length).FirstOrDefault();
             if (top is null) { ok = false; return "  FAIL  (al) no face found"; }
             float a0 = Vector2.Dot(top.A - t.C, t.Along);
+            // The face's stretch cut into slices, and where points lie along and across the wall.
+            var cut = new WallCut { t = t, a0 = a0, st = top, s = D.Record };
+            SheetMesh.Stretch Mk(float from, float to, float width) => cut.Slice(from, to, width);
+            float Pa(float x, float z) => cut.Along(x, z);
+            float Be(float x, float z) => cut.Across(x, z);
+            // A zone's piece of the body at level h, the natural water at `valley`.
+            BodyMesh.Piece Pass(long zone, BodyMesh.WallLine l, float h, float valley) =>
+                DamBody.DamChunk(D.Record, (int)(zone >> 32), (int)(uint)zone, h, h + 0.1f, t.Ground, (x, z) => valley, null, l, null, null).Piece;
             SheetMesh.Face placed = new SheetMesh.Face
             {
                 Stretches = new[] { Mk(Math.Max(-17f, a0), -15.4f, 1f), Mk(-15f, -11f, 4f), Mk(-10.6f, a0 + top.Length, 1f) },
@@ -230,7 +238,7 @@ namespace Dalvavo
                     for (int j = DamBody.ZoneOf(rz - 8f); j <= DamBody.ZoneOf(rz + 12f); j++)
                         zones.Add(DamBody.Key(i, j));
             }
-            var pieces = zones.Select(z => BodyTests.Pass(z, line, 37f, ValleyLevel)).Where(p => p != null).ToList();
+            var pieces = zones.Select(z => Pass(z, line, 37f, ValleyLevel)).Where(p => p != null).ToList();
             int strayed = 0;
             float extent = 0f;
             foreach (BodyMesh.Piece p in pieces)

@@ -33,6 +33,16 @@ namespace Dalvavo
       // a0 is where the longest stretch starts, measured along the dam from t.C. The three
       // stretches below are laid out in these same along-dam units.
       float a0 = Vector2.Dot(st.A - t.C, t.Along);
+      // The longest stretch cut into slices, the chunks built at the pond's level and read back.
+      var slices = new WallSlices { t = t, a0 = a0, st = st, s = d.Record, natural = (x, z) => float.NaN };
+      SheetMesh.Stretch Stretch(float from, float to) => slices.Slice(from, to);
+      // A zone's chunk off the record; `mid`, the dam's middle, is where the zones were gathered round.
+      DamBody.Chunk GetChunk(BodyMesh.Record r, int zx, int zz, float mid)
+      {
+        slices.s = r;
+        return slices.Chunk(DamBody.Key(zx, zz));
+      }
+      bool New(float x, float z, out float y) => slices.Water(x, z, out y);
       // One straight face run as three stretches laid in line, 0.4 m
       // and 1.0 m apart -- the body must cover the band and every
       // stretch's own lip.
@@ -53,6 +63,7 @@ namespace Dalvavo
           at => t.Solid(at.x, at.y),
           (at, dn, w) => 30.2f, out _, null);
       BodyMesh.WallLine line = BodyMesh.WallLine.Make(face, 39.2f, pours, null, null);
+      slices.line = line;
       BodyMesh.Record rec = d.Record;
       // The chunks of every zone within reach of the record's cells.
       SortedSet<long> zones = new SortedSet<long>();
@@ -70,6 +81,7 @@ namespace Dalvavo
       List<DamBody.Chunk> chunks =
         zones.Select(k => GetChunk(rec, DamBody.Kx(k), DamBody.Kz(k), 1340f))
              .ToList();
+      slices.chunks = chunks;
       List<BodyMesh.Piece> pieces =
         chunks.Select(c => c.Piece).Where(p => p != null).ToList();
       // Half a metre past the face along the gaps' stretch of wall the
@@ -240,6 +252,8 @@ namespace Dalvavo
           Tail = 30.2f, At = at, Run = 0,
         });
       }
+      // The bank falls along the wall from 36.00 past the crest's far end to the river at its foot.
+      static float Bank(float x) => Mathf.Lerp(30.2f, 36f, Mathf.InverseLerp(-2f, 10f, x));
       SheetMesh.Height bed = (x, z) =>
         z < 1f && x >= -0.25f && x <= 10.25f ? 38.34f
         : block && x <= 0f && x >= -3f && z >= 1.2f ? 34.34f
@@ -311,6 +325,9 @@ namespace Dalvavo
     // must be drawn with it kept.
     internal static string ZoneWaterCase(out bool ok)
     {
+      // The river's bed at 28, under the sea's level, 16 m wide along z; the valley rising 1 in 2
+      // from it on both sides and past 24 m either way along it, so the pond is held.
+      static float Bank(float x, float z) => 28f + 0.5f * Math.Max(0f, Math.Abs(x) - 8f) + 0.5f * Math.Max(0f, Math.Abs(z) - 24f);
       bool[] Mask(bool taken)
       {
         // When OtherWater reports false, no mask is passed at all.

@@ -27,7 +27,7 @@ internal static partial class BodyTests
     /// 1.2 − 2·√0.09 = 0.6. peak is the furthest reach past the face of points within 0.12 m under
     /// the shelf. No arrays gives (−∞, 0), and if no point is counted, target stays −∞.
     /// </summary>
-    private static System.ValueTuple<float, float> DrapeReach(SheetMesh.Arrays arrays, Vector3 origin, ref BodyTests.bm b)
+    private static System.ValueTuple<float, float> DrapeReach(SheetMesh.Arrays arrays, Vector3 origin, ref HeadFrame b)
     {
         float target = float.NegativeInfinity;
         float peak = 0f;
@@ -66,7 +66,7 @@ internal static partial class BodyTests
     /// <summary>
     /// Signed distance past the downstream face: zero on it, negative upstream of it.
     /// </summary>
-    private static float PastFace(Vector3 point, ref BodyTests.bm b)
+    private static float PastFace(Vector3 point, ref HeadFrame b)
     {
         return Vector2.Dot(new Vector2(point.x, point.z) - b.t.C, b.t.Down) - b.t.Thick;
     }
@@ -131,7 +131,7 @@ internal static partial class BodyTests
         return (byte)Mathf.CeilToInt((h - 30.554f) / 0.07f);
     }
 
-    private static bool InField(float x, float z, ref BodyTests.cd a)
+    private static bool InField(float x, float z, ref ChunkFrame a)
     {
         foreach (DamBody.Chunk chunk in a.chunks)
         {
@@ -244,6 +244,19 @@ internal static partial class BodyTests
         public float HoleA1;
         public float HoleSill;
         public float HoleSoffit;
+
+        // Across the wall from its upstream face, downstream positive.
+        public float Across(Vector2 p) => Vector2.Dot(p - C, Down);
+
+        // Along the wall's axis from its middle.
+        public float Along_(Vector2 p) => Vector2.Dot(p - C, Along);
+
+        // The ground at a point: the bed the wall stands in.
+        public float Land(Vector2 p) => BedAt(p.x, p.y);
+
+        // The top of what is solid at a point, wall, block or bed, as the pours read it.
+        public float Width(Vector2 p) => Solid(p.x, p.y);
+
         public float Back
         {
             get

@@ -157,12 +157,13 @@ internal static partial class BodyTests
   private sealed class RoundChunks
   {
     public BodyMesh.Record r;
+    public Func<int, int, float> ground;
 
     /// <summary>
     /// The upper 32 bits of the zone key give the first index and the low 32 bits the second.
     /// </summary>
     internal BodyMesh.Piece Piece(long zone, BodyMesh.Stone stone) =>
-      DamBody.DamChunk(r, (int)(zone >> 32), (int)(uint)zone, 33.4f, 33.5f, amf, (x, z) => float.NaN, null, null, null, stone).Piece;
+      DamBody.DamChunk(r, (int)(zone >> 32), (int)(uint)zone, 33.4f, 33.5f, ground, (x, z) => float.NaN, null, null, null, stone).Piece;
 
     internal BodyMesh.Piece Piece(long zone) => Piece(zone, null);
   }
@@ -174,6 +175,7 @@ internal static partial class BodyTests
     public SheetMesh.Stretch st;
     public BodyMesh.Record s;
     public BodyMesh.WallLine line;
+    public Func<float, float, float> natural;
 
     internal float Bed(float x, float z) => t.BedAt(x, z);
 
@@ -201,7 +203,7 @@ internal static partial class BodyTests
     internal float Solid(Vector2 at) => t.Solid(at.x, at.y);
 
     internal BodyMesh.Piece Piece(long zone) =>
-      DamBody.DamChunk(s, (int)(zone >> 32), (int)(uint)zone, 37f, 37.1f, Ground, bj.bbw.bkc, null, line, null, null).Piece;
+      DamBody.DamChunk(s, (int)(zone >> 32), (int)(uint)zone, 37f, 37.1f, Ground, natural, null, line, null, null).Piece;
 
     internal float Ground(int x, int z) => t.Ground(x, z);
 
@@ -223,6 +225,7 @@ internal static partial class BodyTests
     public BodyMesh.Record s;
     public BodyMesh.WallLine line;
     public List<DamBody.Chunk> chunks;
+    public Func<float, float, float> natural;
 
     internal float Bed(float x, float z) => t.BedAt(x, z);
 
@@ -246,7 +249,7 @@ internal static partial class BodyTests
     internal float Solid(Vector2 at) => t.Solid(at.x, at.y);
 
     internal DamBody.Chunk Chunk(long zone) =>
-      DamBody.DamChunk(s, (int)(zone >> 32), (int)(uint)zone, 39.2f, 39.3f, Ground, bj.bbw.bkl, null, line, null, null);
+      DamBody.DamChunk(s, (int)(zone >> 32), (int)(uint)zone, 39.2f, 39.3f, Ground, natural, null, line, null, null);
 
     internal float Ground(int x, int z) => t.Ground(x, z);
 

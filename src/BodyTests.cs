@@ -154,6 +154,26 @@ internal static partial class BodyTests
         d_.CrestLow = t.RunLevel.Length > 0 ? t.RunLevel[0] : float.PositiveInfinity;
         t.D = d_;
         return t;
+
+        // The test valley: a flat bed at `floor` between the banks, rising `rise` a metre past them.
+        float TestBed(float x, float z) => floor + rise * Math.Max(0f, Math.Abs(t.Along_(new Vector2(x, z))) - banks);
+        float TestGround(int x, int z) => t.BedAt(x, z);
+        // A crest cell's pass: the wall's top over it, or the highest block's there.
+        float CrestPass(int cell)
+        {
+            var p = new Vector2(bx0 + (cell % bw + 0.5f) * 0.5f, bz0 + (cell / bw + 0.5f) * 0.5f);
+            float along = t.Along_(p), across = t.Across(p);
+            float top = -0.2f <= across && across <= thick + 0.2f ? t.TopAt(along) : float.NegativeInfinity;
+            foreach (var b in t.Blocks)
+                if (across >= b.Item3 - 0.2f && across <= b.Item4 + 0.2f && along >= b.Item1 - 0.2f && along <= b.Item2 + 0.2f)
+                    top = Math.Max(top, b.Item6);
+            return top;
+        }
+        // A cell the pond spills from: water stands there, its ground under the pond.
+        bool Spills(int x, int z) => t.Land(new Vector2(bx0 + (x + 0.5f) * 0.5f, bz0 + (z + 0.5f) * 0.5f)) < h;
+        // A sill the pond stands over, and what its run of crest passes.
+        bool HasHead(KeyValuePair<int, int> row) => h > row.Key / 100f;
+        float HeadLength(KeyValuePair<int, int> row) => DamBody.Weir(h, tail, row.Key / 100f, row.Value * 0.5f);
     }
 
     /// <summary>One spill on a <see cref="MakeTestDam"/> dam, walked to its wall line, cooked into its
@@ -163,6 +183,11 @@ internal static partial class BodyTests
     {
         var g = new SpillResult() { Name = name, T = t, Level = h, Tail = tail };
         var d = t.D;
+        var c = new TimedBuild { tail = tail, t = t, h = h };
+        float GameTail(Vector2 at, Vector2 down, float width) => c.TailAt(at, down, width);
+        float FlatTail(Vector2 at, Vector2 down, float width) => c.FlatTail(at, down, width);
+        float FitLevel(float x, float z) => c.Bed(x, z);
+        float SolidAt(Vector2 at) => c.Solid(at);
         water = water ?? (gameTail ? new Func<Vector2, Vector2, float, float>(GameTail) : FlatTail);
         // The sections, the wall's line, the body.
         var face = DamBody.Fit(d, h, new SheetMesh.Ray(t.Ray), new SheetMesh.Height(FitLevel));
@@ -210,6 +235,8 @@ internal static partial class BodyTests
                     natural[nk] = Enumerable.Repeat(tail - 0.5f, 33 * 33).ToArray();
                 }
         }
+        c.zones = zones; c.s = s; c.ground = ground; c.natural = natural; c.line = line;
+        List<DamBody.Chunk> Sections(out double took) => c.Build(out took);
         var sections = Sections(out var ms);
         // Building twice must give equal counts and pairwise equal hashes, or the case fails.
         var sectionsAgain = Sections(out _);
@@ -281,6 +308,9 @@ internal static partial class BodyTests
         g.Lips = lips;
         g.Drape = drape;
         g.Drawn = drawn;
+        c.drawn = drawn; c.drape = drape;
+        bool Detached((int, float) lip) => c.Drawn(lip);
+        Vector3 Foot(int q) => c.Draped(q);
         g.Ms = ms;
         g.Triangles = extraC;
         int drawn_, held = 0;

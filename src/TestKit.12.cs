@@ -520,6 +520,11 @@ internal static partial class TestKit
         public double Clock;
 
         public float Level, Water, In, Out, Area;
+
+        /// <summary>
+        /// The floor the pond stands on, and its level's depth over it.
+        /// </summary>
+        public float Ground, Depth;
     }
 
     private sealed class DamPlan
@@ -550,6 +555,11 @@ internal static partial class TestKit
         public float Along, Distance;
 
         public Vector3 Middle;
+
+        /// <summary>
+        /// Where the piece stands: its ZDO's position.
+        /// </summary>
+        public Vector3 At => Zdo.GetPosition();
     }
 
     private sealed class PoolPlan
@@ -653,5 +663,11 @@ internal static partial class TestKit
         public float Pitch, Rise;
         public Vector3 Anchor;
         public bool Snapped, Bond, IsPiece, IsDoor;
+
+        /// <summary>
+        /// Whether this piece fits the place of one of `other`: no wider than its pitch and no
+        /// higher than its rise.
+        /// </summary>
+        public bool Fits(Shape other) => Width <= other.Pitch + 0.01f && Height <= other.Rise + 0.01f;
     }
 }

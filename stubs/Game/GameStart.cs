@@ -4,8 +4,8 @@
 //     - World from the seed (an empty seed takes World.GenerateSeed(), as a new world does), then
 //       WorldGenerator.Initialize(world), ZDOMan (session id 1 on a server, 2 on a client), ZRoutedRpc;
 //     - one root object "_NetworkRoot" with ZNet (server or client, dedicated flag), ZNetScene (the basic
-//       prefabs, by name: Player, FirTree_log, Wood, Pickable_*, stone_wall_*, wood_gate, wood_door, Karve,
-//       Raft, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan, and under it the
+//       prefabs, by name: Player, FirTree_log, Wood, Pickable_*, stone_wall_*, wood_gate, wood_door, Karve
+//       (with its hull's water mask), Raft, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan, and under it the
 //       far water plane (a FollowPlayer carrying a Water surface at the water level);
 //     - a camera with GameCamera, and with `player` the local Player standing on the ground at (x, z),
 //       with the zones around it loaded.
@@ -178,11 +178,21 @@ public static class GameStart
             ship.AddComponent<Piece>().m_name = name;
             ship.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
         }
+        // The karve's hull keeps the sea's surface out of it with a mask drawn before the water.
+        Transform hull = Part(Part(Part(scene.GetPrefab("Karve").transform, "ship"), "visual_new"), "watermask_waternmask");
+        hull.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/WaterMask"));
 
         GameObject rock = Prefab(scene, "rock1", ZDO.ObjectType.Default);
         rock.GetComponent<ZNetView>().m_syncInitialScale = true;
         rock.AddComponent<BoxCollider>();
         rock.AddComponent<Destructible>();
+    }
+
+    private static Transform Part(Transform parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        return go.transform;
     }
 
     private static GameObject Prefab(ZNetScene scene, string name, ZDO.ObjectType type)

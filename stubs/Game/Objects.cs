@@ -549,6 +549,28 @@ public class ItemDrop : MonoBehaviour
     }
 
     public ItemData m_itemData = new ItemData();
+
+    private float m_spawnTime = -1f;
+    private float m_nextCheck;
+
+    private void Update()
+    {
+        if (m_spawnTime < 0f) m_spawnTime = Time.time;
+        if (Time.time < m_nextCheck) return;
+        m_nextCheck = Time.time + 10f;
+        TimedDestruction();
+    }
+
+    // An item left lying an hour, with no player within 25 m, is taken away by its owner.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void TimedDestruction()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view == null || !view.IsValid() || !view.IsOwner() || Time.time - m_spawnTime < 3600f) return;
+        foreach (Player p in Player.s_players)
+            if (p != null && Vector3.Distance(p.transform.position, transform.position) < 25f) return;
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class Pickable : MonoBehaviour
