@@ -20,8 +20,8 @@ internal static partial class BodyTests
   internal static IEnumerable<Series> SeriesScenes()
   {
     var across = new[] { (At(-30f, 20f), At(30f, 20f)) };
-    yield return MakeSeries("(t) two dams in a row, the upper 60 m across the valley 70 m above the lower, each pond under its crest", across, -1, 0f, 0f, 33.6f, 32.4f);
-    yield return MakeSeries("(t) the upper breached 6 m at its middle, its pond running out into the lower's", across, 0, 27f, 33f, 32.9f, 32.4f, leaky: true);
+    yield return MakeSeries("(l) two dams in a row, the upper 60 m across the valley 70 m above the lower, each pond under its crest", across, -1, 0f, 0f, 33.6f, 32.4f);
+    yield return MakeSeries("(l) the upper breached 6 m at its middle, its pond running out into the lower's", across, 0, 27f, 33f, 32.9f, 32.4f, leaky: true);
   }
 
   /// <summary>
@@ -101,10 +101,10 @@ internal static partial class BodyTests
     bool spills = rim < RimTop;
     float q = spills ? DamBody.Weir(RimTop, 30.77f, rim, 18f) : 0f;
     var t = MakeTestDam(1340f, -224.13f, 0f, BowlZ0, 1f, rim, RimTop, 30.77f, q, 0f, 0f);
-    var s = SpillCase(Invariant($"(u) a rim at {rim:0.000}"), t, RimTop, 30.77f);
+    var s = SpillCase(Invariant($"(q) a rim at {rim:0.000}"), t, RimTop, 30.77f);
     float poured = s.Pours?.Sum(p => p.Flow) ?? 0f;
     ok = spills ? s.Ok && poured > 0f : poured <= 0.001f && (s.Drape == null || s.Drape.Points.Length == 0);
-    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (u) a pond at {RimTop:0.00} against a crest at {rim:0.000} ({Math.Abs(RimTop - rim) * 100:0.0} cm {(spills ? "under" : "over")} it): ") +
+    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (q) a pond at {RimTop:0.00} against a crest at {rim:0.000} ({Math.Abs(RimTop - rim) * 100:0.0} cm {(spills ? "under" : "over")} it): ") +
       Invariant($"{poured:0.000} of the record's {q:0.000} m³/s poured") + (spills ? Invariant($"; the body's checks {(s.Ok ? "pass" : "FAIL")}") + (s.Ok ? "" : "\n      " + s.Said.Trim()) : "");
   }
 
@@ -117,14 +117,14 @@ internal static partial class BodyTests
     float[] lengths = { 9f, 4f, 9f }, tops = { 35.33f, 35.2f, 35.33f };
     const float pond = 35.3f;
     var t = MakeTestDam(1340f, -224.13f, 0f, BowlZ0, 1f, 35.33f, pond, 30.77f, DamBody.Weir(pond, 30.77f, 35.2f, 4f), 0f, 0f, lengths, tops);
-    var s = SpillCase("(v) the low stride", t, pond, 30.77f);
+    var s = SpillCase("(r) the low stride", t, pond, 30.77f);
     var st = s.Face?.Stretches.OrderByDescending(x => x.Length).FirstOrDefault();
     var at = st == null ? new List<float>() : s.Pours.Where(o => !o.Orifice).SelectMany(o => o.Columns).Where(c => c.Share > 0)
       .Select(c => Vector2.Dot(st.A + st.Along * c.At - t.C, t.Along)).ToList();
     // The low stride runs from -2 to 2 m along the wall; a column's half-metre either side is let.
     bool inside = at.Count > 0 && at.Min() >= -2.5f && at.Max() <= 2.5f;
     ok = s.Ok && inside;
-    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (v) a crest 4 m of it 13 cm lower between two higher strides, the pond at {pond:0.00} between them: ") +
+    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (r) a crest 4 m of it 13 cm lower between two higher strides, the pond at {pond:0.00} between them: ") +
       Invariant($"{at.Count} columns poured{(at.Count > 0 ? Invariant($", from {at.Min():0.00} to {at.Max():0.00} m along it (the low stride -2.00 to 2.00)") : "")}; ") +
       $"the body's checks {(s.Ok ? "pass" : "FAIL")}" + (s.Ok ? "" : "\n      " + s.Said.Trim());
   }
@@ -151,17 +151,18 @@ internal static partial class BodyTests
     d.HoleSpeed = DamBody.JetSpeed(level, below, sill, soffit);
     float q = d.HoleSpeed * width * (soffit - sill);
     d.Outlets = d.Outlets.Concat(new[] { new DamBody.Outlet { Q = q, Sill = sill, Soffit = soffit } }).ToArray();
-    var s = SpillCase("(w) a jet", t, level, below);
+    var s = SpillCase("(s) a jet", t, level, below);
     int jet = s.Lips?.Count(l => l.Run >= 1000) ?? 0;
     ok = s.Ok && jet > 0;
-    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (w) a hole {width:0.0} m wide from {sill:0.00} to {soffit:0.00} under a crest over the pond at {level:0.00}, the water below at {below:0.00}: ") +
+    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (s) a hole {width:0.0} m wide from {sill:0.00} to {soffit:0.00} under a crest over the pond at {level:0.00}, the water below at {below:0.00}: ") +
       Invariant($"its jet {q:0.00} m³/s at {d.HoleSpeed:0.00} m/s, drawn in {jet} columns; the body's checks {(s.Ok ? "pass" : "FAIL")}") + (s.Ok ? "" : "\n      " + s.Said.Trim());
   }
 
   /// <summary>
   /// A wall with a stone block standing against its face, 4 m of it, a metre out and a metre
   /// under its crest (`stone`), or a block as high as the crest (not `stone`): the pours go over
-  /// the low block and on down, and over the high one as over the crest itself.
+  /// the low block and on down, and over the high one as over the crest itself, some of them
+  /// running on along its top.
   /// </summary>
   internal static string StoneCase(bool stone, out bool ok)
   {
@@ -170,9 +171,11 @@ internal static partial class BodyTests
     var blocks = new[] { (-2f, 2f, 1f, 2f, 29.6f, top) };
     var t = MakeTestDam(1340f, -224.13f, 0f, BowlZ0, 1f, crest, pond, 30.77f, DamBody.Weir(pond, 30.77f, crest, 18f), 0f, 0f,
       null, null, 29.9f, 2f, 29.6f, float.NaN, 0f, false, blocks);
-    var s = SpillCase(stone ? "(x) a low block" : "(x) a block to the crest", t, pond, 30.77f);
+    // Over the high block part of the flow runs on along its top, so that case isn't held to the
+    // exact count.
+    var s = SpillCase(stone ? "(aa) a low block" : "(aa) a block to the crest", t, pond, 30.77f, false, stone);
     ok = s.Ok;
-    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (x) a block 4 m long a metre out from the face, its top at {top:0.00} ({(stone ? "a metre under the crest" : "the crest's")}), the pond at {pond:0.00}: ") +
+    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (aa) a block 4 m long a metre out from the face, its top at {top:0.00} ({(stone ? "a metre under the crest" : "the crest's")}), the pond at {pond:0.00}: ") +
       $"the body's checks {(s.Ok ? "pass" : "FAIL")}" + (s.Ok ? "" : "\n      " + s.Said.Trim());
   }
 
@@ -184,10 +187,10 @@ internal static partial class BodyTests
   {
     const float crest = 35.33f, pond = 35.5f, gap = 6f, sill = 29.9f;
     var t = MakeTestDam(1340f, -224.13f, 0f, BowlZ0, 1f, crest, pond, 30.77f, DamBody.Weir(pond, 30.77f, crest, BowlZ0 - 4f - gap), gap, sill);
-    var s = SpillCase("(y) a chute", t, pond, 30.77f, false, false);
+    var s = SpillCase("(ab) a chute", t, pond, 30.77f, false, false);
     float gapFlow = t.D.Outlets.Where(o => float.IsPositiveInfinity(o.Soffit)).Sum(o => o.Q);
     ok = s.Ok && gapFlow > 0f;
-    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (y) a breach {gap:0} m wide to the bed at {sill:0.00}, the pond at {pond:0.00} over a crest at {crest:0.00}: ") +
+    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (ab) a breach {gap:0} m wide to the bed at {sill:0.00}, the pond at {pond:0.00} over a crest at {crest:0.00}: ") +
       Invariant($"{gapFlow:0.00} m³/s through it; the body's checks {(s.Ok ? "pass" : "FAIL")}") + (s.Ok ? "" : "\n      " + s.Said.Trim());
   }
 
@@ -199,10 +202,10 @@ internal static partial class BodyTests
   {
     const float below = 30.77f;
     var t = MakeTestDam(1340f, -224.13f, 0f, BowlZ0, 1f, 29.6f, below, below, 0f, BowlZ0, 29.6f);
-    var s = SpillCase("(z) gone", t, below, below);
+    var s = SpillCase("(au) gone", t, below, below);
     float poured = s.Pours?.Sum(p => p.Flow) ?? 0f;
     int draped = s.Drape?.Points.Length ?? 0;
     ok = poured <= 0.001f && draped == 0;
-    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (z) a wall gone whole, its pond down to the river below at {below:0.00}: {poured:0.000} m³/s poured, {draped} drape points");
+    return Invariant($"  {(ok ? "PASS" : "FAIL")}  (au) a wall gone whole, its pond down to the river below at {below:0.00}: {poured:0.000} m³/s poured, {draped} drape points");
   }
 }

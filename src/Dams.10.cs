@@ -316,7 +316,8 @@ namespace Dalvavo
         private static Spot RoundSpot(Dam d, float top)
         {
             bool pass = !float.IsNaN(d.WayRoundPassX);
-            return new Spot { Kind = Over.Round, Level = d.WayRound, X = pass ? d.WayRoundPassX : d.WayRoundX, Z = pass ? d.WayRoundPassZ : d.WayRoundZ, Top = top, Off = float.NaN };
+            float x = pass ? d.WayRoundPassX : d.WayRoundX, z = pass ? d.WayRoundPassZ : d.WayRoundZ;
+            return new Spot { Kind = Over.Round, Level = d.WayRound, X = x, Z = z, Top = top, Off = WallOff(d, x, z) };
         }
 
         // The distance from a point to the nearest wall cell's middle.

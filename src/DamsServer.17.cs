@@ -982,6 +982,8 @@ namespace Dalvavo
             d.Key = site != null ? site.Dam.Key : key;
             d.WallKey = key;
             d.WallSince = clock;
+            d.SealedAt = site != null ? site.Dam.SealedAt : clock;
+            d.Found = site != null && site.Dam.Found;
             d.Walls = site != null ? site.Dam.Walls : 1;
             d.River = river;
             d.Anchor = net.Anchor(river);
