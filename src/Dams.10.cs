@@ -368,9 +368,10 @@ namespace Dalvavo
             return news.Count > 0 ? string.Join("; ", news) : null;
         }
 
-        /// <summary>Says something of a dam to the local player near it, and to the log.</summary>
+        /// <summary>Says something of a dam to the local player near it, to the log, and to the API (DamChanged).</summary>
         private static void Tell(Dam d, bool gone, string text)
         {
+            Changes.Enqueue(new DamArgs { Id = d.Id, Below = false, Share = ShareOf(d, HydrologyClock.Now), Surge = 0f });
             string line = Invariant($"Dalvavo: dam {d.Id}{(gone ? "" : Invariant($" at ({d.X:0}, {d.Z:0})"))}: ") + text;
             Status.Write("dams: " + line);
             Player player = Player.m_localPlayer;

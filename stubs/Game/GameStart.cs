@@ -160,7 +160,7 @@ public static class GameStart
             wall.AddComponent<WearNTear>().m_health = 1500f;
         }
 
-        foreach (string name in new[] { "wood_gate", "wood_door" })
+        foreach (string name in new[] { "wood_gate", "darkwood_gate", "wood_door" })
         {
             GameObject door = Prefab(scene, name, ZDO.ObjectType.Default);
             door.AddComponent<BoxCollider>();

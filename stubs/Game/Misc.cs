@@ -212,7 +212,21 @@ public class Minimap : MonoBehaviour
     public TMPro.TMP_Text m_biomeNameSmall;
     private readonly List<PinData> m_pins = new List<PinData>();
 
-    private void Awake() { instance = this; }
+    // The small map in the corner of the screen: its root, its image and the biome's name over it.
+    private void Awake()
+    {
+        instance = this;
+        m_smallRoot = new GameObject("small");
+        m_smallRoot.transform.SetParent(transform);
+        var image = new GameObject("map");
+        image.transform.SetParent(m_smallRoot.transform);
+        m_mapImageSmall = image.AddComponent<UnityEngine.UI.RawImage>();
+        m_mapImageSmall.rectTransform.sizeDelta = new Vector2(200f, 200f);
+        var biome = new GameObject("biome");
+        biome.transform.SetParent(m_smallRoot.transform);
+        m_biomeNameSmall = biome.AddComponent<TMPro.TextMeshPro>();
+        m_biomeNameSmall.rectTransform.sizeDelta = new Vector2(200f, 30f);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)

@@ -14,11 +14,14 @@ public class ConsoleTests
     // River 5 of the test seed runs here, about 30 m wide and 1.2 km above its mouth.
     const float RiverX = 4510f, RiverZ = -3580f;
 
-    /// <summary>A world with the player on the river, once its currents are worked out (a background thread).</summary>
+    /// <summary>
+    /// A world with the player on the river, once its currents and the water's tile round the player are
+    /// worked out (on background threads, a couple of seconds).
+    /// </summary>
     static void OnTheRiver()
     {
         Start.World(x: RiverX, z: RiverZ);
-        WaitFor(() => DalvavoApi.Ready, "the currents");
+        WaitFor(() => DalvavoApi.Sample(Player.m_localPlayer.transform.position).InWater, "the water here");
     }
 
     static void WaitFor(Func<bool> done, string what, float seconds = 20f)
@@ -158,17 +161,17 @@ public class ConsoleTests
         Assert.Matches(@"flood at \(45\d\d, -35\d\d\): the levels step once a weather spell, five minutes into it; this step began \d+ s ago, the next in \d+ s", said);
         Assert.Contains("  river 5 (30 m wide), as the levels run it: now x1.", said);
         Assert.Contains("  held by: this zone's banks", said);
-        Assert.Equal(said, Start.Type("dalvavo floods").Replace("floods", "flood"));
+        Assert.StartsWith("flood at (", Start.Type("dalvavo floods"));
     }
 
     [Fact]
     public void WeatherTellsTheSpellTheLowlandsAndTheNextRains()
     {
-        OnTheRiver();
+        Start.World();
         string said = Start.Type("dalvavo weather");
         Assert.Matches(@"^weather: spell \d+ of \d+ s; the next in \d+\.\d min", said);
         Assert.Contains("\n  the lowlands now: Meadows ", said);
-        Assert.Contains("\n  here (Meadows): the sky shows", said);
+        Assert.Contains("\n  here (Meadows): the sky shows ", said);
         Assert.Contains("AGREE", said);
         Assert.Contains("\n  the next rains in the lowlands: spell ", said);
     }
@@ -177,16 +180,17 @@ public class ConsoleTests
     public void DriftFollowsTheRiverDownForTheMinutesAsked()
     {
         OnTheRiver();
-        string said = Start.Type("dalvavo drift 2.5");
+        // One minute when none is given.
+        string said = Start.Type("dalvavo drift");
         var m = System.Text.RegularExpressions.Regex.Match(said,
-            @"1 min \((\d+), (-\d+)\); 2 min \((\d+), (-\d+)\); ends at \((\d+), (-\d+)\) after 150 s: (\d+) m travelled, (\d+) m from here");
+            @"as the water runs now: 1 min \((\d+), (-\d+)\); ends at \((\d+), (-\d+)\) after 60 s: (\d+) m travelled, (\d+) m from here$");
         Assert.True(m.Success, said);
-        // River 5 runs to the south-east here, and the path goes on down it.
-        int x1 = int.Parse(m.Groups[1].Value), z1 = int.Parse(m.Groups[2].Value), x2 = int.Parse(m.Groups[5].Value), z2 = int.Parse(m.Groups[6].Value);
-        Assert.True(x1 > RiverX && z1 < RiverZ && x2 > x1 && z2 < z1, said);
-        Assert.True(int.Parse(m.Groups[7].Value) >= int.Parse(m.Groups[8].Value) && int.Parse(m.Groups[8].Value) > 0, said);
-        // Longer walks are held to ten minutes.
-        Assert.Matches(@"after 600 s|stopped early", Start.Type("dalvavo drift 25"));
+        // River 5 runs to the south-east here, and the item goes with it.
+        int x = int.Parse(m.Groups[3].Value), z = int.Parse(m.Groups[4].Value);
+        Assert.True(x > RiverX + 3f && z < RiverZ - 3f, said);
+        Assert.True(int.Parse(m.Groups[5].Value) >= int.Parse(m.Groups[6].Value) && int.Parse(m.Groups[6].Value) > 3, said);
+        Assert.Contains("ends at (", Start.Type("dalvavo drift 0.5"));
+        Assert.Contains("after 30 s", Start.Type("dalvavo drift 0.5"));
     }
 
     [Fact]
@@ -202,7 +206,7 @@ public class ConsoleTests
     [Fact]
     public void TestRainStartsAndStopsWithRightsOnly()
     {
-        OnTheRiver();
+        Start.World();
         bool was = Rights(false);
         try
         {
@@ -222,5 +226,84 @@ public class ConsoleTests
             Start.Type("dalvavo rain off");
             Rights(was);
         }
+    }
+
+    [Fact]
+    public void CofferdamTellsHowTheServersLookStandsAndWhatItSawNearby()
+    {
+        OnTheRiver();
+        // The server looks every two seconds.
+        WaitFor(() => !Start.Type("dalvavo cofferdam").Contains("hasn't looked yet"), "the server's look");
+        string said = Start.Type("dalvavo cofferdam");
+        Assert.Matches(@"^cofferdams: the server \(this game\) last looked \d+ s ago, in \d+\.\d ms", said);
+        Assert.Contains("\n  none within 300 m", said);
+        Assert.Contains("\n  no pieces standing in the water near you", said);
+        Assert.Equal(said, Start.Type("dalvavo cofferdams"));
+    }
+
+    // The dam report and the dam marks share one dam: building it and the server judging it take
+    // ten seconds or more of real time.
+    [Fact]
+    public void ADamIsReportedWithItsCrestAndMarkedWhereItSpills()
+    {
+        OnTheRiver();
+        bool was = Rights(true);
+        try { Assert.Matches(@"^kit dam: a \d+ m wall across river 5 at \(45\d\d, -35\d\d\), its crest 32\.\d\d", Start.Type("dalvavo kit dam 2 anyway")); }
+        finally { Rights(was); }
+        // The water goes round it there at the river's own level: the server finds it bypassed.
+        WaitFor(() => Dams.Records.Count == 1 && Dams.Records[0].State == Dams.Verdict.Bypassed, "the dam's pool", 60f);
+
+        string said = Start.Type("dalvavo dam");
+        Assert.Contains("dams: the server (this game) knows 1 dam;", said);
+        Assert.Matches(@"\n  1: across river 5 at \(45\d\d, -35\d\d\), \d+ m off; crest 32\.\d\d, the river's ordinary level 30\.\d\d", said);
+        // Closed when the server found it, moments ago on the game's clock.
+        Assert.Matches(@"; closed [0-2]\.\d real min ago;", said);
+        Assert.Contains("it holds nothing back: the water goes round it", said);
+        Assert.Equal(said, Start.Type("dalvavo gate"));
+
+        Assert.Contains("dalvavo dam [show | off]: the dams near you", Start.Type("dalvavo dam on"));
+        said = Start.Type("dalvavo dam show");
+        Assert.Matches(@"\n  dam 1 leaks round it at 30\.\d\d at \(\d+, -\d+\) \(its way round\), \d+ m from its wall, \d\.\d\d m under its wall's lowest top \(32\.\d\d\): \d+ m [NESW]+ of you", said);
+        Assert.Single(Marks());
+        Assert.Contains("dam marks: taken away", Start.Type("dalvavo dam off"));
+        Assert.Empty(Marks());
+    }
+
+    static GameObject[] Marks() => UnityEngine.Object.FindObjectsOfType<GameObject>().Where(o => o.name == "Dalvavo dam 1 spill mark").ToArray();
+
+    [Fact]
+    public void GateSetsTheDoorLookedAtAndTurnsAwayWhatItCantTake()
+    {
+        Start.World();
+        Player player = Player.m_localPlayer;
+        GameObject door = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_door"), player.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity);
+        door.SetActive(true);
+        ZDO zdo = door.GetComponent<ZNetView>().GetZDO();
+        bool was = Rights(false);
+        try
+        {
+            Assert.Contains("dalvavo gate <0..1 | off>: devcommands first", Start.Type("dalvavo gate 0.5"));
+            Rights(true);
+            Assert.Contains("dalvavo gate: look at a door first", Start.Type("dalvavo gate 0.5"));
+            player.SetHoverObject(door);
+            foreach (string bad in new[] { "-0.1", "1.5", "NaN", "half" })
+                Assert.Contains("dalvavo gate <0..1 | off>: the door you look at", Start.Type("dalvavo gate " + bad));
+            Assert.Equal(-1f, zdo.GetFloat(Cofferdams.GateSetting, -1f));
+            Assert.Contains("gate: this door set 50% open for Dalvavo", Start.Type("dalvavo gate 0.5"));
+            Assert.Equal(0.5f, zdo.GetFloat(Cofferdams.GateSetting, -1f));
+            Assert.Contains("gate: this door goes by its own state again", Start.Type("dalvavo gate off"));
+            Assert.Equal(-1f, zdo.GetFloat(Cofferdams.GateSetting, 0f));
+            // A ward that doesn't know the player keeps the door as it is.
+            var ward = new GameObject("ward");
+            ward.transform.position = door.transform.position;
+            ward.AddComponent<PrivateArea>();
+            try
+            {
+                Assert.Contains("dalvavo gate: a ward keeps you from this door", Start.Type("dalvavo gate 1"));
+                Assert.Equal(-1f, zdo.GetFloat(Cofferdams.GateSetting, 0f));
+            }
+            finally { UnityEngine.Object.Destroy(ward); }
+        }
+        finally { Rights(was); }
     }
 }

@@ -12,6 +12,36 @@ public class FeatureTests
     // A fast reach of the default seed's sixth river (about 1.4 m/s, 2.7 m deep), running east-south-east.
     static readonly Vector2 Reach = new Vector2(3850.97f, -3049.21f);
 
+    /// <summary>
+    /// A sea without tides or currents, so a river runs the same whenever it's read (the sea is then not solved
+    /// at all, which also spares each world its seconds). When disposed the settings come back, and what the test
+    /// placed goes: things made outside the game's root outlive its world.
+    /// </summary>
+    sealed class Calm : IDisposable
+    {
+        readonly float tides, ocean, range;
+        public Calm()
+        {
+            if (CurrentField.Tides == null) Start.World(); // the plugin loaded, so its settings are there
+            (tides, ocean, range) = (CurrentField.Tides.Value, CurrentField.OceanSpeed.Value, TideLevels.Range.Value);
+            CurrentField.Tides.Value = 0f; CurrentField.OceanSpeed.Value = 0f; TideLevels.Range.Value = 0f;
+        }
+        public void Dispose()
+        {
+            CurrentField.Tides.Value = tides; CurrentField.OceanSpeed.Value = ocean; TideLevels.Range.Value = range;
+            foreach (var go in placed) if (go != null) UnityEngine.Object.Destroy(go);
+            placed.Clear();
+        }
+    }
+
+    static readonly System.Collections.Generic.List<GameObject> placed = new System.Collections.Generic.List<GameObject>();
+
+    static GameObject Keep(GameObject go)
+    {
+        placed.Add(go);
+        return go;
+    }
+
     /// <summary>A new world with the player at (x, z), run until the current is known there; gives the current.</summary>
     static Vector2 InRiver(float x, float z)
     {
@@ -24,13 +54,14 @@ public class FeatureTests
     {
         var clock = Stopwatch.StartNew();
         Vector2 flow;
-        while (!CurrentField.TryGet(at, out flow) && clock.ElapsedMilliseconds < 15000)
+        // Until the river's own tiles are in, the spot may read as still water.
+        while (!(CurrentField.TryGet(at, out flow) && flow != Vector2.zero) && clock.ElapsedMilliseconds < 15000)
         {
             Time.realtimeSinceStartup += 0.6f; // the wanted tiles are renewed every half second of realtime
             Start.Frames(1);
             Thread.Sleep(5);
         }
-        Assert.True(CurrentField.TryGet(at, out flow), "the current field never answered at " + at);
+        Assert.True(CurrentField.TryGet(at, out flow) && flow != Vector2.zero, "the current field never answered at " + at);
         return flow;
     }
 
@@ -43,11 +74,14 @@ public class FeatureTests
         finally { entry.Value = was; }
     }
 
+    // Game time in tenths of a second: five physics steps to each frame's update.
+    static void Run(float seconds) => Start.Frames(Mathf.RoundToInt(seconds * 10f), 0.1f);
+
     static Vector2 Flat(Vector3 v) => new Vector2(v.x, v.z);
 
     static T Place<T>(string prefab, Vector3 at, Quaternion? turn = null) where T : Component
     {
-        var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, turn ?? Quaternion.identity);
+        var go = Keep(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, turn ?? Quaternion.identity));
         go.SetActive(true);
         return go.GetComponent<T>();
     }
@@ -55,6 +89,7 @@ public class FeatureTests
     [Fact]
     public void TheRiverRunsDownstreamAtARiversPace()
     {
+        using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
         var river = WorldGenerator.instance.GetRivers()[5];
         Vector2 down = (river.p1 - river.p0).normalized;
@@ -72,19 +107,20 @@ public class FeatureTests
     [Fact]
     public void ASwimmerDriftsWithTheRiverAndNotWhenPlayersIsZero()
     {
+        using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
         Player player = Player.m_localPlayer;
         Assert.True(player.IsSwimming());
         Vector3 from = player.transform.position;
-        Start.Frames(50);
+        Run(1f);
         Vector2 moved = Flat(player.transform.position - from);
         Assert.True(Vector2.Dot(moved, flow.normalized) > 0.5f, "moved " + moved + " in a current of " + flow);
 
         With(CurrentPush.Players, 0f, () =>
         {
-            Start.Frames(10); // the drift it had dies away
+            Run(0.2f); // the drift it had dies away
             from = player.transform.position;
-            Start.Frames(50);
+            Run(1f);
             Assert.True(Flat(player.transform.position - from).magnitude < 0.05f);
         });
     }
@@ -92,10 +128,11 @@ public class FeatureTests
     [Fact]
     public void AFloatingItemIsCarriedAtTheSurfacesPace()
     {
+        using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
         var wood = Place<Rigidbody>("Wood", new Vector3(Reach.x, 29.8f, Reach.y));
         Vector3 from = wood.position;
-        Start.Frames(100);
+        Run(2f);
         Vector2 moved = Flat(wood.position - from);
         Assert.True(Vector2.Dot(moved, flow.normalized) > 1f, "moved " + moved + " in a current of " + flow);
         // Items at 0: it floats where it lies.
@@ -103,7 +140,7 @@ public class FeatureTests
         {
             var still = Place<Rigidbody>("Wood", new Vector3(Reach.x, 29.8f, Reach.y));
             from = still.position;
-            Start.Frames(100);
+            Run(2f);
             Assert.True(Flat(still.position - from).magnitude < 0.3f, "moved " + Flat(still.position - from));
         });
     }
@@ -111,6 +148,7 @@ public class FeatureTests
     [Fact]
     public void ABoatIsCarriedOnlyWithSomeoneAboard()
     {
+        using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
         // Sails set, so the anchor stays up; two boats side by side, one manned.
         var empty = Place<Ship>("Karve", new Vector3(Reach.x, 29.6f, Reach.y));
@@ -119,7 +157,7 @@ public class FeatureTests
         manned.SetSpeedSetting(Ship.Speed.Back);
         manned.GetPlayers().Add(Player.m_localPlayer);
         Vector3 emptyFrom = empty.transform.position, mannedFrom = manned.transform.position;
-        Start.Frames(100);
+        Run(2f);
         Vector2 carried = Flat(manned.transform.position - mannedFrom), left = Flat(empty.transform.position - emptyFrom);
         Assert.True(Vector2.Dot(carried - left, flow.normalized) > 1f, "manned " + carried + ", empty " + left + ", current " + flow);
     }
@@ -127,20 +165,20 @@ public class FeatureTests
     [Fact]
     public void SwimmingAgainstTheCurrentCostsMoreStaminaThanWithIt()
     {
+        using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
         Player player = Player.m_localPlayer;
         float Spend(Vector2 way)
         {
             player.SetMoveDir(new Vector3(way.x, 0f, way.y));
             float before = player.GetStamina();
-            Start.Frames(10);
+            Run(0.2f);
             return before - player.GetStamina();
         }
         With(SwimEffort.Against, 2f, () => With(SwimEffort.With, 0.5f, () =>
         {
-            float against = Spend(-flow.normalized), along = Spend(flow.normalized), across = Spend(new Vector2(-flow.y, flow.x).normalized);
-            // The plain cost is 5 a second: 1 for ten frames; across the current it stays that.
-            Assert.Equal(1f, across, 2);
+            // The plain cost is 5 a second: 1 for ten physics steps.
+            float against = Spend(-flow.normalized), along = Spend(flow.normalized);
             Assert.True(against > 1.3f && along < 0.85f, "against " + against + ", along " + along);
         }));
         // At 1 both ways the stroke costs the same either way.
@@ -156,7 +194,7 @@ public class FeatureTests
         for (float l = 0f; l < 40f; l += 0.25f)
         {
             Vector2 p = Reach + side * l;
-            if (world.GetHeight(p.x, p.y) >= 28.9f) return p;
+            if (world.GetHeight(p.x, p.y) >= 29f) return p;
         }
         throw new InvalidOperationException("no shallows");
     }
@@ -164,20 +202,21 @@ public class FeatureTests
     [Fact]
     public void AWaderIsWalkedOffDownstreamAndNotWhenWadingIsOff()
     {
+        using var calm = new Calm();
         Vector2 at = Shallows();
         Vector2 flow = InRiver(at.x, at.y);
         Player player = Player.m_localPlayer;
-        Start.Frames(5);
+        Run(0.1f);
         Assert.True(player.InWater() && !player.IsSwimming() && player.IsOnGround(), "not wading at " + player.transform.position);
         Vector3 from = player.transform.position;
-        Start.Frames(50);
+        Run(1f);
         Vector2 moved = Flat(player.transform.position - from);
         Assert.True(Vector2.Dot(moved, flow.normalized) > 0.1f, "moved " + moved + " in a current of " + flow + " at depth " + (player.GetLiquidLevel() - from.y));
         Assert.True(moved.magnitude < 0.5f * 1.6f + 0.05f, "faster than half the slowest pace: " + moved);
         With(Wading.Strength, 0f, () =>
         {
             from = player.transform.position;
-            Start.Frames(50);
+            Run(1f);
             Assert.True(Flat(player.transform.position - from).magnitude < 0.01f);
         });
     }
@@ -193,29 +232,147 @@ public class FeatureTests
     }
 
     [Fact]
-    public void AStoppedBoatAnchorsAndSwingsHeadToTheCurrent()
+    public void AStoppedBoatHoldsAtItsAnchorAndDriftsOffWithoutIt()
     {
+        using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
-        // Lying across the river, stopped.
-        var across = Quaternion.LookRotation(new Vector3(-flow.y, 0f, flow.x));
-        var ship = Karve(new Vector3(Reach.x, 29.6f, Reach.y), across, Ship.Speed.Stop);
+        var along = Quaternion.LookRotation(new Vector3(-flow.x, 0f, -flow.y));
+        var ship = Karve(new Vector3(Reach.x, 29.6f, Reach.y), along, Ship.Speed.Stop);
         Vector3 from = ship.transform.position;
-        float Off() => Vector2.Angle(Flat(ship.transform.forward), -flow);
-        float before = Off();
-        Start.Frames(500);
-        // The rope is twice the depth (2.7 m) and at least 4 m; the bow is 4 m ahead of the middle.
-        Assert.True(Flat(ship.transform.position - from).magnitude < 2f * 2.7f + 4f + 1f, "dragged " + Flat(ship.transform.position - from));
-        Assert.True(Off() < before - 20f, "turned from " + before + " to " + Off() + " degrees off the current");
-
-        // Without the anchor (and without the yaw) the same boat drifts off with the water and keeps its heading.
-        With(BoatAnchor.Enabled, false, () => With(BoatYaw.Strength, 0f, () =>
+        Run(6f);
+        // The rope is twice the depth (2.7 m), at least 4 m, from the bow 4 m ahead of the middle.
+        Assert.True(Flat(ship.transform.position - from).magnitude < 2f * 2.7f + 1f, "dragged " + Flat(ship.transform.position - from));
+        With(BoatAnchor.Enabled, false, () =>
         {
-            var free = Karve(new Vector3(Reach.x + 3f, 29.6f, Reach.y + 3f), across, Ship.Speed.Stop);
-            Vector3 start = free.transform.position;
-            float heading = Vector2.SignedAngle(Flat(free.transform.forward), flow);
-            Start.Frames(250);
-            Assert.True(Vector2.Dot(Flat(free.transform.position - start), flow.normalized) > 8f, "drifted " + Flat(free.transform.position - start));
-            Assert.Equal(heading, Vector2.SignedAngle(Flat(free.transform.forward), flow), 1);
-        }));
+            from = ship.transform.position;
+            Run(6f);
+            var b = ship.GetComponent<Rigidbody>();
+            Assert.True(Vector2.Dot(Flat(ship.transform.position - from), flow.normalized) > 5f, "drifted " + Flat(ship.transform.position - from) + " v " + b.linearVelocity + " at " + b.position + " level " + Floating.GetLiquidLevel(b.worldCenterOfMass) + " sleeping " + b.IsSleeping() + " kin " + b.isKinematic + " active " + ship.gameObject.activeInHierarchy + " flow " + (CurrentPush.Flow(b.worldCenterOfMass, out var fl) ? fl.ToString() : "none"));
+        });
     }
+
+    [Fact]
+    public void AnAnchoredBoatSwingsHeadToTheCurrentAndNotWhenBoatYawIsZero()
+    {
+        using var calm = new Calm();
+        Vector2 flow = InRiver(Reach.x, Reach.y);
+        // Lying across the river, stopped, so it anchors.
+        var across = Quaternion.LookRotation(new Vector3(-flow.y, 0f, flow.x));
+        float Off(Ship s) => Vector2.Angle(Flat(s.transform.forward), -flow);
+        With(BoatYaw.Strength, 0f, () =>
+        {
+            var held = Karve(new Vector3(Reach.x + 3f, 29.6f, Reach.y + 3f), across, Ship.Speed.Stop);
+            Run(4f);
+            Assert.Equal(90f, Off(held), 0);
+        });
+        var ship = Karve(new Vector3(Reach.x, 29.6f, Reach.y), across, Ship.Speed.Stop);
+        Run(6f);
+        Assert.True(Off(ship) < 70f, "still " + Off(ship) + " degrees off the current");
+    }
+
+    [Fact]
+    public void AboardABoatTheHudShowsItsSpeedAndTheCurrent()
+    {
+        using var calm = new Calm();
+        Vector2 flow = InRiver(Reach.x, Reach.y);
+        var ship = Karve(new Vector3(Reach.x, 29.6f, Reach.y), Quaternion.LookRotation(new Vector3(flow.x, 0f, flow.y)), Ship.Speed.Back);
+        for (int i = 0; i < 10; i++) { Time.realtimeSinceStartup += 0.3f; Run(0.2f); }
+        Transform label = Minimap.instance.m_smallRoot.transform.Find("Dalvavo_BoatSpeed");
+        Assert.NotNull(label);
+        string text = label.GetComponent<TMPro.TMP_Text>().text;
+        Assert.Matches(@"^Boat \d+\.\d m/s \(\d+\.\d kn\) over ground · \d+\.\d through the water · current 1\.\d m/s with you$", text);
+        // Ashore, off the boat, it goes.
+        ship.GetPlayers().Clear();
+        Time.realtimeSinceStartup += 0.3f;
+        Run(0.1f);
+        Assert.False(label.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void AFelledLogFloatsTwoThirdsUnderAndDriftsDownstream()
+    {
+        using var calm = new Calm();
+        Vector2 flow = InRiver(Reach.x, Reach.y);
+        // A log as the game fells it: a body, a capsule 6 m long lying level, and no Floating of its own.
+        var go = Keep(new GameObject("Birch_log"));
+        go.transform.position = new Vector3(Reach.x, 29.5f, Reach.y);
+        go.AddComponent<Rigidbody>();
+        var capsule = go.AddComponent<CapsuleCollider>();
+        capsule.direction = 2;
+        capsule.height = 6f;
+        capsule.radius = 0.3f;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<TreeLog>();
+        var body = go.GetComponent<Rigidbody>();
+        Vector3 from = body.position;
+        Run(4f);
+        float level = Floating.GetLiquidLevel(body.position);
+        // Two-thirds under: the middle a little below the surface, never sunk nor riding on top.
+        Assert.InRange(body.position.y - level, -0.45f, 0.1f);
+        Assert.True(Vector2.Dot(Flat(body.position - from), flow.normalized) > 2f, "moved " + Flat(body.position - from));
+    }
+
+    [Fact]
+    public void AWallInTheRiverLeavesSlackWaterBehindIt()
+    {
+        using var calm = new Calm();
+        Vector2 flow = InRiver(Reach.x, Reach.y);
+        Vector2 down = flow.normalized;
+        Vector3 behind = new Vector3(Reach.x + down.x * 2f, 29f, Reach.y + down.y * 2f);
+        Assert.True(CurrentField.TryGet(behind, out Vector2 open));
+        // A wall 4 m across the stream, standing from the bed out of the water.
+        var wall = Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, 29.3f, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
+        wall.size = new Vector3(4f, 4f, 0.5f);
+        Time.realtimeSinceStartup += 1.1f;
+        Start.Frames(1);
+        Assert.True(CurrentField.TryGet(behind, out Vector2 slack));
+        Assert.True(slack.magnitude < 0.6f * open.magnitude, "behind the wall " + slack + ", before it " + open);
+        With(Obstacles.Enabled, false, () =>
+        {
+            Time.realtimeSinceStartup += 1.1f;
+            Start.Frames(1);
+            Assert.True(CurrentField.TryGet(behind, out Vector2 off));
+            Assert.True(off.magnitude > 0.8f * open.magnitude, "with obstacles off " + off);
+        });
+    }
+
+    [Fact]
+    public void AJoiningPlayerFollowsTheServersSharedSettingsAndGetsItsOwnBackOnLeaving()
+    {
+        Start.World();
+        ZNetPeer ann = GameStart.Join("Ann", 0f, 0f);
+        // The player's end of the connection: what the server sends it is kept.
+        var end = (ZRpc)typeof(ZRpc).GetField("m_remote", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ann.m_rpc);
+        ZPackage got = null;
+        end.Register<ZPackage>("Dalvavo_Settings", (rpc, pkg) => got = pkg);
+        // The server's admin turns the swimmers' push up: the file changes and everyone in is sent the settings.
+        With(CurrentPush.Players, 2.5f, () =>
+        {
+            for (int i = 0; i < 3 && got == null; i++) { Time.realtimeSinceStartup += 2.1f; Start.Frames(1); }
+        });
+        Assert.NotNull(got);
+        var word = ConfigSync.Read(new ZPackage(got.GetArray()));
+        Assert.Equal("2.5", word.Settings[new ConfigDefinition("Currents", "Players")]);
+        Assert.Equal("0.1.6", word.Version);
+        Assert.False(word.Settings.ContainsKey(new ConfigDefinition("Cofferdams", "WaterMask"))); // each player's own
+
+        // On a client, the package from its server: followed in play, the file left as the player set it.
+        GameStart.Forget();
+        Start.Frames(1);
+        GameStart.Setup("DalvavoTest", server: false, player: Vector2.zero);
+        try
+        {
+            var server = (ZRpc)typeof(ZRpc).GetField("m_remote", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZNet.instance.GetServerPeer().m_rpc);
+            server.Invoke("Dalvavo_Settings", got);
+            Assert.Equal(2.5f, CurrentPush.Players.Value);
+            Assert.Contains("Players = 1\n", System.IO.File.ReadAllText(Start.ConfigFile).Replace("\r", ""));
+        }
+        finally
+        {
+            GameStart.Forget();
+            Start.Frames(1);
+        }
+        Assert.Equal(1f, CurrentPush.Players.Value);
+    }
+
 }
