@@ -58,10 +58,10 @@ namespace Dalvavo {
             System.Func<float, float, float> level = NorthIce.ShareIn(wg);
             System.Func<float, float, float> spring = NorthIce.StreamIn(wg);
             Grid(b, "sea", origin, LeeMaxWidth, MapCells(f, LeeMaxWidth), (x, z) => {
-                return sea.At(x, z) * (sea.Fetch(x, z) * OceanSpeed.Value);
+                return sea == null ? Vector2.zero : sea.At(x, z) * (sea.Fetch(x, z) * OceanSpeed.Value);
             });
             Grid(b, "tide", origin, LeeMaxLength, MapCells(f, LeeMaxLength), (x, z) => {
-                return sea.TideAt(x, z) * ((Tides.Value) * spring(x, z));
+                return sea == null ? Vector2.zero : sea.TideAt(x, z) * ((Tides.Value) * spring(x, z));
             });
             {
                 int gnT = MapCells(f, LeeMaxLength);
@@ -71,8 +71,8 @@ namespace Dalvavo {
                         float x = origin + (i + .5f) * LeeMaxLength, z = origin + (row + .5f) * LeeMaxLength;
                         // Amplitude is clamped to 0..1 and scaled to 0..255. Lag is divided by π,
                         // so π/2 gives 128, and values outside 0..π clamp to the ends.
-                        amp[row * gnT + i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(sea.Range(x, z) * level(x, z)) * 255f);
-                        lag[row * gnT + i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(sea.Lag(x, z) / (float)Math.PI) * 255f);
+                        amp[row * gnT + i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(sea != null ? sea.Range(x, z) * level(x, z) : 0f) * 255f);
+                        lag[row * gnT + i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(sea != null ? sea.Lag(x, z) / (float)Math.PI : 0f) * 255f);
                     }
                 });
                 b.Append(",\"tideLevel\":{\"origin\":").Append(Num(origin)).Append(",\"cell\":").Append(LeeMaxLength)

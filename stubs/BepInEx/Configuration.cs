@@ -159,6 +159,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         // Values read from the file for keys that nothing has bound yet: kept and written back.
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
+        protected Dictionary<ConfigDefinition, string> OrphanedEntries => orphans;
         private readonly object ioLock = new object();
 
         public string ConfigFilePath { get; }

@@ -164,12 +164,13 @@ public class Floating : MonoBehaviour
 
     public bool HaveLiquidLevel() { return m_waterLevel > -10000f; }
 
+    // How far the body floats above its level in the water: below it, negative.
     private float GetFloatDepth()
     {
-        return m_waterLevel - (m_body != null ? m_body.worldCenterOfMass.y : transform.position.y) - m_waterLevelOffset;
+        return (m_body != null ? m_body.worldCenterOfMass.y : transform.position.y) + m_waterLevelOffset - m_waterLevel;
     }
 
-    public bool IsInWater() { return HaveLiquidLevel() && GetFloatDepth() > 0f; }
+    public bool IsInWater() { return HaveLiquidLevel() && GetFloatDepth() < 0f; }
 
     // Buoyancy: a body under the surface is pushed up in proportion to its depth, and damped.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -180,7 +181,7 @@ public class Floating : MonoBehaviour
         m_waterLevel = GetLiquidLevel(at, 1f, LiquidType.All);
         Ground.Keep(m_body);
         if (m_body == null || !HaveLiquidLevel()) return;
-        float depth = GetFloatDepth();
+        float depth = -GetFloatDepth();
         if (depth <= 0f) return;
         m_beenFloating = true;
         float lift = Mathf.Clamp01(depth / m_forceDistance);

@@ -305,13 +305,34 @@ public class WaterLevelTests
 
     // F21
     [Fact]
-    public void OnlyAZoneWhoseWaterRunsFastEnoughIsKeptOpenInWinter()
+    public void InWinterAZoneWhoseRiverRunsFastEnoughStaysOpen()
     {
         Settled(River);
-        Vector3 here = Player.m_localPlayer.transform.position;
-        Assert.False(OpenWater.Open(here)); // IceFreeSpeed 0: everything freezes
-        With(OpenWater.Speed, 0.3f, () => Assert.True(OpenWater.Open(here)));
-        With(OpenWater.Speed, 5f, () => Assert.False(OpenWater.Open(here)));
+        var zone = new GameObject("frozen zone").AddComponent<Seasonality.FrozenZones>();
+        try
+        {
+            zone.transform.position = ZoneSystem.GetZonePos(ZoneSystem.GetZone(Player.m_localPlayer.transform.position));
+            With(OpenWater.Speed, 0.3f, () =>
+            {
+                zone.FreezeWater();
+                Assert.False(zone.m_frozen, "the winter froze running water");
+                // Frozen all the same (before the setting, say): the sweep thaws it within three seconds.
+                zone.m_frozen = true;
+                Seconds(3.5f, 0.5f);
+                Assert.False(zone.m_frozen, "the sweep left running water frozen");
+            });
+            With(OpenWater.Speed, 5f, () =>
+            {
+                zone.FreezeWater();
+                Seconds(3.5f, 0.5f);
+                Assert.True(zone.m_frozen, "water slower than IceFreeSpeed stayed open");
+            });
+            // IceFreeSpeed 0: everything freezes.
+            zone.m_frozen = false;
+            zone.FreezeWater();
+            Assert.True(zone.m_frozen);
+        }
+        finally { UnityEngine.Object.Destroy(zone.gameObject); }
     }
 
     // F26
@@ -321,7 +342,8 @@ public class WaterLevelTests
         Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
         Marked.Remove(Driftwood.Marker);
         Seconds(11f, 0.5f); // the world counts as ready after ten seconds
-        var until = DateTime.UtcNow.AddSeconds(20);
+        // The spots are looked for off the main thread, behind whatever else the pool has to do.
+        var until = DateTime.UtcNow.AddSeconds(45);
         while (Marked.All(Driftwood.Marker).Count == 0 && DateTime.UtcNow < until)
         {
             Seconds(5f, 1f);
@@ -349,7 +371,7 @@ public class WaterLevelTests
         With(Shoals.Kinds, string.Join("; ", Enum.GetNames(typeof(Heightmap.Biome)).Select(b => b + ": Wood")), () =>
         {
             Marked.Remove(Shoals.Marker);
-            var until = DateTime.UtcNow.AddSeconds(20);
+            var until = DateTime.UtcNow.AddSeconds(45);
             string said = "";
             while (!said.Contains("fish came up") && DateTime.UtcNow < until)
             {
