@@ -90,7 +90,6 @@ internal static class Atlas
       _ = Task.Run(() => Listen(on, token));
       string line = $"atlas: running on {Address} (its key is in {KeyPath}; " +
         (allowedHere || ZNet.instance == null || ZNet.instance.IsServer() ? "@here and any seed" : "any seed, not @here without devcommands or a server's admins") + ")";
-      Status.Write(line);
       return line;
     }
   }

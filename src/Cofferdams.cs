@@ -187,9 +187,9 @@ namespace Dalvavo
             }
         }
 
-        internal static List<Enclosure> Sent()
+        internal static List<Enclosure> Sent(double? at = null)
         {
-            var now = HydrologyClock.Now;
+            var now = at ?? HydrologyClock.Now;
             return records.Where(delegate (Enclosure e) { return !Spent(e, now); }).ToList();
         }
 
@@ -704,7 +704,7 @@ namespace Dalvavo
                         var ocean = ZoneSystem.instance.m_waterLevel;
                         Task.Run(()=>
                         {
-                            try { serverPlan = RiverLevels.PlanOf(rivers, ocean); }
+                            try { serverPlan = RiverLevels.PlanOf(rivers, ocean); planBusy = false; }
                             catch (TypeLoadException) { planBusy = false; planFailed = true; Growths.Missing("DalvavoLevels.dll", "the rivers' levels — every enclosure can be judged"); }
                             catch (Exception e) { planBusy = false; planFailed = true; RiverLevels.Unloadable(e); }
                         });
@@ -735,7 +735,7 @@ namespace Dalvavo
                         var seed = wg.GetSeed();
                         Task.Run(()=>
                         {
-                            try { serverSea = GameSea.Exact(edge, seed, ocean, ChartPatch.ExactHalf); seaDone = true; }
+                            try { serverSea = GameSea.Exact(edge, seed, ocean, ChartPatch.ExactHalf); seaDone = true; seaBusy = false; }
                             catch (TypeLoadException) { seaBusy = false; Growths.Missing("DalvavoLevels.dll", "the sea's tide — every enclosure can be judged (the Public span's edge itself is NorgerStronger's, the next load)"); }
                             catch (Exception e) { seaBusy = false; RiverLevels.Unloadable(e); }
                         });

@@ -747,7 +747,7 @@ namespace Dalvavo
             {
                 if (s.Coffer < 0) continue;
                 // The ring as it stands while it isn't full again (a full one is spent).
-                Cofferdams.Enclosure e = Cofferdams.Sent().FirstOrDefault(r => r.Id == s.Coffer);
+                Cofferdams.Enclosure e = Cofferdams.Sent(clock).FirstOrDefault(r => r.Id == s.Coffer);
                 if (e == null)
                 {
                     // The ring full again, or gone: the pool is its own again.
@@ -780,10 +780,10 @@ namespace Dalvavo
                 if (s.Moving == null || Math.Abs(pace / Math.Max(s.Moving.Speed, 1e-3f) - 1f) > RePace - 1f)
                 {
                     s.Moving = new Transfer { Source = above != null ? above.Dam.Key : s.Dam.ReachKey, Ring = e.Id, Speed = pace, Physical = physical, Full = clock + HydrologyClock.PlaybackShown(physical, speed) };
+                    e.FillFrom = Cofferdams.Deficit(e, clock, out _);
                     e.Fill = coming * pace;
                     e.FillSpeed = pace;
                     e.FillAt = clock;
-                    e.FillFrom = Cofferdams.Deficit(e, clock, out _);
                     e.FillSource = s.Moving.Source.Value;
                     changed = true;
                 }

@@ -482,16 +482,17 @@ internal static class SheetMesh
         speed = Math.Max(speed, 0.05f);
         depth = Math.Max(depth, 0.005f);
         float run = hole ? 0f : Math.Max(Math.Max(width, on), 0f);
+        float brink = hole ? 0f : Math.Max(width, 0f);
         float white = RunWhite(speed);
-        // On the top: the underside lies on the crest.
-        int steps = Math.Max(1, Mathf.CeilToInt(run / 0.25f));
-        for (int k = 0; k <= steps && run > 0; k++)
+        // On the top past the brink: the underside lies on the crest.
+        int steps = Math.Max(1, Mathf.CeilToInt((run - brink) / 0.25f));
+        for (int k = 0; k <= steps && run > brink; k++)
         {
-            float s = run * k / steps;
+            float s = brink + (run - brink) * k / steps;
             path.Add(new Point { S = s, Y = floor, Depth = depth, DirX = 1, DirY = 0, Drape = 1, Speed = speed, White = white });
         }
         if (path.Count == 0)
-            path.Add(new Point { S = 0, Y = floor, Depth = depth, DirX = 1, DirY = 0, Drape = hole ? 0 : 1, Speed = speed, White = white });
+            path.Add(new Point { S = brink, Y = floor, Depth = depth, DirX = 1, DirY = 0, Drape = hole ? 0 : 1, Speed = speed, White = white });
         float x = run, y = floor, t = 0;
         landed = float.NaN;
         clear = false;
@@ -603,7 +604,7 @@ internal static class SheetMesh
             line.Add(next);
             at = next;
             float wet = surface != null ? surface(next.x, next.y) : float.NaN;
-            if (!float.IsNaN(wet) && wet > ng + 0.03f)
+            if (!float.IsNaN(wet) && wet >= ng)
             {
                 reached = true;
                 break;
@@ -789,7 +790,9 @@ internal static class SheetMesh
             float w = Mathf.Lerp(wide, narrow, Mathf.Clamp01(run / 4f));
             var q2 = k + 1 < line.Count ? line[k + 1] : p;
             float g2 = solid(q2.x, q2.y);
-            float slope = k + 1 < line.Count && !float.IsNaN(g2) ? Math.Max((g - g2) / LineStep, 0.005f) : 0.005f;
+            float g0 = k > 0 ? solid(line[k - 1].x, line[k - 1].y) : float.NaN;
+            float slope = k + 1 < line.Count && !float.IsNaN(g2) ? Math.Max((g - g2) / LineStep, 0.005f)
+                : !float.IsNaN(g0) ? Math.Max((g0 - g) / LineStep, 0.005f) : 0.005f;
             float unit = q / Math.Max(w, 0.1f);
             float depth = Mathf.Pow(unit * Rough / Mathf.Sqrt(slope), 0.6f);
             float v = unit / Math.Max(depth, 0.005f);
@@ -851,7 +854,7 @@ internal static class SheetMesh
                 if (st.Drape > 0.5f && solid != null)
                 {
                     float g = solid(xz.x, xz.y);
-                    if (!float.IsNaN(g) && Math.Abs(g - st.Base.y) < 1f) y = Math.Max(y, g);
+                    if (!float.IsNaN(g) && g - st.Base.y < 1f) y = g;
                 }
                 int i = k * m + j;
                 points[i] = new Vector3(xz.x, y + st.Depth * taper, xz.y) - origin;

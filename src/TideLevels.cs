@@ -319,6 +319,8 @@ namespace Dalvavo
                 foreach (WaterVolume v in gone) Forget(v);
                 Bends(clock);
             }
+            // The own surfaces over the sheets: dams' ponds and kept pools drawn as bodies.
+            BuiltSurfaces.Tick();
         }
 
         // New volumes are taken in as the zones load.

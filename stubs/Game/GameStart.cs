@@ -5,7 +5,7 @@
 //       WorldGenerator.Initialize(world), ZDOMan (session id 1 on a server, 2 on a client), ZRoutedRpc;
 //     - one root object "_NetworkRoot" with ZNet (server or client, dedicated flag), ZNetScene (the basic
 //       prefabs, by name: Player, FirTree_log, Wood, Pickable_*, stone_wall_*, wood_gate, wood_door, Karve
-//       (with its hull's water mask), Raft, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan, and under it the
+//       (with its hull's water mask), Raft, Fish1..Fish11, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan, and under it the
 //       far water plane (a FollowPlayer carrying a Water surface at the water level);
 //     - a camera with GameCamera, and with `player` the local Player standing on the ground at (x, z),
 //       with the zones around it loaded.
@@ -181,6 +181,14 @@ public static class GameStart
         // The karve's hull keeps the sea's surface out of it with a mask drawn before the water.
         Transform hull = Part(Part(Part(scene.GetPrefab("Karve").transform, "ship"), "visual_new"), "watermask_waternmask");
         hull.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/WaterMask"));
+
+        // The river and sea fish, one per kind the biomes keep.
+        foreach (string name in new[] { "Fish1", "Fish2", "Fish4_cave", "Fish5", "Fish7", "Fish9", "Fish10", "Fish11" })
+        {
+            GameObject fish = Prefab(scene, name, ZDO.ObjectType.Default);
+            fish.AddComponent<Rigidbody>();
+            fish.AddComponent<Fish>();
+        }
 
         GameObject rock = Prefab(scene, "rock1", ZDO.ObjectType.Default);
         rock.GetComponent<ZNetView>().m_syncInitialScale = true;

@@ -303,7 +303,8 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
-    private void OnDestroy() { if (instance == this) instance = null; }
+    // Leaving a world takes every networked object of it away with the scene.
+    private void OnDestroy() { foreach (ZNetView view in new List<ZNetView>(m_instances.Values)) if (view != null) Destroy(view.gameObject); if (instance == this) instance = null; }
 
     public void AddPrefab(GameObject prefab)
     {

@@ -242,8 +242,9 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         float d = Inland(wx, wy);
+        if (d < 0f) return Heightmap.Biome.Ocean;
         float h = GetHeight(wx, wy);
-        if (d < 0f || (waterAlwaysOcean && h < 30f)) return Heightmap.Biome.Ocean;
+        if (waterAlwaysOcean && h < 30f) return Heightmap.Biome.Ocean;
         if (IsAshlands(wx, wy)) return Heightmap.Biome.AshLands;
         if (IsDeepnorth(wx, wy)) return Heightmap.Biome.DeepNorth;
         if (h > 85f) return Heightmap.Biome.Mountain;

@@ -13,6 +13,16 @@ namespace RiversAndLakes
     public sealed class RiversAndLakesPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.bogey.riversandlakes";
+
+        /// <summary>The plugin while it is loaded: the API shares the mod's water only then.</summary>
+        internal static RiversAndLakesPlugin Loaded;
+
+        private void Awake() => Loaded = this;
+
+        private void OnDestroy()
+        {
+            if (ReferenceEquals(Loaded, this)) Loaded = null;
+        }
     }
 }
 
@@ -56,11 +66,11 @@ namespace RiversAndLakes.Api
     {
         private static readonly ConditionalWeakTable<WorldGenerator, BodyInfo[]> planned = new ConditionalWeakTable<WorldGenerator, BodyInfo[]>();
 
-        /// <summary>The streams and lakes of the world being played, planned once per world; none before a world exists.</summary>
+        /// <summary>The streams and lakes of the world being played, planned once per world; none before a world exists or while the mod's plugin is not loaded.</summary>
         public static IReadOnlyList<BodyInfo> GetBodies()
         {
             WorldGenerator world = WorldGenerator.instance;
-            if (world == null) return new BodyInfo[0];
+            if (world == null || ReferenceEquals(RiversAndLakesPlugin.Loaded, null)) return new BodyInfo[0];
             lock (planned)
             {
                 if (!planned.TryGetValue(world, out var bodies))

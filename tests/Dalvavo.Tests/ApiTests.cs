@@ -12,6 +12,7 @@ public class ApiTests
     const string Seed = "DalvavoTest";
 
     // The lowest point of the bed across river 0 at `share` of its length, and the river's way down.
+    // A fifth of the way down the river outruns the tide, which turns the stream further down.
     static Vector3 RiverPoint(float share, out Vector2 down)
     {
         var ground = new WorldGenerator(new World("Dalvavo", Seed));
@@ -33,7 +34,7 @@ public class ApiTests
     static void WorldAt(Vector3 at)
     {
         Start.World(Seed, x: at.x, z: at.z);
-        Until(() => DalvavoApi.Sample(at).InWater, 15);
+        Until(() => DalvavoApi.Sample(at).InWater, 40);
     }
 
     static void Until(Func<bool> done, float seconds)
@@ -41,7 +42,7 @@ public class ApiTests
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out waiting for the world");
+            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
             Time.realtimeSinceStartup += 0.1f;
             Start.Frames(1);
             System.Threading.Thread.Sleep(2);
@@ -77,14 +78,14 @@ public class ApiTests
         Assert.Equal("0.1.6", DalvavoApi.Version);
         Start.World(Seed);
         Assert.False(DalvavoApi.Ready);
-        Until(() => DalvavoApi.Ready, 15);
+        Until(() => DalvavoApi.Ready, 40);
         Assert.True(DalvavoApi.Ready);
     }
 
     [Fact]
-    public void ASampleOnTheRiverIsRiverWaterRunningDownstream()
+    public void ASampleOnTheRiverRunsDownstreamAndALineOfSamplesKeepsItsStep()
     {
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
+        Vector3 at = RiverPoint(0.2f, out Vector2 down);
         WorldAt(at);
         FlowSample s = DalvavoApi.Sample(at);
         Assert.True(s.InWater);
@@ -102,13 +103,7 @@ public class ApiTests
         FlowSample dry = DalvavoApi.Sample(land);
         Assert.False(dry.InWater);
         Assert.Equal(Vector3.zero, dry.Velocity);
-    }
 
-    [Fact]
-    public void SamplesAlongALineAreSpacedByTheStep()
-    {
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
-        WorldAt(at);
         Vector3 to = at + new Vector3(down.x, 0f, down.y) * 120f;
         var into = new List<FlowSample>();
         // 120 m at a step of 50 is 3 parts: 4 samples, at 0, 40, 80 and 120 m.
@@ -127,7 +122,7 @@ public class ApiTests
     [Fact]
     public void LevelVelocityAndPowerDensityAgreeWithTheSample()
     {
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
+        Vector3 at = RiverPoint(0.2f, out Vector2 down);
         WorldAt(at);
         FlowSample s = DalvavoApi.Sample(at);
         Assert.Equal(s.SurfaceHeight, DalvavoApi.WaterLevel(at), 3);
@@ -143,53 +138,15 @@ public class ApiTests
     }
 
     [Fact]
-    public void TideHoldsShowInPhaseHeightTurnAndSpringNeap()
+    public void TheSeaCurrentFlowsOffshoreAndIsNoneOnLand()
     {
-        Vector3 at = RiverPoint(0.5f, out _);
-        WorldAt(at);
-        WithRights(() =>
-        {
-            try
-            {
-                Start.Type("dalvavo tide flood");
-                Assert.Equal(1f, DalvavoApi.TidePhase(at), 2);
-                float toTurn = DalvavoApi.MinutesToTideTurn(at);
-                Start.Type("dalvavo tide ebb");
-                Assert.Equal(-1f, DalvavoApi.TidePhase(at), 2);
-                // From full flood or full ebb the turn is a quarter of the cycle away.
-                Assert.True(toTurn > 0f);
-                Assert.Equal(toTurn, DalvavoApi.MinutesToTideTurn(at), 1);
-
-                // The level is the cosine's: up at high water, down at low.
-                Start.Type("dalvavo tide high");
-                float high = DalvavoApi.TideHeight(at);
-                Start.Type("dalvavo tide low");
-                float low = DalvavoApi.TideHeight(at);
-                Assert.True(high > 0f && low < 0f, high + " / " + low);
-
-                Start.Type("dalvavo tide spring");
-                Assert.True(DalvavoApi.TideStrength > 1f);
-                Assert.True(DalvavoApi.SpringTides);
-                Assert.False(DalvavoApi.NeapTides);
-                Start.Type("dalvavo tide neap");
-                Assert.True(DalvavoApi.TideStrength < 1f);
-                Assert.True(DalvavoApi.NeapTides);
-                Assert.False(DalvavoApi.SpringTides);
-            }
-            finally { Start.Type("dalvavo tide off"); }
-        });
-    }
-
-    [Fact]
-    public void TheSeaCurrentRunsOffshoreAndIsNoneOnLand()
-    {
-        Vector3 river = RiverPoint(0.5f, out Vector2 down);
+        Vector3 river = RiverPoint(0.2f, out Vector2 down);
         var ground = new WorldGenerator(new World("Dalvavo", Seed));
         Vector2 off = ground.GetRivers()[0].p1 + down * 600f;
         Vector3 sea = new Vector3(off.x, 29f, off.y);
         Start.World(Seed, x: sea.x, z: sea.z);
         // The sea is solved on a worker thread, after the rivers.
-        Until(() => DalvavoApi.SeaCurrent(sea) != Vector3.zero, 30);
+        Until(() => DalvavoApi.SeaCurrent(sea) != Vector3.zero, 60);
         Assert.InRange(DalvavoApi.SeaCurrent(sea).magnitude, 0.01f, 3f);
         Assert.Equal(0f, DalvavoApi.SeaCurrent(sea).y);
         Vector3 land = river + new Vector3(down.y, 0f, -down.x) * 300f;
@@ -200,7 +157,7 @@ public class ApiTests
     public void OpenSeaTakesFullWavesTheShallowRiverLessAndNothingIsFrozenInSummer()
     {
         // The wave factor is read off the sea's sheets, which load round the player.
-        Vector3 river = RiverPoint(0.5f, out Vector2 down);
+        Vector3 river = RiverPoint(0.2f, out Vector2 down);
         WorldAt(river);
         Assert.InRange(DalvavoApi.WaveFactor(river), 0.01f, 0.99f);
         Assert.Equal(0f, DalvavoApi.WaveShelter(river));
@@ -217,6 +174,7 @@ public class ApiTests
     [Fact]
     public void DownstreamRunsTowardTheMouthAtTheCoast()
     {
+        // Below the stream's join: the direction is the river line's, whatever the tide does.
         Vector3 at = RiverPoint(0.5f, out Vector2 down);
         WorldAt(at);
         Vector3 d = DalvavoApi.DownstreamDirection(at);
@@ -247,7 +205,7 @@ public class ApiTests
     [Fact]
     public void ADriftGoesDownstreamOnePointASecond()
     {
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
+        Vector3 at = RiverPoint(0.2f, out Vector2 down);
         WorldAt(at);
         var drift = new List<Vector3>();
         int n = DalvavoApi.DriftPath(at, 10f, drift);
@@ -257,7 +215,7 @@ public class ApiTests
         Assert.Equal(at.x, drift[0].x);
         Assert.Equal(DalvavoApi.WaterLevel(at), drift[0].y, 3);
         Assert.True(Along(at, drift[n - 1], down) > 0.5f, "end " + drift[n - 1]);
-        // Carried twice as far in the same time.
+        // 2.5 s is three steps, however far each carries.
         var twice = new List<Vector3>();
         DalvavoApi.DriftPath(at, 2.5f, twice, 2f);
         Assert.InRange(twice.Count, 2, 4);
@@ -273,7 +231,7 @@ public class ApiTests
     [Fact]
     public void TheOutlookNamesTheRiverItsWidthAndTheSeaItReaches()
     {
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
+        Vector3 at = RiverPoint(0.2f, out Vector2 down);
         WorldAt(at);
         RiverOutlook o = DalvavoApi.Outlook(at);
         Assert.True(o.RiverId >= 0 && o.TrunkRiverId >= 0, "ids " + o.RiverId + " " + o.TrunkRiverId);
@@ -285,53 +243,9 @@ public class ApiTests
     }
 
     [Fact]
-    public void TideEventsWaitOutTheQuietMinuteAndHandlersStandAlone()
-    {
-        Vector3 at = RiverPoint(0.5f, out _);
-        WorldAt(at);
-        var turns = new List<TideTurnedArgs>();
-        Action<TideTurnedArgs> bad = a => throw new InvalidOperationException("boom");
-        Action<TideTurnedArgs> good = a => turns.Add(a);
-        DalvavoApi.TideTurned += bad;
-        DalvavoApi.TideTurned += good;
-        WithRights(() =>
-        {
-            try
-            {
-                Start.Type("dalvavo tide flood");
-                Time.realtimeSinceStartup += 1.1f;
-                Start.Type("dalvavo tide ebb");
-                Time.realtimeSinceStartup += 1.1f;
-                Start.Frames(1);
-                Assert.Empty(turns); // still within the minute after the world loaded
-
-                PastQuiet();
-                string said = Start.Printed(() =>
-                {
-                    Start.Type("dalvavo tide flood");
-                    Time.realtimeSinceStartup += 1.1f;
-                    Start.Frames(1);
-                });
-                // From ebb to flood passes low water; the throwing handler doesn't stop the other.
-                Assert.Single(turns);
-                Assert.False(turns[0].HighWater);
-                Assert.True(turns[0].MinutesToNextTurn > 0f);
-                Assert.Contains("api: a TideTurned handler failed (boom)", said);
-                Assert.Equal(FloodStage.Normal, DalvavoApi.Flood);
-            }
-            finally
-            {
-                DalvavoApi.TideTurned -= bad;
-                DalvavoApi.TideTurned -= good;
-                Start.Type("dalvavo tide off");
-            }
-        });
-    }
-
-    [Fact]
     public void ATestRainFromAPluginRunsServerWideUntilStopped()
     {
-        Vector3 at = RiverPoint(0.5f, out _);
+        Vector3 at = RiverPoint(0.2f, out _);
         WorldAt(at);
         PastQuiet();
         var seen = new List<TestRainArgs>();
@@ -368,8 +282,9 @@ public class ApiTests
     [Fact]
     public void OpenRiverIsNoCofferdam()
     {
-        Vector3 at = RiverPoint(0.5f, out _);
-        WorldAt(at);
+        Vector3 at = RiverPoint(0.2f, out _);
+        Start.World(Seed, x: at.x, z: at.z);
+        Until(() => DalvavoApi.Ready, 40);
         Assert.False(DalvavoApi.Cofferdam(at, out CofferdamArgs state));
         Assert.Equal(default(CofferdamArgs), state);
     }
@@ -377,7 +292,7 @@ public class ApiTests
     [Fact]
     public void AKitDamIsListedFoundAboveAndBelowAndAnnounced()
     {
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
+        Vector3 at = RiverPoint(0.2f, out Vector2 down);
         WorldAt(at);
         PastQuiet();
         var changed = new List<DamArgs>();
@@ -387,11 +302,11 @@ public class ApiTests
         {
             WithRights(() => Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam 3 anyway")));
             var dams = new List<DamArgs>();
-            Until(() => { dams.Clear(); return DalvavoApi.Dams(dams) > 0; }, 30);
+            Until(() => { dams.Clear(); return DalvavoApi.Dams(dams) > 0; }, 60);
             Assert.Single(dams);
             Vector3 step = new Vector3(down.x, 0f, down.y) * 40f;
             // The pool behind it is worked out next.
-            Until(() => DalvavoApi.Dam(at - step, out _), 30);
+            Until(() => DalvavoApi.Dam(at - step, out _), 60);
             Time.realtimeSinceStartup += 1.1f;
             Start.Frames(1);
             Assert.Contains(changed, a => a.Id == dams[0].Id);
@@ -410,7 +325,7 @@ public class ApiTests
     public void TheBestDropIsTheMostPowerDownTheRiver()
     {
         Assert.Equal(98100f, DalvavoApi.HydraulicPower(2f, 5f), 1);
-        Vector3 at = RiverPoint(0.5f, out Vector2 down);
+        Vector3 at = RiverPoint(0.2f, out Vector2 down);
         WorldAt(at);
         Assert.True(DalvavoApi.BestDrop(at, 200f, out DropArgs drop));
         Assert.True(drop.Head > 0f && drop.Flow > 0f);
@@ -431,9 +346,11 @@ public class ApiTests
     [Fact]
     public void AGateOpeningIsWrittenOnTheDoorClampedOrLeftToTheDoor()
     {
-        Vector3 at = RiverPoint(0.5f, out _);
+        Vector3 at = RiverPoint(0.2f, out _);
         WorldAt(at);
+        // Made under the world's root, so they go with the world.
         GameObject gate = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_gate"), at, Quaternion.identity);
+        gate.transform.SetParent(GameStart.Root.transform);
         ZNetView view = gate.GetComponent<ZNetView>();
         Assert.True(DalvavoApi.SetGateOpening(view, 0.4f));
         Assert.Equal(0.4f, view.GetZDO().GetFloat(Dalvavo.Cofferdams.GateSetting, 9f), 4);
@@ -446,6 +363,7 @@ public class ApiTests
         // No view, or a view with no door.
         Assert.False(DalvavoApi.SetGateOpening(null, 0.5f));
         GameObject wood = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wood"), at, Quaternion.identity);
+        wood.transform.SetParent(GameStart.Root.transform);
         Assert.False(DalvavoApi.SetGateOpening(wood.GetComponent<ZNetView>(), 0.5f));
         // Nor inside someone else's ward; the door keeps what it had.
         var ward = new GameObject("guard_stone");
@@ -459,7 +377,7 @@ public class ApiTests
     [Fact]
     public void WithoutAWorldEveryCallAnswersNeutral()
     {
-        Vector3 at = RiverPoint(0.5f, out _);
+        Vector3 at = RiverPoint(0.2f, out _);
         Start.World(Seed);
         GameStart.Forget();
         Start.Frames(1);

@@ -1,32 +1,292 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using Xunit;
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
+using Xunit;
 
 public class KitTests
 {
+    // River 5 of the test seed runs here, about 30 m wide and 1.2 km above its mouth.
     const float RiverX = 4510f, RiverZ = -3580f;
-    static System.Text.StringBuilder log = new System.Text.StringBuilder();
-    static void F() => File.WriteAllText("/tmp/art-jlb/out/explore5.txt", log.ToString());
-    static void T(string l) { log.Append("> " + l + "\n"); try { log.Append(Start.Type(l)); } catch (Exception e) { log.Append("EXC " + e + "\n"); } F(); }
-    static void W(int n) { for (int i = 0; i < n; i++) { var s = Start.Printed(() => Start.Frames(1, 0.1f)); System.Threading.Thread.Sleep(5); } }
+    // Near river 2's mouth its banks rise gently enough for a basin beside it.
+    const float LowBankX = -6520f, LowBankZ = 2707.5f;
+
+    /// <summary>A world with the player at (x, z), devcommands on, once the rivers' lines are worked out.</summary>
+    static void Player(float x = RiverX, float z = RiverZ)
+    {
+        Start.World(x: x, z: z);
+        if (!Start.Terminal.IsCheatsEnabled()) Start.Type("devcommands");
+        Until(() => Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) != null, "the rivers' lines");
+    }
+
+    static void Until(Func<bool> done, string what, float seconds = 30f)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what + " not ready in " + seconds + " s");
+            Start.Frames(1, 0.1f);
+            System.Threading.Thread.Sleep(5);
+        }
+    }
+
+    /// <summary>
+    /// Runs frames until `word` is printed, each frame `skip` s of realtime on (the kit's long jobs wait on
+    /// realtime); gives all that was printed.
+    /// </summary>
+    static string Awaiting(string word, float skip = 0f, float seconds = 30f)
+    {
+        var said = "";
+        var clock = Stopwatch.StartNew();
+        while (!said.Contains(word))
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("'" + word + "' not said in " + seconds + " s: " + said);
+            said += Start.Printed(() => { Time.realtimeSinceStartup += skip; Start.Frames(1, 0.1f); });
+            System.Threading.Thread.Sleep(5);
+        }
+        return said;
+    }
+
+    /// <summary>A kit dam built ahead of the player whatever the server's check says; gives what was said.</summary>
+    static string Dam()
+    {
+        string said = Start.Type("dalvavo kit dam 3 anyway");
+        Assert.Contains("built there whatever that says", said);
+        return said + Awaiting("layout read back");
+    }
+
+    // L09
+    [Fact]
+    public void KitDamBuildsAWallAcrossTheRiverLaidOnTheHammersSteps()
+    {
+        Player();
+        string said = Dam();
+        var built = Regex.Match(said, @"kit dam 1: (\d+) stone_wall_4x2 across river 5 .* courses .* to its crest [\d.]+, 3\.00 m over the river");
+        Assert.True(built.Success, said);
+        Assert.Contains("checked first:", said);
+        // The layout read back from the world finds every piece that was laid.
+        Assert.Contains("layout read back from " + built.Groups[1].Value + " of " + built.Groups[1].Value + " built pieces", said);
+        Assert.Equal(int.Parse(built.Groups[1].Value), Piece.s_allPieces.Count(p => p.name.StartsWith("stone_wall_4x2")));
+    }
 
     [Fact]
-    public void Explore()
+    public void KitVerbsTurnDownWhatTheyCantDo()
     {
-        Start.World(x: RiverX, z: RiverZ);
-        T("devcommands");
-        W(60);
-        var rivers = WorldGenerator.instance.GetRivers();
-        for (int r = 0; r < rivers.Count; r++)
-            for (float t = 0.1f; t < 0.95f; t += 0.2f)
-            {
-                Vector2 p = Vector2.Lerp(rivers[r].p0, rivers[r].p1, t);
-                Player.m_localPlayer.transform.position = new Vector3(p.x, WorldGenerator.instance.GetHeight(p.x, p.y), p.y);
-                W(15);
-                log.Append($"river {r} t {t:0.0} at {p}\n");
-                T("dalvavo kit pool");
-                if (log.ToString().Contains("basin dug")) return;
-            }
+        Player();
+        Assert.Contains("dalvavo kit dam [height] [anyway] | breach", Start.Type("dalvavo kit dig"));
+        Assert.Contains("kit dam [height] [anyway]: 0.5 to 6 m", Start.Type("dalvavo kit dam 9"));
+        Assert.Contains("kit breach [width]: 1 to 16 m", Start.Type("dalvavo kit breach 20"));
+        Assert.Contains("kit breach: no kit dam within 80 m", Start.Type("dalvavo kit breach"));
+        Assert.Contains("kit hole: no kit dam within 80 m", Start.Type("dalvavo kit hole"));
+        Assert.Contains("kit gate: no kit dam within 80 m", Start.Type("dalvavo kit gate"));
+        Assert.Contains("kit logs [n]: 1 to 200", Start.Type("dalvavo kit logs 500"));
+        Assert.Contains("kit clear [radius] [ground]: up to 1000 m", Start.Type("dalvavo kit clear -1"));
+        Assert.Contains("kit torture [keep] [minutes]: 1 to 30 minutes", Start.Type("dalvavo kit torture 50"));
+        Assert.Contains("kit stop: nothing running", Start.Type("dalvavo kit stop"));
+        Assert.Contains("kit pool: no place for a basin beside river 5", Start.Type("dalvavo kit pool"));
+        // The server's lab form wants a place.
+        Assert.Contains("kit torture x z [keep] [minutes] | kit base x z", Start.ServerCommand("kit torture 4510"));
+    }
+
+    // L10, L11: both on one kit dam, since a kit dam takes some seconds to build and check.
+    [Fact]
+    public void KitGateBreachAndHoleWorkOnTheKitDam()
+    {
+        Player();
+        Dam();
+        int before = Piece.s_allPieces.Count;
+        Assert.Contains("kit gate: kit dam 1's piece at", Start.Type("dalvavo kit gate"));
+        Start.Frames(2);
+        Assert.Single(Piece.s_allPieces, p => p.name.StartsWith("wood_gate"));
+        Assert.Equal(before, Piece.s_allPieces.Count);
+        var breach = Regex.Match(Start.Type("dalvavo kit breach 4"), @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap 5\.0 m wide");
+        Assert.True(breach.Success);
+        Start.Frames(2);
+        Assert.Equal(before - int.Parse(breach.Groups[1].Value), Piece.s_allPieces.Count);
+        Assert.Contains("kit hole: one piece of kit dam 1 knocked out", Start.Type("dalvavo kit hole"));
+        Start.Frames(2);
+        Assert.Equal(before - int.Parse(breach.Groups[1].Value) - 1, Piece.s_allPieces.Count);
+    }
+
+    // L12
+    [Fact]
+    public void KitPoolDigsABasinBesideTheRiver()
+    {
+        Player(LowBankX, LowBankZ);
+        string said = Start.Type("dalvavo kit pool");
+        Assert.Contains("kit pool 1: beside river 2: a 8 x 8 m basin dug at", said);
+        Assert.Contains("its floor 1 m under the water", said);
+    }
+
+    // L13, L14
+    [Fact]
+    public void KitLogsLaysLogsUpstreamAndKitClearTakesThemAway()
+    {
+        Player();
+        Assert.Contains("kit logs 1: 5 FirTree_log laid in river 5", Start.Type("dalvavo kit logs 5"));
+        Start.Frames(2);
+        Assert.Equal(5, UnityEngine.Object.FindObjectsOfType<ZNetView>().Count(v => v.name.StartsWith("FirTree_log")));
+        Assert.Contains("0 wall pieces, 0 doors, 0 filling stones and 5 logs the kit made taken away", Start.Type("dalvavo kit clear"));
+        Start.Frames(2);
+        Assert.Equal(0, UnityEngine.Object.FindObjectsOfType<ZNetView>().Count(v => v.name.StartsWith("FirTree_log")));
+    }
+
+    // L15, L16 (stop)
+    [Fact]
+    public void KitTortureBuildsDamsMeasuresAndSumsUp()
+    {
+        Player();
+        Assert.Contains("kit torture: setting up round", Start.Type("dalvavo kit torture 1"));
+        Assert.Contains("kit torture: one is running", Start.Type("dalvavo kit torture"));
+        string said = Awaiting("kit torture: the summary", skip: 1f);
+        if (!said.Contains("kit clear:")) said += Awaiting("kit clear:", skip: 1f);
+        var dams = Regex.Match(said, @"kit torture: (\d+) dams, (\d+) logs, 0 kept pools under way; measuring for 1 min");
+        Assert.True(dams.Success, said);
+        Assert.Contains("kit torture: reading 1 at", said);
+        Assert.Contains("the summary over 1.0 min (1 readings", said);
+        // What it built is taken away when it ends.
+        Assert.Contains("and " + dams.Groups[2].Value + " logs the kit made taken away", said);
+        Assert.Contains("kit stop: nothing running", Start.Type("dalvavo kit stop"));
+    }
+
+    // L16
+    [Fact]
+    public void KitStopEndsTheRunningJobsAndKitTestPassesItsLayouts()
+    {
+        Player();
+        Start.Type("dalvavo kit torture");
+        Assert.Contains("kit stop: 1 job stopped", Start.Type("dalvavo kit stop"));
+        Assert.Contains("kit torture: setting up", Start.Type("dalvavo kit torture"));
+        Start.Type("dalvavo kit stop");
+        string test = Start.Type("dalvavo kit test");
+        Assert.Contains("PASS  (c)", test);
+        Assert.DoesNotContain("FAIL", test);
+        Assert.Contains("PASS  (c)", Start.ServerCommand("kit test"));
+    }
+
+    // L17
+    [Fact]
+    public void SceneDumpWritesTheGroundRoundThePlayer()
+    {
+        Player();
+        Assert.Contains("scenedump: reading 8 m round", Start.Type("dalvavo scenedump 8"));
+        string said = Awaiting("KB; ground");
+        var file = Regex.Match(said, @"scenedump: (\S+\.json) \(\d+ KB; ground (\d+) of (\d+) points loaded");
+        Assert.True(file.Success, said);
+        Assert.Equal(file.Groups[3].Value, file.Groups[2].Value);
+        Assert.Contains("\"loaded\":" + file.Groups[2].Value, File.ReadAllText(file.Groups[1].Value).Replace(" ", ""));
+    }
+
+    [Fact]
+    public void SceneDumpTurnsDownABadRadiusOrPlace()
+    {
+        Player();
+        Assert.Contains("scenedump: a radius from 4 to 128 m", Start.Type("dalvavo scenedump 200"));
+        Assert.Contains("dalvavo scenedump [radius m", Start.Type("dalvavo scenedump soon"));
+        Assert.Contains("scenedump x z [radius]", Start.ServerCommand("scenedump 4510"));
+    }
+
+    // L19
+    [Fact]
+    public void AScenarioRunsItsStepsWithADumpEverySecondIntoItsFolder()
+    {
+        Start.World(dedicated: true);
+        Directory.CreateDirectory(Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-scenarios"));
+        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-scenarios", "kitwait.txt"), "# two seconds of the river\r\nwait 2");
+        string said = Start.ServerCommand("scenario kitwait " + RiverX + " " + RiverZ + " every 1 radius 8");
+        Assert.Contains("scenario kitwait: 1 steps round (4510, -3580), a dump every 1 s (8 m each way)", said);
+        Assert.Contains("scenario: kitwait is running", Start.ServerCommand("scenario kitwait"));
+        said += Awaiting("kitwait: over", skip: 1f);
+        var over = Regex.Match(said, @"scenario kitwait: over \(its steps are done\): (\d+) frames in (\S+);");
+        Assert.True(over.Success, said);
+        string folder = over.Groups[2].Value;
+        Assert.Equal(int.Parse(over.Groups[1].Value), Directory.GetFiles(folder, "0*.json").Length);
+        string events = File.ReadAllText(Path.Combine(folder, "events.jsonl"));
+        Assert.Contains("\"kind\":\"begin\",\"name\":\"kitwait\"", events);
+        Assert.Contains("\"kind\":\"step\",\"line\":2,\"step\":\"wait 2\"", events);
+    }
+
+    [Fact]
+    public void TheScenarioCommandListsAndTurnsDownWhatItCantRun()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("scenario: built in: series, corner, routine", Start.ServerCommand("scenario list"));
+        Assert.Contains("scenario <name> [x z] [every s]", Start.ServerCommand("scenario"));
+        Assert.Contains("scenario nosuch: no such scenario (built in:", Start.ServerCommand("scenario nosuch"));
+        Assert.Contains("scenario series: 'bogus' isn't x z, every s", Start.ServerCommand("scenario series 1 2 bogus"));
+        Assert.Contains("scenario stop: none running", Start.ServerCommand("scenario stop"));
+    }
+
+    // L20
+    [Fact]
+    public void FlumeChecksPassAndTheStateFileIsWritten()
+    {
+        Start.World(dedicated: true);
+        string sync = Start.ServerCommand("flume configsync");
+        Assert.Contains("flume configsync: PASS", sync);
+        Assert.DoesNotContain("FAIL", sync);
+        string late = Start.ServerCommand("flume latejoin");
+        Assert.Contains("flume latejoin: PASS", late);
+        Assert.DoesNotContain("FAIL", late);
+        var state = Regex.Match(Start.ServerCommand("flume state"), @"flume state: 0 dams \(0 judged\), 0 kept pools, 0 cofferdams written to (\S+\.json)");
+        Assert.True(state.Success);
+        Assert.Contains("{", File.ReadAllText(state.Groups[1].Value).TrimStart());
+        Assert.Contains("flume configsync | flume net | flume latejoin", Start.ServerCommand("flume spill"));
+    }
+
+    // L21
+    [Fact]
+    public void LookBenchTimesTheServersLook()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("lookbench x z [n] [cold] [verify]", Start.ServerCommand("lookbench 4510"));
+        Assert.Contains("lookbench: 'x' isn't a count, cold or verify", Start.ServerCommand("lookbench 4510 -3580 x"));
+        string said = "";
+        // The look waits for the levels and the sea's tide, worked out once in the background; the
+        // count alternates so each saved command differs from the last.
+        for (int i = 0; i < 30 && !said.Contains("lookbench at"); i++)
+        {
+            said = Start.ServerCommand("lookbench 4510 -3580 " + (2 + i % 2));
+            System.Threading.Thread.Sleep(500);
+        }
+        Assert.Matches(@"lookbench at \(4510, -3580\), [23] looks: the first [\d.]+ ms, then [\d.]+ ms mean", said);
+        Assert.Contains("the levels and the sea ready (Prepared)", said);
+    }
+
+    // L22
+    [Fact]
+    public void BasinBenchTimesThePassesAndTheFlood()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("basinbench [x z [r]]: times GetHeight", Start.ServerCommand("basinbench 1"));
+        var said = Start.ServerCommand("basinbench 4510 -3580 200");
+        Assert.Matches(@"basinbench: GetHeight [\d.]+ µs a call \(100000 calls\); 16 m pre-pass over the world \d+x\d+ cells \d+ ms; round \(4510, -3580\) 200 m each way: 4 m pass 100x100 cells \d+ ms, plain flood \d+ ms \(\d+ cells under water", said);
+    }
+
+    // L23
+    [Fact]
+    public void ScreensDumpListsEveryPiecePrefabInItsFile()
+    {
+        Player();
+        var said = Regex.Match(Start.Type("dalvavo screens"), @"screens: (\d+) piece prefabs, .* the dump in \d+ ms: (\S+Dalvavo-screens\.txt)");
+        Assert.True(said.Success);
+        string file = File.ReadAllText(said.Groups[2].Value);
+        Assert.Contains("stone_wall_4x2", file);
+        Assert.Contains("screens:", Start.ServerCommand("screens"));
+    }
+
+    // L24
+    [Fact]
+    public void PerfSaysWhatEachPartCostsAFrame()
+    {
+        Player();
+        Start.Frames(20);
+        string said = Start.Type("dalvavo perf");
+        Assert.Contains("perf: what Dalvavo costs in this game, over the last minute", said);
+        Assert.Matches(@"Dalvavo's own update \(DalvavoPlugin.Update, all of it\): [\d.]+ ms a frame", said);
+        Assert.Contains("[Diagnostics] PerfCounters is off", said);
+        Assert.Matches(@"the field ready, \d+ river points", said);
     }
 }

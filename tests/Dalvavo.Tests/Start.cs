@@ -32,6 +32,8 @@ internal static class Start
         Application.isBatchMode = dedicated;
         GameStart.Setup(seed, server: true, dedicated: dedicated, player: dedicated ? (Vector2?)null : new Vector2(x, z));
         Terminal = GameStart.Terminal();
+        // A new game starts without devcommands, whatever the last test left on.
+        if (Terminal.IsCheatsEnabled()) Terminal.TryRunCommand("devcommands");
         Frames(1);
     }
 

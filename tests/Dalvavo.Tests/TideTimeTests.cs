@@ -1,22 +1,12 @@
-using System;
-using System.IO;
-using BepInEx.Configuration;
 using Dalvavo;
 using Xunit;
 
 public class TideTimeTests
 {
-    static ConfigFile Config(string text)
-    {
-        var path = Path.Combine(Path.GetTempPath(), "dalvavo-test-" + Guid.NewGuid().ToString("N") + ".cfg");
-        if (text != null) File.WriteAllText(path, text);
-        return new ConfigFile(path, false);
-    }
-
     [Fact]
     public void SpringsComeTwiceATidalMonthAndNeapsAtItsQuarters()
     {
-        TideTime.Bind(Config(null));
+        Start.World();
         Assert.Equal(1.35f, TideTime.Strength(0), 3);
         Assert.Equal(1.35f, TideTime.Strength(8), 3);
         Assert.Equal(0.65f, TideTime.Strength(4), 3);
@@ -29,9 +19,20 @@ public class TideTimeTests
     [Fact]
     public void WithoutASwingNoDayIsNamedAndTheMonthIsAtLeastTwoDays()
     {
-        TideTime.Bind(Config("[Currents]\nSpringNeap = 0\nTidalMonth = 0.5\n"));
-        Assert.Null(TideTime.Kind(TideTime.Strength(0)));
-        // A month under two days is read as two: the tide comes back to its angle after two days' set-back.
-        Assert.Equal(TideTime.Angle(0.25), TideTime.Angle(2.25), 3);
+        Start.World();
+        float swing = TideTime.SpringNeap.Value, month = TideTime.Month.Value;
+        try
+        {
+            TideTime.SpringNeap.Value = 0f;
+            TideTime.Month.Value = 0.5f;
+            Assert.Null(TideTime.Kind(TideTime.Strength(0)));
+            // A month under two days is read as two: the tide comes back to its angle after two days' set-back.
+            Assert.Equal(TideTime.Angle(0.25), TideTime.Angle(2.25), 3);
+        }
+        finally
+        {
+            TideTime.SpringNeap.Value = swing;
+            TideTime.Month.Value = month;
+        }
     }
 }

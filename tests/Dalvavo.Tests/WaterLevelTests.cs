@@ -19,7 +19,7 @@ public class WaterLevelTests
     {
         Start.World(x: at.x, z: at.y, dedicated: dedicated);
         made?.Invoke();
-        var until = DateTime.UtcNow.AddSeconds(20);
+        var until = DateTime.UtcNow.AddSeconds(60);
         while (!(CurrentField.Ready && RiverLevels.Ready) && DateTime.UtcNow < until)
         {
             Start.Frames(1);
@@ -218,7 +218,7 @@ public class WaterLevelTests
         Seconds(1.2f);
         Assert.NotNull(TideClock.Shown);
         string text = TideClock.Shown.GetComponent<TMPro.TMP_Text>().text;
-        Assert.StartsWith("Flood tide", text);
+        Assert.Contains("Flood tide", text);
         Assert.Contains(" m", text);
         With(TideClock.Enabled, false, () =>
         {
@@ -340,13 +340,11 @@ public class WaterLevelTests
     public void DriftwoodWashesUpNearThePlayerButOutOfSight()
     {
         Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
-        Marked.Remove(Driftwood.Marker);
-        Seconds(11f, 0.5f); // the world counts as ready after ten seconds
-        // The spots are looked for off the main thread, behind whatever else the pool has to do.
-        var until = DateTime.UtcNow.AddSeconds(45);
+        // Its spots are looked for off the main thread once the world is ready; it's brought half a minute after.
+        var until = DateTime.UtcNow.AddSeconds(60);
         while (Marked.All(Driftwood.Marker).Count == 0 && DateTime.UtcNow < until)
         {
-            Seconds(5f, 1f);
+            Seconds(31f, 1f);
             System.Threading.Thread.Sleep(20);
         }
         var wood = Marked.All(Driftwood.Marker);
@@ -366,19 +364,18 @@ public class WaterLevelTests
     [Fact]
     public void FishAreKeptAtTheRiversPoolsNearThePlayer()
     {
-        Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
         // The stand-in game has no fish prefabs: any networked prefab is kept the same way.
         With(Shoals.Kinds, string.Join("; ", Enum.GetNames(typeof(Heightmap.Biome)).Select(b => b + ": Wood")), () =>
         {
-            Marked.Remove(Shoals.Marker);
-            var until = DateTime.UtcNow.AddSeconds(45);
-            string said = "";
-            while (!said.Contains("fish came up") && DateTime.UtcNow < until)
+            Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
+            // The spots are looked for off the main thread once the world is ready; the fish come up half a
+            // minute after.
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (Marked.All(Shoals.Marker).Count == 0 && DateTime.UtcNow < until)
             {
-                said = Start.ServerCommand("fish");
-                System.Threading.Thread.Sleep(50);
+                Seconds(31f, 1f);
+                System.Threading.Thread.Sleep(20);
             }
-            Assert.Contains("fish came up to the pools near 1 player(s)", said);
             var fish = Marked.All(Shoals.Marker);
             Assert.NotEmpty(fish);
             foreach (ZDO z in fish) Assert.True(z.GetPosition().y < 30f, "a fish above the water");

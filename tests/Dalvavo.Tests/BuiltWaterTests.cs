@@ -1,0 +1,243 @@
+using System;
+using System.IO;
+using Dalvavo;
+using UnityEngine;
+using Xunit;
+
+public class BuiltWaterTests
+{
+    // On river 5 of the seed DalvavoTest, above where a stream comes in: a dam here holds.
+    const float RiverX = 3768f, RiverZ = -2992f;
+    // On its bank 30 m off, the river ahead (+z): the player isn't carried off by its current.
+    const float BankX = 3749f, BankZ = -3015f;
+
+    [Fact]
+    public void ANewWorldTakesTheConfiguredSeedAndABlankOneKeepsItRandom()
+    {
+        Start.World();
+        var entry = Entry<string>("newWorldSeed");
+        try
+        {
+            entry.Value = " pLDaB3MAS5 ";
+            Assert.Equal("pLDaB3MAS5", new World("fresh", "").m_seedName);
+            entry.Value = "  ";
+            string a = new World("fresh", "").m_seedName, b = new World("fresh", "").m_seedName;
+            Assert.Equal(10, a.Length);
+            Assert.NotEqual(a, b);
+        }
+        finally { entry.Value = ""; }
+    }
+
+    [Fact]
+    public void PerfCountersTimeTheLookupsOnlyWhenOn()
+    {
+        Start.World(x: RiverX, z: RiverZ);
+        Start.Type("dalvavo here");
+        Assert.Contains("nothing timed: [Diagnostics] PerfCounters is off", Start.Type("dalvavo perf"));
+        try
+        {
+            Diagnostics.PerfCounters.Value = true;
+            Start.Type("dalvavo here");
+            string perf = Start.Type("dalvavo perf");
+            Assert.DoesNotContain("nothing timed", perf);
+            var calls = System.Text.RegularExpressions.Regex.Match(perf, @"Sample\(\): (\d+) calls");
+            Assert.True(calls.Success && int.Parse(calls.Groups[1].Value) > 0, perf);
+        }
+        finally { Diagnostics.PerfCounters.Value = false; }
+    }
+
+    [Fact]
+    public void AKitDamAcrossTheRiverIsFoundAndHoldsBackAPoolKeptInTheWorldsFile()
+    {
+        Start.World(x: BankX, z: BankZ);
+        string file = Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-water", "Dalvavo.dams.txt");
+        try
+        {
+            Ready();
+            Cheats(true);
+            Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+            Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
+            Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
+            string said = Start.Type("dalvavo dam");
+            Assert.Contains("knows 1 dam", said);
+            Assert.Contains("holds back a pool of", said);
+            ZNet.instance.Save(true);
+            Start.Frames(1);
+            Assert.Contains("dam 1 ", File.ReadAllText(file));
+        }
+        finally { Cheats(false); if (File.Exists(file)) File.Delete(file); }
+    }
+
+    [Fact]
+    public void LeavingAWorldDropsItsTestRainAndTideHold()
+    {
+        Start.World();
+        try
+        {
+            Cheats(true);
+            Assert.Contains("rain: a test rain", Start.Type("dalvavo rain"));
+            Start.Type("dalvavo tide high");
+            Assert.True(TestRain.From >= 0 && !float.IsNaN(Commands.TideHold));
+            Start.World();
+            Assert.Equal(-1L, TestRain.From);
+            Assert.True(float.IsNaN(Commands.TideHold));
+            Cheats(true); // a new game starts without devcommands
+            Assert.Contains("the tide follows the moon", Start.Type("dalvavo tide"));
+        }
+        finally { Cheats(false); }
+    }
+
+    [Fact]
+    public void AJoiningPlayerCanAskTheServerForTestRainOnlyAsItsAdmin()
+    {
+        Start.World();
+        ZNetPeer ann = GameStart.Join("Ann", 100f, 100f);
+        // What the player's end invokes runs the server's handler for it.
+        var player = (ZRpc)typeof(ZRpc).GetField("m_remote", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ann.m_rpc);
+        string said = Start.Printed(() => player.Invoke("Dalvavo_TestRain", "rain"));
+        Assert.Contains("[Ann] Dalvavo: rain: only the server's admins may", said);
+        Assert.Equal(-1L, TestRain.From);
+        ZNet.instance.AddAdmin("ann.local");
+        said = Start.Printed(() => player.Invoke("Dalvavo_TestRain", "rain"));
+        Assert.Contains("[Ann] Dalvavo: rain: a test rain for everyone here (this game and the 1 connected to it)", said);
+        Assert.True(TestRain.From >= 0);
+        said = Start.Printed(() => player.Invoke("Dalvavo_TestRain", "off"));
+        Assert.Contains("[Ann] Dalvavo: rain: the test rain is over", said);
+        Assert.Equal(-1L, TestRain.From);
+    }
+
+    [Fact]
+    public void TheServerCarriesLogsDownTheRiverWhereNobodyIsNear()
+    {
+        Start.World(); // the player at (0, 0), far from the river
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+        Assert.Contains("drivespawn: 3 FirTree_log made in river 5", Start.ServerCommand($"drivespawn {RiverX} {RiverZ} 3"));
+        var at = new Vector3(RiverX, 30f, RiverZ);
+        Until(() => false, 0.3f); // a dozen of the drive's steps
+        var carried = System.Text.RegularExpressions.Regex.Match(LogDrive.Describe(at), @"following 3 floating things .*, (\d+) m carried by the drive");
+        Assert.True(carried.Success && int.Parse(carried.Groups[1].Value) > 0, LogDrive.Describe(at));
+    }
+
+    [Fact]
+    public void TheSeedAtlasAnswersOnlyAsksWithItsKeyAndDropsTheKeyWhenStopped()
+    {
+        Start.World();
+        int port = Atlas.Port.Value;
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        Atlas.Port.Value = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        string keyFile = Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-atlas-key.txt");
+        try
+        {
+            Assert.Contains("atlas: running on http://localhost:" + Atlas.Port.Value + "/", Start.Type("dalvavo atlas"));
+            string key = File.ReadAllText(keyFile).Trim();
+            using var http = new System.Net.Http.HttpClient();
+            string map = "http://localhost:" + Atlas.Port.Value + "/map?seed=@here";
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, http.GetAsync(map + "&key=wrong").Result.StatusCode);
+            var asked = http.GetAsync(map + "&key=" + key);
+            Assert.True(Wait(() => asked.IsCompleted, 30000), "no map");
+            Assert.Equal(System.Net.HttpStatusCode.OK, asked.Result.StatusCode);
+            Assert.Contains("\"Dalvavo\"", asked.Result.Content.ReadAsStringAsync().Result);
+            Assert.Contains("atlas stopped", Start.Type("dalvavo atlas stop"));
+            Assert.False(File.Exists(keyFile));
+        }
+        finally
+        {
+            Atlas.Stop("the test is over");
+            Atlas.Port.Value = port;
+        }
+    }
+
+    [Fact]
+    public void TheRiversAreRiverheimsInAWorldItMadeAndValheimsWithoutIt()
+    {
+        Start.World();
+        Assert.Contains("rivers: Valheim's own (no Riverheim)", Start.Type("dalvavo selftest"));
+        // Riverheim loaded as BepInEx loads it, before the world, and the world made Riverheim's as the world menu does.
+        var loader = new GameObject("RiverheimPlugin");
+        UnityEngine.Object.DontDestroyOnLoad(loader);
+        loader.AddComponent<Riverheim.Plugin.RiverheimPlugin>();
+        try
+        {
+            Start.World(x: RiverX, z: RiverZ);
+            Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(WorldGenerator.instance.m_world, true);
+            Riverheim.Plugin.WorldGeneratorExtensions.GetRenderer(WorldGenerator.instance);
+            Assert.Contains("this world is Riverheim's", Start.Type("dalvavo selftest"));
+            Assert.Equal("Riverheim's", RiverSources.Name);
+        }
+        finally
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(RiverSources.RiverheimGuid);
+            UnityEngine.Object.Destroy(loader);
+        }
+        Start.World();
+        Assert.Equal("Valheim's", RiverSources.Name);
+    }
+
+    [Fact]
+    public void APoolStandsNoHigherThanTheCeilingOverTheRiver()
+    {
+        Start.World(x: BankX, z: BankZ);
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+        try
+        {
+            // The river stands at 30.19 here, the sea at 30: a ceiling of half a metre lets a pool
+            // rise no more than 0.31 m however high the dam.
+            WaterCeiling.Ceiling.Value = 0.5f;
+            var said = new StringWriter();
+            var was = System.Console.Out;
+            System.Console.SetOut(said);
+            try
+            {
+                Start.ServerCommand($"damflood {RiverX} {RiverZ} 3");
+                Assert.True(Wait(() => said.ToString().Contains("damflood at ("), 30000), said.ToString());
+            }
+            finally { System.Console.SetOut(was); }
+            string flood = said.ToString();
+            Assert.Contains("3.00 m over its ordinary level 30.19", flood);
+            Assert.Contains("+0.05 m: ", flood);
+            Assert.DoesNotContain("+0.50 m: ", flood);
+        }
+        finally { WaterCeiling.Ceiling.Value = 16f; }
+    }
+
+    // One of the plugin's own config entries.
+    static BepInEx.Configuration.ConfigEntry<T> Entry<T>(string field) =>
+        (BepInEx.Configuration.ConfigEntry<T>)typeof(DalvavoPlugin)
+            .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance)
+            .GetValue(UnityEngine.Object.FindObjectsOfType<DalvavoPlugin>()[0]);
+
+    // Frames until `done`, or `ms` of real time.
+    static bool Wait(Func<bool> done, int ms)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < ms) { Start.Frames(1); System.Threading.Thread.Sleep(10); }
+        return done();
+    }
+
+    static void Cheats(bool on)
+    {
+        if (Start.Terminal.IsCheatsEnabled() != on) Start.Type("devcommands");
+    }
+
+    // The server's steps wait ten seconds of realtime after a world shows.
+    static void Ready()
+    {
+        for (int i = 0; i < 6; i++) { Time.realtimeSinceStartup += 2.5f; Start.Frames(1); }
+    }
+
+    // Frames with realtime moving on a quarter second each, until `done` or, at the latest, `seconds` of real
+    // time: the field and the dams' pools are worked out on threads in real time.
+    static bool Until(Func<bool> done, float seconds)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds)
+        {
+            Time.realtimeSinceStartup += 0.25f;
+            Start.Frames(1, 0.25f);
+            System.Threading.Thread.Sleep(10);
+        }
+        return done();
+    }
+}

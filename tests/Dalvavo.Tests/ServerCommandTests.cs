@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Dalvavo;
+using UnityEngine;
+using Xunit;
+
+public class ServerCommandTests
+{
+    /// <summary>What the status log says while a server command runs and until `done` holds (or the time is up).</summary>
+    static string Heard(string command, Func<string, bool> done, double seconds = 30)
+    {
+        var heard = new StringBuilder();
+        var was = Status.Tap;
+        Status.Tap = m => { lock (heard) heard.Append(m).Append('\n'); was?.Invoke(m); };
+        try
+        {
+            Start.ServerCommand(command);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done(Said()) && clock.Elapsed.TotalSeconds < seconds)
+            {
+                Time.realtimeSinceStartup += 1f;
+                Start.Frames(1);
+                System.Threading.Thread.Sleep(10);
+            }
+            return Said();
+        }
+        finally { Status.Tap = was; }
+        string Said() { lock (heard) return heard.ToString(); }
+    }
+
+    static string Heard(string command) => Heard(command, _ => true);
+
+    /// <summary>A point on the first river, at `share` of its way down.</summary>
+    static Vector2 OnRiver(float share)
+    {
+        var wg = WorldGenerator.instance;
+        var r = wg.GetRivers()[0];
+        Vector2 c = Vector2.Lerp(r.p0, r.p1, share), down = (r.p1 - r.p0).normalized, side = new Vector2(-down.y, down.x);
+        Vector2 best = c;
+        for (float s = -60; s <= 60; s += 1f)
+            if (wg.GetHeight((c + side * s).x, (c + side * s).y) < wg.GetHeight(best.x, best.y)) best = c + side * s;
+        return best;
+    }
+
+    /// <summary>A world whose rivers bend tightly enough for driftwood, and the player 120 m off the first bend.</summary>
+    static void NearABend()
+    {
+        Start.World("x1");
+        var bend = VanillaSource.Channels(WorldGenerator.instance).SelectMany(c => Geometry.Bends(c, 35, 4)).First();
+        Vector2 at = bend.at - bend.inward * 120f;
+        // Spots are found once the world has been ready a while; the player walks there meanwhile.
+        Heard("", s => s.Contains("driftwood: ") && s.Contains("fish: "));
+        Player.m_localPlayer.transform.position = new Vector3(at.x, WorldGenerator.instance.GetHeight(at.x, at.y), at.y);
+    }
+
+    [Fact]
+    public void AServerCommandDalvavoDoesNotKnowIsSaidToBeNoneOfItsOwnUnlessAnAddOnTakesIt()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("server command 'bogus': not one of Dalvavo's", Heard("bogus"));
+        // "survey" must be the whole command.
+        Assert.Contains("server command 'survey x': not one of Dalvavo's", Heard("survey x"));
+        var was = DalvavoPlugin.ServerCommand;
+        string taken = null;
+        DalvavoPlugin.ServerCommand = c => { taken = c; return true; };
+        try { Assert.DoesNotContain("not one of Dalvavo's", Heard("addon go")); }
+        finally { DalvavoPlugin.ServerCommand = was; }
+        Assert.Equal("addon go", taken);
+    }
+
+    [Fact]
+    public void TheSurveyReportsTheRiversTheTidesAndTheSea()
+    {
+        Start.World(dedicated: true);
+        string said = Heard("survey", s => s.Contains("currents survey: sea ("), 60);
+        Assert.Contains("currents survey: 12 rivers", said);
+        Assert.Contains("currents survey: tide levels (TideRange", said);
+        Assert.Contains("solved with the sea in", said);
+        Assert.Contains("currents survey: sea (OceanSpeed", said);
+    }
+
+    [Fact]
+    public void AFlowmapCommandWritesTheFlowMapCentredOnTheTwoNumbersGiven()
+    {
+        // Without the sea wanted, the map skips the sea's slow solve.
+        float ocean = CurrentField.OceanSpeed.Value, tides = CurrentField.Tides.Value, range = TideLevels.Range.Value;
+        string path = Path.Combine(Path.GetDirectoryName(Start.ConfigFile), "Dalvavo-flowmap.json");
+        try
+        {
+            CurrentField.OceanSpeed.Value = 0f; CurrentField.Tides.Value = 0f; TideLevels.Range.Value = 0f;
+            Start.World();
+            Heard("", s => s.Contains("river levels: "));
+            File.Delete(path);
+            string said = Heard("flowmap 100 200", s => s.Contains("flow map written") || s.Contains("flow map failed"), 60);
+            Assert.Contains("flow map written: ", said);
+            string json = File.ReadAllText(path);
+            Assert.Contains("{\"format\":\"dalvavo-flowmap-1\"", json);
+            Assert.Contains("\"rivers\":{\"count\":", json);
+            // (100, 200) is in zone (2, 3): the level tables run 6 zones either side of it.
+            Assert.Contains("\"surface\":{\"x0\":-4,\"z0\":-3,\"side\":13", json);
+        }
+        finally
+        {
+            CurrentField.OceanSpeed.Value = ocean; CurrentField.Tides.Value = tides; TideLevels.Range.Value = range;
+        }
+    }
+
+    [Fact]
+    public void TheAtlasStartsOnceWithAKeyFileAndStopsTakingItAway()
+    {
+        int port = Atlas.Port.Value;
+        try
+        {
+            Atlas.Port.Value = 20000 + Environment.ProcessId % 20000;
+            Start.World(dedicated: true);
+            string said = Heard("atlas");
+            Assert.Contains("atlas: running on http://localhost:" + Atlas.Port.Value + "/", said);
+            Assert.Single(said.Split('\n'), l => l.StartsWith("atlas: running"));
+            string key = Path.Combine(Path.GetDirectoryName(Start.ConfigFile), "Dalvavo-atlas-key.txt");
+            Assert.Equal(32, File.ReadAllText(key).Trim().Length);
+            Assert.Contains("atlas stopped (the server's \"atlas stop\" command)", Heard("atlas stop"));
+            Assert.False(File.Exists(key));
+        }
+        finally { Atlas.Stop("the test's end"); Atlas.Port.Value = port; }
+    }
+
+    [Fact]
+    public void RocksNeedTheirPrefabsNamedAndKnowOnlyTheirWords()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("rocks: unknown \"bogus\" (survey, check, sample, remove, or nothing for all)", Heard("rocks bogus"));
+        Assert.Contains("rocks: set [Rocks] Big (and Small) to rocks from \"rocks survey\" first", Heard("rocks"));
+        // The stand-in world's only rock is no boulder.
+        Assert.Contains("rocks survey: 0 boulders", Heard("rocks survey"));
+        Assert.Contains("rocks: removed 0", Heard("rocks remove"));
+    }
+
+    [Fact]
+    public void FishComeUpNearAPlayerAndGoWhenRemoved()
+    {
+        NearABend();
+        string said = Heard("fish");
+        Assert.Matches(@"fish: [1-9]\d* fish came up to the pools near 1 player\(s\)", said);
+        int came = int.Parse(System.Text.RegularExpressions.Regex.Match(said, @"fish: (\d+) fish came").Groups[1].Value);
+        Assert.Contains($"fish: removed {came}", Heard("fish remove"));
+    }
+
+    [Fact]
+    public void DriftwoodWashesUpNearAPlayerAndGoesWhenRemoved()
+    {
+        NearABend();
+        string said = Heard("driftwood");
+        Assert.Matches(@"driftwood: the rivers brought [1-9]\d* branches near 1 player\(s\)", said);
+        int came = int.Parse(System.Text.RegularExpressions.Regex.Match(said, @"brought (\d+) branches").Groups[1].Value);
+        Assert.Contains($"driftwood: removed {came}", Heard("driftwood remove"));
+    }
+
+    [Fact]
+    public void ADamFloodWorksOutThePoolADamWouldHoldBack()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("damflood x z [height", Heard("damflood"));
+        Assert.Contains("damflood x z [height", Heard("damflood 100"));
+        Vector2 at = OnRiver(0.5f);
+        string said = Heard(FormattableString.Invariant($"damflood {at.x:0} {at.y:0} 2"), s => s.Contains("damflood at ("), 60);
+        Assert.Contains(FormattableString.Invariant($"damflood ({at.x:0}, {at.y:0}) +2.00 m: working it out in the background"), said);
+        Assert.Matches(@"damflood at \(.*\) across river \d+, a \d+ m line 2\.00 m over its ordinary level [\d.]+ \(crest [\d.]+\)", said);
+        Assert.Contains("+2.00 m: ", said);
+    }
+
+    [Fact]
+    public void ADatumCheckGivesTheGroundAndTheRiversLevelsThere()
+    {
+        Start.World(dedicated: true);
+        Assert.Contains("datumcheck x z: the levels the water at (x, z) is judged by", Heard("datumcheck 5"));
+        Vector2 at = OnRiver(0.5f);
+        float ground = WorldGenerator.instance.GetHeight(at.x, at.y);
+        string said = Heard(FormattableString.Invariant($"datumcheck {at.x:0} {at.y:0}"));
+        Assert.Contains(FormattableString.Invariant($"datumcheck ({at.x:0}, {at.y:0}): the ground {ground:0.00}"), said);
+        Assert.Contains("no dam's pool over it", said);
+    }
+}
