@@ -502,7 +502,7 @@ internal static partial class Cofferdams
     }
 
     // Every pool in the raster: connected (D4) cells the water from the edge
-    // does not reach and nothing blocks, big enough, covered and open.
+    // does not reach and nothing blocks, big enough, open, and with covered cells in its ring.
     internal static void Enclose(Raster g, List<(Enclosure C, Raster G)> into)
     {
         int w = g.W, h = g.H, total = w * h;
@@ -533,12 +533,15 @@ internal static partial class Cofferdams
                         { seen[n] = true; queue.Enqueue(n); }
                     }
                 }
-                if (cells.Count >= MinCells && cells.Any(c => g.Covered[c]) && cells.Any(c => g.Open[c]))
+                if (cells.Count >= MinCells && cells.Any(c => g.Open[c]))
                 {
                     var made = Make(g, cells);
-                    // When kept pools are wanted, a pool with no held cell and no sealed record
-                    // holding it is dropped.
-                    if (bare != null && (g.Held == null || !cells.Any(c => g.Held[c])) &&
+                    // Built pieces must stand in its ring.
+                    if (!Standing(made, g))
+                        continue;
+                    // When kept pools are wanted, a pool by a sealed record's held cells, with no
+                    // held cell and no sealed record holding it, is dropped.
+                    if (bare != null && g.Held != null && !cells.Any(c => g.Held[c]) &&
                         !records.Any(hole => hole.Sealed && Hold(hole, cells, made)))
                         continue;
                     into.Add((made, g));

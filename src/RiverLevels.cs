@@ -781,7 +781,7 @@ namespace Dalvavo
 
         /// <summary>
         /// What floats, swims and sails on a drawn sheet meets the water where it is drawn: the
-        /// river's rise, a dam's pool or surge, less a whirlpool's funnel.
+        /// river's rise, a dam's pool or surge, less a whirlpool's funnel and a cofferdam's drawdown.
         /// </summary>
         [HarmonyPatch(typeof(WaterVolume), "GetWaterSurface")]
         internal static class Surface
@@ -793,7 +793,7 @@ namespace Dalvavo
                 try
                 {
                     if (TideLevels.Drawable(__instance))
-                        __result += Here(__0.x, __0.z) + WaterNet.Up(__0.x, __0.z) - Funnels.Dip(__0.x, __0.z);
+                        __result += Here(__0.x, __0.z) + WaterNet.Up(__0.x, __0.z) - Funnels.Dip(__0.x, __0.z) - Cofferdams.Down(__0.x, __0.z);
                 }
                 catch (Exception) { }
                 Perf.Surfaces.Add(Stopwatch.GetTimestamp() - from, -1L, 1);

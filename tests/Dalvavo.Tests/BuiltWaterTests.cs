@@ -208,6 +208,46 @@ public class BuiltWaterTests
             .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance)
             .GetValue(UnityEngine.Object.FindObjectsOfType<DalvavoPlugin>()[0]);
 
+    // F32, F33, C09, A12: a ring of wall pieces standing over the water in the river is found closed and
+    // its water drawn down under the water outside; the API and the surface there say so.
+    [Fact]
+    public void ARingOfWallsInTheRiverIsDrained()
+    {
+        Start.World(x: BankX, z: BankZ);
+        Ready();
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f), "no river lines");
+        var middle = new Vector3(RiverX, 0f, RiverZ);
+        float before = TideLevels.SurfaceAt(middle);
+        Ring(RiverX, RiverZ, 4, 26.5f, 6);
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), Start.Type("dalvavo cofferdam"));
+        Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var state);
+        Assert.Equal(49f, state.Area, 0);
+        Assert.True(state.Level < state.Outside - 0.5f, $"{state.Level} against {state.Outside}");
+        Assert.True(TideLevels.SurfaceAt(middle) < before - 0.5f);
+        Assert.Contains("1 closed ring", Start.Type("dalvavo cofferdam"));
+        Cheats(true);
+        // F33: found closed, it is taken as long drained, and the ships' mask lids it.
+        try { Assert.Contains(": on (1 rectangle)", Start.Type("dalvavo mask")); }
+        finally { Cheats(false); }
+    }
+
+    // A square ring of 1 m wall pieces round (x, z), `half` m out each way, `courses` high from `bottom`.
+    static void Ring(float x, float z, int half, float bottom, int courses)
+    {
+        int hash = "stone_wall_1x1".GetStableHashCode();
+        for (int c = 0; c < courses; c++)
+            for (int i = -2 * half; i <= 2 * half; i++)
+                for (int j = -2 * half; j <= 2 * half; j++)
+                {
+                    if (Math.Abs(i) != 2 * half && Math.Abs(j) != 2 * half) continue;
+                    ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(x + 0.5f * i, bottom + c, z + 0.5f * j), hash);
+                    zdo.Type = ZDO.ObjectType.Solid;
+                    zdo.Persistent = true;
+                    zdo.SetPrefab(hash);
+                    zdo.SetRotation(Quaternion.identity);
+                }
+    }
+
     // Frames until `done`, or `ms` of real time.
     static bool Wait(Func<bool> done, int ms)
     {

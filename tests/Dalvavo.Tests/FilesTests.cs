@@ -86,7 +86,7 @@ public class FilesTests
         string folder = InConfig("Dalvavo-scenes");
         Start.ServerCommand("scenedump 1340 -235");
         // It reads the place a slice a frame and writes the file on a worker.
-        Until(() => Directory.Exists(folder) && Directory.GetFiles(folder, "Dalvavo-1340_-235-*.json.gz").Any(f => File.GetLastWriteTimeUtc(f) >= asked));
+        Until(() => Directory.Exists(folder) && Directory.GetFiles(folder, "Dalvavo-1340_-235-*.json.gz").Any(f => File.GetLastWriteTimeUtc(f) >= asked), 60f);
         string path = Newest(folder, "Dalvavo-1340_-235-*.json.gz");
         using var text = new StreamReader(new System.IO.Compression.GZipStream(File.OpenRead(path), System.IO.Compression.CompressionMode.Decompress));
         Assert.Contains("dalvavo-scene/2", text.ReadToEnd());
