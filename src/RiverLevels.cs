@@ -27,7 +27,7 @@ namespace Dalvavo
         /// <summary>Minutes a new level instant takes to fade in over the last.</summary>
         internal const float FadeMinutes = 10f;
         /// <summary>The multiples of a river's rise that a flood's room is chosen from.</summary>
-        internal static readonly float[] FloodCaps = { 1f, 2f, 4f };
+        internal static readonly float[] FloodCaps = { 0.5f, 1f, 2f, 4f };
 
         private const int Side = 33;            // nodes a zone's side: every 2 m over 64 m
         private const float PresenceRate = 1f / 30f;     // of the rise a second, easing in or out
@@ -781,7 +781,7 @@ namespace Dalvavo
 
         /// <summary>
         /// What floats, swims and sails on a drawn sheet meets the water where it is drawn: the
-        /// river's rise, a dam's pool or surge, less a whirlpool's funnel and a cofferdam's drawdown.
+        /// river's rise, a dam's pool or surge, less a whirlpool's funnel, a cofferdam's drawdown and what a kept pool holds down.
         /// </summary>
         [HarmonyPatch(typeof(WaterVolume), "GetWaterSurface")]
         internal static class Surface
@@ -793,7 +793,7 @@ namespace Dalvavo
                 try
                 {
                     if (TideLevels.Drawable(__instance))
-                        __result += Here(__0.x, __0.z) + WaterNet.Up(__0.x, __0.z) - Funnels.Dip(__0.x, __0.z) - Cofferdams.Down(__0.x, __0.z);
+                        __result += Here(__0.x, __0.z) + WaterNet.Up(__0.x, __0.z) - Funnels.Dip(__0.x, __0.z) - Cofferdams.Down(__0.x, __0.z) - KeptPools.Down(__0.x, __0.z);
                 }
                 catch (Exception) { }
                 Perf.Surfaces.Add(Stopwatch.GetTimestamp() - from, -1L, 1);

@@ -161,11 +161,11 @@ namespace Dalvavo
 
         /// <summary>
         /// Where the water stands here as Dalvavo sets it: the sea's sheet, the river's rise, a
-        /// dam's pool or surge, less a whirlpool's funnel and a cofferdam's drawdown.
+        /// dam's pool or surge, less a whirlpool's funnel, a cofferdam's drawdown and what a kept pool holds down.
         /// </summary>
         internal static float SurfaceAt(Vector3 at)
         {
-            return SheetAt(at) + RiverLevels.Here(at.x, at.z) + WaterNet.Up(at.x, at.z) - Funnels.Dip(at.x, at.z) - Cofferdams.Down(at.x, at.z);
+            return SheetAt(at) + RiverLevels.Here(at.x, at.z) + WaterNet.Up(at.x, at.z) - Funnels.Dip(at.x, at.z) - Cofferdams.Down(at.x, at.z) - KeptPools.Down(at.x, at.z);
         }
 
         /// <summary>The loaded sea sheet of the zone holding this point, or null.</summary>

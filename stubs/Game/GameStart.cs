@@ -190,6 +190,13 @@ public static class GameStart
             fish.AddComponent<Fish>();
         }
 
+        // Boulders: standing meshes of their own size (the rocks' doorway takes them by name).
+        foreach (var (name, size) in new[] { ("BigRock", new Vector3(4f, 3f, 4f)), ("widestone", new Vector3(6f, 1.5f, 3f)) })
+        {
+            GameObject boulder = Prefab(scene, name, ZDO.ObjectType.Default);
+            boulder.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, size.y / 2f, 0f), size) };
+        }
+
         GameObject rock = Prefab(scene, "rock1", ZDO.ObjectType.Default);
         rock.GetComponent<ZNetView>().m_syncInitialScale = true;
         rock.AddComponent<BoxCollider>();

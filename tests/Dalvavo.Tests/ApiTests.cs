@@ -394,4 +394,91 @@ public class ApiTests
         Assert.Equal(-1f, o.MinutesToOverBanks);
         Assert.False(DalvavoApi.StartTestRain(1f));
     }
+
+    // A04: the tide held at its turns and strengths shows in the queries.
+    [Fact]
+    public void TideHoldsShowInPhaseHeightTurnAndSpringNeap()
+    {
+        Vector3 at = RiverPoint(0.2f, out _);
+        WorldAt(at);
+        WithRights(() =>
+        {
+            try
+            {
+                // The phase follows the stream: held at full flood and then at full ebb, it only changes sign.
+                Start.Type("dalvavo tide flood");
+                float flood = DalvavoApi.TidePhase(at);
+                float toTurn = DalvavoApi.MinutesToTideTurn(at);
+                Start.Type("dalvavo tide ebb");
+                Assert.True(flood > 0.5f, "flood " + flood);
+                Assert.Equal(-flood, DalvavoApi.TidePhase(at), 2);
+                // Half a cycle apart, so the next turn is as far from either.
+                Assert.True(toTurn > 0f, "to turn " + toTurn);
+                Assert.Equal(toTurn, DalvavoApi.MinutesToTideTurn(at), 1);
+
+                // The level is the cosine's: higher at high water than at low.
+                Start.Type("dalvavo tide high");
+                float high = DalvavoApi.TideHeight(at);
+                Start.Type("dalvavo tide low");
+                float low = DalvavoApi.TideHeight(at);
+                Assert.True(high > low + 0.5f, high + " / " + low);
+
+                Start.Type("dalvavo tide spring");
+                Assert.True(DalvavoApi.TideStrength > 1f, "spring strength " + DalvavoApi.TideStrength);
+                Assert.True(DalvavoApi.SpringTides);
+                Assert.False(DalvavoApi.NeapTides);
+                Start.Type("dalvavo tide neap");
+                Assert.True(DalvavoApi.TideStrength < 1f, "neap strength " + DalvavoApi.TideStrength);
+                Assert.True(DalvavoApi.NeapTides);
+                Assert.False(DalvavoApi.SpringTides);
+            }
+            finally { Start.Type("dalvavo tide off"); }
+        });
+    }
+
+    // A10: the tide's events wait out the quiet minute, and a failing handler doesn't stop the others.
+    [Fact]
+    public void TideEventsWaitOutTheQuietMinuteAndHandlersStandAlone()
+    {
+        // Right after the world starts, within the quiet minute (waiting for the field would eat into it).
+        Vector3 at = RiverPoint(0.2f, out _);
+        Start.World(Seed, x: at.x, z: at.z);
+        var turns = new List<TideTurnedArgs>();
+        Action<TideTurnedArgs> bad = a => throw new InvalidOperationException("boom");
+        Action<TideTurnedArgs> good = a => turns.Add(a);
+        DalvavoApi.TideTurned += bad;
+        DalvavoApi.TideTurned += good;
+        WithRights(() =>
+        {
+            try
+            {
+                Start.Type("dalvavo tide flood");
+                Time.realtimeSinceStartup += 1.1f;
+                Start.Type("dalvavo tide ebb");
+                Time.realtimeSinceStartup += 1.1f;
+                Start.Frames(1);
+                Assert.Empty(turns); // still within the minute after the world loaded
+
+                PastQuiet();
+                string said = Start.Printed(() =>
+                {
+                    Start.Type("dalvavo tide flood");
+                    Time.realtimeSinceStartup += 1.1f;
+                    Start.Frames(1);
+                });
+                // From ebb to flood passes low water; the throwing handler doesn't stop the other.
+                Assert.Single(turns);
+                Assert.False(turns[0].HighWater);
+                Assert.True(turns[0].MinutesToNextTurn > 0f);
+                Assert.Contains("api: a TideTurned handler failed (boom)", said);
+                Assert.Equal(FloodStage.Normal, DalvavoApi.Flood);
+            }
+            finally
+            {
+                DalvavoApi.TideTurned -= bad;
+                DalvavoApi.TideTurned -= good;
+                Start.Type("dalvavo tide off");
+            }
+        });
+    }
 }

@@ -188,6 +188,22 @@ public class KitTests
         Assert.Contains("scenedump x z [radius]", Start.ServerCommand("scenedump 4510"));
     }
 
+    // L18
+    [Fact]
+    public void SceneDumpSeriesDumpsEverySecondIntoOneFolder()
+    {
+        Player();
+        Assert.StartsWith("dalvavo scenedump series <seconds, 1 to 1800>", Start.Type("dalvavo scenedump series 0"));
+        Assert.Contains("a dump every 1 s (8 m each way) into", Start.Type("dalvavo scenedump series 3 1 8"));
+        string said = Awaiting("scenario series: over", skip: 1f);
+        var over = Regex.Match(said, @"over \(its steps are done\): (\d+) frames in (\S+);");
+        Assert.True(over.Success, said);
+        Assert.True(int.Parse(over.Groups[1].Value) >= 2, said);
+        // The dumps are written on a worker: the last may land just after the word.
+        Until(() => Directory.GetFiles(over.Groups[2].Value, "0*.json").Length >= int.Parse(over.Groups[1].Value), "the series' files", 10f);
+        Assert.Equal(int.Parse(over.Groups[1].Value), Directory.GetFiles(over.Groups[2].Value, "0*.json").Length);
+    }
+
     // L19
     [Fact]
     public void AScenarioRunsItsStepsWithADumpEverySecondIntoItsFolder()

@@ -50,7 +50,7 @@ public class LabTests
         Start.World(dedicated: true);
         string said = Start.ServerCommand("damtest");
         // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "ok") >= 78, said);
+        Assert.True(Count(said, "ok") >= 84, said);
     }
 
     [Fact]
@@ -58,8 +58,8 @@ public class LabTests
     {
         Start.World(dedicated: true);
         string said = Start.ServerCommand("pooltest");
-        // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "PASS") >= 24, said);
+        Assert.True(Count(said, "PASS") >= 29, said);
+        Assert.DoesNotContain("FAIL", said);
     }
 
     [Fact]

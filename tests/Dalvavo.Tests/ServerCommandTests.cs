@@ -132,9 +132,44 @@ public class ServerCommandTests
         Start.World(dedicated: true);
         Assert.Contains("rocks: unknown \"bogus\" (survey, check, sample, remove, or nothing for all)", Heard("rocks bogus"));
         Assert.Contains("rocks: set [Rocks] Big (and Small) to rocks from \"rocks survey\" first", Heard("rocks"));
-        // The stand-in world's only rock is no boulder.
-        Assert.Contains("rocks survey: 0 boulders", Heard("rocks survey"));
+        Assert.Contains("rocks survey: 2 boulders: BigRock 4x3 m solid; widestone 6x1.5 m solid", Heard("rocks survey"));
         Assert.Contains("rocks: removed 0", Heard("rocks remove"));
+        Rocks.Big.Value = "BigRock";
+        try { Assert.Contains("rocks: Rivers and Lakes' API isn't installed", Heard("rocks")); }
+        finally { Rocks.Big.Value = ""; }
+    }
+
+    // W06: with Rivers and Lakes loaded before the world, the rocks go to its sinks and springs, listed in a file.
+    [Fact]
+    public void RocksAreSetAtRiversAndLakesSinksAndSpringsAndListed()
+    {
+        var lookup = typeof(DalvavoPlugin).Assembly.GetType("Dalvavo.RiversAndLakes");
+        var looked = lookup.GetField("looked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var getBodies = lookup.GetField("getBodies", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        object found = getBodies.GetValue(null);
+        var loader = new GameObject("RiversAndLakesPlugin");
+        UnityEngine.Object.DontDestroyOnLoad(loader);
+        loader.AddComponent<RiversAndLakes.RiversAndLakesPlugin>();
+        try
+        {
+            looked.SetValue(null, false);
+            Start.World(dedicated: true);
+            Rocks.Big.Value = "BigRock";
+            string said = Heard("rocks", s => s.Contains("list in"), 60);
+            var placed = System.Text.RegularExpressions.Regex.Match(said, @"rocks: placed (\d+) rocks at (\d+) sinks and springs");
+            Assert.True(placed.Success && int.Parse(placed.Groups[1].Value) > 0, said);
+            var listed = File.ReadAllLines(Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-rocks.txt"));
+            Assert.Equal(int.Parse(placed.Groups[2].Value), listed.Length);
+            Assert.All(listed, l => Assert.Matches(@"^(sink|spring) -?\d+ -?\d+$", l));
+        }
+        finally
+        {
+            Rocks.Big.Value = "";
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(RiverSources.RiversAndLakesGuid);
+            UnityEngine.Object.Destroy(loader);
+            looked.SetValue(null, true);
+            getBodies.SetValue(null, found);
+        }
     }
 
     [Fact]
