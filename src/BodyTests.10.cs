@@ -127,10 +127,10 @@ internal static partial class BodyTests
         if (!(v.x >= -1e-3f && v.z >= -1e-3f && v.x <= 64f + 1e-3f && v.z <= 64f + 1e-3f)) a.Outside++;
       }
     }
-    var (edge, borders) = Borders(pieces);
+    var (edge, unshared) = Borders(pieces);
     a.Border = edge;
-    // A border point its neighbour also holds is counted once from each side.
-    a.Unshared = Math.Max(0, 2 * edge - borders);
+    // A border point with no partner on the other side, counted from each side.
+    a.Unshared = unshared;
     return a;
   }
 

@@ -9,9 +9,9 @@ namespace Dalvavo
     {
         /// <summary>
         /// This returns how many seam points the pieces have on their +x and +z sides, and how many
-        /// of those the neighbour also holds, counted from both sides.
+        /// of them have no partner on the other side, counted from both sides.
         /// </summary>
-        internal static (int edge, int borders) Borders(List<BodyMesh.Piece> pieces)
+        internal static (int edge, int unshared) Borders(List<BodyMesh.Piece> pieces)
         {
             int edge = 0, borders = 0;
             // ToDictionary throws on a duplicate key, so the pieces must hold each cell once.
@@ -27,17 +27,18 @@ namespace Dalvavo
                         continue;
                     }
 
-                    // Both sets are filtered on this piece's own index, so only points on the one
-                    // line the two cells share are compared. Points are rounded to whole metres
-                    // before keying, so points that round to the same metre count as one.
-                    var mine = p.Points.Where(v => side == 0 ? (int)Mathf.Floor(v.x + 0.5f) == p.ZX : (int)Mathf.Floor(v.z + 0.5f) == p.ZZ)
-                        .Select(v => ((uint)(Mathf.RoundToInt(v.x) * 4), (uint)(Mathf.RoundToInt(v.z) * 4))).ToHashSet();
-                    var theirs = n.Points.Where(v => side == 0 ? (int)Mathf.Floor(v.x + 0.5f) == p.ZX : (int)Mathf.Floor(v.z + 0.5f) == p.ZZ)
-                        .Select(v => ((uint)(Mathf.RoundToInt(v.x) * 4), (uint)(Mathf.RoundToInt(v.z) * 4))).ToHashSet();
-                    edge += mine.Count;
-                    // Both counts are the same intersection. A seam where every point of this
-                    // piece is met therefore adds 2 × mine.Count, twice what edge gains.
-                    borders += mine.Count(k => theirs.Contains(k)) + theirs.Count(k => mine.Contains(k));
+                    // Only points lying exactly on the one line the two cells share are compared:
+                    // this piece's far side (64) against the neighbour's near side (0), keyed on
+                    // the position along the line and the height.
+                    var seam = new Seam { side = side };
+                    var sets = new SeamSets
+                    {
+                        mine = p.Points.Where(seam.OnFar).Select(seam.FarKey).ToHashSet(),
+                        theirs = n.Points.Where(seam.OnNear).Select(seam.NearKey).ToHashSet(),
+                    };
+                    edge += sets.mine.Count;
+                    // A point with no partner on the other side is counted, from both sides.
+                    borders += sets.mine.Count(sets.NotTheirs) + sets.theirs.Count(sets.NotMine);
                 }
             }
 

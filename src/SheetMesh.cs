@@ -24,6 +24,8 @@ internal static class SheetMesh
     internal const float Rough = 0.035f;
     /// <summary>Points across a laid sheet's station.</summary>
     internal const int AcrossPoints = 5;
+    /// <summary>The widest a face's top is drawn (m): past it the water runs on over the top (Column.On).</summary>
+    internal const float TopMost = 4f;
 
     /// <summary>The ground or water height at (x, z), NaN where it is not known.</summary>
     internal delegate float Height(float x, float z);
@@ -66,7 +68,7 @@ internal static class SheetMesh
         public bool[] CellWall;
         /// <summary>The wall's thickness found at each cell (NaN: not measured).</summary>
         public float[] CellEdge;
-        /// <summary>The runs of cells along it with no gap over a metre, and whether each ends in the bank.</summary>
+        /// <summary>The runs of cells along it with no gap over a metre, and whether each has the wall behind it.</summary>
         public Run[] Runs = new Run[0];
 
         public Vector2 B => A + Along * Length;
@@ -74,8 +76,9 @@ internal static class SheetMesh
         public float Into(Vector2 p) => Vector2.Dot(p - A, Down);
     }
 
-    /// <summary>A run of a stretch's cells, from and to along it, and whether its far end is buried in
-    /// ground standing over the level.</summary>
+    /// <summary>A run of a stretch's cells, from and to along it, and whether its far side (half the width
+    /// in along Down) is buried in the wall or bank, standing up to its crest: a face looking into the
+    /// pond has the pond behind it.</summary>
     internal struct Run
     {
         public float From, To;
@@ -323,12 +326,50 @@ internal static class SheetMesh
             var s = new Stretch
             {
                 A = along * lo + d * line, Along = along, Down = d, Length = hi - lo,
-                Width = widths.Count > 0 ? widths[widths.Count / 2] : CellSide,
+                Width = widths.Count > 0 ? Math.Min(widths[widths.Count / 2], TopMost) : CellSide,
                 Hits = onRaster ? 0 : members.Count, Raster = onRaster,
                 Residual = members.Max(m => Math.Abs(Vector2.Dot(seeds[m].Hit, d) - line))
             };
             stretches.Add((s, members.Select(m => seeds[m].Index).ToList()));
         }
+
+        // The pieces followed past each end: where the raster stops short of the wall, rays along
+        // the way down still meet its face in line, and the stretch goes on over them.
+        if (ray != null && !onRaster)
+            foreach (var (s, members) in stretches)
+            {
+                var mine = cells.Where(c => c.Found && members.Contains(c.Index)).OrderBy(c => s.AlongOf(c.Hit)).ToList();
+                if (mine.Count == 0) continue;
+                foreach (var end in new[] { 0, 1 })
+                {
+                    var last = end == 0 ? mine[0] : mine[mine.Count - 1];
+                    float y = (float.IsNaN(last.Pass) ? h : Math.Min(last.Pass, h)) - 0.1f;
+                    float went = 0;
+                    for (float k = CellSide; k <= 16f; k += CellSide)
+                    {
+                        var from = s.A + s.Along * (end == 0 ? -k : s.Length + k) - s.Down * 2f;
+                        // Where the bank stands over the ray's height the crest cells' rays stop too.
+                        var cell = from + s.Down * (2f - 0.5f * CellSide);
+                        float bank = ground != null ? ground(cell.x, cell.y) : float.NaN;
+                        if (!float.IsNaN(bank) && y < bank + 0.05f) break;
+                        if (!ray(new Vector3(from.x, y, from.y), new Vector3(s.Down.x, 0f, s.Down.y), 4f, out var hit, out _)
+                            || Math.Abs(s.Into(new Vector2(hit.x, hit.z))) > 0.25f) break;
+                        went = k;
+                        // Its thickness there, as a crest cell's, for the columns over it.
+                        var front = new Vector2(hit.x, hit.z);
+                        var back = front + s.Down * 6f;
+                        float width = float.NaN;
+                        if (ray(new Vector3(back.x, y, back.y), new Vector3(-s.Down.x, 0f, -s.Down.y), 6f, out var behind, out _))
+                            width = Vector2.Dot(new Vector2(behind.x, behind.z) - front, s.Down);
+                        if (!(width > 0.05f)) width = float.NaN;
+                        cells.Add((-1, front - s.Down * (0.5f * CellSide), s.Down, last.Pass, front, width, true, false));
+                    }
+                    if (!(went > 0)) continue;
+                    went += 0.5f * CellSide;
+                    if (end == 0) s.A -= s.Along * went;
+                    s.Length += went;
+                }
+            }
 
         // Every crest cell joins the stretch nearest it; those whose ray met nothing count as missed.
         var byStretch = stretches.Select(_ => new List<int>()).ToList();
@@ -363,9 +404,10 @@ internal static class SheetMesh
                 int b = a;
                 while (b + 1 < s.CellAt.Length && s.CellAt[b + 1] - s.CellAt[b] <= 1f) b++;
                 var run = new Run { From = Math.Max(0f, s.CellAt[a] - 0.5f * CellSide), To = Math.Min(s.Length, s.CellAt[b] + 0.5f * CellSide) };
-                var past = s.A + s.Along * (run.To + 0.25f) + s.Down * (0.5f * s.Width);
-                float bank = ground != null ? ground(past.x, past.y) : float.NaN;
-                run.EndBurried = !float.IsNaN(bank) && bank >= h;
+                var behind = s.A + s.Along * (0.5f * (run.From + run.To)) + s.Down * (0.5f * s.Width);
+                float stands = ground != null ? ground(behind.x, behind.y) : float.NaN, crest = h;
+                for (int c = a; c <= b; c++) if (!float.IsNaN(s.CellPass[c])) crest = Math.Min(crest, s.CellPass[c]);
+                run.EndBurried = !float.IsNaN(stands) && stands >= crest - 0.05f;
                 runs.Add(run);
                 a = b + 1;
             }
@@ -415,18 +457,20 @@ internal static class SheetMesh
             int n = Math.Max(2, Mathf.CeilToInt(s.Length / CellSide) + 1);
             var p = new Pour { Name = "pour", Origin = s.A, Along = s.Along, Down = s.Down, Level = h, Width = s.Width };
             var weight = new float[n];
+            var over = Over(top, s);
             for (int i = 0; i < n; i++)
             {
                 float at = s.Length * i / (n - 1);
                 var on = s.A + s.Along * at;
-                float crest = top(on + s.Down * (0.5f * s.Width));
+                float crest = PassOver(over, s, at);
+                if (float.IsNaN(crest)) crest = top(on + s.Down * (0.5f * s.Width));
                 measured?.Add(crest);
                 if (float.IsNaN(crest)) crest = PassNear(s, at);
                 float head = h - crest;
                 float share = s.Length / (n - 1) * (i == 0 || i == n - 1 ? 0.5f : 1f);
                 weight[i] = head > 0 ? head * Mathf.Sqrt(head) : 0f;
                 total += weight[i] * share;
-                p.Columns.Add(new Column { At = at, Top = crest, Q = 0, Share = weight[i] > 0 ? share : 0f, Tail = tail(on, s.Down, s.Width), Edge = EdgeNear(s, at) });
+                p.Columns.Add(new Column { At = at, Top = crest, Q = 0, Share = weight[i] > 0 ? share : 0f, Tail = tail(on, s.Down, s.Width), Edge = EdgeNear(s, at), On = OnTop(top, on, s, crest) });
             }
             laid.Add((s, p, weight));
         }
@@ -449,6 +493,62 @@ internal static class SheetMesh
         }
         held = Math.Max(0f, aimed - placed);
         return pours;
+    }
+
+    /// <summary>What the water must rise over to get across a stretch's top from the face to its back:
+    /// the top read on the stretch's 0.5 m cells, and for each cell the lowest, over every way from the
+    /// face's row across the top to it, of the highest top on that way (NaN where the top isn't known).</summary>
+    static float[,] Over(Func<Vector2, float> top, Stretch s)
+    {
+        int nx = Math.Max(1, Mathf.CeilToInt(s.Length / CellSide)), nr = Math.Max(1, Mathf.RoundToInt(s.Width / CellSide));
+        var y = new float[nx, nr];
+        var pass = new float[nx, nr];
+        var queue = new PriorityQueue<(int, int), float>();
+        for (int i = 0; i < nx; i++)
+            for (int j = 0; j < nr; j++)
+            {
+                y[i, j] = top(s.A + s.Along * ((i + 0.5f) * s.Length / nx) + s.Down * ((j + 0.5f) * s.Width / nr));
+                pass[i, j] = float.NaN;
+                if (j == 0 && !float.IsNaN(y[i, j])) { pass[i, j] = y[i, j]; queue.Enqueue((i, j), y[i, j]); }
+            }
+        while (queue.TryDequeue(out var c, out float at))
+        {
+            if (at > pass[c.Item1, c.Item2]) continue;
+            for (int k = 0; k < 4; k++)
+            {
+                int i = c.Item1 + (k == 0 ? -1 : k == 1 ? 1 : 0), j = c.Item2 + (k == 2 ? -1 : k == 3 ? 1 : 0);
+                if (i < 0 || j < 0 || i >= nx || j >= nr || float.IsNaN(y[i, j])) continue;
+                float over = Math.Max(at, y[i, j]);
+                if (!(over < pass[i, j]) && !float.IsNaN(pass[i, j])) continue;
+                pass[i, j] = over;
+                queue.Enqueue((i, j), over);
+            }
+        }
+        return pass;
+    }
+
+    /// <summary>What a column at `at` along the stretch rises over to leave its top at the back.</summary>
+    static float PassOver(float[,] pass, Stretch s, float at)
+    {
+        int nx = pass.GetLength(0);
+        int i = Mathf.Clamp(Mathf.FloorToInt(at / Math.Max(s.Length, 1e-6f) * nx), 0, nx - 1);
+        return pass[i, pass.GetLength(1) - 1];
+    }
+
+    /// <summary>How far from the face the top goes on at the crest's height past the stretch's width
+    /// (a broad top drawn no wider than TopMost): 0 where it ends within the width.</summary>
+    static float OnTop(Func<Vector2, float> top, Vector2 face, Stretch s, float crest)
+    {
+        if (float.IsNaN(crest)) return 0f;
+        float on = s.Width;
+        while (on < 60f)
+        {
+            var at = face + s.Down * (on + 0.5f * CellSide);
+            float y = top(at);
+            if (float.IsNaN(y) || Math.Abs(y - crest) > 0.05f) break;
+            on += CellSide;
+        }
+        return on > s.Width + 0.5f * CellSide ? on : 0f;
     }
 
     static float PassNear(Stretch s, float at)
@@ -493,7 +593,7 @@ internal static class SheetMesh
         }
         if (path.Count == 0)
             path.Add(new Point { S = brink, Y = floor, Depth = depth, DirX = 1, DirY = 0, Drape = hole ? 0 : 1, Speed = speed, White = white });
-        float x = run, y = floor, t = 0;
+        float x = run, y = floor, t = 0, drop = floor;
         landed = float.NaN;
         clear = false;
         for (int k = 0; k < 2000; k++)
@@ -502,7 +602,7 @@ internal static class SheetMesh
             float v = Mathf.Sqrt(speed * speed + vy * vy);
             float dt = FallStep / v;
             t += dt;
-            float nx = x + speed * dt, ny = floor - 0.5f * G * t * t;
+            float nx = x + speed * dt, ny = drop - 0.5f * G * t * t;
             var at = face + down * nx;
             float ground = solid != null ? solid(at.x, at.y) : float.NaN;
             float below = Landing(solid, water, tail, at);
@@ -518,7 +618,19 @@ internal static class SheetMesh
                 landed = below;
                 path.Add(new Point { S = sx, Y = below, Depth = thick, DirX = dir.x, DirY = dir.y, Drape = clear ? 1 : 0,
                     Plunge = clear ? 0 : 1, Speed = now, White = FallWhite(speed, floor - below) });
-                return path;
+                // On a step or shelf whose edge lies a little way on: it runs across it at the
+                // speed it came with and falls again off the edge.
+                if (!clear || !LevelTo(solid, face, down, sx, below, out float edge)) return path;
+                float wet = Math.Max(Math.Max(q / speed, 0.005f), depth);
+                for (float s = sx + 0.25f; s < edge; s += 0.25f)
+                    path.Add(new Point { S = s, Y = below, Depth = wet, DirX = 1, DirY = 0, Drape = 1, Speed = speed, White = FallWhite(speed, floor - below) });
+                path.Add(new Point { S = edge, Y = below, Depth = wet, DirX = 1, DirY = 0, Drape = 1, Speed = speed, White = FallWhite(speed, floor - below) });
+                x = edge;
+                y = drop = below;
+                t = 0;
+                landed = float.NaN;
+                clear = false;
+                continue;
             }
             path.Add(new Point { S = nx, Y = ny, Depth = thick, DirX = dir.x, DirY = dir.y, Speed = now, White = FallWhite(speed, floor - ny) });
             x = nx;
@@ -528,6 +640,26 @@ internal static class SheetMesh
         }
         landed = y;
         return path;
+    }
+
+    /// <summary>Whether the ground from s on along down stays at the height y it was landed on up
+    /// to an edge within 8 m, where it drops away by more than a quarter metre (edge: s there).</summary>
+    static bool LevelTo(Height solid, Vector2 face, Vector2 down, float s, float y, out float edge)
+    {
+        edge = s;
+        if (solid == null) return false;
+        for (float d = 0.05f; d <= 8f; d += 0.05f)
+        {
+            var at = face + down * (s + d);
+            float g = solid(at.x, at.y);
+            if (float.IsNaN(g) || g > y + 0.25f) return false;
+            if (g < y - 0.25f)
+            {
+                edge = s + d - 0.05f;
+                return true;
+            }
+        }
+        return false;
     }
 
     internal static List<Point> Fall(Vector2 face, Vector2 down, float width, float floor, float depth, float speed, float q,
@@ -594,10 +726,28 @@ internal static class SheetMesh
             float gx = solid(at.x + e, at.y) - solid(at.x - e, at.y);
             float gz = solid(at.x, at.y + e) - solid(at.x, at.y - e);
             var fall = new Vector2(-gx, -gz);
+            var was = way;
             if (!float.IsNaN(fall.x) && !float.IsNaN(fall.y) && fall.sqrMagnitude > 1e-6f)
                 way = (way * 0.6f + fall.normalized * 0.4f).normalized;
             var next = at + way * LineStep;
             float ng = solid(next.x, next.y);
+            if (ng > g + Climb)
+            {
+                // Something standing in its way: it keeps the way it had, or goes along the
+                // foot of what stands there to the nearer side it can go on from.
+                way = was;
+                next = at + way * LineStep;
+                ng = solid(next.x, next.y);
+                if (ng > g + Climb && Round(solid, at, g, way, out var by))
+                {
+                    for (float d = LineStep; d < (by - at).magnitude; d += LineStep)
+                        line.Add(at + (by - at).normalized * d);
+                    line.Add(by);
+                    at = by;
+                    flat = 0;
+                    continue;
+                }
+            }
             if (float.IsNaN(ng) || ng > start) break;
             flat = ng >= g - 1e-3f ? flat + 1 : 0;
             if (flat > 5) break;
@@ -611,6 +761,31 @@ internal static class SheetMesh
             }
         }
         return line;
+    }
+
+    /// <summary>How far a line's next step may rise over the ground it leaves (m).</summary>
+    const float Climb = 0.05f;
+
+    /// <summary>The nearer place along the foot of what stands in the way (either side, within 8 m,
+    /// never climbing) from which the way on is open.</summary>
+    static bool Round(Height solid, Vector2 at, float g, Vector2 way, out Vector2 by)
+    {
+        by = at;
+        float best = float.MaxValue;
+        var side = new Vector2(-way.y, way.x);
+        foreach (var sign in new[] { 1f, -1f })
+            for (float d = 0.1f; d <= 8f && d < best; d += 0.1f)
+            {
+                var p = at + side * (sign * d);
+                float gp = solid(p.x, p.y);
+                if (float.IsNaN(gp) || gp > g + Climb) break;
+                var ahead = p + way * LineStep;
+                float ga = solid(ahead.x, ahead.y);
+                if (float.IsNaN(ga) || ga > gp + Climb) continue;
+                best = d;
+                by = p;
+            }
+        return best < float.MaxValue;
     }
 
     /// <summary>A sheet run off a landing along its line, carrying q, starting at the landing's speed.</summary>

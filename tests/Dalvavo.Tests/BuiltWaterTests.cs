@@ -216,10 +216,20 @@ public class BuiltWaterTests
         Start.World(x: BankX, z: BankZ);
         Ready();
         Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f), "no river lines");
+        // Past the API's quiet minute after a world change.
+        Time.realtimeSinceStartup += 61f;
+        Start.Frames(1);
         var middle = new Vector3(RiverX, 0f, RiverZ);
         float before = TideLevels.SurfaceAt(middle);
-        Ring(RiverX, RiverZ, 4, 26.5f, 6);
-        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), Start.Type("dalvavo cofferdam"));
+        int told = 0;
+        Action<Dalvavo.Api.CofferdamArgs> tell = a => { if (a.Sealed) told++; };
+        Dalvavo.Api.DalvavoApi.CofferdamChanged += tell;
+        try
+        {
+            Ring(RiverX, RiverZ, 4, 26.5f, 6);
+            Assert.True(Until(() => told > 0 && Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), Start.Type("dalvavo cofferdam"));
+        }
+        finally { Dalvavo.Api.DalvavoApi.CofferdamChanged -= tell; }
         Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var state);
         Assert.Equal(49f, state.Area, 0);
         Assert.True(state.Level < state.Outside - 0.5f, $"{state.Level} against {state.Outside}");
@@ -231,9 +241,49 @@ public class BuiltWaterTests
         finally { Cheats(false); }
     }
 
-    // A square ring of 1 m wall pieces round (x, z), `half` m out each way, `courses` high from `bottom`.
-    static void Ring(float x, float z, int half, float bottom, int courses)
+    // A closed ring whose east side is taken down to its foot is breached there and refills.
+    [Fact]
+    public void ARingWithItsSideTakenDownIsBreachedAndRefills()
     {
+        Start.World(x: BankX, z: BankZ);
+        Ready();
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f), "no river lines");
+        var middle = new Vector3(RiverX, 0f, RiverZ);
+        var laid = Ring(RiverX, RiverZ, 4, 26.5f, 6);
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), "not closed");
+        foreach (var zdo in laid.FindAll(p => p.GetPosition().x > RiverX + 3.9f && Math.Abs(p.GetPosition().z - RiverZ) < 1.6f))
+            ZDOMan.instance.DestroyZDO(zdo);
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && !s.Sealed, 60f), Start.Type("dalvavo cofferdam"));
+        string said = Start.Type("dalvavo cofferdam");
+        Assert.Matches(@"breached [\d.]+ min ago \([\d.]+ m gap at \(377[12], -299\d\)", said);
+        Assert.Contains("full in", said);
+    }
+
+    // F37: the game must have a graphics device (the engine stand-in's is Null, which can't run Custom/Water).
+    [Fact]
+    public void ADamsPondIsDrawnAsABodyOfItsOwnWhereTheWaterIsFelt()
+    {
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+        Start.World(x: BankX, z: BankZ);
+        try
+        {
+            Ready();
+            Cheats(true);
+            Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+            Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
+            Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
+            var dam = Dams.Live[0];
+            var down = new Vector2(dam.DownX, dam.DownZ).normalized;
+            var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
+            Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f), BuiltSurfaces.PondHere(pond) ?? "no pond");
+        }
+        finally { Cheats(false); SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
+    }
+
+    // A square ring of 1 m wall pieces round (x, z), `half` m out each way, `courses` high from `bottom`.
+    static System.Collections.Generic.List<ZDO> Ring(float x, float z, int half, float bottom, int courses)
+    {
+        var laid = new System.Collections.Generic.List<ZDO>();
         int hash = "stone_wall_1x1".GetStableHashCode();
         for (int c = 0; c < courses; c++)
             for (int i = -2 * half; i <= 2 * half; i++)
@@ -245,7 +295,9 @@ public class BuiltWaterTests
                     zdo.Persistent = true;
                     zdo.SetPrefab(hash);
                     zdo.SetRotation(Quaternion.identity);
+                    laid.Add(zdo);
                 }
+        return laid;
     }
 
     // Frames until `done`, or `ms` of real time.

@@ -34,8 +34,9 @@ public class FilesTests
         Start.Type("dalvavo seamtest");
         string said = Start.Type("dalvavo report");
         Assert.Contains("report written", said);
-        string stream = File.ReadAllText(InConfig("Dalvavo-stream.txt"));
-        Assert.Contains("report written: ", stream);
+        // The stream file is written behind the game's frames.
+        Until(() => File.ReadAllText(InConfig("Dalvavo-stream.txt")).Contains("report written: "));
+        Assert.Contains("report written: ", File.ReadAllText(InConfig("Dalvavo-stream.txt")));
     }
 
     [Fact]
