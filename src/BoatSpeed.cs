@@ -62,24 +62,7 @@ internal static class BoatSpeed
 
     private static bool Make()
     {
-        var map = Minimap.instance;
-        var sample = map != null ? map.m_biomeNameSmall : null;
-        if (sample == null || map.m_smallRoot == null || map.m_mapImageSmall == null) return false;
-
-        var go = UnityEngine.Object.Instantiate(sample.gameObject, map.m_smallRoot.transform);
-        go.name = "Dalvavo_BoatSpeed";
-        var animator = go.GetComponent("Animator");
-        if (animator != null) UnityEngine.Object.Destroy(animator);
-
-        label = go.GetComponent<TMP_Text>();
-        label.fontSize = sample.fontSize * 0.6f;
-        label.textWrappingMode = TextWrappingModes.NoWrap;
-        label.overflowMode = TextOverflowModes.Overflow;
-        label.alignment = TextAlignmentOptions.TopRight;
-
-        var rt = (RectTransform)go.transform;
-        rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-        rt.pivot = new Vector2(1f, 1f);
+        if (!TideClock.Make("Dalvavo_BoatSpeed", out label)) return false;
         Place();
         return true;
     }
@@ -87,21 +70,13 @@ internal static class BoatSpeed
     // Under the map's bottom-right corner, or under the tide clock when that shows.
     private static void Place()
     {
-        var map = Minimap.instance.m_mapImageSmall.rectTransform;
-        var rt = (RectTransform)label.transform;
-
-        var corners = new Vector3[4];
-        map.GetWorldCorners(corners);
-        var unit = corners[1].y - corners[0].y;
-        rt.sizeDelta = new Vector2(map.rect.width * 2f, label.fontSize * 1.4f);
+        var corners = TideClock.Place(label, out var unit);
         var above = TideClock.Shown;
         if (above != null)
         {
             var clock = new Vector3[4];
             above.GetWorldCorners(clock);
-            rt.position = new Vector3(corners[3].x, clock[0].y - unit * 0.01f, corners[3].z);
+            label.transform.position = new Vector3(corners[3].x, clock[0].y - unit * 0.01f, corners[3].z);
         }
-        else
-            rt.position = corners[3] - new Vector3(0f, unit * 0.03f, 0f);
     }
 }

@@ -229,16 +229,16 @@ namespace Dalvavo
             {
                 // The time is wrapped to 200 s in double before the cast, so the float keeps its
                 // precision however long the game runs.
-                sheetMaterial.SetFloat(SheetTimeId, (float)(Time.timeAsDouble % 200d));
-                sheetMaterial.SetFloat(WaterTimeId, ShaderTime());
+                sheetMaterial.SetFloat(SlopedSheets.SheetTimeId, (float)(Time.timeAsDouble % 200d));
+                sheetMaterial.SetFloat(SlopedSheets.WaterTimeId, ShaderTime());
                 if (EnvMan.instance != null)
                 {
                     Vector4 wind1, wind2;
                     float windAlpha;
                     EnvMan.instance.GetWindData(out wind1, out wind2, out windAlpha);
-                    sheetMaterial.SetVector(Wind1Id, wind1);
-                    sheetMaterial.SetVector(Wind2Id, wind2);
-                    sheetMaterial.SetFloat(WindAlphaId, windAlpha);
+                    sheetMaterial.SetVector(SlopedSheets.Wind1Id, wind1);
+                    sheetMaterial.SetVector(SlopedSheets.Wind2Id, wind2);
+                    sheetMaterial.SetFloat(SlopedSheets.WindAlphaId, windAlpha);
                     EnvSetup env = EnvMan.instance.GetCurrentEnvironment();
                     float day = env != null ? env.m_ambColorDay.grayscale : 0f;
                     // Reflection follows the ambient light against the environment's day ambient:
@@ -246,7 +246,7 @@ namespace Dalvavo
                     // division by almost nothing.
                     sheetMaterial.SetFloat(ReflectId, day > 0.01f ? Mathf.Clamp01(RenderSettings.ambientLight.grayscale / day) : 1f);
                 }
-                sheetMaterial.SetFloat(UseDepthId, Shaders.DepthAvailable(Utils.GetMainCamera()) ? 1f : 0f);
+                sheetMaterial.SetFloat(SlopedSheets.UseDepthId, Shaders.DepthAvailable(Utils.GetMainCamera()) ? 1f : 0f);
             }
         }
 
@@ -429,7 +429,7 @@ namespace Dalvavo
         private static float[] SheetCorners(WaterVolume sea)
         {
             Material m = sea != null && sea.m_waterSurface != null ? sea.m_waterSurface.sharedMaterial : null;
-            float[] c = m != null && m.HasProperty(DepthId) ? m.GetFloatArray(DepthId) : null;
+            float[] c = m != null && m.HasProperty(SlopedSheets.DepthId) ? m.GetFloatArray(SlopedSheets.DepthId) : null;
             return c != null && c.Length >= 4 ? c : null;
         }
 
@@ -456,14 +456,14 @@ namespace Dalvavo
 
         private static float DayTime()
         {
-            if (dayTime != null) return dayTime();
+            if (SlopedSheets.dayTime != null) return SlopedSheets.dayTime();
             return ZNet.instance != null ? (float)ZNet.instance.GetWrappedDayTimeSeconds() : 0f;
         }
 
         // the water volumes' own clock where the game has one, the world's day time otherwise
         private static float ShaderTime()
         {
-            return waterTime != null ? waterTime() : DayTime();
+            return SlopedSheets.waterTime != null ? SlopedSheets.waterTime() : DayTime();
         }
 
         internal static void Tick()
@@ -500,7 +500,7 @@ namespace Dalvavo
             SpillFrame();
             if (shown == 0 || water == null) return;
             using (Perf.OwnWater.Time())
-                water.SetFloat(WaterTimeId, ShaderTime());
+                water.SetFloat(SlopedSheets.WaterTimeId, ShaderTime());
         }
 
         internal static bool NeedsBend(long zone)

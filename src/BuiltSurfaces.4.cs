@@ -37,10 +37,10 @@ internal static partial class BuiltSurfaces
             // Queues over 2500 are drawn as transparent in Unity, back to front; 2900 draws just
             // before the default transparent queue.
             water = new Material(m) { name = "Dalvavo own water", renderQueue = 2900 };
-            water.SetFloatArray(DepthId, DamBody.BodyCorners);
-            water.SetFloat(WindId, 1f);
+            water.SetFloatArray(SlopedSheets.DepthId, DamBody.BodyCorners);
+            water.SetFloat(SlopedSheets.UseWindId, 1f);
             // Starts the copy on the same wave clock as the zone water.
-            water.SetFloat(WaterTimeId, ShaderTime());
+            water.SetFloat(SlopedSheets.WaterTimeId, ShaderTime());
             MeshRenderer source = v.m_waterSurface;
             layer = source.gameObject.layer;
             shadows = source.shadowCastingMode;

@@ -15,17 +15,7 @@ namespace Dalvavo;
 // laid under them.
 internal static partial class BuiltSurfaces
 {
-    private static readonly int DepthId = Shader.PropertyToID("_depth");
-    private static readonly int SheetTimeId = Shader.PropertyToID("_SheetTime");
-    private static readonly int WaterTimeId = Shader.PropertyToID("_WaterTime");
-    private static readonly int Wind1Id = Shader.PropertyToID("_Wind1");
-    private static readonly int Wind2Id = Shader.PropertyToID("_Wind2");
-    private static readonly int WindAlphaId = Shader.PropertyToID("_WindAlpha");
-    private static readonly int UseDepthId = Shader.PropertyToID("_UseDepth");
-    private static readonly int WindId = Shader.PropertyToID("_UseGlobalWind");
     private static readonly int ReflectId = Shader.PropertyToID("_Reflect");
-    private static readonly AccessTools.FieldRef<float> waterTime = Clock("s_waterTime");
-    private static readonly AccessTools.FieldRef<float> dayTime = Clock("s_wrappedDayTimeSeconds");
 
     /// <summary>Every dam's pond and kept pool judged here, by its water's key. SceneDump reads it by name.</summary>
     private static readonly Dictionary<WaterKey, Pond> pondState = new Dictionary<WaterKey, Pond>();

@@ -406,10 +406,12 @@ namespace Dalvavo
             List<Outlet> list = null;
             StorageCurve c = d.Pool.Curve;
             float h = c.LevelOf(v);
-            float bed = c.H0 - 0.5f;
+            float bed = Math.Min(c.H0, d.Floor - 0.5f) - 0.5f;
             float depth = Math.Max(0.05f, h - bed);
             float ax = d.DownZ, az = -d.DownX;
-            if (d.Whole && d.RunLevel != null)
+            // Nothing leaves over the wall when the tables let nothing into the river below.
+            bool reaches = d.Reach == null || Lerp(d.Reach, c, v) > 0f;
+            if (reaches && d.Whole && d.RunLevel != null)
                 for (int r = 0; r < d.RunLevel.Length; r++)
                 {
                     if (!(h > d.RunLevel[r])) continue;
@@ -429,7 +431,7 @@ namespace Dalvavo
                     o.Speed = (float)v1;
                     KeepOutlet(o, ref list);
                 }
-            if (!d.Whole && d.Gap > 0f && h > d.Sill)
+            if (reaches && !d.Whole && d.Gap > 0f && h > d.Sill)
             {
                 float q = Math.Max(0f, new Element { Kind = ElementKind.Gap, Sill = d.Sill, Width = d.Gap, Soffit = float.PositiveInfinity, Opening = 1f }.Flow(h, d.Tail));
                 var o = new Outlet { X = d.GapX, Z = d.GapZ, AX = ax, AZ = az, Half = 0.5f * d.Gap, Q = q, Depth = depth, Sill = d.Sill, Soffit = float.PositiveInfinity };
@@ -437,7 +439,7 @@ namespace Dalvavo
                 o.Drift = (float)SealSqueeze(0d, o.Speed, q, depth);
                 if (q > 0f) KeepOutlet(o, ref list);
             }
-            if (!d.Whole && d.HoleWidth > 0f && h > d.HoleSill)
+            if (reaches && !d.Whole && d.HoleWidth > 0f && h > d.HoleSill)
             {
                 float lift = d.HoleSoffit - d.HoleSill, width = d.HoleWidth;
                 float q = Math.Max(0f, new Element { Kind = ElementKind.Gap, Sill = d.HoleSill, Width = width, Soffit = d.HoleSoffit, Opening = 1f }.Flow(h, d.Tail));
@@ -449,7 +451,7 @@ namespace Dalvavo
                     // A whirlpool's eye over a drowned hole, strongest with little water over it.
                     double critical = 0.724 * o.Speed * Math.Sqrt(2d);
                     o.Eye = (float)(1d - Smoothstep((h - d.HoleSoffit - 0.5 * critical) / (0.5 * critical)));
-                    o.Core = Mathf.Clamp(0.55f * DragReach * lift, 0.5f, 2.5f);
+                    o.Core = Mathf.Clamp(0.5f * lift + 0.25f * (h - d.HoleSoffit), 0.5f, 2.5f);
                     o.Spin = o.Eye * Math.Min(CurrentField.MaxSpeed.Value, 2f * Math.Min(o.Speed, q / ((width + Mathf.PI * o.Core) * depth)));
                     o.EyeX = d.HoleX - 0.5f * lift * d.DownX;
                     o.EyeZ = d.HoleZ - 0.5f * lift * d.DownZ;
@@ -460,7 +462,7 @@ namespace Dalvavo
                     o.BoilX = d.HoleX + rise * d.DownX;
                     o.BoilZ = d.HoleZ + rise * d.DownZ;
                     o.Boil = 0.5f * Math.Min(jet, Mathf.Sqrt(q / width * jet));
-                    o.BoilRadius = Mathf.Clamp(0.5f * jet + 0.2f, DragReach, 8f);
+                    o.BoilRadius = Mathf.Clamp(2f * DragReach + 0.3f * Math.Max(0f, h - d.Tail), DragReach, 8f);
                 }
                 if (q > 0f) KeepOutlet(o, ref list);
             }
@@ -646,13 +648,18 @@ namespace Dalvavo
         // ---- the sheet of a body's water by its wall ----------------------------------------------
 
         /// <summary>
-        /// Where a point of a zone's water sheet by a dam's wall goes: 1 onto the wall's face (within
-        /// a step of it), 2 onto the edge of the water below (a band), 3 onto the face with the band
-        /// by it, 0 nowhere.
+        /// Where a point of a zone's water sheet by a dam's wall goes: 1 onto the wall's face (a
+        /// point of the pond's side within a step of it each way), 2 onto the edge of the water
+        /// below (a point below the wall within a step of it, or a band's), 3 onto the face with the
+        /// band by it, 0 nowhere.
         /// </summary>
         private static int BodyStep(Dam d, float px, float pz, float step, Func<float, float, bool> inBand, out float fx, out float fz)
         {
-            bool face = NearestBack(d, px, pz, step, out fx, out fz);
+            bool below = Fine(d, px, pz, out int cell) && d.Below[cell];
+            if (below && EdgeBelow(d, px, pz, step, out fx, out fz)) return 2;
+            fx = px;
+            fz = pz;
+            bool face = !below && NearestBack(d, px, pz, step * Mathf.Sqrt(2f), out fx, out fz);
             bool band = false;
             for (int k = 0; k < 4 && !band; k++)
             {
@@ -664,6 +671,32 @@ namespace Dalvavo
             fx = px;
             fz = pz;
             return 2;
+        }
+
+        /// <summary>The edge of the water below by the wall nearest (x, z) within `reach`: a wall
+        /// cell beside a cell below it, half a cell toward those cells; false when none is.</summary>
+        private static bool EdgeBelow(Dam d, float x, float z, float reach, out float fx, out float fz)
+        {
+            bool Under(int col, int row) => col >= 0 && row >= 0 && col < d.BW && row < d.BH && !d.Wall[row * d.BW + col] && d.Below[row * d.BW + col];
+            fx = fz = 0f;
+            float best = reach * reach;
+            int bc = -1, br = -1;
+            for (int row = Math.Max(0, (int)Math.Floor((z - reach - d.BZ0) / CellSize)); row <= Math.Min(d.BH - 1, (int)Math.Floor((z + reach - d.BZ0) / CellSize)); row++)
+                for (int col = Math.Max(0, (int)Math.Floor((x - reach - d.BX0) / CellSize)); col <= Math.Min(d.BW - 1, (int)Math.Floor((x + reach - d.BX0) / CellSize)); col++)
+                    if (d.Wall[row * d.BW + col] && (Under(col - 1, row) || Under(col + 1, row) || Under(col, row - 1) || Under(col, row + 1)))
+                    {
+                        float cx = d.BX0 + (col + 0.5f) * CellSize, cz = d.BZ0 + (row + 0.5f) * CellSize;
+                        float q = (cx - x) * (cx - x) + (cz - z) * (cz - z);
+                        if (q < best) { best = q; fx = cx; fz = cz; bc = col; br = row; }
+                    }
+            if (bc < 0) return false;
+            float tx = 0f, tz = 0f;
+            for (int dr = -1; dr <= 1; dr++)
+                for (int dc = -1; dc <= 1; dc++)
+                    if ((dr != 0 || dc != 0) && Under(bc + dc, br + dr)) { tx += dc; tz += dr; }
+            float g = Mathf.Sqrt(tx * tx + tz * tz);
+            if (g > 0f) { fx += tx / g * 0.5f * CellSize; fz += tz / g * 0.5f * CellSize; }
+            return true;
         }
 
         /// <summary>The pond's surface points by the wall checked against the ground, with the

@@ -412,6 +412,18 @@ namespace Dalvavo
                 curve.Out[i] = all;
                 d.Reach[i] = below;
             }
+            // A pond held as one with the pool below lets nothing into the river below but at
+            // its tables' top: what would reach it is that pool's water.
+            if (sites.Any(o => ReferenceEquals(o.Dam, d) && o.Into != null))
+                for (int i = 0; i < n - 1; i++) { curve.Out[i] -= d.Reach[i]; d.Reach[i] = 0f; }
+            // Each gate's row: what its door passes fully open at each level, to the river below.
+            foreach (Dams.Gate gate in d.Gates)
+            {
+                Element door = DoorOf(gate, d.ReachKey);
+                gate.Flow = new float[n];
+                for (int i = 0; i < n; i++) gate.Flow[i] = Math.Max(0f, door.Flow(curve.H0 + i * curve.Dh, d.Tail));
+            }
+            Dams.Rig(d);
             Dams.Restart(d);
         }
 
@@ -447,15 +459,15 @@ namespace Dalvavo
         private static void HeldAsOne(Site s, Site into, float tail, double clock)
         {
             Dams.Dam d = s.Dam, lower = into.Dam;
-            float level = LevelNow(d, clock);
             Storage pool = lower.Pool;
-            float both = Mathf.Clamp(level, pool.Curve.H0, HeldTop(pool));
-            float water = pool.VolumeAt(both);
-            float comes = d.Pool.Q + d.Pool.Fed;
-            Checkpoint(lower, clock, pool.Q, _ => pool.Fed = comes, water);
+            // Both waters stand at the one level they hold together; the pond takes in nothing
+            // of its own and the pool takes in what comes into the pond.
+            float both = Mathf.Clamp(Together(d.Pool, pool, Dams.StoredOnGrid(d, clock) + Dams.StoredOnGrid(lower, clock)), pool.Curve.H0, HeldTop(pool));
+            float comes = d.Pool.Q + Intake(s, s.FedAbove);
+            Checkpoint(lower, clock, pool.Q, _ => pool.Fed = comes - pool.Q, pool.VolumeAt(both));
             s.Paid = pool.Q + pool.Fed;
             s.HeldBack = comes;
-            Checkpoint(d, clock, d.Pool.Q, _ => { d.Tail = Math.Max(tail, both); }, float.NaN);
+            Checkpoint(d, clock, d.Pool.Q, _ => { d.Tail = Math.Max(tail, both); d.Pool.Fed = -d.Pool.Q; }, d.Pool.VolumeAt(both));
             s.Drowned = d.Tail;
         }
 
@@ -464,12 +476,20 @@ namespace Dalvavo
         private static float Intake(Site s, float fed) => Math.Max(fed, -s.Dam.Pool.Q);
 
         /// <summary>The site below a dam: the one whose pool its walk comes to first, with the
-        /// step of the walk it is met at and how far the walk had gone.</summary>
+        /// step of the walk it is met at and how far the walk had gone; with no walk, the nearest
+        /// whose pool stands just below its wall.</summary>
         private static Site Below(Site s, out int step, out float along)
         {
             step = -1;
             along = float.NaN;
-            if (s.WalkAt == null) return null;
+            if (s.WalkAt == null)
+            {
+                Dams.Dam d = s.Dam;
+                float x = d.X + 2f * d.DownX, z = d.Z + 2f * d.DownZ;
+                return sites.Where(o => !ReferenceEquals(o, s) && o.Dam.Holds && o.Dam.Pool != null && o.Dam.Pool.E != null
+                        && o.Dam.Pool.Covers(x, z, LevelNow(o.Dam, o.Dam.Pool.T)))
+                    .OrderBy(o => (o.Dam.X - d.X) * (o.Dam.X - d.X) + (o.Dam.Z - d.Z) * (o.Dam.Z - d.Z)).FirstOrDefault();
+            }
             Site best = null;
             foreach (Site o in sites)
             {
@@ -661,6 +681,13 @@ namespace Dalvavo
                 d.Reach = before.Reach;
                 d.History = before.History;
             }
+            // The new wall closes the breach: the record whole again from the clock on.
+            if (!d.Whole)
+            {
+                void Mend() { d.BrokenAt = -1; d.Gap = d.Sill = d.GapX = d.GapZ = 0f; d.HoleWidth = d.HoleSill = d.HoleSoffit = d.HoleX = d.HoleZ = 0f; }
+                if (d.Holds) Checkpoint(d, clock, d.Pool.Q, _ => Mend()); else Mend();
+            }
+            s.Down = false;
             if (d.Holds) Checked(s, After.Reclosed, clock);
             Say(x, z, Invariant($"dam {d.Id}'s pool closed again by a wall at ({x:0}, {z:0}): one record, its {Dams.Nth(d.Walls)} wall"));
         }
@@ -679,8 +706,9 @@ namespace Dalvavo
             return key;
         }
 
-        /// <summary>The known site whose pool stands in the water body `up` of the look: the one
-        /// whose water just above its wall lies in it.</summary>
+        /// <summary>The known broken site whose pool stands in the water body `up` of the look:
+        /// the one with water just above its wall, or any of its pool's cells under its level,
+        /// in it.</summary>
         private static Site BodyOf(Cofferdams.Raster g, int[] body, int up, float x, float z, double? at)
         {
             Site best = null;
@@ -688,9 +716,8 @@ namespace Dalvavo
             foreach (Site s in sites)
             {
                 Dams.Dam d = s.Dam;
-                if (!d.Holds) continue;
-                int c = g.CellAt(d.X - 2f * d.DownX, d.Z - 2f * d.DownZ);
-                if (c < 0 || body[c] != up) continue;
+                if (!d.Holds || d.Whole) continue;
+                if (!HoldsWater(d, g, body, up) && !PoolIn(d, g, body, up, at ?? HydrologyClock.Now)) continue;
                 float dd = (d.X - x) * (d.X - x) + (d.Z - z) * (d.Z - z);
                 if (dd < bestD) { best = s; bestD = dd; }
             }
@@ -719,6 +746,73 @@ namespace Dalvavo
                 int c = g.CellAt(d.X - t * d.DownX, d.Z - t * d.DownZ);
                 if (c >= 0 && body[c] == up) return true;
             }
+            return false;
+        }
+
+        /// <summary>
+        /// Puts first the broken wall cells joined (through other broken cells) both to the dam's
+        /// pond (the box's water above its point, off its wall and the water below) and to the
+        /// water below, the lists beside them alike; how many, or -1 when no pond is found.
+        /// </summary>
+        private static int Through(Dams.Dam d, List<int> broken, List<float> pass, List<float> roof, List<float> over)
+        {
+            if (d.Below == null || d.Below.Length != d.Wall.Length || broken.Count == 0) return -1;
+            int w = d.BW, h = d.BH;
+            int col = (int)Math.Floor((d.X - 2f * d.DownX - d.BX0) / 0.5f), row = (int)Math.Floor((d.Z - 2f * d.DownZ - d.BZ0) / 0.5f);
+            if (col < 0 || row < 0 || col >= w || row >= h || d.Wall[row * w + col] || d.Below[row * w + col]) return -1;
+            IEnumerable<int> Near(int c)
+            {
+                int cx = c % w, cz = c / w;
+                if (cx > 0) yield return c - 1;
+                if (cx < w - 1) yield return c + 1;
+                if (cz > 0) yield return c - w;
+                if (cz < h - 1) yield return c + w;
+            }
+            var pond = new bool[w * h];
+            var queue = new Queue<int>();
+            pond[row * w + col] = true;
+            queue.Enqueue(row * w + col);
+            while (queue.Count > 0)
+                foreach (int c in Near(queue.Dequeue()))
+                    if (!pond[c] && !d.Wall[c] && !d.Below[c]) { pond[c] = true; queue.Enqueue(c); }
+            var isBroken = new HashSet<int>(broken);
+            var through = new HashSet<int>();
+            var seen = new HashSet<int>();
+            foreach (int start in broken)
+            {
+                if (!seen.Add(start)) continue;
+                var part = new List<int> { start };
+                bool toPond = false, toBelow = false;
+                for (int k = 0; k < part.Count; k++)
+                    foreach (int c in Near(part[k]))
+                    {
+                        if (isBroken.Contains(c)) { if (seen.Add(c)) part.Add(c); }
+                        else if (pond[c]) toPond = true;
+                        else if (!d.Wall[c] && d.Below[c]) toBelow = true;
+                    }
+                if (toPond && toBelow) through.UnionWith(part);
+            }
+            var order = Enumerable.Range(0, broken.Count).OrderBy(i => through.Contains(broken[i]) ? 0 : 1).ToList();
+            List<T> Sorted<T>(List<T> list) => order.Select(i => list[i]).ToList();
+            var b = Sorted(broken); var p = Sorted(pass); var r = Sorted(roof); var v = Sorted(over);
+            broken.Clear(); broken.AddRange(b); pass.Clear(); pass.AddRange(p); roof.Clear(); roof.AddRange(r); over.Clear(); over.AddRange(v);
+            return through.Count;
+        }
+
+        /// <summary>Whether a cell of the dam's pool under its level now lies in the look's body `up`.</summary>
+        private static bool PoolIn(Dams.Dam d, Cofferdams.Raster g, int[] body, int up, double clock)
+        {
+            Storage p = d.Pool;
+            float level = p.Curve.LevelOf(Dams.StoredOnGrid(d, clock));
+            int c0 = Math.Max(0, (int)Math.Floor((g.X0 - p.X0) / Storage.Cell)), c1 = Math.Min(p.W - 1, (int)Math.Floor((g.MaxX - p.X0) / Storage.Cell));
+            int r0 = Math.Max(0, (int)Math.Floor((g.Z0 - p.Z0) / Storage.Cell)), r1 = Math.Min(p.H - 1, (int)Math.Floor((g.Z0 + g.H * 0.5f - p.Z0) / Storage.Cell));
+            for (int r = r0; r <= r1; r++)
+                for (int c = c0; c <= c1; c++)
+                {
+                    if (!(p.LevelAt(r * p.W + c) < level)) continue;
+                    int cell = g.CellAt(p.X0 + (c + 0.5f) * Storage.Cell, p.Z0 + (r + 0.5f) * Storage.Cell);
+                    if (cell >= 0 && body[cell] == up) return true;
+                }
             return false;
         }
 
@@ -771,10 +865,14 @@ namespace Dalvavo
                     changed = true;
                     continue;
                 }
-                float coming = Math.Max(s.Coming, Margin);
+                Site above = sites.FirstOrDefault(o => o.Dam.Holds && o.WalkAt != null && s.Above >= 0 && o.WalkAt.ContainsKey(s.Above))
+                    ?? (s.Above < 0 ? Upstream(s) : null);
+                // What comes into the ring: what the pond above lets out at its level, to the
+                // ring's water; with no pond above, what comes to the site.
+                float coming = above != null ? Math.Max(Pours(above.Dam, s.Dam.Floor + Cofferdams.WaterOver(e, clock), clock), 1e-4f)
+                    : Math.Max(s.Coming, Margin);
                 float physical = left / coming;
                 float pace = HydrologyClock.PlaybackSpeed(physical, speed);
-                Site above = sites.FirstOrDefault(o => o.Dam.Holds && o.WalkAt != null && s.Above >= 0 && o.WalkAt.ContainsKey(s.Above));
                 // The pace is set again only when it moved by half or more, so the fill's clock
                 // isn't restarted every look.
                 if (s.Moving == null || Math.Abs(pace / Math.Max(s.Moving.Speed, 1e-3f) - 1f) > RePace - 1f)
@@ -789,6 +887,28 @@ namespace Dalvavo
                 }
             }
             return changed;
+        }
+
+        /// <summary>With no walk to go by, the nearest pool held upstream of a site: a dam whose
+        /// wall faces down toward it.</summary>
+        private static Site Upstream(Site s)
+            => sites.Where(o => !ReferenceEquals(o, s) && o.Dam.Holds && o.WalkAt == null
+                    && (s.Dam.X - o.Dam.X) * o.Dam.DownX + (s.Dam.Z - o.Dam.Z) * o.Dam.DownZ > 0f)
+                .OrderBy(o => (s.Dam.X - o.Dam.X) * (s.Dam.X - o.Dam.X) + (s.Dam.Z - o.Dam.Z) * (s.Dam.Z - o.Dam.Z)).FirstOrDefault();
+
+        /// <summary>What a pond lets out toward the water below it standing at `below`, at the
+        /// level its record last stood at: through its breach (a gap, a hole under its wall) when
+        /// broken, else over its crest.</summary>
+        private static float Pours(Dams.Dam d, float below, double clock)
+        {
+            float stored = d.Pool.V;
+            if (d.Whole) return Dams.OutNow(d, stored, clock, true);
+            float h = d.Pool.Curve.LevelOf(stored), q = 0f;
+            if (d.Gap > 0f)
+                q += Math.Max(0f, new Element { Kind = ElementKind.Gap, Sill = d.Sill, Width = d.Gap, Soffit = float.PositiveInfinity, Opening = 1f }.Flow(h, below));
+            if (d.HoleWidth > 0f)
+                q += Math.Max(0f, new Element { Kind = ElementKind.Gap, Sill = d.HoleSill, Width = d.HoleWidth, Soffit = d.HoleSoffit, Opening = 1f }.Flow(h, below));
+            return q;
         }
 
         /// <summary>
@@ -909,16 +1029,18 @@ namespace Dalvavo
             crest = new List<int>();
             runs = new List<(float, float, float, float)>();
             var passes = new List<float>();
-            var edges = new List<(float level, float x, float z)>();
+            var edges = new List<(float level, float x, float z, bool across)>();
             var queue = new Queue<int>();
             bool Built(int c) => barrier[c] && (g.Ground == null || g.Shut[c] > Math.Min(g.Ground[c], g.Made != null ? g.Made[c] : g.Ground[c]) + 0.05f);
             foreach (var (x0, z0, x1, z1, level) in CrestEdges(w, h, side, upper, lower))
             {
                 int a = z0 * w + x0, b = z1 * w + x1;
                 if (!inPond[a] && body[a] >= 0 && !cross.Contains(body[a])) continue;
-                edges.Add((level, g.X0 + (0.5f * (x0 + x1) + 0.5f) * 0.5f, g.Z0 + (0.5f * (z0 + z1) + 0.5f) * 0.5f));
+                edges.Add((level, g.X0 + (0.5f * (x0 + x1) + 0.5f) * 0.5f, g.Z0 + (0.5f * (z0 + z1) + 0.5f) * 0.5f, x0 != x1));
                 foreach (int c in new[] { a, b })
                     if (Built(c) && !wall[c]) { wall[c] = true; queue.Enqueue(c); crest.Add(c); passes.Add(level); }
+                    // The ground a step passes over at its level (a bank beside the wall): crest off the wall.
+                    else if (!Built(c) && !(g.Shut[c] < level - 0.005f) && !crest.Contains(c)) { crest.Add(c); passes.Add(level); }
             }
             if (edges.Count == 0)
             {
@@ -926,13 +1048,12 @@ namespace Dalvavo
                 why = "no step leaves its pond: the water above isn't held by anything here";
                 return false;
             }
-            // The built cells joined to the crest's, within 8 m of it.
+            // The built cells joined to the crest's.
             var dist = new Dictionary<int, int>();
             foreach (int c in queue) dist[c] = 0;
             while (queue.Count > 0)
             {
                 int v = queue.Dequeue();
-                if (dist[v] >= 16) continue;
                 int px = v % w, pz = v / w;
                 for (int i = 0; i < 4; i++)
                 {
@@ -945,15 +1066,31 @@ namespace Dalvavo
                     queue.Enqueue(c);
                 }
             }
+            // Each run's steps across x and across z, half a metre of cell side each.
+            var steps = new List<(float, float)>();
             foreach (var band in edges.OrderBy(e => e.level))
             {
                 if (runs.Count > 0 && band.level - runs[runs.Count - 1].Item1 <= Storage.PassSlack)
                 {
                     var r = runs[runs.Count - 1];
-                    float k = r.Item2 / 0.5f;
-                    runs[runs.Count - 1] = (r.Item1, r.Item2 + 0.5f, (r.Item3 * k + band.x) / (k + 1f), (r.Item4 * k + band.z) / (k + 1f));
+                    runs[runs.Count - 1] = (r.Item1, r.Item2 + 0.5f, r.Item3 + band.x, r.Item4 + band.z);
+                    var k = steps[steps.Count - 1];
+                    steps[steps.Count - 1] = band.across ? (k.Item1 + 0.5f, k.Item2) : (k.Item1, k.Item2 + 0.5f);
                 }
-                else runs.Add((band.level, 0.5f, band.x, band.z));
+                else
+                {
+                    runs.Add((band.level, 0.5f, band.x, band.z));
+                    steps.Add(band.across ? (0.5f, 0f) : (0f, 0.5f));
+                }
+            }
+            // Each run's place is the mean of its steps': their summed x and z over their count;
+            // its length the line its stair of half-metre sides stands for (square to the map, the
+            // count itself).
+            for (int r = 0; r < runs.Count; r++)
+            {
+                var (sx, sz) = steps[r];
+                float count = runs[r].Item2 / 0.5f;
+                runs[r] = (runs[r].Item1, sx == 0f || sz == 0f ? runs[r].Item2 : Mathf.Sqrt(sx * sx + sz * sz), runs[r].Item3 / count, runs[r].Item4 / count);
             }
             pass = passes.ToArray();
             why = null;
@@ -1078,13 +1215,13 @@ namespace Dalvavo
         /// cut from the one above to the one below. A water shorter than Series metres along the
         /// line is taken into the barrier (crossed); a water the line comes back to holds the
         /// ones between as one with it, so none of them is cut; a water entered with no barrier
-        /// crossed isn't a cut. Each gap is its first segment, its mean x, its third value (a
-        /// level, or the mean z of a look's line) and whether a known wall holds it.
+        /// crossed isn't a cut. Each gap is its first segment, its level along the line (a look's
+        /// mean x), its third value (the mean z of a look's line) and whether a known wall holds it.
         /// </summary>
-        private static List<(int Up, int Down, HashSet<int> Cross, (int Segment, float X, float Level, bool Held) Dry)> Split(
+        private static List<(int Up, int Down, HashSet<int> Cross, (int Segment, float Level, float Z, bool Held) Dry)> Split(
             List<int> bodies, List<(int, float, float, bool)?> gaps, List<int> runs, bool[] edge)
         {
-            var cuts = new List<(int Up, int Down, HashSet<int> Cross, (int Segment, float X, float Level, bool Held) Dry)>();
+            var cuts = new List<(int Up, int Down, HashSet<int> Cross, (int Segment, float Level, float Z, bool Held) Dry)>();
             int count = bodies.Count;
             var kept = new List<int>();
             for (int i = 0; i < count; i++)
@@ -1159,7 +1296,9 @@ namespace Dalvavo
             var broken = new List<int>();
             var pass = new List<float>();
             var roof = new List<float>();
-            int seen = 0, standing = 0;
+            var over = new List<float>();
+            var stands = new List<int>();
+            int seen = 0, standing = 0, raised = 0;
             for (int i = 0; i < d.Wall.Length; i++)
             {
                 if (!d.Wall[i]) continue;
@@ -1168,12 +1307,18 @@ namespace Dalvavo
                 seen++;
                 float top = g.Shut[c];
                 bool covered = g.Covered == null || g.Covered[c];
-                if (covered && top >= s.Stamp[i] - 0.05f) { standing++; continue; }
+                if (covered && top > s.Stamp[i] + 0.05f) raised++;
+                if (covered && top >= s.Stamp[i] - 0.05f) { standing++; stands.Add(i); continue; }
                 broken.Add(i);
                 pass.Add(top);
                 roof.Add(g.Roof != null && !float.IsNaN(g.Roof[c]) ? g.Roof[c] : float.PositiveInfinity);
+                over.Add(g.RoofTop != null && !float.IsNaN(g.RoofTop[c]) ? g.RoofTop[c] : float.PositiveInfinity);
             }
             if (seen == 0) return;
+            // A door set into the wall that isn't one of its gates has the dam stamped again, to take it as one.
+            if (d.Whole && g.Doors != null && d.Gates.Length < Dams.MaxGates && g.Doors.Any(o => !d.Gates.Any(k => k.Owner == o.Id.UserID && k.Piece == o.Id.ID) &&
+                o.Cells.Any(c => Within(d, g.X0 + (c % g.W + 0.5f) * 0.5f, g.Z0 + (c / g.W + 0.5f) * 0.5f, 0f))))
+                s.Reshape = true;
             if (s.Unchecked)
             {
                 s.Unchecked = false;
@@ -1181,8 +1326,13 @@ namespace Dalvavo
                 else if (d.Whole || !d.Holds) s.Lost = true;
             }
             s.Down = standing == 0;
+            // A wall built higher than stamped is stamped again.
+            if (raised > 0) s.Reshape = true;
             Settings(s, g, clock);
-            var o = Openings.Of(d, broken, pass.ToArray(), roof.ToArray(), s.Stamp);
+            // The broken cells through from its pond to the water below first: a whole dam is
+            // breached by those alone, not by an opening between other waters by its wall.
+            int face = Through(d, broken, pass, roof, over);
+            var o = Openings.Of(d, broken, pass.ToArray(), roof.ToArray(), s.Stamp, face, over.ToArray());
             bool open = o.Gap > 0 || o.Hole > 0;
             if (open && (d.Whole || o.Moved(d)))
             {
@@ -1200,6 +1350,13 @@ namespace Dalvavo
                 if (d.Holds) Checked(s, After.Mended, clock);
                 dirty = true;
                 if (!testing) Say(d.X, d.Z, Invariant($"dam {d.Id}'s wall whole again"));
+            }
+            // A breached pond standing in the pool below, none of its own wall apart from that
+            // pool's: handed to it.
+            if (s.Into == null && Joins(s, d, stands, clock) is Site into)
+            {
+                s.Into = into;
+                s.IntoAt = double.NaN;
             }
         }
 

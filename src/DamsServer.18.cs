@@ -155,10 +155,12 @@ namespace Dalvavo
 
         // ---- the bend: a river bending east then north-east, a wall across it --------------------
 
-        /// <summary>The loop of another river round the bend: north from the river above, then east
-        /// to the river below, crossing the land at column 20.</summary>
+        /// <summary>The loop of another river round the bend: south from the river above, east along
+        /// z 2..3 (crossing the land at column 20, its far leg past x 122), north along x 44..45, then
+        /// west into the north leg's end, the river below.</summary>
         private static bool BentLoop(bool loop, int x, int z)
-            => loop && (x >= 2 && x <= 3 && z >= 8 && z <= 29 || z >= 28 && z <= 29 && x >= 2 && x <= 35);
+            => loop && (x >= 2 && x <= 3 && z >= 2 && z <= 9 || z >= 2 && z <= 3 && x >= 2 && x <= 45
+                || x >= 44 && x <= 45 && z >= 2 && z <= 35 || z >= 34 && z <= 35 && x >= 38 && x <= 45);
 
         /// <summary>Whether a river cell is the dam's own river above its wall.</summary>
         private static bool BentOwns(bool loop, int[] owners, bool[] up, int c) => owners[c] == 0 && up[c];
@@ -258,7 +260,14 @@ namespace Dalvavo
                     }
                     if (stood.Count > before) walls++;
                 }
-            bool fenced = false;
+            // Fenced, as a line's walk finds it: the first water along the line isn't the one above.
+            int first = -1;
+            for (float x = g.X0 + 0.25f; x < g.MaxX && first < 0; x += 0.5f)
+            {
+                int c = g.CellAt(x, d.Z + 0.25f);
+                if (c >= 0 && body[c] >= 0) first = body[c];
+            }
+            bool fenced = up >= 0 && first >= 0 && first != up;
             sbyte[] side = new sbyte[n];
             float[] route = Enumerable.Repeat(float.PositiveInfinity, n).ToArray();
             if (upCells.Count > 0)
@@ -340,6 +349,15 @@ namespace Dalvavo
         private static float ApronGate(List<float[]> rows, Dams.Dam d, float level)
         {
             float q = 0f;
+            // An older dump has no outlet rows: its mesher aims the free weir over the dam's own
+            // gap and crest runs under the level.
+            if (rows.Count == 0)
+            {
+                if (!d.Whole && d.Gap > 0f && level > d.Sill) q += Element.Weir(level, float.NegativeInfinity, d.Sill, d.Gap);
+                for (int i = 0; d.RunLevel != null && i < d.RunLevel.Length; i++)
+                    if (level > d.RunLevel[i]) q += Element.Weir(level, float.NegativeInfinity, d.RunLevel[i], d.RunWidth[i]);
+                return q;
+            }
             foreach (float[] r in rows)
             {
                 if (r.Length < 3 || !(level > r[2])) continue;
@@ -566,19 +584,19 @@ namespace Dalvavo
             return ok;
         }
 
-        /// <summary>The clock's playback: a long event shown slower than the physics, never
-        /// faster than the model's speed, a short one at the model's speed.</summary>
+        /// <summary>The clock's playback: a long event played faster than the physics, never
+        /// faster than the model's speed, a short one at the physics' own pace.</summary>
         internal static bool PlaybackTest(out string said)
         {
             float speed = Math.Max(1f, (float)WaterNet.ModelSpeed);
             var rows = new List<string>();
             bool ok = true;
-            float last = float.PositiveInfinity;
+            float last = 1f;
             foreach (float physical in new[] { 1f, 10f, 40.8f, 200f, 3600f })
             {
                 float pace = HydrologyClock.PlaybackSpeed(physical, speed);
                 float shown = HydrologyClock.PlaybackShown(physical, speed);
-                ok &= pace >= 1f && pace <= speed + 1e-4f && Math.Abs(shown * pace - physical) <= 0.01f * physical + 1e-3f && pace <= last + 1e-4f;
+                ok &= pace >= 1f && pace <= speed + 1e-4f && Math.Abs(shown * pace - physical) <= 0.01f * physical + 1e-3f && pace >= last - 1e-4f;
                 last = pace;
                 rows.Add(Invariant($"{physical:0.#} s of physics shown over {shown:0.0} s ({pace:0.00}x)"));
             }

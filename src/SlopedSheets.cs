@@ -21,16 +21,16 @@ namespace Dalvavo
     internal static class SlopedSheets
     {
         private static readonly int FlowId = Shader.PropertyToID("_Flow");
-        private static readonly int SheetTimeId = Shader.PropertyToID("_SheetTime");
-        private static readonly int WaterTimeId = Shader.PropertyToID("_WaterTime");
-        private static readonly int Wind1Id = Shader.PropertyToID("_Wind1");
-        private static readonly int Wind2Id = Shader.PropertyToID("_Wind2");
-        private static readonly int WindAlphaId = Shader.PropertyToID("_WindAlpha");
-        private static readonly int UseDepthId = Shader.PropertyToID("_UseDepth");
-        private static readonly int DepthId = Shader.PropertyToID("_depth");
-        private static readonly int UseWindId = Shader.PropertyToID("_UseGlobalWind");
-        private static readonly AccessTools.FieldRef<float> waterTime = Clock("s_waterTime");
-        private static readonly AccessTools.FieldRef<float> dayTime = Clock("s_wrappedDayTimeSeconds");
+        internal static readonly int SheetTimeId = Shader.PropertyToID("_SheetTime");
+        internal static readonly int WaterTimeId = Shader.PropertyToID("_WaterTime");
+        internal static readonly int Wind1Id = Shader.PropertyToID("_Wind1");
+        internal static readonly int Wind2Id = Shader.PropertyToID("_Wind2");
+        internal static readonly int WindAlphaId = Shader.PropertyToID("_WindAlpha");
+        internal static readonly int UseDepthId = Shader.PropertyToID("_UseDepth");
+        internal static readonly int DepthId = Shader.PropertyToID("_depth");
+        internal static readonly int UseWindId = Shader.PropertyToID("_UseGlobalWind");
+        internal static readonly AccessTools.FieldRef<float> waterTime = Clock("s_waterTime");
+        internal static readonly AccessTools.FieldRef<float> dayTime = Clock("s_wrappedDayTimeSeconds");
 
         /// <summary>The water material's properties that info reports, if Valheim's water material is around.</summary>
         private static readonly string[] Copied =

@@ -99,12 +99,22 @@ internal static class TideClock
 
     private static bool Make()
     {
+        if (!Make("Dalvavo_TideClock", out label)) return false;
+        Place();
+        return true;
+    }
+
+    // A small label by that name on the minimap, made like its biome name (the tide clock's and the boat
+    // speed's); false while the minimap isn't ready.
+    internal static bool Make(string name, out TMP_Text label)
+    {
+        label = null;
         var map = Minimap.instance;
         var sample = map != null ? map.m_biomeNameSmall : null;
         if (sample == null || map.m_smallRoot == null || map.m_mapImageSmall == null) return false;
 
         var go = UnityEngine.Object.Instantiate(sample.gameObject, map.m_smallRoot.transform);
-        go.name = "Dalvavo_TideClock";
+        go.name = name;
         var animator = go.GetComponent("Animator");
         if (animator != null) UnityEngine.Object.Destroy(animator);
 
@@ -119,11 +129,14 @@ internal static class TideClock
         // Top-right pivot: Place sets the label's top-right corner just under the map's
         // bottom-right corner, so text grows leftward.
         rt.pivot = new Vector2(1f, 1f);
-        Place();
         return true;
     }
 
-    private static void Place()
+    private static void Place() => Place(label, out _);
+
+    // Sizes a label and sets it just under the minimap's bottom-right corner; gives back the map's corners
+    // on screen and its height there.
+    internal static Vector3[] Place(TMP_Text label, out float unit)
     {
         var map = Minimap.instance.m_mapImageSmall.rectTransform;
         var rt = (RectTransform)label.transform;
@@ -131,8 +144,9 @@ internal static class TideClock
         var corners = new Vector3[4];
         map.GetWorldCorners(corners);
 
-        var unit = corners[1].y - corners[0].y;        // the map's height on screen
+        unit = corners[1].y - corners[0].y;            // the map's height on screen
         rt.sizeDelta = new Vector2(map.rect.width * 2f, label.fontSize * 1.4f);
         rt.position = corners[3] - new Vector3(0f, unit * 0.03f, 0f);
+        return corners;
     }
 }

@@ -68,6 +68,29 @@ public class BuiltWaterTests
         finally { Cheats(false); if (File.Exists(file)) File.Delete(file); }
     }
 
+    // A14: a gate set in the kit dam is the dam's gate, and the API's dam work there is the gate's.
+    [Fact]
+    public void AKitGateIsTheDamsGateAndItsWorkIsTold()
+    {
+        Start.World(x: BankX, z: BankZ);
+        try
+        {
+            Ready();
+            Cheats(true);
+            Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+            Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
+            Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
+            Assert.Contains("kit gate: kit dam 1's piece at", Start.Type("dalvavo kit gate"));
+            Assert.True(Until(() => Dams.Live.Length > 0 && Dams.Live[0].Gates.Length > 0, 60f), Start.Type("dalvavo dam"));
+            var at = new Vector3(Dams.Live[0].Gates[0].X, 30f, Dams.Live[0].Gates[0].Z);
+            Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Work(at, out var w) && w.Kind == Dalvavo.Api.WorkKind.Gate, 60f), Start.Type("dalvavo dam"));
+            Dalvavo.Api.DalvavoApi.Work(at, out var work);
+            Assert.True(work.Head > 0f, "head " + work.Head);
+            Assert.Equal(Dalvavo.Api.DalvavoApi.HydraulicPower(work.Flow, work.Head), work.Power, 0);
+        }
+        finally { Cheats(false); }
+    }
+
     [Fact]
     public void LeavingAWorldDropsItsTestRainAndTideHold()
     {

@@ -101,8 +101,9 @@ public class KitTests
         Start.Frames(2);
         Assert.Single(Piece.s_allPieces, p => p.name.StartsWith("wood_gate"));
         Assert.Equal(before, Piece.s_allPieces.Count);
-        var breach = Regex.Match(Start.Type("dalvavo kit breach 4"), @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap 5\.0 m wide");
-        Assert.True(breach.Success);
+        string knocked = Start.Type("dalvavo kit breach 4");
+        var breach = Regex.Match(knocked, @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap 5\.0 m wide");
+        Assert.True(breach.Success, knocked);
         Start.Frames(2);
         Assert.Equal(before - int.Parse(breach.Groups[1].Value), Piece.s_allPieces.Count);
         Assert.Contains("kit hole: one piece of kit dam 1 knocked out", Start.Type("dalvavo kit hole"));
