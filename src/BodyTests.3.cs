@@ -56,11 +56,14 @@ namespace Dalvavo
             }
             // The ground: the way round at the pieces' base, 35.15, 3 m either side of the wall;
             // the pond's floor at 34.5 before it; past it, rising 0.6 a metre out of the pond's
-            // reach; and high ground past the wall's ends.
+            // reach; and high ground past the wall's ends, beyond the first piece's outer end and
+            // the last's.
             float Bed(float x, float z)
             {
-                float row = Row(x, z, out float along);
-                if (x > 9f || x < -19f) return 39.5f;
+                float row = Row(x, z, out _);
+                BodyMesh.Stone.Box first = boxes[0], last = boxes[boxes.Count - 1];
+                if ((x - first.X) * first.AX + (z - first.Z) * first.AZ < -first.HalfLength ||
+                    (x - last.X) * last.AX + (z - last.Z) * last.AZ > last.HalfLength) return 39.5f;
                 if (row < -3f) return 34.5f;
                 return 35.15f + 0.6f * Math.Max(0f, row - 3f);
             }
@@ -115,7 +118,7 @@ namespace Dalvavo
             int judged = 0;
             // The body over the record at the pond's level, with the pieces' stone or without it: of
             // the points within 6 m of the wall, those on the pond's side not drawn (returned), those
-            // past it drawn, the body's points standing in the pieces, and its triangles.
+            // past it drawn, its edge points in mid-air, and its triangles.
             int TestRange(BodyMesh.Stone with, out int past, out int inAir, out int triangles)
             {
                 var chunks = new Dictionary<long, DamBody.Chunk>();
@@ -138,8 +141,14 @@ namespace Dalvavo
                 {
                     if (c.Piece == null) continue;
                     triangles += c.Piece.Triangles.Length / 3;
-                    foreach (var v in c.Piece.Points)
-                        if (Standing(c.Piece.X0 + v.x, c.Piece.Z0 + v.z, -0.05f)) inAir++;
+                    // The body's edge within 6 m of the wall standing 0.3 m or more over the
+                    // ground, not against a piece.
+                    foreach (var rim in c.Piece.Rims)
+                    {
+                        Vector3 v = c.Piece.Points[rim.Point];
+                        float x = c.Piece.X0 + v.x, z = c.Piece.Z0 + v.z;
+                        if (Math.Abs(Row(x, z, out _)) <= 6f && !Standing(x, z, 0.25f) && 38.41f + v.y - Bed(x, z) >= 0.3f) inAir++;
+                    }
                 }
                 return notDrawn;
             }
@@ -270,7 +279,9 @@ namespace Dalvavo
                 }
                 return float.IsNegativeInfinity(top) ? GroundAt(x, z) : top;
             }
-            float ChunkHeight(int x, int z) => GroundAt(x, z);
+            // The body's ground at a whole-metre corner: the lowest of the four squares meeting
+            // there, so a corner on a cell's border reads the pond's floor where it lies beside it.
+            float ChunkHeight(int x, int z) => Math.Min(Math.Min(GroundAt(x, z), GroundAt(x - 1, z)), Math.Min(GroundAt(x, z - 1), GroundAt(x - 1, z - 1)));
             bool AlongWing(SheetMesh.Stretch st) => Math.Abs(Vector2.Dot(st.Along, wingAlong)) > 0.9f;
             bool NearWall(float x, float z, float margin) => built.InBox(x, z, margin);
             bool Land(float x, float z) => built.InField(x, z);

@@ -267,21 +267,36 @@ internal static class SheetMesh
             if (up.sqrMagnitude < 1e-6f) { cells.Add((i, at, Vector2.zero, pass, at, float.NaN, false, r.Wall[i])); continue; }
             var down = -up.normalized;
             float y = (float.IsNaN(pass) ? h : Math.Min(pass, h)) - 0.1f;
-            var ground0 = ground != null ? ground(at.x, at.y) : float.NaN;
-            if (!float.IsNaN(ground0) && y < ground0 + 0.05f) y = ground0 + 0.05f;
             var from = at - down * 2f;
+            // Kept over the ground where the ray sets out on the pool side.
+            var ground0 = ground != null ? ground(from.x, from.y) : float.NaN;
+            if (!float.IsNaN(ground0) && y < ground0 + 0.05f) y = ground0 + 0.05f;
             face.Rays++;
             if (ray != null && ray(new Vector3(from.x, y, from.y), new Vector3(down.x, 0f, down.y), 4f, out var hit, out var normal))
             {
                 var n = new Vector2(normal.x, normal.z);
-                // The hit face looks back at the pool: its normal, turned, is the way down.
-                if (n.sqrMagnitude > 1e-4f && Vector2.Dot(n, down) < -0.5f) down = -n.normalized;
+                // The hit face looks back at the pool: its normal, turned, is the way down. A face
+                // the ray meets more than 60 degrees off it looks elsewhere, and the cell met none.
+                if (n.sqrMagnitude > 1e-4f)
+                {
+                    if (!(Vector2.Dot(n, down) < -0.5f))
+                    {
+                        cells.Add((i, at, down, pass, at, float.NaN, false, r.Wall[i]));
+                        continue;
+                    }
+                    down = -n.normalized;
+                }
                 var front = new Vector2(hit.x, hit.z);
                 var back = front + down * 6f;
                 face.Rays++;
-                float width = float.NaN;
-                if (ray(new Vector3(back.x, y, back.y), new Vector3(-down.x, 0f, -down.y), 6f, out var behind, out _))
-                    width = Vector2.Dot(new Vector2(behind.x, behind.z) - front, down);
+                // No far side within 6 m: the wall seen end on, lying along the way down, is no
+                // face to pour off, and the cell met none.
+                if (!ray(new Vector3(back.x, y, back.y), new Vector3(-down.x, 0f, -down.y), 6f, out var behind, out _))
+                {
+                    cells.Add((i, at, down, pass, at, float.NaN, false, r.Wall[i]));
+                    continue;
+                }
+                float width = Vector2.Dot(new Vector2(behind.x, behind.z) - front, down);
                 if (!(width > 0.05f)) width = float.NaN;
                 face.Hits++;
                 cells.Add((i, at, down, pass, front, width, true, r.Wall[i]));
@@ -953,7 +968,8 @@ internal static class SheetMesh
     /// speed where one is given.</summary>
     static void Lay(Sheet sheet, Height solid, Height water, List<Vector2> line, float q, float wide, float narrow, float speed)
     {
-        float run = 0;
+        float run = 0, came = float.NaN;
+        var heading = Vector2.right;
         for (int k = 0; k < line.Count; k++)
         {
             var p = line[k];
@@ -968,6 +984,10 @@ internal static class SheetMesh
             float g0 = k > 0 ? solid(line[k - 1].x, line[k - 1].y) : float.NaN;
             float slope = k + 1 < line.Count && !float.IsNaN(g2) ? Math.Max((g - g2) / LineStep, 0.005f)
                 : !float.IsNaN(g0) ? Math.Max((g0 - g) / LineStep, 0.005f) : 0.005f;
+            // A step the ground does not fall along (the line led along the foot of what stands in
+            // its way) keeps the heading and the slope the sheet came with.
+            if (k > 0 && k + 1 < line.Count && !(g - g2 > 1e-3f) && !float.IsNaN(came)) { dir = heading; slope = came; }
+            else { heading = dir; came = slope; }
             float unit = q / Math.Max(w, 0.1f);
             float depth = Mathf.Pow(unit * Rough / Mathf.Sqrt(slope), 0.6f);
             float v = unit / Math.Max(depth, 0.005f);
@@ -1019,10 +1039,18 @@ internal static class SheetMesh
                 var prev = sheet.Stations[k - 1];
                 time += (st.Base - prev.Base).magnitude / Math.Max(0.5f * (st.Speed + prev.Speed), 0.3f);
             }
+            // On the ground it spreads across only as far as nothing stands a metre over it, so it
+            // narrows where it squeezes past a block.
+            float lo = 0.5f * st.Width, hi = lo;
+            if (st.Drape > 0.5f && solid != null)
+            {
+                lo = Spread(solid, st, -1f);
+                hi = Spread(solid, st, 1f);
+            }
             for (int j = 0; j < m; j++)
             {
                 float u = (float)j / (m - 1) - 0.5f;
-                var xz = new Vector2(st.Base.x, st.Base.z) + st.Across * (u * st.Width);
+                var xz = new Vector2(st.Base.x, st.Base.z) + st.Across * Mathf.Clamp(u * st.Width, -lo, hi);
                 float taper = 1f - 0.6f * (2f * u) * (2f * u);
                 float y = st.Base.y;
                 // Off the lip it hangs in the air; on the ground it keeps over it.
@@ -1065,6 +1093,17 @@ internal static class SheetMesh
             Points = points, Normals = normals, Tangents = tangents, Flow = flow, Lift = new Vector2[n * m],
             Shape = shape, Look = look, Triangles = triangles.ToArray(), Bounds = BoundsOf(points), Across = m, Stations = n
         };
+    }
+
+    /// <summary>How far across a station, to one side, the ground stays under a metre over its base (m).</summary>
+    static float Spread(Height solid, Station st, float side)
+    {
+        for (float d = 0.1f; d <= 0.5f * st.Width; d += 0.1f)
+        {
+            var at = new Vector2(st.Base.x, st.Base.z) + st.Across * (side * d);
+            if (solid(at.x, at.y) - st.Base.y >= 1f) return d - 0.1f;
+        }
+        return 0.5f * st.Width;
     }
 
     /// <summary>Several arrays as one, their triangles renumbered; null when none is given.</summary>

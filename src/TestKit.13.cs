@@ -20,7 +20,7 @@ namespace Dalvavo
 			// The channel from the water to the basin, its floor like the basin's.
 			var before = new Dictionary<Vector2, float>();
 			foreach (var v in plan.Fill) before[v] = Ground(v);
-			foreach (var stroke in Dig(plan.Op, plan.Channel, (_, h) => h < floor ? floor : h, id, true))
+			foreach (var stroke in Dig(plan.Op, plan.Channel, (_, h) => h < floor ? h : floor, id, true))
 				if (++step % 1 == 0) yield return 0f;
 			var open = plan.Water + plan.Out * plan.Edge;
 			var enabled = KeptPools.Enabled.Value;
@@ -46,9 +46,8 @@ namespace Dalvavo
 			var wl = WaterNow(open);
 			// With no water reading (NaN), the plan's level stands in before adding Embed.
 			var cut = (float.IsNaN(wl) ? plan.Level : wl) + Embed;
-			// Edge 4 gives a bank of 3.5; values under it are set to cut, the rest keep theirs.
-			var bank = plan.Edge - 0.5f;
-			foreach (var stroke in Dig(plan.Point, plan.Fill, (_, h) => h < bank ? cut : h, id, false))
+			// Each vertex goes back to its ground before the channel; where that was under cut, to cut.
+			foreach (var stroke in Dig(plan.Point, plan.Fill, (v, _) => before[v] < cut ? cut : before[v], id, false))
 				if (++step % 8 == 0) yield return 0f;
 			Say(FormattableString.Invariant($"{p}: the channel's ground put back, {plan.Fill.Count} vertices (the bank's at least {cut:0.00}, the basin's own ground left as dug)")
 				+ (enabled ? "; waiting for the server to keep the basin's water (up to 30 s)" : ""), lab);

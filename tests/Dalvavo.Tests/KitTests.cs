@@ -196,7 +196,8 @@ public class KitTests
         Player();
         Assert.StartsWith("dalvavo scenedump series <seconds, 1 to 1800>", Start.Type("dalvavo scenedump series 0"));
         Assert.Contains("a dump every 1 s (8 m each way) into", Start.Type("dalvavo scenedump series 3 1 8"));
-        string said = Awaiting("scenario series: over", skip: 1f);
+        // In real time: the dumps are written on a worker, one a second.
+        string said = Awaiting("scenario series: over");
         var over = Regex.Match(said, @"over \(its steps are done\): (\d+) frames in (\S+);");
         Assert.True(over.Success, said);
         Assert.True(int.Parse(over.Groups[1].Value) >= 2, said);

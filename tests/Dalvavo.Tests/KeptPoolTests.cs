@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+public class KeptPoolTests
+{
+    // F36, L12, W11: the kit's basin beside river 2, joined by its channel and cut off when it is
+    // filled, is kept by the server, and saving the world writes it to the world's file.
+    [Fact]
+    public void KitPoolIsKeptAndSavedWithTheWorld()
+    {
+        var file = Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-water", "Dalvavo.txt");
+        // The look reckons with the tide's high water and a surge over the river's drawn level; the
+        // kit's bank stands 0.3 m over the water as it is now, so both are off here.
+        Start.World(x: -6520f, z: 2707.5f);
+        float range = Dalvavo.TideLevels.Range.Value, surge = Dalvavo.TideLevels.Surge.Value;
+        try
+        {
+            Dalvavo.TideLevels.Range.Value = 0f;
+            Dalvavo.TideLevels.Surge.Value = 0f;
+            if (!Start.Terminal.IsCheatsEnabled()) Start.Type("devcommands");
+            var clock = Stopwatch.StartNew();
+            // The rivers' lines, levels and sea worked out, so the server's look runs from the start.
+            while (Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) == null || Dalvavo.CurrentField.SeaPending || Dalvavo.CurrentField.LevelPlan == null)
+            {
+                if (clock.Elapsed.TotalSeconds > 60) throw new TimeoutException("the rivers' levels not ready in 60 s");
+                Time.realtimeSinceStartup += 0.25f;
+                Start.Frames(1);
+                System.Threading.Thread.Sleep(10);
+            }
+            for (int i = 0; i < 6; i++) { Time.realtimeSinceStartup += 2.5f; Start.Frames(1); }
+
+            string said = Start.Type("dalvavo kit pool");
+            Assert.Contains("kit pool 1: beside river 2", said);
+            clock.Restart();
+            while (!said.Contains("kit pool 1: done") && !said.Contains("kit pool 1: no kept pool") && !said.Contains("kit pool 1: after 30 s"))
+            {
+                if (clock.Elapsed.TotalSeconds > 60) throw new TimeoutException("the kit pool not through in 60 s: " + said);
+                said += Start.Printed(() => { Time.realtimeSinceStartup += 0.5f; Start.Frames(1, 0.1f); });
+                System.Threading.Thread.Sleep(5);
+            }
+            Assert.Matches(@"kit pool 1: done: kept pool \d+, held at 30\.\d\d", said);
+            var pools = Start.Type("dalvavo pools");
+            Assert.Contains("the server (this game) keeps 1 pool;", pools);
+            var held = Regex.Match(pools, @"\d+: \(-65\d\d, 26\d\d\), .* held since .* at (30\.\d\d),.*; key ([0-9a-f]+)");
+            Assert.True(held.Success, pools);
+
+            ZNet.instance.Save(true);
+            Assert.True(File.Exists(file), file + " not written");
+            Assert.Matches(@"\n10 " + held.Groups[2].Value + @" \S+ # held at " + held.Groups[1].Value.Replace(".", @"\.") + ", ", File.ReadAllText(file));
+        }
+        finally
+        {
+            Dalvavo.TideLevels.Range.Value = range;
+            Dalvavo.TideLevels.Surge.Value = surge;
+            if (File.Exists(file)) File.Delete(file);
+        }
+    }
+}
