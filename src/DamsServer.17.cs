@@ -40,10 +40,11 @@ namespace Dalvavo
         const float MostReach = 2048f;
 
         /// <summary>
-        /// Whether the dams are at rest: no flood being worked out, no survey wanted, and no new
-        /// cut waiting for its second look.
+        /// Whether the dams are at rest: no flood being worked out, no survey wanted, no stamp to
+        /// come (a site to be stamped again that a line can still cut: not one its river goes
+        /// round), and no new cut waiting for its second look.
         /// </summary>
-        internal static bool Settled => sites.All(s => !s.Busy && !s.Again) && made.Count == 0;
+        internal static bool Settled => sites.All(s => !s.Busy && !s.Again && (!s.Reshape || s.Round)) && made.Count == 0;
 
         /// <summary>
         /// The dams' survey, every frame on the server: pieces the server made are looked at half
@@ -837,6 +838,21 @@ namespace Dalvavo
             double clock = at ?? HydrologyClock.Now;
             bool changed = false;
             float speed = (float)WaterNet.ModelSpeed;
+            // The pond a transfer drew on gives back what it held for the ring.
+            void Release(Site s)
+            {
+                Site from = s.Moving == null ? null : sites.FirstOrDefault(o => !ReferenceEquals(o, s) && o.Dam.Key.Equals(s.Moving.Source));
+                if (from == null || from.HeldBack == 0f) return;
+                from.HeldBack = 0f;
+                if (from.Dam.Holds) Refeed(from.Dam, clock, from.FedAbove);
+            }
+            // The ring full: its water is the pool's own, standing at least at the ring's level,
+            // and the pool takes in its own feed again.
+            void Own(Site s, float ring)
+            {
+                Checkpoint(s.Dam, clock, s.Dam.Pool.Q, _ => s.Dam.Pool.Fed = Math.Max(s.FedAbove + s.HeldBack, -s.Dam.Pool.Q),
+                    Math.Max(Dams.StoredOnGrid(s.Dam, clock), s.Dam.Pool.VolumeAt(ring)));
+            }
             foreach (Site s in sites.ToList())
             {
                 if (s.Coffer < 0) continue;
@@ -846,44 +862,96 @@ namespace Dalvavo
                 {
                     // The ring full again, or gone: the pool is its own again.
                     s.Coffer = -1;
+                    Release(s);
                     s.Moving = null;
                     if (s.Dam.Holds)
                     {
-                        Refeed(s.Dam, clock, s.FedAbove + s.HeldBack);
+                        Own(s, s.Dam.Floor);
                         Checked(s, After.Ring, clock);
                     }
                     changed = true;
                     continue;
                 }
                 if (e.Sealed || e.BrokenAt > clock) continue;
+                // A fill its record keeps from later than the clock (the clock gone back) isn't
+                // this one's: the ring fills again from its breach.
+                if (e.FillAt > clock) { e.FillAt = -1d; e.Fill = 0f; e.FillSpeed = 0f; e.FillSource = 0L; }
                 float left = Remaining(e, e.Usual, clock);
                 if (left <= 0f)
                 {
                     s.Coffer = -1;
+                    Release(s);
                     s.Moving = null;
-                    if (s.Dam.Holds) Refeed(s.Dam, clock, s.FedAbove + s.HeldBack);
+                    if (s.Dam.Holds) Own(s, s.Dam.Floor + Cofferdams.WaterOver(e, clock));
                     changed = true;
                     continue;
                 }
                 Site above = sites.FirstOrDefault(o => o.Dam.Holds && o.WalkAt != null && s.Above >= 0 && o.WalkAt.ContainsKey(s.Above))
                     ?? (s.Above < 0 ? Upstream(s) : null);
+                // A breach whose way in runs against the river faces the water below: the ring
+                // fills from there over its gap, not from the pond above.
+                bool fromBelow = e.InX * s.Dam.DownX + e.InZ * s.Dam.DownZ < 0f;
+                if (fromBelow) above = null;
+                WaterKey source = above != null ? above.Dam.Key : s.Dam.ReachKey;
+                // The pond the transfer drew on is gone: the transfer ends, and the ring fills on
+                // over its gap at its own pace.
+                if (s.Moving != null && s.Moving.Ring == e.Id && !s.Moving.Source.Equals(source) && !s.Moving.Source.Equals(s.Dam.ReachKey))
+                {
+                    Release(s);
+                    s.Moving = null;
+                    e.FillFrom = Cofferdams.Deficit(e, clock, out _);
+                    e.FillAt = clock;
+                    e.Fill = 0f;
+                    e.FillSpeed = 0f;
+                    e.FillSource = 0L;
+                    changed = true;
+                    continue;
+                }
                 // What comes into the ring: what the pond above lets out at its level, to the
-                // ring's water; with no pond above, what comes to the site.
-                float coming = above != null ? Math.Max(Pours(above.Dam, s.Dam.Floor + Cofferdams.WaterOver(e, clock), clock), 1e-4f)
+                // ring's water; from below, the water outside over its gap to the water inside;
+                // with no pond above, what comes to the site.
+                float coming = fromBelow
+                    ? Math.Max(new Element { Kind = ElementKind.Gap, Sill = e.Sill, Width = e.Gap, Soffit = float.PositiveInfinity, Opening = 1f }.Flow(e.Usual, e.Usual - Cofferdams.Deficit(e, clock, out _)), 1e-4f)
+                    : above != null ? Math.Max(Pours(above.Dam, s.Dam.Floor + Cofferdams.WaterOver(e, clock), clock), 1e-4f)
                     : Math.Max(s.Coming, Margin);
                 float physical = left / coming;
                 float pace = HydrologyClock.PlaybackSpeed(physical, speed);
+                // The pace it goes at: its transfer's, or (taken up again after a restart) the one
+                // its record kept while filling from the same water.
+                float was = s.Moving != null && s.Moving.Ring == e.Id ? s.Moving.Speed
+                    : e.FillAt >= 0d && e.FillSpeed > 0f && e.FillSource == source.Value ? e.FillSpeed : float.NaN;
                 // The pace is set again only when it moved by half or more, so the fill's clock
                 // isn't restarted every look.
-                if (s.Moving == null || Math.Abs(pace / Math.Max(s.Moving.Speed, 1e-3f) - 1f) > RePace - 1f)
+                if (float.IsNaN(was) || Math.Abs(pace / Math.Max(was, 1e-3f) - 1f) > RePace - 1f)
                 {
-                    s.Moving = new Transfer { Source = above != null ? above.Dam.Key : s.Dam.ReachKey, Ring = e.Id, Speed = pace, Physical = physical, Full = clock + HydrologyClock.PlaybackShown(physical, speed) };
+                    s.Moving = new Transfer { Source = source, Ring = e.Id, Speed = pace, Physical = physical, Full = clock + HydrologyClock.PlaybackShown(physical, speed) };
                     e.FillFrom = Cofferdams.Deficit(e, clock, out _);
                     e.Fill = coming * pace;
                     e.FillSpeed = pace;
                     e.FillAt = clock;
                     e.FillSource = s.Moving.Source.Value;
                     changed = true;
+                }
+                else if (s.Moving == null || s.Moving.Ring != e.Id)
+                {
+                    s.Moving = new Transfer { Source = source, Ring = e.Id, Speed = was, Physical = physical, Full = clock + HydrologyClock.PlaybackShown(physical, speed) };
+                    changed = true;
+                }
+                else if (Math.Abs(coming * was - e.Fill) > FedStep * e.Fill)
+                {
+                    // What pours in moved (the ring's water come over the breach's sill or the
+                    // hole): reckoned again at the same pace.
+                    e.FillFrom = Cofferdams.Deficit(e, clock, out _);
+                    e.Fill = coming * was;
+                    e.FillAt = clock;
+                    changed = true;
+                }
+                // What fills the ring is the pond's: held back from what it lets on below and
+                // taken out of its feed, a second of its own clock at a time.
+                if (above != null)
+                {
+                    above.HeldBack = e.Fill / speed;
+                    Refeed(above.Dam, clock, above.FedAbove - above.HeldBack, -above.HeldBack);
                 }
             }
             return changed;

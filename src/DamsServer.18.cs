@@ -303,11 +303,23 @@ namespace Dalvavo
 
         // ---- the series: two dams, the lower's pool taking the upper's pond ----------------------
 
-        /// <summary>Two dams in series across the ring's patch, their pools laid and settled.</summary>
+        /// <summary>Two dams in series across the ring's patch, their pools laid and settled; the
+        /// upper then breached across the channel (its wall there back to the ground, as the join
+        /// test's sluice), its pond standing in the lower's water, both where the lower settles.
+        /// The pond's 38800 m² and the pool's 544 are the areas the held test's pool worked out
+        /// through the breach takes the two as.</summary>
         private static (bool, Site, Site, Cofferdams.Raster) SeriesPair()
         {
-            var (g, a, b) = Pair(false, 31.09f, 27.5f, 33.09f, 33.09f, 30.59f, 100000f, 200f, 26.9f, 28.3f, 1000d);
-            return (a != null && b != null, a, b, g);
+            var (g, a, b) = Pair(false, 31.09f, 27.5f, 33.09f, 33.09f, 30.59f, 38800f, 544f, 26.9f, 28.3f, 1000d);
+            if (a == null || b == null) return (false, a, b, g);
+            for (int c = 0; c < g.Shut.Length; c++)
+                if (Sluice(XOf(g, c), ZOf(g, c)) && Math.Abs(ZOf(g, c)) < 5f) g.Shut[c] = g.Ground[c];
+            // Both stand where the lower's crest passes the river coming into the pond, as the
+            // two held as one settle.
+            float level = b.Dam.Pool.Curve.LevelOf(Storage.Steady(b.Dam.Pool.Curve, 26.9f));
+            Checkpoint(a.Dam, 1000d, 26.9f, null, a.Dam.Pool.VolumeAt(level));
+            Checkpoint(b.Dam, 1000d, 28.3f, null, b.Dam.Pool.VolumeAt(level));
+            return (true, a, b, g);
         }
 
         /// <summary>One look at the series: both walls checked, the pond held with the pool below
