@@ -235,6 +235,7 @@ internal static class SheetMesh
         var face = new Face();
         if (r == null || r.Crest == null || r.Wall == null || r.Below == null) return face;
         var cells = new List<(int Index, Vector2 At, Vector2 Down, float Pass, Vector2 Hit, float Width, bool Found, bool Wall)>();
+        var gaps = new HashSet<int>();
         for (int k = 0; k < r.Crest.Length; k++)
         {
             int i = r.Crest[k];
@@ -301,7 +302,13 @@ internal static class SheetMesh
                 face.Hits++;
                 cells.Add((i, at, down, pass, front, width, true, r.Wall[i]));
             }
-            else cells.Add((i, at, down, pass, at, float.NaN, false, r.Wall[i]));
+            else
+            {
+                // Nothing over the missed ray up to the crest either: a gap in the wall, open above.
+                if (ray != null && !float.IsNaN(pass) && !ray(new Vector3(from.x, pass - 0.1f, from.y), new Vector3(down.x, 0f, down.y), 4f, out _, out _))
+                    gaps.Add(i);
+                cells.Add((i, at, down, pass, at, float.NaN, false, r.Wall[i]));
+            }
         }
 
         var found = cells.Where(c => c.Found).ToList();
@@ -335,8 +342,10 @@ internal static class SheetMesh
             var d = downSum.normalized;
             var along = new Vector2(-d.y, d.x);
             float line = members.Average(m => Vector2.Dot(seeds[m].Hit, d));
-            float lo = members.Min(m => Vector2.Dot(seeds[m].Hit, along)) - 0.5f * CellSide;
-            float hi = members.Max(m => Vector2.Dot(seeds[m].Hit, along)) + 0.5f * CellSide;
+            // Its ends half a cell past its end cells' own middles: an end cell's ray sets out aslant
+            // and meets the face off its cell.
+            float lo = members.Min(m => Vector2.Dot(seeds[m].At, along)) - 0.5f * CellSide;
+            float hi = members.Max(m => Vector2.Dot(seeds[m].At, along)) + 0.5f * CellSide;
             var widths = members.Select(m => seeds[m].Width).Where(w => !float.IsNaN(w)).OrderBy(w => w).ToList();
             var s = new Stretch
             {
@@ -385,6 +394,39 @@ internal static class SheetMesh
                     s.Length += went;
                 }
             }
+
+        // A gap in the wall between two stretches in line, its crest cells open up to the crest and
+        // no more than 1.1 m apart over it: the face goes on over the gap, one stretch, its columns
+        // there reading the gap's floor for their tops.
+        for (bool joined = !onRaster; joined;)
+        {
+            joined = false;
+            foreach (var (s, members) in stretches)
+            {
+                int next = -1;
+                for (int b = 0; b < stretches.Count; b++)
+                {
+                    var o = stretches[b].S;
+                    float to = s.AlongOf(o.A);
+                    if (ReferenceEquals(s, o) || Vector2.Dot(s.Down, o.Down) <= 0.95f || !(to > s.Length) || Math.Abs(s.Into(o.A)) > 0.25f) continue;
+                    if (next < 0 || to < s.AlongOf(stretches[next].S.A)) next = b;
+                }
+                if (next < 0) continue;
+                var (n, nm) = stretches[next];
+                float from = s.Length, end = s.AlongOf(n.A), reached = from;
+                var over = cells.Where(c => gaps.Contains(c.Index) && Math.Abs(s.Into(c.At)) <= 1.1f && s.AlongOf(c.At) > from - 1.1f && s.AlongOf(c.At) < end + 1.1f).ToList();
+                foreach (var at in over.Select(c => s.AlongOf(c.At)).OrderBy(x => x))
+                    if (at - reached <= 1.1f) reached = Math.Max(reached, at);
+                if (over.Count == 0 || end - reached > 1.1f) continue;
+                s.Length = s.AlongOf(n.B);
+                s.Hits += n.Hits;
+                s.Residual = Math.Max(s.Residual, n.Residual);
+                members.AddRange(nm);
+                stretches.RemoveAt(next);
+                joined = true;
+                break;
+            }
+        }
 
         // Every crest cell joins the stretch nearest it; those whose ray met nothing count as missed.
         var byStretch = stretches.Select(_ => new List<int>()).ToList();

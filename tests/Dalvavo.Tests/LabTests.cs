@@ -69,7 +69,7 @@ public class LabTests
         Rights();
         string said = Start.Type("dalvavo spilltest");
         // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "PASS") >= 72, said);
+        Assert.True(Count(said, "PASS") >= 74, said);
     }
 
     [Fact]
