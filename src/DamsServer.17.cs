@@ -853,9 +853,53 @@ namespace Dalvavo
                 Checkpoint(s.Dam, clock, s.Dam.Pool.Q, _ => s.Dam.Pool.Fed = Math.Max(s.FedAbove + s.HeldBack, -s.Dam.Pool.Q),
                     Math.Max(Dams.StoredOnGrid(s.Dam, clock), s.Dam.Pool.VolumeAt(ring)));
             }
+            // The pond above a site, as its ring's fill is drawn from.
+            Site Over(Site s) => sites.FirstOrDefault(o => o.Dam.Holds && o.WalkAt != null && s.Above >= 0 && o.WalkAt.ContainsKey(s.Above))
+                ?? (s.Above < 0 ? Upstream(s) : null);
+            // A breached pond above a pool its own (its ring full, or none) stands in that pool's
+            // water: its tail is drowned at the level the pool stands at while it passes on what
+            // the pond lets through its breach at that tail - through a gap the two stand as one,
+            // through a hole the pond stands the orifice's head over the pool.
+            bool Drown(Site s)
+            {
+                Site up = Over(s);
+                if (up == null || up.Into != null || up.Dam.Whole || !s.Dam.Holds || Joining(s)) return false;
+                Dams.Dam d = up.Dam, lower = s.Dam;
+                float h = LevelNow(d, clock);
+                Element[] through = ConnectionOf(d).Elements.Where(el => el.To.Equals(d.ReachKey)).ToArray();
+                // What it lets through as its tables have it: between the rows either side of its level.
+                StorageCurve curve = d.Pool.Curve;
+                float row = Mathf.Clamp((h - curve.H0) / curve.Dh, 0f, curve.V.Length - 2), below = curve.H0 + Mathf.Floor(row) * curve.Dh;
+                float Let(float tail) => through.Sum(el => Mathf.Lerp(Math.Max(0f, el.Flow(below, tail)), Math.Max(0f, el.Flow(below + curve.Dh, tail)), row - Mathf.Floor(row)));
+                // What the pool lets out at a level over what comes to it then: it stands where
+                // that is nought.
+                float Spare(float level) => Dams.OutNow(lower, lower.Pool.VolumeAt(level), clock)
+                    - lower.Pool.Q - Intake(s, Let(level) - d.Pool.Q - up.HeldBack);
+                float lo = lower.Pool.Curve.H0, hi = Math.Min(h, HeldTop(lower.Pool));
+                if (!(hi > lo) || Spare(lo) >= 0f) hi = lo;
+                else if (Spare(hi) <= 0f) lo = hi;
+                for (int i = 0; i < 30 && hi - lo > 1e-4f; i++)
+                {
+                    float m = 0.5f * (lo + hi);
+                    if (Spare(m) < 0f) lo = m; else hi = m;
+                }
+                float stands = 0.5f * (lo + hi);
+                if (float.IsNegativeInfinity(up.Drowned))
+                {
+                    if (!(stands > d.Tail + TailMoved)) return false;
+                    if (float.IsNaN(up.RiverTail)) up.RiverTail = d.Tail;
+                }
+                up.Drowned = stands;
+                float tail = Math.Max(up.RiverTail, stands);
+                // Through a gap a centimetre of tail moves much of what passes: it is set again
+                // when what the pond lets through at it moves, not by how far the tail moved.
+                if (tail == d.Tail || Math.Abs(Let(tail) - Let(d.Tail)) <= FedStep * Math.Max(d.Pool.Q, TailMoved)) return false;
+                Checkpoint(d, clock, d.Pool.Q, _ => d.Tail = tail);
+                return true;
+            }
             foreach (Site s in sites.ToList())
             {
-                if (s.Coffer < 0) continue;
+                if (s.Coffer < 0) { changed |= Drown(s); continue; }
                 // The ring as it stands while it isn't full again (a full one is spent).
                 Cofferdams.Enclosure e = Cofferdams.Sent(clock).FirstOrDefault(r => r.Id == s.Coffer);
                 if (e == null)
@@ -886,8 +930,7 @@ namespace Dalvavo
                     changed = true;
                     continue;
                 }
-                Site above = sites.FirstOrDefault(o => o.Dam.Holds && o.WalkAt != null && s.Above >= 0 && o.WalkAt.ContainsKey(s.Above))
-                    ?? (s.Above < 0 ? Upstream(s) : null);
+                Site above = Over(s);
                 // A breach whose way in runs against the river faces the water below: the ring
                 // fills from there over its gap, not from the pond above.
                 bool fromBelow = e.InX * s.Dam.DownX + e.InZ * s.Dam.DownZ < 0f;

@@ -50,7 +50,7 @@ public class LabTests
         Start.World(dedicated: true);
         string said = Start.ServerCommand("damtest");
         // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "ok") >= 103, said);
+        Assert.True(Count(said, "ok") >= 105, said);
     }
 
     [Fact]
