@@ -85,9 +85,12 @@ public class FilesTests
         Start.World(dedicated: true);
         DateTime asked = DateTime.UtcNow.AddSeconds(-1);
         string folder = InConfig("Dalvavo-scenes");
-        Start.ServerCommand("scenedump 1340 -235");
+        // Asked again while an earlier dump is still being written.
+        string said = "";
+        Until(() => (said += Start.ServerCommand("scenedump 1340 -235")).Contains("scenedump: reading"), 60f);
         // It reads the place a slice a frame and writes the file on a worker.
         Until(() => Directory.Exists(folder) && Directory.GetFiles(folder, "Dalvavo-1340_-235-*.json.gz").Any(f => File.GetLastWriteTimeUtc(f) >= asked), 60f);
+        Assert.True(Directory.Exists(folder) && Directory.GetFiles(folder, "Dalvavo-1340_-235-*.json.gz").Any(f => File.GetLastWriteTimeUtc(f) >= asked), said);
         string path = Newest(folder, "Dalvavo-1340_-235-*.json.gz");
         using var text = new StreamReader(new System.IO.Compression.GZipStream(File.OpenRead(path), System.IO.Compression.CompressionMode.Decompress));
         Assert.Contains("dalvavo-scene/2", text.ReadToEnd());
