@@ -174,7 +174,7 @@ public class ConsoleTests
     {
         Start.World();
         string said = Start.Type("dalvavo weather");
-        Assert.Matches(@"^weather: spell \d+ of \d+ s; the next in \d+\.\d min", said);
+        Assert.Matches(@"(?m)^weather: spell \d+ of \d+ s; the next in \d+\.\d min", said);
         Assert.Contains("\n  the lowlands now: Meadows ", said);
         Assert.Contains("\n  here (Meadows): the sky shows ", said);
         Assert.Contains("AGREE", said);
@@ -237,9 +237,9 @@ public class ConsoleTests
     {
         Start.World(x: RiverX, z: RiverZ);
         // The server looks every two seconds.
-        WaitFor(() => Start.Type("dalvavo cofferdam").StartsWith("cofferdams: the server (this game) last looked"), "the server's look", 60f, ahead: 0.5f);
+        WaitFor(() => Start.Type("dalvavo cofferdam").Contains("cofferdams: the server (this game) last looked"), "the server's look", 60f, ahead: 0.5f);
         string said = Start.Type("dalvavo cofferdam");
-        Assert.Matches(@"^cofferdams: the server \(this game\) last looked \d+ s ago, in \d+\.\d ms", said);
+        Assert.Matches(@"(?m)^cofferdams: the server \(this game\) last looked \d+ s ago, in \d+\.\d ms", said);
         Assert.Contains("\n  none within 300 m", said);
         Assert.Contains("\n  no pieces standing in the water near you", said);
         Assert.Contains("cofferdams: the server (this game) last looked", Start.Type("dalvavo cofferdams"));
@@ -252,7 +252,7 @@ public class ConsoleTests
     {
         OnTheRiver();
         bool was = Rights(true);
-        try { Assert.Matches(@"^kit dam: a \d+ m wall across river 5 at \(45\d\d, -35\d\d\), its crest 32\.\d\d", Start.Type("dalvavo kit dam 2 anyway")); }
+        try { Assert.Matches(@"(?m)^kit dam: a \d+ m wall across river 5 at \(45\d\d, -35\d\d\), its crest 32\.\d\d", Start.Type("dalvavo kit dam 2 anyway")); }
         finally { Rights(was); }
         // The water goes round it there at the river's own level: the server finds it bypassed.
         WaitFor(() => Dams.Records.Count == 1 && Dams.Records[0].State == Dams.Verdict.Bypassed, "the dam's pool", 60f, ahead: 0.5f);

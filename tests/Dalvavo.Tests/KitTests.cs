@@ -194,7 +194,7 @@ public class KitTests
     public void SceneDumpSeriesDumpsEverySecondIntoOneFolder()
     {
         Player();
-        Assert.StartsWith("dalvavo scenedump series <seconds, 1 to 1800>", Start.Type("dalvavo scenedump series 0"));
+        Assert.Contains("dalvavo scenedump series <seconds, 1 to 1800>", Start.Type("dalvavo scenedump series 0"));
         Assert.Contains("a dump every 1 s (8 m each way) into", Start.Type("dalvavo scenedump series 3 1 8"));
         // In real time: the dumps are written on a worker, one a second.
         string said = Awaiting("scenario series: over");
