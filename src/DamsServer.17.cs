@@ -1409,6 +1409,7 @@ namespace Dalvavo
             var roof = new List<float>();
             var over = new List<float>();
             var stands = new List<int>();
+            var walled = new HashSet<int>();
             int seen = 0, standing = 0, raised = 0;
             for (int i = 0; i < d.Wall.Length; i++)
             {
@@ -1416,6 +1417,7 @@ namespace Dalvavo
                 int c = g.CellAt(d.BX0 + (i % d.BW + 0.5f) * 0.5f, d.BZ0 + (i / d.BW + 0.5f) * 0.5f);
                 if (c < 0) continue;
                 seen++;
+                walled.Add(c);
                 float top = g.Shut[c];
                 bool covered = g.Covered == null || g.Covered[c];
                 if (covered && top > s.Stamp[i] + 0.05f) raised++;
@@ -1426,9 +1428,10 @@ namespace Dalvavo
                 over.Add(g.RoofTop != null && !float.IsNaN(g.RoofTop[c]) ? g.RoofTop[c] : float.PositiveInfinity);
             }
             if (seen == 0) return;
-            // A door set into the wall that isn't one of its gates has the dam stamped again, to take it as one.
+            // A door set into the wall (on its cells, as GatesOf takes them) that isn't one of its gates has the
+            // dam stamped again, to take it as one.
             if (d.Whole && g.Doors != null && d.Gates.Length < Dams.MaxGates && g.Doors.Any(o => !d.Gates.Any(k => k.Owner == o.Id.UserID && k.Piece == o.Id.ID) &&
-                o.Cells.Any(c => Within(d, g.X0 + (c % g.W + 0.5f) * 0.5f, g.Z0 + (c / g.W + 0.5f) * 0.5f, 0f))))
+                o.Cells.Any(walled.Contains)))
                 s.Reshape = true;
             if (s.Unchecked)
             {

@@ -53,11 +53,7 @@ public class BuiltWaterTests
         string file = Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-water", "Dalvavo.dams.txt");
         try
         {
-            Ready();
-            Cheats(true);
-            Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
-            Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
-            Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
+            KitDamFound();
             string said = Start.Type("dalvavo dam");
             Assert.Contains("knows 1 dam", said);
             Assert.Contains("holds back a pool of", said);
@@ -75,11 +71,7 @@ public class BuiltWaterTests
         Start.World(x: BankX, z: BankZ);
         try
         {
-            Ready();
-            Cheats(true);
-            Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
-            Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
-            Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
+            KitDamFound();
             Assert.Contains("kit gate: kit dam 1's piece at", Start.Type("dalvavo kit gate"));
             Assert.True(Until(() => Dams.Live.Length > 0 && Dams.Live[0].Gates.Length > 0, 60f), Start.Type("dalvavo dam"));
             var at = new Vector3(Dams.Live[0].Gates[0].X, 30f, Dams.Live[0].Gates[0].Z);
@@ -290,11 +282,7 @@ public class BuiltWaterTests
         Start.World(x: BankX, z: BankZ);
         try
         {
-            Ready();
-            Cheats(true);
-            Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
-            Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
-            Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
+            KitDamFound();
             var dam = Dams.Live[0];
             var down = new Vector2(dam.DownX, dam.DownZ).normalized;
             var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
@@ -321,6 +309,16 @@ public class BuiltWaterTests
                     laid.Add(zdo);
                 }
         return laid;
+    }
+
+    // Once the server is ready, devcommands on: the test kit's dam across the river, found by the server.
+    static void KitDamFound()
+    {
+        Ready();
+        Cheats(true);
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+        Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
+        Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
     }
 
     // Frames until `done`, or `ms` of real time.
