@@ -1,12 +1,13 @@
 // The plugin's start outside the game: makes the game stand-in's world, loads the plugins as BepInEx
 // would, and runs frames in real time, reading console lines from standard input.
 //
-//   dotnet run --project host -- SEED [--at X Z | --server] [--riverheim | --riverheim13] [--rivers-and-lakes]
+//   dotnet run --project host -- SEED [--at X Z | --server] [--riverheim | --riverheim13] [--rivers-and-lakes] [--seasonality]
 //
 // --at X Z: the game hosts its own world and the local player stands at (X, Z) (default 0 0).
 // --server: a dedicated server in batch mode, with no player and nothing drawn.
 // --riverheim: Riverheim 1.2 (its own way in); --riverheim13: Riverheim 1.3 through Worldhalla;
 // --rivers-and-lakes: Rivers and Lakes. Those mods' stand-ins are loaded before the plugin.
+// --seasonality: Seasonality, loaded before the plugin too (its season length is in BepInEx/config/Seasonality.cfg).
 // Each line read is typed into the console; the console's replies and the log's lines are printed.
 // A server command is given as in the game: save [Diagnostics] WorldGenCommand in
 // BepInEx/config/solletec.dalvavo.cfg (under the working directory) while the host runs.
@@ -24,7 +25,7 @@ static class Program
     {
         if (args.Length == 0 || args[0].StartsWith("--"))
         {
-            System.Console.Error.WriteLine("usage: Dalvavo.Host SEED [--at X Z | --server] [--riverheim | --riverheim13] [--rivers-and-lakes]");
+            System.Console.Error.WriteLine("usage: Dalvavo.Host SEED [--at X Z | --server] [--riverheim | --riverheim13] [--rivers-and-lakes] [--seasonality]");
             return 2;
         }
         string seed = args[0];
@@ -37,6 +38,10 @@ static class Program
         Application.isBatchMode = server;
         // BepInEx loads the plugins as the game starts, the river mods first (Dalvavo soft-depends on them).
         bool riverheim = Array.IndexOf(args, "--riverheim") >= 0, riverheim13 = Array.IndexOf(args, "--riverheim13") >= 0;
+        // Seasonality is known by its types alone, so its assembly is loaded on its flag only (not as Main is compiled).
+        if (Array.IndexOf(args, "--seasonality") >= 0) LoadSeasonality();
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void LoadSeasonality() => Load<Seasonality.SeasonalityPlugin>();
         if (riverheim) Load<Riverheim.Plugin.RiverheimPlugin>();
         if (riverheim13) { Load<Worldhalla.Plugin.WorldhallaPlugin>(); Load<Riverheim.Plugin.RiverheimWorldhallaPlugin>(); }
         if (Array.IndexOf(args, "--rivers-and-lakes") >= 0) Load<RiversAndLakes.RiversAndLakesPlugin>();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Dalvavo;
 using UnityEngine;
 
@@ -12,29 +13,60 @@ using UnityEngine;
 internal static class Start
 {
     static DalvavoPlugin plugin;
+    static Seasonality.SeasonalityPlugin seasons;
     internal static global::Console Terminal;
     internal static string ConfigFile => plugin.Config.ConfigFilePath;
 
-    internal static void World(string seed = "DalvavoTest", bool dedicated = false, float x = 0f, float z = 0f)
+    internal static void World(string seed = "DalvavoTest", bool dedicated = false, float x = 0f, float z = 0f, bool seasonality = false)
     {
         if (plugin == null)
         {
             Application.isBatchMode = false; // loaded as in a game that renders, so its visual parts are there too
             var loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
+            // As host/ with --seasonality, Seasonality's assembly is there before the plugin (which patches its
+            // freezing); its plugin is started only for the worlds that have it (Seasons below).
+            Assembly.Load("Seasonality");
             plugin = loader.AddComponent<DalvavoPlugin>();
+            Seasons(false);
         }
         else if (GameStart.Root != null)
         {
             GameStart.Forget();
             Frames(1);
         }
+        if (seasonality != (seasons != null)) Seasons(seasonality);
         Application.isBatchMode = dedicated;
         GameStart.Setup(seed, server: true, dedicated: dedicated, player: dedicated ? (Vector2?)null : new Vector2(x, z));
         Terminal = GameStart.Terminal();
         // A new game starts without devcommands, whatever the last test left on.
         if (Terminal.IsCheatsEnabled()) Terminal.TryRunCommand("devcommands");
         Frames(1);
+    }
+
+    /// <summary>
+    /// Seasonality's plugin started as host/ starts it (before the world), or gone again. The plugin looks the mod up
+    /// once a game: afresh when it comes, and as not there when it goes.
+    /// </summary>
+    static void Seasons(bool on)
+    {
+        if (on)
+        {
+            var go = new GameObject("SeasonalityPlugin");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            seasons = go.AddComponent<Seasonality.SeasonalityPlugin>();
+        }
+        else if (seasons != null)
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Seasonality.SeasonalityPlugin.Guid);
+            UnityEngine.Object.Destroy(seasons.gameObject);
+            seasons = null;
+        }
+        foreach (var (type, found) in new[] { (typeof(Dalvavo.Seasonality), new[] { "season", "freezes", "zoneIce" }), (typeof(OpenWater), new[] { "instances" }) })
+        {
+            type.GetField("looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, !on);
+            if (!on) foreach (string name in found) type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
     }
 
     internal static void Frames(int count, float seconds = 0.02f)

@@ -15,9 +15,9 @@ public class WaterLevelTests
     static readonly Vector2 Coast = new Vector2(6500f, 0f);
 
     // A world with its currents worked out round the player (the field is built off the main thread).
-    static void Settled(Vector2 at, bool dedicated = false, Action made = null)
+    static void Settled(Vector2 at, bool dedicated = false, Action made = null, bool seasonality = false)
     {
-        Start.World(x: at.x, z: at.y, dedicated: dedicated);
+        Start.World(x: at.x, z: at.y, dedicated: dedicated, seasonality: seasonality);
         made?.Invoke();
         var until = DateTime.UtcNow.AddSeconds(60);
         while (!(CurrentField.Ready && RiverLevels.Ready) && DateTime.UtcNow < until)
@@ -307,32 +307,21 @@ public class WaterLevelTests
     [Fact]
     public void InWinterAZoneWhoseRiverRunsFastEnoughStaysOpen()
     {
-        Settled(River);
-        var zone = new GameObject("frozen zone").AddComponent<Seasonality.FrozenZones>();
-        try
+        Settled(River, seasonality: true);
+        var here = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
+        var zone = Seasonality.FrozenZones.Instances.Single(z => ZoneSystem.GetZone(z.transform.position).Equals(here));
+        With(OpenWater.Speed, 0.3f, () =>
         {
-            zone.transform.position = ZoneSystem.GetZonePos(ZoneSystem.GetZone(Player.m_localPlayer.transform.position));
-            With(OpenWater.Speed, 0.3f, () =>
-            {
-                zone.FreezeWater();
-                Assert.False(zone.m_frozen, "the winter froze running water");
-                // Frozen all the same (before the setting, say): the sweep thaws it within three seconds.
-                zone.m_frozen = true;
-                Seconds(3.5f, 0.5f);
-                Assert.False(zone.m_frozen, "the sweep left running water frozen");
-            });
-            With(OpenWater.Speed, 5f, () =>
-            {
-                zone.FreezeWater();
-                Seconds(3.5f, 0.5f);
-                Assert.True(zone.m_frozen, "water slower than IceFreeSpeed stayed open");
-            });
-            // IceFreeSpeed 0: everything freezes.
-            zone.m_frozen = false;
-            zone.FreezeWater();
-            Assert.True(zone.m_frozen);
-        }
-        finally { UnityEngine.Object.Destroy(zone.gameObject); }
+            // Seasonality's own winter comes.
+            ZNet.instance.SetNetTime(3.1 * Seasonality.SeasonTime.GetSeasonLength());
+            Start.Frames(1);
+            Assert.False(zone.m_frozen, "the winter froze running water");
+            Assert.Contains(Seasonality.FrozenZones.Instances, z => z.m_frozen && z.m_waterVolume != null);
+            // Frozen all the same (before the setting, say): the sweep thaws it within three seconds.
+            zone.m_frozen = true;
+            Seconds(3.5f, 0.5f);
+            Assert.False(zone.m_frozen, "the sweep left running water frozen");
+        });
     }
 
     // F26
@@ -470,5 +459,20 @@ public class WaterLevelTests
             Assert.True(best > 0.05f, "no lee: shelter " + best);
             Assert.Contains("lower here in a lee", Breakwaters.Describe(calm));
         });
+    }
+
+    // F16
+    [Fact]
+    public void TheRiversRunWithSeasonalitysSeasons()
+    {
+        Start.World(x: River.x, z: River.y, seasonality: true);
+        double season = Seasonality.SeasonTime.GetSeasonLength();
+        ZNet.instance.SetNetTime(0.5 * season);
+        Seconds(1.2f);
+        Assert.StartsWith("Seasonality's spring, 50% through; creeks", Stage.Describe());
+        Assert.Equal(Stage.Spring.Value, Stage.Seasonal, 2);
+        ZNet.instance.SetNetTime(3.5 * season);
+        Seconds(1.2f);
+        Assert.StartsWith("Seasonality's winter, 50% through; the water is frozen", Stage.Describe());
     }
 }
