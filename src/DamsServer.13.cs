@@ -83,7 +83,7 @@ namespace Dalvavo
                 else if (InChannel(wz) && wx > 15f)
                 {
                     // Channel cells past x 15 that lie outside the fine grid have no route. They
-                    // hold a kind-3 other level of 31.66, which matches RouteAt there.
+                    // hold a kind-3 other level of 31.66, which matches LevelAt there.
                     f.Route[c] = float.NaN; f.Other[c] = 31.66f; f.OtherKind[c] = 3;
                 }
             }
@@ -227,7 +227,7 @@ namespace Dalvavo
 
         internal static float PondLevel(float[] level, float[] width)
         {
-            // Bisects for the head at which the run passes 26.9, which assumes Outflow rises with
+            // Bisects for the head at which the run passes 26.9, which assumes PassedAt rises with
             // h. Fifty halvings of the 6 m interval go past float resolution. If 26.9 is never
             // reached the result settles at 40; if it is always exceeded, at 34.
             float lo = 34f, hi = 40f;
@@ -365,7 +365,7 @@ namespace Dalvavo
 
         internal static bool Closed(float x, float z)
         {
-            // Same ring as Enclosed: sluice, lower wall and side strips.
+            // Same ring as OnRing: sluice, lower wall and side strips.
             return Sluice(x, z) || 30f <= x && x < 31f && Math.Abs(z) < 6f || 10f <= x && x < 31f && Math.Abs(z) >= 5f && Math.Abs(z) < 6f;
         }
 

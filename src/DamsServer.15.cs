@@ -98,7 +98,7 @@ namespace Dalvavo
                     double t = 600d;
                     while (t <= 1200.000001)
                     {
-                        // At 900 asg is applied to dam 2, so the readings at 898 are the last ones
+                        // At 900 Breach is applied to dam 2, so the readings at 898 are the last ones
                         // before that.
                         if (Math.Abs(t - 900d) < 1e-06)
                             Breach(dam2, t);

@@ -59,7 +59,7 @@ namespace Dalvavo
         private static float builtShare = float.NaN;
         private static float lastTick = -1f, nextStamp;
         private static int stamp, version, generation, jetGeneration;
-        private static long tickTicks, tickMost, zoneTicks;
+        private static long tickTicks, tickMost;
         private static int ticks, zonesMade;
 
         internal static void Bind(ConfigFile config)

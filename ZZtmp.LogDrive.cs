@@ -1,1 +1,0 @@
-namespace Dalvavo { static partial class LogDrive {} }
