@@ -160,7 +160,7 @@ internal static partial class Dams
             }
     }
 
-    private static void Foot(Dam d)
+    internal static void Foot(Dam d)
     {
         double sx = 0, sz = 0;
         var n = 0;

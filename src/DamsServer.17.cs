@@ -1165,12 +1165,10 @@ namespace Dalvavo
             while (queue.Count > 0)
             {
                 int v = queue.Dequeue();
-                int px = v % w, pz = v / w;
                 for (int i = 0; i < 4; i++)
                 {
-                    int nx = px + (i == 0 ? -1 : i == 1 ? 1 : 0), nz = pz + (i == 2 ? -1 : i == 3 ? 1 : 0);
-                    if (nx < 0 || nz < 0 || nx >= w || nz >= h) continue;
-                    int c = nz * w + nx;
+                    int c = KeptPoolsServer.Beside(w, h, v, i);
+                    if (c < 0) continue;
                     if (wall[c] || !Built(c)) continue;
                     wall[c] = true;
                     dist[c] = dist[v] + 1;
@@ -1376,12 +1374,10 @@ namespace Dalvavo
                 while (queue.Count > 0)
                 {
                     int v = queue.Dequeue();
-                    int px = v % w, pz = v / w;
                     for (int i = 0; i < 4; i++)
                     {
-                        int nx = px + (i == 0 ? -1 : i == 1 ? 1 : 0), nz = pz + (i == 2 ? -1 : i == 3 ? 1 : 0);
-                        if (nx < 0 || nz < 0 || nx >= w || nz >= h) continue;
-                        int c = nz * w + nx;
+                        int c = KeptPoolsServer.Beside(w, h, v, i);
+                        if (c < 0) continue;
                         if (body[c] >= 0 || !open(c)) continue;
                         body[c] = bodies;
                         queue.Enqueue(c);

@@ -45,25 +45,15 @@ public class ZPackage
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
 
     public ZPackage ReadPackage() { return new ZPackage(m_reader.ReadBytes(m_reader.ReadInt32())); }
-    public void ReadPackage(ref ZPackage pkg) { pkg = ReadPackage(); }
     public byte[] ReadByteArray() { return m_reader.ReadBytes(m_reader.ReadInt32()); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
-    public sbyte ReadSByte() { return m_reader.ReadSByte(); }
-    public char ReadChar() { return m_reader.ReadChar(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
-    public short ReadShort() { return m_reader.ReadInt16(); }
-    public ushort ReadUShort() { return m_reader.ReadUInt16(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public string ReadString() { return m_reader.ReadString(); }
     public ZDOID ReadZDOID() { return new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32()); }
     public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
-    public Vector2s ReadVector2s() { return new Vector2s(m_reader.ReadInt32(), m_reader.ReadInt32()); }
-    public Quaternion ReadQuaternion() { return new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
 }
 
 public struct ZDOID : IEquatable<ZDOID>

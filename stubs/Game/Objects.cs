@@ -730,38 +730,41 @@ public class PrivateArea : MonoBehaviour
     }
 }
 
-public class Destructible : MonoBehaviour
+// Destructible, MineRock and MineRock5 take a hit alike: its damage comes off their health, and at
+// none they are gone. Each keeps its own Damage, as the game has.
+public abstract class Breakable : MonoBehaviour
 {
-    public float m_health = 10f;
+    public float m_health;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit)
+    protected Breakable(float health) { m_health = health; }
+
+    protected void Take(HitData hit)
     {
         m_health -= hit.m_damage;
         if (m_health <= 0f) ZNetScene.instance?.Destroy(gameObject);
     }
 }
 
-public class MineRock : MonoBehaviour
+public class Destructible : Breakable
 {
-    public float m_health = 50f;
+    public Destructible() : base(10f) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit)
-    {
-        m_health -= hit.m_damage;
-        if (m_health <= 0f) ZNetScene.instance?.Destroy(gameObject);
-    }
+    public void Damage(HitData hit) => Take(hit);
 }
 
-public class MineRock5 : MonoBehaviour
+public class MineRock : Breakable
 {
-    public float m_health = 100f;
+    public MineRock() : base(50f) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit)
-    {
-        m_health -= hit.m_damage;
-        if (m_health <= 0f) ZNetScene.instance?.Destroy(gameObject);
-    }
+    public void Damage(HitData hit) => Take(hit);
+}
+
+public class MineRock5 : Breakable
+{
+    public MineRock5() : base(100f) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => Take(hit);
 }

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: the player loop, Time, Application, Debug, scenes.
+// Stands in for the Unity engine: the player loop, Time, Application, Debug, and the scene namespace.
 // UnityEngine.Loop is the player loop that the host steps: Loop.Frame(seconds) runs one frame
 // (Time advances; FixedUpdate runs for each fixed step due; Start once, then Update and LateUpdate
 // on live, enabled behaviours of active objects). Loop.Quit() sends OnApplicationQuit;
@@ -130,30 +130,12 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
-    public static class SceneManager
-    {
-        static Scene active = new Scene { name = "main" };
-        public static Scene GetActiveScene() => active;
-        public static event Action<Scene> sceneLoaded;
-        // The host loads a scene: objects not kept by DontDestroyOnLoad go, as on a scene change.
-        public static void LoadScene(string name)
-        {
-            foreach (var go in Object.live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.kept).ToArray()) Object.Destroy(go);
-            active = new Scene { name = name };
-            sceneLoaded?.Invoke(active);
-        }
-    }
+    // The plugin names this namespace and nothing in it.
+    public struct Scene { }
 }
