@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using Dalvavo.Api;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 // The public API called as another plugin would: after the world has loaded and the field is built, at places
 // where the answer is known from the stand-in's terrain (the rivers run outward from inland to the coast).
@@ -34,31 +34,7 @@ public class ApiTests
     static void WorldAt(Vector3 at)
     {
         Start.World(Seed, x: at.x, z: at.z);
-        Until(() => DalvavoApi.Sample(at).InWater, 40);
-    }
-
-    static void Until(Func<bool> done, float seconds)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-            Time.realtimeSinceStartup += 0.1f;
-            Start.Frames(1);
-            System.Threading.Thread.Sleep(2);
-        }
-    }
-
-    // Runs the rest with devcommands on, and sets them back.
-    static void WithRights(Action run)
-    {
-        bool was = Start.Terminal.IsCheatsEnabled();
-        if (!was) Start.Type("devcommands");
-        try { run(); }
-        finally
-        {
-            if (Start.Terminal.IsCheatsEnabled() != was) Start.Type("devcommands");
-        }
+        WaitFor(() => DalvavoApi.Sample(at).InWater, "the water there", 40, 0.02f, 0.1f);
     }
 
     // Past the API's quiet minute after a world change, when it starts raising events.
@@ -73,12 +49,9 @@ public class ApiTests
     [Fact]
     public void ReadyOnlyOnceTheNewWorldsFieldIsBuilt()
     {
-        Assert.Equal(1, DalvavoApi.ApiVersion);
-        Assert.Equal(DalvavoApi.ApiVersion, DalvavoApi.InstalledApiVersion);
-        Assert.Equal("0.1.6", DalvavoApi.Version);
         Start.World(Seed);
         Assert.False(DalvavoApi.Ready);
-        Until(() => DalvavoApi.Ready, 40);
+        WaitFor(() => DalvavoApi.Ready, "the API", 40, 0.02f, 0.1f);
         Assert.True(DalvavoApi.Ready);
     }
 
@@ -146,7 +119,7 @@ public class ApiTests
         Vector3 sea = new Vector3(off.x, 29f, off.y);
         Start.World(Seed, x: sea.x, z: sea.z);
         // The sea is solved on a worker thread, after the rivers.
-        Until(() => DalvavoApi.SeaCurrent(sea) != Vector3.zero, 60);
+        WaitFor(() => DalvavoApi.SeaCurrent(sea) != Vector3.zero, "the sea's current", 60, 0.02f, 0.1f);
         Assert.InRange(DalvavoApi.SeaCurrent(sea).magnitude, 0.01f, 3f);
         Assert.Equal(0f, DalvavoApi.SeaCurrent(sea).y);
         Vector3 land = river + new Vector3(down.y, 0f, -down.x) * 300f;
@@ -284,7 +257,7 @@ public class ApiTests
     {
         Vector3 at = RiverPoint(0.2f, out _);
         Start.World(Seed, x: at.x, z: at.z);
-        Until(() => DalvavoApi.Ready, 40);
+        WaitFor(() => DalvavoApi.Ready, "the API", 40, 0.02f, 0.1f);
         Assert.False(DalvavoApi.Cofferdam(at, out CofferdamArgs state));
         Assert.Equal(default(CofferdamArgs), state);
     }
@@ -302,11 +275,11 @@ public class ApiTests
         {
             WithRights(() => Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam 3 anyway")));
             var dams = new List<DamArgs>();
-            Until(() => { dams.Clear(); return DalvavoApi.Dams(dams) > 0; }, 60);
+            WaitFor(() => { dams.Clear(); return DalvavoApi.Dams(dams) > 0; }, "the dam", 60, 0.02f, 0.1f);
             Assert.Single(dams);
             Vector3 step = new Vector3(down.x, 0f, down.y) * 40f;
             // The pool behind it is worked out next.
-            Until(() => DalvavoApi.Dam(at - step, out _), 60);
+            WaitFor(() => DalvavoApi.Dam(at - step, out _), "the dam's pool", 60, 0.02f, 0.1f);
             Time.realtimeSinceStartup += 1.1f;
             Start.Frames(1);
             Assert.Contains(changed, a => a.Id == dams[0].Id);

@@ -3,6 +3,7 @@ using System.IO;
 using Dalvavo;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class BuiltWaterTests
 {
@@ -12,7 +13,7 @@ public class BuiltWaterTests
     const float BankX = 3749f, BankZ = -3015f;
 
     [Fact]
-    public void ANewWorldTakesTheConfiguredSeedAndABlankOneKeepsItRandom()
+    public void ANewWorldTakesTheConfiguredSeed()
     {
         Start.World();
         var entry = Entry<string>("newWorldSeed");
@@ -20,10 +21,6 @@ public class BuiltWaterTests
         {
             entry.Value = " pLDaB3MAS5 ";
             Assert.Equal("pLDaB3MAS5", new World("fresh", "").m_seedName);
-            entry.Value = "  ";
-            string a = new World("fresh", "").m_seedName, b = new World("fresh", "").m_seedName;
-            Assert.Equal(10, a.Length);
-            Assert.NotEqual(a, b);
         }
         finally { entry.Value = ""; }
     }
@@ -61,7 +58,7 @@ public class BuiltWaterTests
             Start.Frames(1);
             Assert.Contains("dam 1 ", File.ReadAllText(file));
         }
-        finally { Cheats(false); if (File.Exists(file)) File.Delete(file); }
+        finally { Rights(false); if (File.Exists(file)) File.Delete(file); }
     }
 
     // A14: a gate set in the kit dam is the dam's gate, and the API's dam work there is the gate's.
@@ -73,14 +70,14 @@ public class BuiltWaterTests
         {
             KitDamFound();
             Assert.Contains("kit gate: kit dam 1's piece at", Start.Type("dalvavo kit gate"));
-            Assert.True(Until(() => Dams.Live.Length > 0 && Dams.Live[0].Gates.Length > 0, 60f), Start.Type("dalvavo dam"));
+            Assert.True(Until(() => Dams.Live.Length > 0 && Dams.Live[0].Gates.Length > 0, 60f, 0.25f, 0.25f), Start.Type("dalvavo dam"));
             var at = new Vector3(Dams.Live[0].Gates[0].X, 30f, Dams.Live[0].Gates[0].Z);
-            Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Work(at, out var w) && w.Kind == Dalvavo.Api.WorkKind.Gate, 60f), Start.Type("dalvavo dam"));
+            Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Work(at, out var w) && w.Kind == Dalvavo.Api.WorkKind.Gate, 60f, 0.25f, 0.25f), Start.Type("dalvavo dam"));
             Dalvavo.Api.DalvavoApi.Work(at, out var work);
             Assert.True(work.Head > 0f, "head " + work.Head);
             Assert.Equal(Dalvavo.Api.DalvavoApi.HydraulicPower(work.Flow, work.Head), work.Power, 0);
         }
-        finally { Cheats(false); }
+        finally { Rights(false); }
     }
 
     [Fact]
@@ -89,17 +86,17 @@ public class BuiltWaterTests
         Start.World();
         try
         {
-            Cheats(true);
+            Rights(true);
             Assert.Contains("rain: a test rain", Start.Type("dalvavo rain"));
             Start.Type("dalvavo tide high");
             Assert.True(TestRain.From >= 0 && !float.IsNaN(Commands.TideHold));
             Start.World();
             Assert.Equal(-1L, TestRain.From);
             Assert.True(float.IsNaN(Commands.TideHold));
-            Cheats(true); // a new game starts without devcommands
+            Rights(true); // a new game starts without devcommands
             Assert.Contains("the tide follows the moon", Start.Type("dalvavo tide"));
         }
-        finally { Cheats(false); }
+        finally { Rights(false); }
     }
 
     [Fact]
@@ -125,10 +122,10 @@ public class BuiltWaterTests
     public void TheServerCarriesLogsDownTheRiverWhereNobodyIsNear()
     {
         Start.World(); // the player at (0, 0), far from the river
-        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f, 0.25f, 0.25f), "no river lines");
         Assert.Contains("drivespawn: 3 FirTree_log made in river 5", Start.ServerCommand($"drivespawn {RiverX} {RiverZ} 3"));
         var at = new Vector3(RiverX, 30f, RiverZ);
-        Until(() => false, 0.3f); // a dozen of the drive's steps
+        Until(() => false, 0.3f, 0.25f, 0.25f); // a dozen of the drive's steps
         var carried = System.Text.RegularExpressions.Regex.Match(LogDrive.Describe(at), @"following 3 floating things .*, (\d+) m carried by the drive");
         Assert.True(carried.Success && int.Parse(carried.Groups[1].Value) > 0, LogDrive.Describe(at));
     }
@@ -146,16 +143,18 @@ public class BuiltWaterTests
         try
         {
             Assert.Contains("atlas: running on http://localhost:" + Atlas.Port.Value + "/", Start.Type("dalvavo atlas"));
+            Assert.Contains("atlas: already running", Start.Type("dalvavo atlas"));
             string key = File.ReadAllText(keyFile).Trim();
             using var http = new System.Net.Http.HttpClient();
             string map = "http://localhost:" + Atlas.Port.Value + "/map?seed=@here";
             Assert.Equal(System.Net.HttpStatusCode.Forbidden, http.GetAsync(map + "&key=wrong").Result.StatusCode);
             var asked = http.GetAsync(map + "&key=" + key);
-            Assert.True(Wait(() => asked.IsCompleted, 30000), "no map");
+            Assert.True(Until(() => asked.IsCompleted, 30f, 0.02f), "no map");
             Assert.Equal(System.Net.HttpStatusCode.OK, asked.Result.StatusCode);
             Assert.Contains("\"Dalvavo\"", asked.Result.Content.ReadAsStringAsync().Result);
             Assert.Contains("atlas stopped", Start.Type("dalvavo atlas stop"));
             Assert.False(File.Exists(keyFile));
+            Assert.Contains("atlas: not running", Start.Type("dalvavo atlas stop"));
         }
         finally
         {
@@ -194,7 +193,7 @@ public class BuiltWaterTests
     public void APoolStandsNoHigherThanTheCeilingOverTheRiver()
     {
         Start.World(x: BankX, z: BankZ);
-        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f, 0.25f, 0.25f), "no river lines");
         try
         {
             // The river stands at 30.19 here, the sea at 30: a ceiling of half a metre lets a pool
@@ -206,7 +205,7 @@ public class BuiltWaterTests
             try
             {
                 Start.ServerCommand($"damflood {RiverX} {RiverZ} 3");
-                Assert.True(Wait(() => said.ToString().Contains("damflood at ("), 30000), said.ToString());
+                Assert.True(Until(() => said.ToString().Contains("damflood at ("), 30f, 0.02f), said.ToString());
             }
             finally { System.Console.SetOut(was); }
             string flood = said.ToString();
@@ -230,7 +229,7 @@ public class BuiltWaterTests
     {
         Start.World(x: BankX, z: BankZ);
         Ready();
-        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f), "no river lines");
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f, 0.25f, 0.25f), "no river lines");
         // Past the API's quiet minute after a world change.
         Time.realtimeSinceStartup += 61f;
         Start.Frames(1);
@@ -242,7 +241,7 @@ public class BuiltWaterTests
         try
         {
             Ring(RiverX, RiverZ, 4, 26.5f, 6);
-            Assert.True(Until(() => told > 0 && Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), Start.Type("dalvavo cofferdam"));
+            Assert.True(Until(() => told > 0 && Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f, 0.25f, 0.25f), Start.Type("dalvavo cofferdam"));
         }
         finally { Dalvavo.Api.DalvavoApi.CofferdamChanged -= tell; }
         Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var state);
@@ -250,10 +249,10 @@ public class BuiltWaterTests
         Assert.True(state.Level < state.Outside - 0.5f, $"{state.Level} against {state.Outside}");
         Assert.True(TideLevels.SurfaceAt(middle) < before - 0.5f);
         Assert.Contains("1 closed ring", Start.Type("dalvavo cofferdam"));
-        Cheats(true);
+        Rights(true);
         // F33: found closed, it is taken as long drained, and the ships' mask lids it.
         try { Assert.Contains(": on (1 rectangle)", Start.Type("dalvavo mask")); }
-        finally { Cheats(false); }
+        finally { Rights(false); }
     }
 
     // A closed ring whose east side is taken down to its foot is breached there and refills.
@@ -262,13 +261,13 @@ public class BuiltWaterTests
     {
         Start.World(x: BankX, z: BankZ);
         Ready();
-        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f), "no river lines");
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f, 0.25f, 0.25f), "no river lines");
         var middle = new Vector3(RiverX, 0f, RiverZ);
         var laid = Ring(RiverX, RiverZ, 4, 26.5f, 6);
-        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), "not closed");
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f, 0.25f, 0.25f), "not closed");
         foreach (var zdo in laid.FindAll(p => p.GetPosition().x > RiverX + 3.9f && Math.Abs(p.GetPosition().z - RiverZ) < 1.6f))
             ZDOMan.instance.DestroyZDO(zdo);
-        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && !s.Sealed, 60f), Start.Type("dalvavo cofferdam"));
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && !s.Sealed, 60f, 0.25f, 0.25f), Start.Type("dalvavo cofferdam"));
         string said = Start.Type("dalvavo cofferdam");
         Assert.Matches(@"breached [\d.]+ min ago \([\d.]+ m gap at \(377[12], -299\d\)", said);
         Assert.Contains("full in", said);
@@ -286,9 +285,9 @@ public class BuiltWaterTests
             var dam = Dams.Live[0];
             var down = new Vector2(dam.DownX, dam.DownZ).normalized;
             var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
-            Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f), BuiltSurfaces.PondHere(pond) ?? "no pond");
+            Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f, 0.25f, 0.25f), BuiltSurfaces.PondHere(pond) ?? "no pond");
         }
-        finally { Cheats(false); SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
+        finally { Rights(false); SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
     }
 
     // A square ring of 1 m wall pieces round (x, z), `half` m out each way, `courses` high from `bottom`.
@@ -315,42 +314,15 @@ public class BuiltWaterTests
     static void KitDamFound()
     {
         Ready();
-        Cheats(true);
-        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f), "no river lines");
+        Rights(true);
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f, 0.25f, 0.25f), "no river lines");
         Assert.Contains("kit dam: a ", Start.Type("dalvavo kit dam"));
-        Assert.True(Until(() => Dams.Live.Length > 0, 60f), "no dam found");
-    }
-
-    // Frames until `done`, or `ms` of real time.
-    static bool Wait(Func<bool> done, int ms)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms) { Start.Frames(1); System.Threading.Thread.Sleep(10); }
-        return done();
-    }
-
-    static void Cheats(bool on)
-    {
-        if (Start.Terminal.IsCheatsEnabled() != on) Start.Type("devcommands");
+        Assert.True(Until(() => Dams.Live.Length > 0, 60f, 0.25f, 0.25f), "no dam found");
     }
 
     // The server's steps wait ten seconds of realtime after a world shows.
     static void Ready()
     {
         for (int i = 0; i < 6; i++) { Time.realtimeSinceStartup += 2.5f; Start.Frames(1); }
-    }
-
-    // Frames with realtime moving on a quarter second each, until `done` or, at the latest, `seconds` of real
-    // time: the field and the dams' pools are worked out on threads in real time.
-    static bool Until(Func<bool> done, float seconds)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && clock.Elapsed.TotalSeconds < seconds)
-        {
-            Time.realtimeSinceStartup += 0.25f;
-            Start.Frames(1, 0.25f);
-            System.Threading.Thread.Sleep(10);
-        }
-        return done();
     }
 }

@@ -4,18 +4,10 @@ using System.Linq;
 using Dalvavo;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class ConsoleMoreTests
 {
-    /// <summary>Runs `run` with devcommands on, and sets them back as they were.</summary>
-    static void WithRights(Action run)
-    {
-        bool was = Start.Terminal.IsCheatsEnabled();
-        if (!was) Start.Type("devcommands");
-        try { run(); }
-        finally { if (Start.Terminal.IsCheatsEnabled() != was) Start.Type("devcommands"); }
-    }
-
     /// <summary>Frames, with the clock run on, until what was printed holds `done`.</summary>
     static string Until(Func<string, bool> done, double seconds = 30)
     {
@@ -160,16 +152,6 @@ public class ConsoleMoreTests
         Start.World();
         Assert.Contains("seams: no Rivers and Lakes water to meet", Start.Type("dalvavo seam"));
         Assert.Contains("dalvavo seam [on | off | show]", Start.Type("dalvavo seams bogus"));
-    }
-
-    [Fact]
-    public void TheOverlayIsShownAndHiddenInTurn()
-    {
-        Start.World();
-        string on = Start.Type("dalvavo overlay");
-        string off = Start.Type("dalvavo overlay");
-        Assert.Contains("flow overlay on: the water's flow within 48 m of you", on);
-        Assert.Contains("flow overlay off", off);
     }
 
     [Fact]

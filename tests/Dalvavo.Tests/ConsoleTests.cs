@@ -1,13 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Dalvavo;
 using Dalvavo.Api;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class ConsoleTests
 {
@@ -22,30 +20,6 @@ public class ConsoleTests
     {
         Start.World(x: RiverX, z: RiverZ);
         WaitFor(() => DalvavoApi.Sample(Player.m_localPlayer.transform.position) is { InWater: true, Speed: > 0f }, "the water here", 60f);
-    }
-
-    /// <summary>
-    /// Runs frames till `done`. `ahead` moves the real-time clock on by that much more a frame, for what waits on it
-    /// (the server's looks start once the world has been ready for ten seconds, then come every two).
-    /// </summary>
-    static void WaitFor(Func<bool> done, string what, float seconds = 20f, float ahead = 0f)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what + " not ready in " + seconds + " s");
-            Time.realtimeSinceStartup += ahead;
-            Start.Frames(1, 0.1f);
-            System.Threading.Thread.Sleep(5);
-        }
-    }
-
-    /// <summary>Turns devcommands on or off (the console's own toggle) and gives what it was.</summary>
-    static bool Rights(bool on)
-    {
-        bool was = Start.Terminal.IsCheatsEnabled();
-        if (was != on) Start.Type("devcommands");
-        return was;
     }
 
     [Fact]
@@ -65,43 +39,6 @@ public class ConsoleTests
             Assert.Contains("dalvavo here | report | selftest", Start.Type("dalvavo here"));
         }
         finally { Rights(was); }
-    }
-
-    [Fact]
-    public void AtlasStartsWithAKeyFileAndStopsTakingItAway()
-    {
-        Start.World();
-        int port = FreePort();
-        int before = Atlas.Port.Value;
-        Atlas.Port.Value = port;
-        try
-        {
-            string said = Start.Type("dalvavo atlas");
-            Assert.Contains($"atlas: running on http://localhost:{port}/", said);
-            string keyFile = Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-atlas-key.txt");
-            Assert.Matches("^[0-9a-f]{32}$", File.ReadAllText(keyFile).Trim());
-            Assert.Contains("atlas: already running", Start.Type("dalvavo atlas"));
-            // An ask without the key is turned away.
-            using (var http = new System.Net.Http.HttpClient())
-                Assert.Equal(HttpStatusCode.Forbidden, http.GetAsync($"http://localhost:{port}/map?seed=x").Result.StatusCode);
-            Assert.Contains("atlas stopped (`dalvavo atlas stop`)", Start.Type("dalvavo atlas stop"));
-            Assert.False(File.Exists(keyFile));
-            Assert.Contains("atlas: not running", Start.Type("dalvavo atlas stop"));
-        }
-        finally
-        {
-            Atlas.Stop("test");
-            Atlas.Port.Value = before;
-        }
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     [Fact]
@@ -125,6 +62,7 @@ public class ConsoleTests
         {
             string said = Start.Type("dalvavo report");
             string path = said.Split('\n').First(l => l.StartsWith("report written: ")).Substring("report written: ".Length).Trim();
+            Assert.Matches(@"Dalvavo-report-\d{8}-\d{6}\.txt$", path);
             string text = File.ReadAllText(path);
             Assert.Contains("[world]", text);
             Assert.Contains("seed not shown (fingerprint #" + Atlas.Fingerprint("DalvavoTest"), text);

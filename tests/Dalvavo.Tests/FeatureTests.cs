@@ -6,6 +6,7 @@ using BepInEx.Configuration;
 using Dalvavo;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public partial class FeatureTests
 {
@@ -66,15 +67,6 @@ public partial class FeatureTests
         }
         Assert.True(CurrentField.TryGet(at, out flow) && (still || flow != Vector2.zero), "the current field never answered at " + at);
         return flow;
-    }
-
-    /// <summary>Runs a config entry at a value for the length of a test.</summary>
-    static void With<T>(ConfigEntry<T> entry, T value, Action run)
-    {
-        T was = entry.Value;
-        entry.Value = value;
-        try { run(); }
-        finally { entry.Value = was; }
     }
 
     // Game time in tenths of a second: five physics steps to each frame's update.
@@ -255,8 +247,7 @@ public partial class FeatureTests
         {
             from = ship.transform.position;
             Run(6f);
-            var b = ship.GetComponent<Rigidbody>();
-            Assert.True(Vector2.Dot(Flat(ship.transform.position - from), flow.normalized) > 5f, "drifted " + Flat(ship.transform.position - from) + " v " + b.linearVelocity + " at " + b.position + " level " + Floating.GetLiquidLevel(b.worldCenterOfMass) + " sleeping " + b.IsSleeping() + " kin " + b.isKinematic + " active " + ship.gameObject.activeInHierarchy + " flow " + (CurrentPush.Flow(b.worldCenterOfMass, out var fl) ? fl.ToString() : "none"));
+            Assert.True(Vector2.Dot(Flat(ship.transform.position - from), flow.normalized) > 5f, "drifted " + Flat(ship.transform.position - from));
         });
     }
 
@@ -413,7 +404,7 @@ public partial class FeatureTests
         With(CurrentPush.Items, 0f, () =>
         {
             Vector3 at = new Vector3(sea.x, 29.8f, sea.y);
-            Assert.True(WaveDrift.At(at, out Vector2 drift, out _), $"range {TideLevels.Range.Value} {CurrentField.FieldState()} open {CurrentField.OpenAt(at)} depth {(CurrentField.WaterDepth(at, out var dd) ? dd : -1)} wind {EnvMan.instance.GetWindIntensity()} {EnvMan.instance.GetWindDir()} sheet {TideLevels.SeaSheet(at)?.Depth(at)} ground {WorldGenerator.instance.GetHeight(at.x, at.z)}");
+            Assert.True(WaveDrift.At(at, out Vector2 drift, out _), "no wave drift at " + at);
             var wood = Place<Rigidbody>("Wood", at);
             Run(1f);
             Vector3 from = wood.position;

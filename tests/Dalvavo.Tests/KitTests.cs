@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 public class KitTests
 {
@@ -17,19 +18,8 @@ public class KitTests
     static void Player(float x = RiverX, float z = RiverZ)
     {
         Start.World(x: x, z: z);
-        if (!Start.Terminal.IsCheatsEnabled()) Start.Type("devcommands");
-        Until(() => Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) != null, "the rivers' lines");
-    }
-
-    static void Until(Func<bool> done, string what, float seconds = 30f)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what + " not ready in " + seconds + " s");
-            Start.Frames(1, 0.1f);
-            System.Threading.Thread.Sleep(5);
-        }
+        Rights();
+        WaitFor(() => Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) != null, "the rivers' lines", 30f);
     }
 
     /// <summary>
@@ -202,7 +192,7 @@ public class KitTests
         Assert.True(over.Success, said);
         Assert.True(int.Parse(over.Groups[1].Value) >= 2, said);
         // The dumps are written on a worker: the last may land just after the word.
-        Until(() => Directory.GetFiles(over.Groups[2].Value, "0*.json").Length >= int.Parse(over.Groups[1].Value), "the series' files", 10f);
+        WaitFor(() => Directory.GetFiles(over.Groups[2].Value, "0*.json").Length >= int.Parse(over.Groups[1].Value), "the series' files", 10f);
         Assert.Equal(int.Parse(over.Groups[1].Value), Directory.GetFiles(over.Groups[2].Value, "0*.json").Length);
     }
 
@@ -250,7 +240,7 @@ public class KitTests
         Assert.DoesNotContain("FAIL", late);
         var state = Regex.Match(Start.ServerCommand("flume state"), @"flume state: 0 dams \(0 judged\), 0 kept pools, 0 cofferdams written to (\S+\.json)");
         Assert.True(state.Success);
-        Assert.Contains("{", File.ReadAllText(state.Groups[1].Value).TrimStart());
+        Assert.Contains("dalvavo-state/1", File.ReadAllText(state.Groups[1].Value));
         Assert.Contains("flume configsync | flume net | flume latejoin", Start.ServerCommand("flume spill"));
     }
 

@@ -1,15 +1,10 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Start;
 
 public class LabTests
 {
-    /// <summary>Turns devcommands on (the console's own toggle).</summary>
-    static void Rights()
-    {
-        if (!Start.Terminal.IsCheatsEnabled()) Start.Type("devcommands");
-    }
-
     /// <summary>Runs frames until the world's rivers are worked out (on a background thread, a few seconds).</summary>
     internal static void Rivers()
     {

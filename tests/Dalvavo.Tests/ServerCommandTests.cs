@@ -44,17 +44,6 @@ public class ServerCommandTests
         return best;
     }
 
-    /// <summary>A world whose rivers bend tightly enough for driftwood, and the player 120 m off the first bend.</summary>
-    static void NearABend()
-    {
-        Start.World("x1");
-        var bend = VanillaSource.Channels(WorldGenerator.instance).SelectMany(c => Geometry.Bends(c, 35, 4)).First();
-        Vector2 at = bend.at - bend.inward * 120f;
-        // Spots are found once the world has been ready a while; the player walks there meanwhile.
-        Heard("", s => s.Contains("driftwood: ") && s.Contains("fish: "));
-        Player.m_localPlayer.transform.position = new Vector3(at.x, WorldGenerator.instance.GetHeight(at.x, at.y), at.y);
-    }
-
     [Fact]
     public void AServerCommandDalvavoDoesNotKnowIsSaidToBeNoneOfItsOwnUnlessAnAddOnTakesIt()
     {
@@ -119,7 +108,7 @@ public class ServerCommandTests
             Assert.Contains("atlas: running on http://localhost:" + Atlas.Port.Value + "/", said);
             Assert.Single(said.Split('\n'), l => l.StartsWith("atlas: running"));
             string key = Path.Combine(Path.GetDirectoryName(Start.ConfigFile), "Dalvavo-atlas-key.txt");
-            Assert.Equal(32, File.ReadAllText(key).Trim().Length);
+            Assert.Matches("^[0-9a-f]{32}$", File.ReadAllText(key).Trim());
             Assert.Contains("atlas stopped (the server's \"atlas stop\" command)", Heard("atlas stop"));
             Assert.False(File.Exists(key));
         }
@@ -170,26 +159,6 @@ public class ServerCommandTests
             looked.SetValue(null, true);
             getBodies.SetValue(null, found);
         }
-    }
-
-    [Fact]
-    public void FishComeUpNearAPlayerAndGoWhenRemoved()
-    {
-        NearABend();
-        string said = Heard("fish");
-        Assert.Matches(@"fish: [1-9]\d* fish came up to the pools near 1 player\(s\)", said);
-        int came = int.Parse(System.Text.RegularExpressions.Regex.Match(said, @"fish: (\d+) fish came").Groups[1].Value);
-        Assert.Contains($"fish: removed {came}", Heard("fish remove"));
-    }
-
-    [Fact]
-    public void DriftwoodWashesUpNearAPlayerAndGoesWhenRemoved()
-    {
-        NearABend();
-        string said = Heard("driftwood");
-        Assert.Matches(@"driftwood: the rivers brought [1-9]\d* branches near 1 player\(s\)", said);
-        int came = int.Parse(System.Text.RegularExpressions.Regex.Match(said, @"brought (\d+) branches").Groups[1].Value);
-        Assert.Contains($"driftwood: removed {came}", Heard("driftwood remove"));
     }
 
     [Fact]

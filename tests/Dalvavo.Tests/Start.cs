@@ -62,6 +62,55 @@ internal static class Start
         });
     }
 
+    /// <summary>
+    /// Runs frames of `step` s, the real-time clock `ahead` s on with each (for what waits on it: the server's
+    /// looks start once the world has been ready for ten seconds), till `done` holds or `seconds` of real time
+    /// have passed; gives whether it holds.
+    /// </summary>
+    internal static bool Until(Func<bool> done, float seconds = 20f, float step = 0.1f, float ahead = 0f)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (true)
+        {
+            if (done()) return true;
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            Time.realtimeSinceStartup += ahead;
+            Frames(1, step);
+            System.Threading.Thread.Sleep(5);
+        }
+    }
+
+    /// <summary>As Until, failing with what was awaited when it doesn't come.</summary>
+    internal static void WaitFor(Func<bool> done, string what, float seconds = 20f, float step = 0.1f, float ahead = 0f)
+    {
+        if (!Until(done, seconds, step, ahead)) throw new TimeoutException(what + " not ready in " + seconds + " s");
+    }
+
+    /// <summary>Turns devcommands on or off (the console's own toggle) and gives what it was.</summary>
+    internal static bool Rights(bool on = true)
+    {
+        bool was = Terminal.IsCheatsEnabled();
+        if (was != on) Type("devcommands");
+        return was;
+    }
+
+    /// <summary>Runs `run` with devcommands on, and sets them back as they were.</summary>
+    internal static void WithRights(Action run)
+    {
+        bool was = Rights();
+        try { run(); }
+        finally { Rights(was); }
+    }
+
+    /// <summary>Runs a config entry at a value for the length of `run`.</summary>
+    internal static void With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Action run)
+    {
+        T was = entry.Value;
+        entry.Value = value;
+        try { run(); }
+        finally { entry.Value = was; }
+    }
+
     internal static string Printed(Action run)
     {
         var was = System.Console.Out;

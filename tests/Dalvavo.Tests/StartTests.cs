@@ -14,8 +14,12 @@ public class StartTests
     public void AServerCommandSavedInTheConfigFileRunsOnceAndIsCleared()
     {
         Start.World(dedicated: true);
+        string before = System.IO.File.ReadAllText(Start.ConfigFile);
         string said = Start.ServerCommand("perf");
         Assert.Contains("[Dalvavo] perf: ", said);
-        Assert.Contains("WorldGenCommand = \n", System.IO.File.ReadAllText(Start.ConfigFile).Replace("\r", "") + "\n");
+        string after = System.IO.File.ReadAllText(Start.ConfigFile);
+        Assert.Contains("WorldGenCommand = \n", after.Replace("\r", "") + "\n");
+        // The rest of the config is kept.
+        Assert.Equal(before.Split('\n').Length, after.Split('\n').Length);
     }
 }

@@ -4,6 +4,7 @@ using System.Reflection;
 using Dalvavo;
 using UnityEngine;
 using Xunit;
+using static Start;
 
 /// <summary>
 /// The river stage, the tides and levels, and the things on the water that follow them: run through frames
@@ -86,14 +87,6 @@ public class WaterLevelTests
         cheat.SetValue(null, true);
         try { return run(); }
         finally { cheat.SetValue(null, was); }
-    }
-
-    static void With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Action run)
-    {
-        T was = entry.Value;
-        entry.Value = value;
-        try { run(); }
-        finally { entry.Value = was; }
     }
 
     // F16
@@ -291,7 +284,7 @@ public class WaterLevelTests
     public void TheFlowOverlayLiesOnTheWaterUntilToggledOff()
     {
         Settled(River);
-        Assert.Contains("flow overlay on", Start.Type("dalvavo overlay"));
+        Assert.Contains("flow overlay on: the water's flow within 48 m of you", Start.Type("dalvavo overlay"));
         try
         {
             Start.Frames(10, 0.1f);
@@ -358,29 +351,33 @@ public class WaterLevelTests
         }
         Assert.Contains("driftwood: removed " + wood.Count, Start.ServerCommand("driftwood remove"));
         Assert.Empty(Marked.All(Driftwood.Marker));
+        // Asked for, it washes up again at once.
+        var came = System.Text.RegularExpressions.Regex.Match(Start.ServerCommand("driftwood"), @"driftwood: the rivers brought ([1-9]\d*) branches near 1 player\(s\)");
+        Assert.True(came.Success);
+        Assert.Contains("driftwood: removed " + came.Groups[1].Value, Start.ServerCommand("driftwood remove"));
     }
 
     // F27
     [Fact]
     public void FishAreKeptAtTheRiversPoolsNearThePlayer()
     {
-        // The stand-in game has no fish prefabs: any networked prefab is kept the same way.
-        With(Shoals.Kinds, string.Join("; ", Enum.GetNames(typeof(Heightmap.Biome)).Select(b => b + ": Wood")), () =>
+        Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
+        // The spots are looked for off the main thread once the world is ready; the fish come up half a
+        // minute after.
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (Marked.All(Shoals.Marker).Count == 0 && DateTime.UtcNow < until)
         {
-            Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
-            // The spots are looked for off the main thread once the world is ready; the fish come up half a
-            // minute after.
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while (Marked.All(Shoals.Marker).Count == 0 && DateTime.UtcNow < until)
-            {
-                Seconds(31f, 1f);
-                System.Threading.Thread.Sleep(20);
-            }
-            var fish = Marked.All(Shoals.Marker);
-            Assert.NotEmpty(fish);
-            foreach (ZDO z in fish) Assert.True(z.GetPosition().y < 30f, "a fish above the water");
-            Assert.Contains("fish: removed " + fish.Count, Start.ServerCommand("fish remove"));
-        });
+            Seconds(31f, 1f);
+            System.Threading.Thread.Sleep(20);
+        }
+        var fish = Marked.All(Shoals.Marker);
+        Assert.NotEmpty(fish);
+        foreach (ZDO z in fish) Assert.True(z.GetPosition().y < 30f, "a fish above the water");
+        Assert.Contains("fish: removed " + fish.Count, Start.ServerCommand("fish remove"));
+        // Asked for, they come up again at once.
+        var came = System.Text.RegularExpressions.Regex.Match(Start.ServerCommand("fish"), @"fish: ([1-9]\d*) fish came up to the pools near 1 player\(s\)");
+        Assert.True(came.Success);
+        Assert.Contains("fish: removed " + came.Groups[1].Value, Start.ServerCommand("fish remove"));
     }
 
     // F28
