@@ -97,7 +97,8 @@ namespace Dalvavo
                     bytes[z] = rx >= 0f || q > 254 ? (byte)255 : (byte)Math.Max(0, q);
                 }
                 r.E = bytes;
-                SheetMesh.Height water = (x, z) => r.Height(x, z);
+                var round = new RoundWater { r = r, round = new RoundField { hollow = hollow } };
+                SheetMesh.Height water = round.Top;
                 var pieces = new List<BodyMesh.Piece>();
                 // These are the four chunks meeting at the origin, where the sill lies.
                 foreach (var (ci, cj) in new[] { (-1, 0), (0, 0), (-1, -1), (0, -1) })
@@ -108,7 +109,7 @@ namespace Dalvavo
                 Vector3 origin = new(0, 33.4f, 0);
                 // In case (d), the way starts 200 m off, so nothing should be drawn and all of
                 // held should stay held.
-                var rays = BodyMesh.Rounds(pieces, 33.4f, held, new Vector2(holds ? 200 : 2, 0), new Vector2(holds ? 220 : hollow ? 10 : BowlZ0, 0), (x, z) => RoundGround(x, z, hollow), _ => true, water, origin, out BodyMesh.RoundDrawn decided);
+                var rays = BodyMesh.Rounds(pieces, 33.4f, held, new Vector2(holds ? 200 : 2, 0), new Vector2(holds ? 220 : hollow ? 10 : BowlZ0, 0), (x, z) => RoundGround(x, z, hollow), round.Covers, water, origin, out BodyMesh.RoundDrawn decided);
                 int strayed = 0, clear = 0, airborne = 0, above = 0;
                 float extent = float.NegativeInfinity;
                 string sample = "";
@@ -179,16 +180,17 @@ namespace Dalvavo
             BodyMesh.Record r = new BodyMesh.Record { X0 = -48f, Z0 = -24f, W = 12, H = 12, E = bytes, H0 = 29f, Dh = 0.05f };
             BodyMesh.Stone stone = new BodyMesh.Stone(new[] { new BodyMesh.Stone.Box { X = -32, Z = 0, AX = 1, AZ = 0, HalfLength = 1, HalfWidth = 1, Y0 = 28, Y1 = 36 } });
             var keys = new[] { DamBody.Key(-1, -1), DamBody.Key(-1, 0), DamBody.Key(0, -1), DamBody.Key(0, 0) };
-            Dictionary<long, BodyMesh.Piece> alone = keys.ToDictionary(z => z, z => DamBody.Build(BodyMesh.Inputs(r, DamBody.X(z), DamBody.Z(z), 30.39f, 30.39f, (px, pz) => RoundGround(px, pz, false), (px, pz) => float.NaN)).Piece);
+            var round = new RoundChunks { r = r, ground = (px, pz) => RoundGround(px, pz, false) };
+            Dictionary<long, BodyMesh.Piece> alone = keys.ToDictionary(z => z, z => round.Piece(z));
             long pillar = DamBody.Key(-1, 0);
             // Only the pillar's chunk is rebuilt with the stone, so its borders with the unchanged
             // chunks no longer match.
-            var saw = new Dictionary<long, BodyMesh.Piece>(alone) { [pillar] = DamBody.Build(BodyMesh.Inputs(r, -1, 0, 30.39f, 30.39f, (px, pz) => RoundGround(px, pz, false), (px, pz) => float.NaN, stone)).Piece };
+            var saw = new Dictionary<long, BodyMesh.Piece>(alone) { [pillar] = round.Piece(pillar, stone) };
             long[] beside = DamBody.Beside(new[] { pillar }, keys);
             // This starts from saw, so the pillar's chunk keeps its stone build and only the keys
             // from Beside are rebuilt.
             var swapped = new Dictionary<long, BodyMesh.Piece>(saw);
-            foreach (long z in beside) swapped[z] = DamBody.Build(BodyMesh.Inputs(r, DamBody.X(z), DamBody.Z(z), 30.39f, 30.39f, (px, pz) => RoundGround(px, pz, false), (px, pz) => float.NaN, stone)).Piece;
+            foreach (long z in beside) swapped[z] = round.Piece(z, stone);
             var (aloneAll, aloneFree) = Borders(alone.Values.Where(p => p != null).ToList());
             var (sawAll, sawFree) = Borders(saw.Values.Where(p => p != null).ToList());
             var (swapAll, swapFree) = Borders(swapped.Values.Where(p => p != null).ToList());

@@ -494,7 +494,7 @@ namespace Dalvavo
             double link = laid != null ? (DryAt(laid) + laid.Pond) / laid.Rate + 1 : 0;
 
             bool win = laid != null && Math.Abs(laid.Area - 228f) < 0.01f && HoldsPool(laid, dam2) &&
-                !HoldsPool(laid, dam1) && got == DamsServer.Owned.Taken && none == DamsServer.Owned.Given &&
+                !HoldsPool(laid, dam1) && got == DamsServer.Owned.Taken && none == DamsServer.Owned.Own &&
                 owned == DamsServer.Owned.Held && Math.Abs(WaterAt(laid, 0) - 33.5f) < 0.001f &&
                 Math.Abs(WaterAt(laid, 60) - (33.5f - 60f * rate)) < 0.001f &&
                 Drained(AsTicked(laid, link)) && !Drained(AsTicked(laid, link - 5)) &&
