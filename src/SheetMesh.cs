@@ -176,6 +176,8 @@ internal static class SheetMesh
         public bool HasLip;
         public Lip Lip;
         public float Flow, Length, Drop;
+        /// <summary>Points across each station, AcrossPoints when not set.</summary>
+        public int Across;
         /// <summary>The pond behind it, NaN without one: from, to and half its breadth.</summary>
         public float PondLevel = float.NaN;
         public Vector2 PondFrom, PondTo;
@@ -773,7 +775,6 @@ internal static class SheetMesh
         reached = false;
         var way = down.sqrMagnitude > 1e-8f ? down.normalized : Vector2.right;
         var at = from;
-        int flat = 0;
         for (float run = 0; run < longest; run += LineStep)
         {
             float g = solid(at.x, at.y);
@@ -801,13 +802,11 @@ internal static class SheetMesh
                         line.Add(at + (by - at).normalized * d);
                     line.Add(by);
                     at = by;
-                    flat = 0;
                     continue;
                 }
             }
-            if (float.IsNaN(ng) || ng > start) break;
-            flat = ng >= g - 1e-3f ? flat + 1 : 0;
-            if (flat > 5) break;
+            // Where the way on climbs with no way round, it has stalled in a hollow; over a flat it runs on.
+            if (float.IsNaN(ng) || ng > start || ng > g + 1e-3f) break;
             line.Add(next);
             at = next;
             float wet = surface != null ? surface(next.x, next.y) : float.NaN;
@@ -859,7 +858,8 @@ internal static class SheetMesh
     /// starts off out from the spout.</summary>
     internal static Sheet Overland(Height solid, Height water, Vector2 a, Vector2 b, List<Vector2> line, float level, float q, float off)
     {
-        var sheet = new Sheet { Name = "overland", Flow = q };
+        // Its points at most a metre apart across, so it meets the pond's edge all along its spout.
+        var sheet = new Sheet { Name = "overland", Flow = q, Across = Math.Max(AcrossPoints, Mathf.CeilToInt((b - a).magnitude) + 1) };
         if (line == null || line.Count < 2) { sheet.Said = "no line to run on"; return sheet; }
         var start = line[0];
         var first = (line[1] - line[0]).normalized;
@@ -867,7 +867,7 @@ internal static class SheetMesh
         points.AddRange(line.Skip(1).Where(p => Vector2.Dot(p - start, first) > off));
         if (points.Count < 2) points = line;
         float wide = Math.Max((b - a).magnitude, 0.5f);
-        Lay(sheet, solid, water, points, q, wide, Math.Max(0.8f, wide * 0.6f), float.NaN);
+        Lay(sheet, solid, water, points, q, wide, wide, float.NaN, level);
         if (sheet.Stations.Count > 0 && !float.IsNaN(level))
             sheet.Drop = level - sheet.Stations[sheet.Stations.Count - 1].Base.y;
         return sheet;
@@ -1008,7 +1008,7 @@ internal static class SheetMesh
     /// <summary>Lays stations along a line: the width going from wide to narrow over the first few
     /// metres, the depth and speed of a sheet that wide on the slope there (Manning), starting from
     /// speed where one is given.</summary>
-    static void Lay(Sheet sheet, Height solid, Height water, List<Vector2> line, float q, float wide, float narrow, float speed)
+    static void Lay(Sheet sheet, Height solid, Height water, List<Vector2> line, float q, float wide, float narrow, float speed, float level = float.NaN)
     {
         float run = 0, came = float.NaN;
         var heading = Vector2.right;
@@ -1039,6 +1039,12 @@ internal static class SheetMesh
                 v = Mathf.Lerp(speed, v, k / 4f);
                 depth = unit / v;
             }
+            // Run off a pond, it goes at what its fall from the pond's level gives, a thin sheet on the ground.
+            if (level - g > 0f && Mathf.Sqrt(2f * 9.81f * (level - g)) > v)
+            {
+                v = Mathf.Sqrt(2f * 9.81f * (level - g));
+                depth = unit / v;
+            }
             float wet = water != null ? water(p.x, p.y) : float.NaN;
             bool under = !float.IsNaN(wet) && wet > g + 0.03f;
             sheet.Stations.Add(Section(p, g, dir, new Vector2(-dir.y, dir.x), w, depth, v, RunWhite(v) + Mathf.Clamp01(slope - 0.3f) * 0.3f, 1f, under ? 1f : 0f));
@@ -1067,7 +1073,7 @@ internal static class SheetMesh
     internal static Arrays Build(Sheet sheet, Height solid, Vector3 origin)
     {
         if (sheet == null || sheet.Stations.Count < 2) return null;
-        int n = sheet.Stations.Count, m = AcrossPoints;
+        int n = sheet.Stations.Count, m = sheet.Across > 0 ? sheet.Across : AcrossPoints;
         var points = new Vector3[n * m];
         var flow = new Vector2[n * m];
         var shape = new Vector4[n * m];

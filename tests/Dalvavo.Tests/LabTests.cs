@@ -68,8 +68,7 @@ public class LabTests
         Start.World();
         Rights();
         string said = Start.Type("dalvavo spilltest");
-        // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "PASS") >= 74, said);
+        Assert.Contains("spilltest: nothing failed", said);
     }
 
     [Fact]
