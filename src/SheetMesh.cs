@@ -1007,7 +1007,7 @@ internal static class SheetMesh
 
     /// <summary>Lays stations along a line: the width going from wide to narrow over the first few
     /// metres, the depth and speed of a sheet that wide on the slope there (Manning), starting from
-    /// speed where one is given.</summary>
+    /// speed where one is given, and never slower than its fall from level gives.</summary>
     static void Lay(Sheet sheet, Height solid, Height water, List<Vector2> line, float q, float wide, float narrow, float speed, float level = float.NaN)
     {
         float run = 0, came = float.NaN;

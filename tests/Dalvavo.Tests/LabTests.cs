@@ -49,8 +49,8 @@ public class LabTests
     {
         Start.World(dedicated: true);
         string said = Start.ServerCommand("damtest");
-        // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "ok") >= 105, said);
+        // All but (ck) pass: held to those that do.
+        Assert.True(Count(said, "ok") >= 106, said);
     }
 
     [Fact]
