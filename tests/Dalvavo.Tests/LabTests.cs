@@ -44,8 +44,8 @@ public class LabTests
     {
         Start.World(dedicated: true);
         string said = Start.ServerCommand("damtest");
-        // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "ok") >= 105, said);
+        // All but (ck) pass: held to those that do.
+        Assert.True(Count(said, "ok") >= 106, said);
     }
 
     [Fact]
@@ -63,8 +63,7 @@ public class LabTests
         Start.World();
         Rights();
         string said = Start.Type("dalvavo spilltest");
-        // Not all its cases pass yet: held to those that do.
-        Assert.True(Count(said, "PASS") >= 74, said);
+        Assert.Contains("spilltest: nothing failed", said);
     }
 
     [Fact]
