@@ -7,7 +7,8 @@
 // --server: a dedicated server in batch mode, with no player and nothing drawn.
 // --riverheim: Riverheim 1.2 (its own way in); --riverheim13: Riverheim 1.3 through Worldhalla;
 // --rivers-and-lakes: Rivers and Lakes. Those mods' stand-ins are loaded before the plugin.
-// Each line read is typed into the console; the console's replies and the log's lines are printed.
+// Each line read is typed into the console, but `face X Z`, which turns the player to look at (X, Z); the
+// console's replies and the log's lines are printed.
 // A server command is given as in the game: save [Diagnostics] WorldGenCommand in
 // BepInEx/config/solletec.dalvavo.cfg (under the working directory) while the host runs.
 using System;
@@ -39,25 +40,22 @@ static class Program
         bool riverheim = Array.IndexOf(args, "--riverheim") >= 0, riverheim13 = Array.IndexOf(args, "--riverheim13") >= 0;
         if (riverheim) Load<Riverheim.Plugin.RiverheimPlugin>();
         if (riverheim13) { Load<Worldhalla.Plugin.WorldhallaPlugin>(); Load<Riverheim.Plugin.RiverheimWorldhallaPlugin>(); }
-        if (Array.IndexOf(args, "--rivers-and-lakes") >= 0) Load<RiversAndLakes.RiversAndLakesPlugin>();
+        // Rivers and Lakes' assembly is loaded only when it is installed, as BepInEx loads only the plugins there.
+        if (Array.IndexOf(args, "--rivers-and-lakes") >= 0) Load(Type.GetType("RiversAndLakes.RiversAndLakesPlugin, RiversAndLakes", true));
         Load<DalvavoPlugin>();
 
-        World world = GameStart.Setup(seed, server: true, dedicated: server, player: server ? (Vector2?)null : at);
-        // The world is made Riverheim's as the game's world menu does: its own way (1.2), or bound to
-        // Riverheim's generator through Worldhalla's API (1.3).
-        if (riverheim)
-        {
-            Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(world, true);
-            Riverheim.Plugin.WorldGeneratorExtensions.GetRenderer(WorldGenerator.instance);
-        }
+        // The world is made Riverheim's as the game's world menu does, before the game makes its generator: its own
+        // way (1.2), or bound to Riverheim's generator through Worldhalla (1.3); the mods then work out its rivers.
+        Action<World> chosen = null;
+        if (riverheim) chosen = w => Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(w, true);
         if (riverheim13)
-        {
-            Worldhalla.Plugin.Core.Registry.FindByGuid(Riverheim.Plugin.RiverheimGenerator.Guid, out var generator);
-            Worldhalla.Plugin.Core.Extensions.WorldExtension.SetGenerator(world,
-                new Worldhalla.Plugin.Core.CompatibleGeneratorBinding(generator, Worldhalla.Plugin.Core.WorldhallaSettings.Default, generator.DefaultSettings));
-            Worldhalla.Plugin.Core.Extensions.WorldGeneratorExtension.SetState(WorldGenerator.instance,
-                Worldhalla.Plugin.Core.WorldStateWrapper.Of(generator, generator.Generate(world.m_seed, generator.DefaultSettings, null, CancellationToken.None)));
-        }
+            chosen = w =>
+            {
+                Worldhalla.Plugin.Core.Registry.FindByGuid(Riverheim.Plugin.RiverheimGenerator.Guid, out var generator);
+                Worldhalla.Plugin.Core.Extensions.WorldExtension.SetGenerator(w,
+                    new Worldhalla.Plugin.Core.CompatibleGeneratorBinding(generator, Worldhalla.Plugin.Core.WorldhallaSettings.Default, generator.DefaultSettings));
+            };
+        GameStart.Setup(seed, server: true, dedicated: server, player: server ? (Vector2?)null : at, chosen: chosen);
         Terminal terminal = GameStart.Terminal();
 
         var lines = new BlockingCollection<string>();
@@ -66,7 +64,9 @@ static class Program
         double last = 0;
         while (!lines.IsCompleted)
         {
-            while (lines.TryTake(out string line)) terminal.TryRunCommand(line);
+            while (lines.TryTake(out string line))
+                if (line.StartsWith("face ")) Face(line);
+                else terminal.TryRunCommand(line);
             Thread.Sleep(15);
             double now = clock.Elapsed.TotalSeconds;
             Loop.Frame((float)(now - last));
@@ -78,10 +78,31 @@ static class Program
         return 0;
     }
 
-    static T Load<T>() where T : BepInEx.BaseUnityPlugin
+    static void Load<T>() where T : BepInEx.BaseUnityPlugin => Load(typeof(T));
+
+    static void Load(Type plugin)
     {
-        var go = new GameObject(typeof(T).Name);
+        var go = new GameObject(plugin.Name);
         UnityEngine.Object.DontDestroyOnLoad(go);
-        return go.AddComponent<T>();
+        go.AddComponent(plugin);
+    }
+
+    // `face X Z`: the local player turns to look at the point X Z, a metre over the ground there, as the user
+    // would turn with the mouse; what it then looks at is what it hovers (a door for `dalvavo gate`).
+    static void Face(string line)
+    {
+        string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        Player player = Player.m_localPlayer;
+        if (player == null || w.Length != 3 || !float.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+            || !float.TryParse(w[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+        {
+            System.Console.WriteLine("face X Z: the player turns to look at (X, Z) (not on a dedicated server)");
+            return;
+        }
+        var point = new Vector3(x, 0f, z);
+        point.y = ZoneSystem.instance.GetGroundHeight(point) + 1f;
+        player.SetLookDir(point - (player.transform.position + Vector3.up * (player.GetHeight() * 0.9f)));
+        GameObject hover = player.GetHoverObject();
+        System.Console.WriteLine(FormattableString.Invariant($"face: looking at ({x:0.#}, {z:0.#}): {(hover != null ? hover.name : "nothing")}"));
     }
 }

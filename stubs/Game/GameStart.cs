@@ -1,8 +1,10 @@
 // Stands in for the game's own start-up (what its menu and loading do): GameStart makes a world to play in.
 //
 //   GameStart.Setup(seed, server: true, dedicated: false, player: new Vector2(x, z))
-//     - World from the seed (an empty seed takes World.GenerateSeed(), as a new world does), then
-//       WorldGenerator.Initialize(world), ZDOMan (session id 1 on a server, 2 on a client), ZRoutedRpc;
+//     - what the engine's project settings give: a graphics device (none in batch mode), the layer names,
+//       TextMesh Pro's default font;
+//     - World from the seed (an empty seed takes World.GenerateSeed(), as a new world does), with what the
+//       world menu chose for it (`chosen`, e.g. another mod's generator), then WorldGenerator.Initialize(world), ZDOMan (session id 1 on a server, 2 on a client), ZRoutedRpc;
 //     - one root object "_NetworkRoot" with ZNet (server or client, dedicated flag), ZNetScene (the basic
 //       prefabs, by name: Player, FirTree_log, Wood, Pickable_*, stone_wall_*, wood_gate, wood_door, Karve
 //       (with its hull's water mask), Raft, Fish1..Fish11, rock1), ObjectDB, ZoneSystem, EnvMan, Game, MessageHud, Minimap, AudioMan, and under it the
@@ -21,9 +23,11 @@ public static class GameStart
     public static GameObject Root;
     private static GameObject s_prefabs;
 
-    public static World Setup(string seed, bool server = true, bool dedicated = false, Vector2? player = null, string worldName = "Dalvavo")
+    public static World Setup(string seed, bool server = true, bool dedicated = false, Vector2? player = null, string worldName = "Dalvavo", System.Action<World> chosen = null)
     {
+        Engine();
         var world = new World(worldName, seed);
+        chosen?.Invoke(world);
         WorldGenerator.Initialize(world);
         TerrainComp.ForgetAll();
         ZNet.m_isServer = server;
@@ -56,6 +60,16 @@ public static class GameStart
 
         if (player is Vector2 at) SpawnPlayer(at.x, at.y);
         return world;
+    }
+
+    // What the engine and the game's project settings give: a graphics device that runs shaders unless the
+    // game runs in batch mode (a dedicated server), the game's named layers, and TextMesh Pro's default font.
+    private static void Engine()
+    {
+        SystemInfo.graphicsDeviceType = Application.isBatchMode ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+        foreach (var (layer, name) in new[] { (10, "piece"), (11, "terrain"), (12, "item"), (15, "static_solid"), (16, "piece_nonsolid"), (20, "Default_small"), (21, "WaterVolume") })
+            LayerMask.SetLayerName(layer, name);
+        if (TMPro.TMP_Settings.defaultFontAsset == null) TMPro.TMP_Settings.defaultFontAsset = new TMPro.TMP_FontAsset { name = "LiberationSans SDF" };
     }
 
     // The sea beyond the loaded zones: one wide sheet at the water level that keeps over the player.
@@ -131,10 +145,13 @@ public static class GameStart
         player.AddComponent<Player>();
         player.AddComponent<ZSyncTransform>();
 
+        // A felled log: a body, a capsule 6 m long lying level, and no Floating of its own.
         GameObject log = Prefab(scene, "FirTree_log", ZDO.ObjectType.Default);
         log.AddComponent<Rigidbody>();
-        log.AddComponent<CapsuleCollider>();
-        log.AddComponent<Floating>();
+        CapsuleCollider trunk = log.AddComponent<CapsuleCollider>();
+        trunk.direction = 2;
+        trunk.height = 6f;
+        trunk.radius = 0.3f;
         log.AddComponent<TreeLog>();
         log.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
         log.AddComponent<ImpactEffect>();
@@ -152,28 +169,30 @@ public static class GameStart
             pick.AddComponent<Pickable>().m_itemPrefabName = name.Substring("Pickable_".Length);
         }
 
-        foreach (string name in new[] { "stone_wall_4x2", "stone_wall_2x1", "stone_wall_1x1" })
+        // The walls and doors are of their size in the game (a 4x2 wall 4 m long and 2 m high), on the piece layer.
+        foreach (var (name, size) in new[] { ("stone_wall_4x2", new Vector3(4f, 2f, 0.5f)), ("stone_wall_2x1", new Vector3(2f, 1f, 0.5f)), ("stone_wall_1x1", new Vector3(1f, 1f, 0.5f)) })
         {
             GameObject wall = Prefab(scene, name, ZDO.ObjectType.Solid);
-            wall.AddComponent<BoxCollider>();
+            Built(wall, size);
             wall.AddComponent<Piece>().m_name = name;
             wall.AddComponent<WearNTear>().m_health = 1500f;
         }
 
-        foreach (string name in new[] { "wood_gate", "darkwood_gate", "wood_door" })
+        foreach (var (name, size) in new[] { ("wood_gate", new Vector3(4f, 2f, 0.5f)), ("darkwood_gate", new Vector3(4f, 4f, 0.3f)), ("wood_door", new Vector3(1.2f, 2f, 0.2f)) })
         {
             GameObject door = Prefab(scene, name, ZDO.ObjectType.Default);
-            door.AddComponent<BoxCollider>();
+            Built(door, size);
             door.AddComponent<Piece>().m_name = name;
             door.AddComponent<WearNTear>().m_health = 400f;
             door.AddComponent<Door>().m_name = name;
         }
 
-        foreach (string name in new[] { "Karve", "Raft" })
+        // The boats' hulls: a karve 8 m long, a raft 4 m.
+        foreach (var (name, size) in new[] { ("Karve", new Vector3(2.5f, 1f, 8f)), ("Raft", new Vector3(2.5f, 0.5f, 4f)) })
         {
             GameObject ship = Prefab(scene, name, ZDO.ObjectType.Default);
             ship.AddComponent<Rigidbody>();
-            ship.AddComponent<BoxCollider>();
+            ship.AddComponent<BoxCollider>().size = size;
             ship.AddComponent<Ship>();
             ship.AddComponent<Piece>().m_name = name;
             ship.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
@@ -201,6 +220,20 @@ public static class GameStart
         rock.GetComponent<ZNetView>().m_syncInitialScale = true;
         rock.AddComponent<BoxCollider>();
         rock.AddComponent<Destructible>();
+    }
+
+    // A built piece: a box of its size about its pivot, on the piece layer, with a snap point at each corner of
+    // its face (in the middle of its thickness).
+    private static void Built(GameObject piece, Vector3 size)
+    {
+        piece.layer = LayerMask.NameToLayer("piece");
+        piece.AddComponent<BoxCollider>().size = size;
+        foreach (var (x, y) in new[] { (-1f, -1f), (1f, -1f), (-1f, 1f), (1f, 1f) })
+        {
+            Transform snap = Part(piece.transform, "_snappoint");
+            snap.localPosition = new Vector3(x * size.x / 2f, y * size.y / 2f, 0f);
+            snap.gameObject.tag = "snappoint";
+        }
     }
 
     private static Transform Part(Transform parent, string name)

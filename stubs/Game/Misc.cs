@@ -405,12 +405,14 @@ public class GameCamera : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    // The camera stands behind and above the local player.
+    // The camera stands behind and above the local player, the way it looks.
     private void LateUpdate()
     {
         Player p = Player.m_localPlayer;
         if (p == null) return;
-        transform.position = p.transform.position + new Vector3(0f, 3f, -5f);
+        Vector3 look = p.GetLookDir();
+        Vector3 back = new Vector3(look.x, 0f, look.z).sqrMagnitude > 1e-6f ? new Vector3(look.x, 0f, look.z).normalized : Vector3.forward;
+        transform.position = p.transform.position + Vector3.up * 3f - back * 5f;
         transform.rotation = Quaternion.LookRotation(p.transform.position + Vector3.up - transform.position);
     }
 }

@@ -247,6 +247,7 @@ public class Character : MonoBehaviour
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up * (GetHeight() * 0.5f); }
     public SEMan GetSEMan() { return m_seman; }
     public Vector3 GetLookDir() { return m_lookDir; }
+    public void SetLookDir(Vector3 dir) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
 
     private void FixedUpdate()
@@ -320,7 +321,6 @@ public class Player : Humanoid
     private long m_playerID = 1L;
     private float m_placeRotationDegrees = 22.5f;
     private float m_stamina = 100f;
-    private GameObject m_hovering;
 
     protected override void Awake()
     {
@@ -338,8 +338,16 @@ public class Player : Humanoid
     public override bool IsPlayer() { return true; }
     public long GetPlayerID() { return m_playerID; }
     public void SetPlayerID(long id) { m_playerID = id; }
-    public GameObject GetHoverObject() { return m_hovering; }
-    public void SetHoverObject(GameObject go) { m_hovering = go; }
+    // What the player looks at: the nearest collider, not its own, that a ray from its eyes along its look
+    // direction meets within the camera's reach (50 m).
+    public GameObject GetHoverObject()
+    {
+        var hits = new RaycastHit[64];
+        int n = Physics.RaycastNonAlloc(transform.position + Vector3.up * (GetHeight() * 0.9f), m_lookDir, hits, 50f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < n; i++)
+            if (hits[i].collider.GetComponentInParent<Player>() != this) return hits[i].collider.gameObject;
+        return null;
+    }
     public float GetStamina() { return m_stamina; }
 
     // A swim stroke costs stamina by its speed; status effects may change the cost.
@@ -647,6 +655,7 @@ public class WearNTear : MonoBehaviour
     public float m_health = 100f;
     private ZNetView m_nview;
     private float m_support = 100f;
+    private float m_unsupported;
 
     private void Awake()
     {
@@ -662,20 +671,31 @@ public class WearNTear : MonoBehaviour
     private void FixedUpdate()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        if (!HaveSupport()) Remove();
+        // The game looks at support in batches, a little after a change: a piece falls once it has been
+        // without support for a tenth of a second (a piece swapped for another under it doesn't bring it down).
+        m_unsupported = HaveSupport() ? 0f : m_unsupported + Time.fixedDeltaTime;
+        if (m_unsupported > 0.1f) Remove();
     }
 
-    // Supported on the ground, or by a piece beneath it.
+    // Supported on the ground, or by a piece beneath it or beside it that it touches.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HaveSupport()
     {
         Vector3 p = transform.position;
         if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(p, out float ground) || p.y - ground < 1.5f) return true;
+        Collider mine = GetComponentInChildren<Collider>();
         foreach (WearNTear other in s_allInstances)
         {
             if (other == this || other == null) continue;
             Vector3 q = other.transform.position;
-            if (q.y < p.y && p.y - q.y < 2.5f && Mathf.Abs(q.x - p.x) < 2f && Mathf.Abs(q.z - p.z) < 2f) return true;
+            Collider theirs = other.GetComponentInChildren<Collider>();
+            if (mine != null && theirs != null)
+            {
+                Bounds near = mine.bounds;
+                near.Expand(0.1f);
+                if (q.y <= p.y + 0.01f && theirs.bounds.Intersects(near)) return true;
+            }
+            else if (q.y < p.y && p.y - q.y < 2.5f && Mathf.Abs(q.x - p.x) < 2f && Mathf.Abs(q.z - p.z) < 2f) return true;
         }
         m_support = 0f;
         return false;

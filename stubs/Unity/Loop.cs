@@ -2,9 +2,9 @@
 // UnityEngine.Loop is the player loop that the host steps: Loop.Frame(seconds) runs one frame
 // (Time advances; FixedUpdate runs for each fixed step due; Start once, then Update and LateUpdate
 // on live, enabled behaviours of active objects). Loop.Quit() sends OnApplicationQuit;
-// Loop.Reset() destroys every object and sets Time back to zero. The host also sets what the engine would
-// know: Time's fields, Application.isBatchMode/platform, SystemInfo.graphicsDeviceType, the layer names
-// (LayerMask.SetLayerName) and TMP_Settings.defaultFontAsset.
+// Loop.Reset() destroys every object and sets Time back to zero. The host sets what the engine would know
+// of its start: Time's fields, Application.isBatchMode/platform; the game's start (GameStart.Setup) sets
+// SystemInfo.graphicsDeviceType, the layer names (LayerMask.SetLayerName) and TMP_Settings.defaultFontAsset.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -298,9 +298,18 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        // Asset bundles are the engine's own format, which this stand-in cannot read: as the engine does with bytes it cannot read, it gives null.
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
-        public T[] LoadAllAssets<T>() where T : Object => new T[0];
+        // Asset bundles are the engine's own format, which this stand-in cannot read: it reads only the placeholder
+        // that stands for a bundle whose art is missing (a first line "placeholder asset bundle", then one shader's
+        // name a line) and, as the engine does with bytes it cannot read, gives null for anything else.
+        const string Placeholder = "placeholder asset bundle";
+        string[] shaders;
+        public static AssetBundle LoadFromMemory(byte[] binary)
+        {
+            var lines = System.Text.Encoding.UTF8.GetString(binary ?? new byte[0]).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+            return lines.Length > 0 && lines[0] == Placeholder ? new AssetBundle { shaders = lines.Skip(1).ToArray() } : null;
+        }
+        public T[] LoadAllAssets<T>() where T : Object =>
+            typeof(T) == typeof(Shader) ? shaders.Select(n => (T)(Object)new Shader { name = n }).ToArray() : new T[0];
         public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
     }
 }

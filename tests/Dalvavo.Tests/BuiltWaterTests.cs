@@ -175,9 +175,7 @@ public class BuiltWaterTests
         loader.AddComponent<Riverheim.Plugin.RiverheimPlugin>();
         try
         {
-            Start.World(x: RiverX, z: RiverZ);
-            Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(WorldGenerator.instance.m_world, true);
-            Riverheim.Plugin.WorldGeneratorExtensions.GetRenderer(WorldGenerator.instance);
+            Start.World(x: RiverX, z: RiverZ, chosen: world => Riverheim.Plugin.WorldExtensions.SetCustomWorldgen(world, true));
             Assert.Contains("this world is Riverheim's", Start.Type("dalvavo selftest"));
             Assert.Equal("Riverheim's", RiverSources.Name);
         }
@@ -274,11 +272,10 @@ public class BuiltWaterTests
         Assert.Contains("full in", said);
     }
 
-    // F37: the game must have a graphics device (the engine stand-in's is Null, which can't run Custom/Water).
+    // F37
     [Fact]
     public void ADamsPondIsDrawnAsABodyOfItsOwnWhereTheWaterIsFelt()
     {
-        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
         Start.World(x: BankX, z: BankZ);
         try
         {
@@ -288,7 +285,7 @@ public class BuiltWaterTests
             var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
             Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f), BuiltSurfaces.PondHere(pond) ?? "no pond");
         }
-        finally { Cheats(false); SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
+        finally { Cheats(false); }
     }
 
     // A square ring of 1 m wall pieces round (x, z), `half` m out each way, `courses` high from `bottom`.

@@ -290,7 +290,7 @@ public class ConsoleTests
             Assert.Contains("dalvavo gate <0..1 | off>: devcommands first", Start.Type("dalvavo gate 0.5"));
             Rights(true);
             Assert.Contains("dalvavo gate: look at a door first", Start.Type("dalvavo gate 0.5"));
-            player.SetHoverObject(door);
+            player.SetLookDir(new Vector3(2f, -1f, 0f));
             foreach (string bad in new[] { "-0.1", "1.5", "NaN", "half" })
                 Assert.Contains("dalvavo gate <0..1 | off>: the door you look at", Start.Type("dalvavo gate " + bad));
             Assert.Equal(-1f, zdo.GetFloat(Cofferdams.GateSetting, -1f));

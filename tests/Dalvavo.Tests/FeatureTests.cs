@@ -234,7 +234,6 @@ public partial class FeatureTests
     static Ship Karve(Vector3 at, Quaternion turn, Ship.Speed speed)
     {
         var ship = Place<Ship>("Karve", at, turn);
-        ship.GetComponent<BoxCollider>().size = new Vector3(2.5f, 1f, 8f);
         ship.SetSpeedSetting(speed);
         ship.GetPlayers().Add(Player.m_localPlayer);
         return ship;
@@ -302,17 +301,7 @@ public partial class FeatureTests
     {
         using var calm = new Calm();
         Vector2 flow = InRiver(Reach.x, Reach.y);
-        // A log as the game fells it: a body, a capsule 6 m long lying level, and no Floating of its own.
-        var go = Keep(new GameObject("Birch_log"));
-        go.transform.position = new Vector3(Reach.x, 29.5f, Reach.y);
-        go.AddComponent<Rigidbody>();
-        var capsule = go.AddComponent<CapsuleCollider>();
-        capsule.direction = 2;
-        capsule.height = 6f;
-        capsule.radius = 0.3f;
-        go.AddComponent<ZNetView>();
-        go.AddComponent<TreeLog>();
-        var body = go.GetComponent<Rigidbody>();
+        var body = Place<Rigidbody>("FirTree_log", new Vector3(Reach.x, 29.5f, Reach.y));
         Vector3 from = body.position;
         Run(4f);
         float level = Floating.GetLiquidLevel(body.position);
@@ -329,9 +318,8 @@ public partial class FeatureTests
         Vector2 down = flow.normalized;
         Vector3 behind = new Vector3(Reach.x + down.x * 2f, 29f, Reach.y + down.y * 2f);
         Assert.True(CurrentField.TryGet(behind, out Vector2 open));
-        // A wall 4 m across the stream, standing from the bed out of the water.
-        var wall = Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, 29.3f, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
-        wall.size = new Vector3(4f, 4f, 0.5f);
+        // A wall 4 m across the stream, standing out of the water.
+        Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, 29.3f, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
         Time.realtimeSinceStartup += 1.1f;
         Start.Frames(1);
         Assert.True(CurrentField.TryGet(behind, out Vector2 slack));

@@ -102,7 +102,7 @@ public class KitTests
         Assert.Single(Piece.s_allPieces, p => p.name.StartsWith("wood_gate"));
         Assert.Equal(before, Piece.s_allPieces.Count);
         string knocked = Start.Type("dalvavo kit breach 4");
-        var breach = Regex.Match(knocked, @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap 5\.0 m wide");
+        var breach = Regex.Match(knocked, @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap 4\.0 m wide");
         Assert.True(breach.Success, knocked);
         Start.Frames(2);
         Assert.Equal(before - int.Parse(breach.Groups[1].Value), Piece.s_allPieces.Count);

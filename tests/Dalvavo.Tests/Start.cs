@@ -15,7 +15,7 @@ internal static class Start
     internal static global::Console Terminal;
     internal static string ConfigFile => plugin.Config.ConfigFilePath;
 
-    internal static void World(string seed = "DalvavoTest", bool dedicated = false, float x = 0f, float z = 0f)
+    internal static void World(string seed = "DalvavoTest", bool dedicated = false, float x = 0f, float z = 0f, Action<global::World> chosen = null)
     {
         if (plugin == null)
         {
@@ -30,7 +30,7 @@ internal static class Start
             Frames(1);
         }
         Application.isBatchMode = dedicated;
-        GameStart.Setup(seed, server: true, dedicated: dedicated, player: dedicated ? (Vector2?)null : new Vector2(x, z));
+        GameStart.Setup(seed, server: true, dedicated: dedicated, player: dedicated ? (Vector2?)null : new Vector2(x, z), chosen: chosen);
         Terminal = GameStart.Terminal();
         // A new game starts without devcommands, whatever the last test left on.
         if (Terminal.IsCheatsEnabled()) Terminal.TryRunCommand("devcommands");
