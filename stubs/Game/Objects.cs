@@ -53,19 +53,16 @@ public class WaterVolume : MonoBehaviour
         if (!Instances.Contains(this)) Instances.Add(this);
     }
 
-    // The depth under each corner of the sheet, 0 on dry ground to 1 at 10 m and deeper.
+    // The depth under each corner of the sheet, 0 on dry ground to 1 at 10 m and deeper, in the
+    // order north-west, north-east, south-east, south-west.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         if (m_heightmap == null) return;
-        float half = m_heightmap.m_width * m_heightmap.m_scale * 0.5f;
+        int w = m_heightmap.m_width, i = 0;
         Vector3 c = transform.position;
-        int i = 0;
-        foreach (var (dx, dz) in new[] { (-half, -half), (half, -half), (-half, half), (half, half) })
-        {
-            float ground = Heightmap.GetHeight(new Vector3(c.x + dx, 0f, c.z + dz), out float h) ? h : c.y;
-            m_normalizedDepth[i++] = m_forceDepth >= 0f ? m_forceDepth : Mathf.Clamp01((c.y - ground) / 10f);
-        }
+        foreach (var (x, y) in new[] { (0, w), (w, w), (w, 0), (0, 0) })
+            m_normalizedDepth[i++] = m_forceDepth >= 0f ? m_forceDepth : Mathf.Clamp01((c.y - m_heightmap.GetHeight(x, y)) / 10f);
         float[] d = m_normalizedDepth;
         m_oneDepth = d[0] == d[1] && d[1] == d[2] && d[2] == d[3] ? d[0] : -1f;
         SetupMaterial();
@@ -95,12 +92,15 @@ public class WaterVolume : MonoBehaviour
         return point.x >= c.x - half && point.x <= c.x + half && point.z >= c.z - half && point.z <= c.z + half;
     }
 
-    // The depth at a point as the waves feel it: 0 on the shore to 1 at 10 m and deeper.
+    // The depth at a point as the waves feel it: the corners' depths blended across the sheet.
     public float Depth(Vector3 point)
     {
         if (m_forceDepth >= 0f) return m_forceDepth;
-        float ground = Heightmap.GetHeight(point, out float h) ? h : (WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(point.x, point.z) : 0f);
-        return Mathf.Clamp01((transform.position.y - ground) / 10f);
+        float half = m_heightmap != null ? m_heightmap.m_width * m_heightmap.m_scale * 0.5f : 32f;
+        Vector3 c = transform.position;
+        float tx = Mathf.Clamp01((point.x - c.x + half) / (2f * half)), tz = Mathf.Clamp01((point.z - c.z + half) / (2f * half));
+        float[] d = m_normalizedDepth;
+        return Mathf.Lerp(Mathf.Lerp(d[3], d[2], tx), Mathf.Lerp(d[0], d[1], tx), tz);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

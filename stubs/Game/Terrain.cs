@@ -1,5 +1,5 @@
 // Stands in for the game's world and terrain classes: World, WorldGenerator (+ River), BiomeSector, AltBiomeList, Heightmap, HeightmapBuilder, TerrainComp, TerrainOp, Vector2s.
-// The terrain is made from the seed: a land mass rising inland from a wavy coast, seeded sine octaves
+// The terrain is made from the seed: a land mass rising inland from a wavy coast, a few islands off it, seeded sine octaves
 // for hills and mountains, sea beyond the coast, and rivers and streams carved below the water level (30).
 using System;
 using System.Collections.Generic;
@@ -114,6 +114,8 @@ public class WorldGenerator
     private readonly float[] m_hills = new float[16];
     private readonly List<River> m_rivers = new List<River>();
     private readonly List<River> m_streams = new List<River>();
+    // The islands off the coast: x, z and radius.
+    private readonly List<Vector3> m_islands = new List<Vector3>();
     private readonly Dictionary<(int, int), BiomeSector> m_sectors = new Dictionary<(int, int), BiomeSector>();
     private const float SectorSize = 512f;
 
@@ -126,6 +128,7 @@ public class WorldGenerator
         for (int i = 0; i < m_coast.Length; i++) m_coast[i] = (float)(rng.NextDouble() * Math.PI * 2.0);
         for (int i = 0; i < m_hills.Length; i++) m_hills[i] = (float)(rng.NextDouble() * Math.PI * 2.0);
         MakeRivers(rng);
+        MakeIslands(rng);
         MakeSectors();
     }
 
@@ -143,8 +146,18 @@ public class WorldGenerator
         return 7000f + 450f * Mathf.Sin(3f * a + m_coast[0]) + 250f * Mathf.Sin(5f * a + m_coast[1]) + 120f * Mathf.Sin(11f * a + m_coast[2]);
     }
 
-    // Metres inland from the coast (negative at sea).
-    private float Inland(float x, float z) { return Coast(x, z) - Mathf.Sqrt(x * x + z * z); }
+    // Metres inland from the coast or an island's shore (negative at sea); an island's shore
+    // shelves three times as steeply, so the sound between it and the land runs deep.
+    private float Inland(float x, float z)
+    {
+        float d = Coast(x, z) - Mathf.Sqrt(x * x + z * z);
+        foreach (Vector3 i in m_islands)
+        {
+            float dx = x - i.x, dz = z - i.y;
+            if (Math.Abs(dx) < i.z + 800f && Math.Abs(dz) < i.z + 800f) d = Mathf.Max(d, 3f * (i.z - Mathf.Sqrt(dx * dx + dz * dz)));
+        }
+        return d;
+    }
 
     private float Octave(float x, float z, float wavelength, int k)
     {
@@ -169,8 +182,9 @@ public class WorldGenerator
         return (float)(Math.Sin(wave) * Math.Sin(wave * 0.6341199874877930) * Math.Sin(wave * 0.3341200053691864) * r.curveWidth);
     }
 
-    // The cut of one river at (x, z): the bed below 30 inside its width, banks rising 1 in 2 outside it.
-    private static float Cut(River r, float x, float z)
+    // The cut of one river at (x, z): the bed below 30 inside its width, banks rising 1 in 2 outside it,
+    // but for their first 50 m only about 1 in 12 where they lie low (along the streams).
+    private static float Cut(River r, float x, float z, bool low = false)
     {
         Vector2 along = r.p1 - r.p0;
         float length = along.magnitude;
@@ -186,7 +200,7 @@ public class WorldGenerator
         if (t != tc) a = Mathf.Sqrt(a * a + (t - tc) * (t - tc));
         float depth = Mathf.Clamp(half * 0.16f, 1.2f, 6f);
         if (a < half) return 29.7f - depth * (1f - (a / half) * (a / half));
-        return 29.7f + (a - half) * 0.5f;
+        return 29.7f + (a - half) * 0.5f - (low ? 0.42f * Mathf.Min(a - half, 50f) : 0f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -194,7 +208,7 @@ public class WorldGenerator
     {
         float h = Natural(x, z);
         foreach (River r in m_rivers) h = Mathf.Min(h, Cut(r, x, z));
-        foreach (River r in m_streams) h = Mathf.Min(h, Cut(r, x, z));
+        foreach (River r in m_streams) h = Mathf.Min(h, Cut(r, x, z, true));
         return h;
     }
 
@@ -221,13 +235,13 @@ public class WorldGenerator
         slopeDirection = (lowAt - highAt).normalized;
     }
 
-    public static bool IsDeepnorth(float x, float z) { return z > 6000f + 350f * Mathf.Sin(x / 1100f); }
+    public static bool IsDeepnorth(float x, float z) { return z > 8000f + 350f * Mathf.Sin(x / 1100f); }
     private static bool IsAshlands(float x, float z) { return z < -6000f - 350f * Mathf.Sin(x / 1300f); }
 
     // Waves fade out over the 400 m past the Deep North line: 0 south of it, 1 well inside.
     public static float DeepNorthWaveFade(float x, float z)
     {
-        return Mathf.Clamp01((z - (6000f + 350f * Mathf.Sin(x / 1100f))) / 400f);
+        return Mathf.Clamp01((z - (8000f + 350f * Mathf.Sin(x / 1100f))) / 400f);
     }
 
     public static float GetForestFactor(Vector3 pos)
@@ -306,6 +320,19 @@ public class WorldGenerator
             };
             stream.center = (stream.p0 + stream.p1) * 0.5f;
             m_streams.Add(stream);
+        }
+    }
+
+    // A few islands off the coast, each midway between two rivers' mouths, a narrow sound between it and the land.
+    private void MakeIslands(System.Random rng)
+    {
+        for (int i = 0; i + 1 < m_rivers.Count; i += 2)
+        {
+            Vector2 a = m_rivers[i].p1.normalized + m_rivers[i + 1].p1.normalized;
+            float angle = Mathf.Atan2(a.y, a.x);
+            float radius = 300f + 300f * (float)rng.NextDouble(), gap = 150f + 150f * (float)rng.NextDouble();
+            float far = Coast(Mathf.Cos(angle), Mathf.Sin(angle)) + gap + radius;
+            m_islands.Add(new Vector3(far * Mathf.Cos(angle), far * Mathf.Sin(angle), radius));
         }
     }
 
