@@ -87,15 +87,15 @@ public class ConsoleMoreTests
     [Fact]
     public void RacesAreReadFromTheSolvedSea()
     {
-        // The survey's strongest race in this world is at (6128, 4688).
-        Start.World(x: 6128f, z: 4688f);
+        // In this world a whirlpool turns at (4510, -6282), off the sound behind the island at (4059, -6708).
+        Start.World(x: 4510f, z: -6282f);
         WithRights(() =>
         {
             Assert.Contains("the sea isn't solved yet", Start.Type("dalvavo races"));
             Until(_ => CurrentField.SeaNow != null, 60);
             string said = Start.Type("dalvavo races");
             Assert.Contains("tidal races within 1 km (m/s at full flood): ", said);
-            Assert.Contains("whirlpools within 1 km", said);
+            Assert.Contains("whirlpools within 1 km: (4510, -6282)", said);
         });
     }
 

@@ -430,8 +430,7 @@ public partial class FeatureTests
         });
     }
 
-    // The stand-in's coasts have no straits, so no world has a whirlpool to swim in; the grip and the funnel
-    // are checked as the pools work them.
+    // The grip and the funnel are checked as the pools work them.
     [Fact]
     public void AWhirlpoolDrawsASwimmerInFasterThanHeSwimsNearItsEyeAndDipsItsSurface()
     {
