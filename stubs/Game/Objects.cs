@@ -222,6 +222,7 @@ public class Character : MonoBehaviour
     protected float m_liquidLevel = -10000f;
     protected bool m_groundContact;
     protected Vector3 m_moveDir = Vector3.zero;
+    protected Vector3 m_currentVel = Vector3.zero;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_attached;
 
@@ -282,14 +283,15 @@ public class Character : MonoBehaviour
         }
     }
 
-    // Swimming: held at the swim depth under the surface, moving at the swim speed.
+    // Swimming: held at the swim depth under the surface, moving at the swim speed. The stroke's own
+    // speed is kept apart and eased to the target; the body's is set to it each step.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSwimming(float dt)
     {
         if (m_body == null) return;
         Vector3 target = m_moveDir * m_swimSpeed;
-        Vector3 v = m_body.linearVelocity;
-        v = Vector3.Lerp(v, new Vector3(target.x, v.y, target.z), 0.5f);
+        m_currentVel = Vector3.Lerp(m_currentVel, target, 0.5f);
+        Vector3 v = new Vector3(m_currentVel.x, m_body.linearVelocity.y, m_currentVel.z);
         v.y = (m_waterLevel - m_swimDepth - transform.position.y) * 5f - Physics.gravity.y * dt;
         m_body.linearVelocity = v;
         OnSwimming(target, dt);

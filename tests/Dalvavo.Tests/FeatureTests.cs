@@ -118,6 +118,8 @@ public partial class FeatureTests
         Run(1f);
         Vector2 moved = Flat(player.transform.position - from);
         Assert.True(Vector2.Dot(moved, flow.normalized) > 0.5f, "moved " + moved + " in a current of " + flow);
+        // At 1 it drifts at the water's own pace, not faster.
+        Assert.True(moved.magnitude < 1.2f * flow.magnitude, "moved " + moved + " in a current of " + flow);
 
         With(CurrentPush.Players, 0f, () =>
         {
