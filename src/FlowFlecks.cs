@@ -37,11 +37,11 @@ namespace Dalvavo
 
         internal static void Bind(ConfigFile config)
         {
-            Enabled = config.Bind("Foam", "Enabled", true, "Client: flecks of foam drift on flowing water, whiter where it breaks.");
-            WhiteFrom = config.Bind("Foam", "WhiteFrom", 0.5f, "The water starts to turn white at this Froude number (its speed over the speed of a wave in water that deep).");
-            WhiteFull = config.Bind("Foam", "WhiteFull", 1f, "The water is fully white from this Froude number on (a standing wave breaks).");
-            WhiteMinSpeed = config.Bind("Foam", "WhiteMinSpeed", 1f, "Water slower than this (m/s) never turns white however shallow; it is fully able to from twice this.");
-            CalmSpeed = config.Bind("Foam", "CalmSpeed", 0.3f, "Water slower than this (m/s) counts as calm: no foam, and a chute only speeds water running faster (from twice this in full).");
+            Enabled = config.Bind("Flecks", "Enabled", true, "Client: flecks of foam drift on flowing water, whiter where it breaks.");
+            WhiteFrom = config.Bind("Flecks", "WhiteFrom", 0.5f, "The water starts to turn white at this Froude number (its speed over the speed of a wave in water that deep).");
+            WhiteFull = config.Bind("Flecks", "WhiteFull", 1f, "The water is fully white from this Froude number on (a standing wave breaks).");
+            WhiteMinSpeed = config.Bind("Flecks", "WhiteMinSpeed", 1f, "Water slower than this (m/s) never turns white however shallow; it is fully able to from twice this.");
+            CalmSpeed = config.Bind("Flecks", "CalmSpeed", 0.3f, "Water slower than this (m/s) counts as calm: no foam, and a chute only speeds water running faster (from twice this in full).");
         }
 
         /// <summary>

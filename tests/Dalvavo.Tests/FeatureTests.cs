@@ -367,6 +367,7 @@ public partial class FeatureTests
         Assert.Equal("2.5", word.Settings[new ConfigDefinition("Currents", "Players")]);
         Assert.Equal("0.1.6", word.Version);
         Assert.False(word.Settings.ContainsKey(new ConfigDefinition("Cofferdams", "WaterMask"))); // each player's own
+        Assert.True(word.Settings.ContainsKey(new ConfigDefinition("Flecks", "WhiteFrom")));
 
         // On a client, the package from its server: followed in play, the file left as the player set it.
         GameStart.Forget();
