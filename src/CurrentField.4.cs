@@ -413,7 +413,8 @@ internal static partial class CurrentField
   }
 
   // The way down from the nearest point below a height, always to the lower
-  // of the next point and a branch joining here.
+  // of the next point and a branch joining here. The line's own next point is taken even in water
+  // another river holds, so the way goes on past a join.
   internal static bool Downstream(float x, float z, float reach, float below, int max, List<Vector3> into)
   {
     Field? f = Live;
@@ -421,12 +422,12 @@ internal static partial class CurrentField
     Point[] points = f.Points;
     // Points are stored with upstream at higher indices. A branch is the next index when that
     // point flows into this one.
-    int i = Nearest(f, x, z, reach, k => points[k].Head < below, false).Item2;
+    int i = Nearest(f, x, z, reach, k => points[k].Head < below, true).Item2;
     if (i < 0) return false;
     while (i >= 0 && into.Count < max)
     {
       into.Add(new Vector3(points[i].X, points[i].Head, points[i].Z));
-      int next = NextLive(points, points[i]);
+      int next = points[i].Next;
       int branch = i + 1 < points.Length && points[i + 1].Next == i && !points[i + 1].Shadowed ? i + 1 : -1;
       int lowest = -1;
       float head = points[i].Head;
