@@ -145,7 +145,7 @@ namespace Dalvavo
                 foreach (WorkArgs w in Works(d, now))
                 {
                     float off = Vector2.Distance(new Vector2(w.Middle.x, w.Middle.z), new Vector2(p.x, p.z));
-                    if (off > best) continue;
+                    if (!(off <= best)) continue;
                     best = off;
                     work = w;
                     any = true;
@@ -162,7 +162,7 @@ namespace Dalvavo
             foreach (Dam d in live)
                 foreach (WorkArgs w in Works(d, now))
                 {
-                    if (Vector2.Distance(new Vector2(w.Middle.x, w.Middle.z), new Vector2(p.x, p.z)) > reach) continue;
+                    if (!(Vector2.Distance(new Vector2(w.Middle.x, w.Middle.z), new Vector2(p.x, p.z)) <= reach)) continue;
                     if (!(w.Power > drop.Power) || !(w.Flow > 0f)) continue;
                     drop = new DropArgs
                     {

@@ -79,6 +79,10 @@ public class BuiltWaterTests
             Dalvavo.Api.DalvavoApi.Work(at, out var work);
             Assert.True(work.Head > 0f, "head " + work.Head);
             Assert.Equal(Dalvavo.Api.DalvavoApi.HydraulicPower(work.Flow, work.Head), work.Power, 0);
+            // A point that is no place answers none, not the dam's work.
+            var nowhere = new Vector3(float.NaN, 30f, float.NaN);
+            Assert.False(Dalvavo.Api.DalvavoApi.Work(nowhere, out _));
+            Assert.False(Dalvavo.Api.DalvavoApi.BestDrop(nowhere, 200f, out _));
         }
         finally { Cheats(false); }
     }
