@@ -306,12 +306,9 @@ namespace Dalvavo
             return spots;
         }
 
-        // Whether (x, z) falls on a wall cell of the dam's box, by its cells alone.
-        private static bool WallCell(Dam d, float x, float z)
-        {
-            int col = (int)Math.Floor((x - d.BX0) / CellSize), row = (int)Math.Floor((z - d.BZ0) / CellSize);
-            return col >= 0 && row >= 0 && col < d.BW && row < d.BH && d.Wall[row * d.BW + col];
-        }
+        // Whether (x, z) falls on the dam's wall, by its cells alone: within a cell of a wall cell's
+        // middle, as a run's middle lies on the cells' edges or between a slanting wall's cells.
+        private static bool WallCell(Dam d, float x, float z) => WallOff(d, x, z) <= CellSize;
 
         private static Spot RoundSpot(Dam d, float top)
         {

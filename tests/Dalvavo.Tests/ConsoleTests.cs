@@ -270,6 +270,8 @@ public class ConsoleTests
         said = Start.Type("dalvavo dam show");
         Assert.Matches(@"\n  dam 1 leaks round it at 30\.\d\d at \(\d+, -\d+\) \(its way round\), \d+ m from its wall, \d\.\d\d m under its wall's lowest top \(32\.\d\d\): \d+ m [NESW]+ of you", said);
         Assert.Single(Marks());
+        // A run at the wall's top whose middle lies on its cells' edge spills over the wall.
+        Assert.Equal(Dams.Over.Wall, Dams.Spots(Dams.TestDam(new[] { 36.36f }, new[] { (5f, 7f) }, Dams.Open()))[0].Kind);
         Assert.Contains("dam marks: taken away", Start.Type("dalvavo dam off"));
         Assert.Empty(Marks());
     }
