@@ -433,7 +433,7 @@ namespace Dalvavo
         private static float FloodTop(float ocean, float crest, float water)
         {
             float from = water > crest + Margin ? water : crest;
-            return Math.Min(ocean + Math.Max(Dams.Cap, OverCrest), from + OverCrest);
+            return Math.Min(ocean + Dams.Cap, from + OverCrest);
         }
 
         /// <summary>The tables' top for a pool worked out again: from its highest run, over the

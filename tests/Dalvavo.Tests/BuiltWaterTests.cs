@@ -217,8 +217,12 @@ public class BuiltWaterTests
             Assert.Contains("3.00 m over its ordinary level 30.19", flood);
             Assert.Contains("+0.05 m: ", flood);
             Assert.DoesNotContain("+0.50 m: ", flood);
+            // A built dam's pool too: its tables end at the ceiling over the sea.
+            KitDamFound();
+            var curve = Dams.Live[0].Pool.Curve;
+            Assert.True(curve.H0 + (curve.V.Length - 1) * curve.Dh < 30.5f + curve.Dh, "tables up to " + (curve.H0 + (curve.V.Length - 1) * curve.Dh));
         }
-        finally { WaterCeiling.Ceiling.Value = 16f; }
+        finally { WaterCeiling.Ceiling.Value = 16f; Cheats(false); }
     }
 
     // One of the plugin's own config entries.
