@@ -102,7 +102,8 @@ public class KitTests
         Assert.Single(Piece.s_allPieces, p => p.name.StartsWith("wood_gate"));
         Assert.Equal(before, Piece.s_allPieces.Count);
         string knocked = Start.Type("dalvavo kit breach 4");
-        var breach = Regex.Match(knocked, @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap 5\.0 m wide");
+        // Four metres round a spot on pieces a metre apart: a gap of 4 or 5 m, as the spot falls on them.
+        var breach = Regex.Match(knocked, @"kit breach: (\d+) pieces of kit dam 1 knocked out .* a gap [45]\.0 m wide");
         Assert.True(breach.Success, knocked);
         Start.Frames(2);
         Assert.Equal(before - int.Parse(breach.Groups[1].Value), Piece.s_allPieces.Count);
