@@ -145,7 +145,7 @@ namespace Dalvavo
                 foreach (WorkArgs w in Works(d, now))
                 {
                     float off = Vector2.Distance(new Vector2(w.Middle.x, w.Middle.z), new Vector2(p.x, p.z));
-                    if (off > best) continue;
+                    if (!(off <= best)) continue;
                     best = off;
                     work = w;
                     any = true;
@@ -162,7 +162,7 @@ namespace Dalvavo
             foreach (Dam d in live)
                 foreach (WorkArgs w in Works(d, now))
                 {
-                    if (Vector2.Distance(new Vector2(w.Middle.x, w.Middle.z), new Vector2(p.x, p.z)) > reach) continue;
+                    if (!(Vector2.Distance(new Vector2(w.Middle.x, w.Middle.z), new Vector2(p.x, p.z)) <= reach)) continue;
                     if (!(w.Power > drop.Power) || !(w.Flow > 0f)) continue;
                     drop = new DropArgs
                     {
@@ -306,12 +306,9 @@ namespace Dalvavo
             return spots;
         }
 
-        // Whether (x, z) falls on a wall cell of the dam's box, by its cells alone.
-        private static bool WallCell(Dam d, float x, float z)
-        {
-            int col = (int)Math.Floor((x - d.BX0) / CellSize), row = (int)Math.Floor((z - d.BZ0) / CellSize);
-            return col >= 0 && row >= 0 && col < d.BW && row < d.BH && d.Wall[row * d.BW + col];
-        }
+        // Whether (x, z) falls on the dam's wall, by its cells alone: within a cell of a wall cell's
+        // middle, as a run's middle lies on the cells' edges or between a slanting wall's cells.
+        private static bool WallCell(Dam d, float x, float z) => WallOff(d, x, z) <= CellSize;
 
         private static Spot RoundSpot(Dam d, float top)
         {

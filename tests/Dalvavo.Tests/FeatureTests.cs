@@ -110,6 +110,8 @@ public partial class FeatureTests
         Run(1f);
         Vector2 moved = Flat(player.transform.position - from);
         Assert.True(Vector2.Dot(moved, flow.normalized) > 0.5f, "moved " + moved + " in a current of " + flow);
+        // At 1 it drifts at the water's own pace, not faster.
+        Assert.True(moved.magnitude < 1.2f * flow.magnitude, "moved " + moved + " in a current of " + flow);
 
         With(CurrentPush.Players, 0f, () =>
         {
@@ -344,6 +346,7 @@ public partial class FeatureTests
         Assert.Equal("2.5", word.Settings[new ConfigDefinition("Currents", "Players")]);
         Assert.Equal("0.1.6", word.Version);
         Assert.False(word.Settings.ContainsKey(new ConfigDefinition("Cofferdams", "WaterMask"))); // each player's own
+        Assert.True(word.Settings.ContainsKey(new ConfigDefinition("Flecks", "WhiteFrom")));
 
         // On a client, the package from its server: followed in play, the file left as the player set it.
         GameStart.Forget();
