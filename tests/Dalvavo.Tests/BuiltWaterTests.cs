@@ -219,7 +219,7 @@ public class BuiltWaterTests
             var curve = Dams.Live[0].Pool.Curve;
             Assert.True(curve.H0 + (curve.V.Length - 1) * curve.Dh < 30.5f + curve.Dh, "tables up to " + (curve.H0 + (curve.V.Length - 1) * curve.Dh));
         }
-        finally { WaterCeiling.Ceiling.Value = 16f; Cheats(false); }
+        finally { WaterCeiling.Ceiling.Value = 16f; Rights(false); }
     }
 
     // One of the plugin's own config entries.
