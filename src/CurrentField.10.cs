@@ -234,6 +234,8 @@ namespace Dalvavo
                         f = new Field { Ocean = oceanLevel, Generated = wg.GetHeight, World = wg, Extent = WorldExtent.Of(wg), Settings = Settings(), Seed = wg.GetSeed() };
                         Tell("flow map: " + BuildPoints(f, rivers));
                         f.Ready = true;
+                        // The levels the server worked out at its start (built here where none were).
+                        f.Levels = LevelsFor(wg, rivers, oceanLevel);
                         if (SeaWanted())
                         {
                             OceanCurrents sea = OceanCurrents.Solve(f.Generated, f.Ocean, f.Extent.Edge, f.Seed);

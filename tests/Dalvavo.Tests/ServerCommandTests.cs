@@ -90,7 +90,7 @@ public class ServerCommandTests
         try
         {
             CurrentField.OceanSpeed.Value = 0f; CurrentField.Tides.Value = 0f; TideLevels.Range.Value = 0f;
-            Start.World();
+            Start.World(dedicated: true);
             Heard("", s => s.Contains("river levels: "));
             File.Delete(path);
             string said = Heard("flowmap 100 200", s => s.Contains("flow map written") || s.Contains("flow map failed"), 60);
