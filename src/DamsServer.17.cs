@@ -212,7 +212,7 @@ namespace Dalvavo
             }
             float ocean = ZoneSystem.instance.m_waterLevel;
             float ground = wg.GetHeight(x, z);
-            float river = Cofferdams.RiverLevelAt(x, z);
+            float river = Cofferdams.RiverLevelAt(x, z, true);
             Cofferdams.DatumSource datum = Cofferdams.DatumNow();
             float rise = datum != null ? datum.Rise(x, z) : float.NaN;
             RiverLevels.Plan plan = Cofferdams.Plan;

@@ -208,12 +208,15 @@ public class ServerCommandTests
     [Fact]
     public void ADatumCheckGivesTheGroundAndTheRiversLevelsThere()
     {
-        Start.World(dedicated: true);
+        Start.World();
+        Heard("", _ => Cofferdams.DatumNow() != null, 60);
         Assert.Contains("datumcheck x z: the levels the water at (x, z) is judged by", Heard("datumcheck 5"));
         Vector2 at = OnRiver(0.5f);
         float ground = WorldGenerator.instance.GetHeight(at.x, at.y);
         string said = Heard(FormattableString.Invariant($"datumcheck {at.x:0} {at.y:0}"));
         Assert.Contains(FormattableString.Invariant($"datumcheck ({at.x:0}, {at.y:0}): the ground {ground:0.00}"), said);
         Assert.Contains("no dam's pool over it", said);
+        // Far from the player, where no look has been, the river's level is worked out.
+        Assert.True(said.Contains(" m of water"), said);
     }
 }
