@@ -18,8 +18,10 @@ namespace Dalvavo
             var sites = DamsServer.sites.ToList();
             var pending = DamsServer.pending.ToList();
             var dirty = DamsServer.dirty;
+            var made = DamsServer.made.ToList();
             DamsServer.sites.Clear();
             DamsServer.pending.Clear();
+            DamsServer.made.Clear();
             DamsServer.testing = true;
             // The finally block puts everything back even when the run throws, so a failing test
             // leaves the server's set as it found it.
@@ -32,6 +34,8 @@ namespace Dalvavo
                 // The pending set is emptied first and then written back pair by pair, so nothing
                 // the test added survives.
                 foreach (var p in pending) DamsServer.pending[p.Key] = p.Value;
+                DamsServer.made.Clear();
+                foreach (var m in made) DamsServer.made.Enqueue(m);
                 DamsServer.dirty = dirty;
                 DamsServer.testing = false;
             }

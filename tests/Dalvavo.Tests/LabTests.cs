@@ -47,10 +47,13 @@ public class LabTests
     [Fact]
     public void TheDamsSelfTestRunsItsCases()
     {
-        Start.World(dedicated: true);
-        string said = Start.ServerCommand("damtest");
+        // Typed in the world's first seconds, while the pieces it made wait to be looked at.
+        Start.World();
+        Rights();
+        string said = Start.Type("dalvavo damtest");
         // Not all its cases pass yet: held to those that do.
         Assert.True(Count(said, "ok") >= 105, said);
+        Assert.Matches(@"ok\s+\(ct\)", said);
     }
 
     [Fact]
