@@ -238,7 +238,8 @@ namespace Dalvavo
             Spec spec = SpecFor(net, x, z, point, along, natural - 0.5f, FloodTop(ZoneSystem.instance.m_waterLevel, crest, float.NegativeInfinity), null);
             spec.Crest = crest;
             spec.Line = line;
-            spec.Topology = DamsSearch.Snapshot(x, z, spec.Reach, null);
+            // Over the biggest box its pool may grow to, as the server's looks grow it.
+            spec.Topology = DamsSearch.Snapshot(x, z, spec.Reach = MostReach, null);
             return Task.Run(() =>
             {
                 Built built = Build(spec);

@@ -307,4 +307,14 @@ public class KitTests
         Assert.Contains("[Diagnostics] PerfCounters is off", said);
         Assert.Matches(@"the field ready, \d+ river points", said);
     }
+
+    // L09: by a river's mouth the check's pool reaches past its first box, and is worked out over a bigger one.
+    [Fact]
+    public void KitDamsCheckByAMouthWorksThePoolOutOverABiggerBox()
+    {
+        Player(5340f, -4240f);
+        string said = Start.Type("dalvavo kit dam 2 anyway") + Awaiting("layout read back", 0f, 120f);
+        Assert.Contains("checked first:", said);
+        Assert.DoesNotContain("the check failed", said);
+    }
 }
