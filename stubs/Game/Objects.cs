@@ -154,12 +154,14 @@ public class Floating : MonoBehaviour
 
     private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
 
+    // The highest surface of the water volumes at the point, as the game reads every one there.
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.Water)
     {
-        if (type == LiquidType.Tar) return -10000f;
+        float level = -10000f;
+        if (type == LiquidType.Tar) return level;
         foreach (WaterVolume v in WaterVolume.Instances)
-            if (v != null && v.Covers(p)) return v.GetWaterSurface(p, waveFactor);
-        return -10000f;
+            if (v != null && v.Covers(p)) level = Mathf.Max(level, v.GetWaterSurface(p, waveFactor));
+        return level;
     }
 
     public bool HaveLiquidLevel() { return m_waterLevel > -10000f; }

@@ -287,6 +287,9 @@ public class BuiltWaterTests
             var down = new Vector2(dam.DownX, dam.DownZ).normalized;
             var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
             Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f), BuiltSurfaces.PondHere(pond) ?? "no pond");
+            // What floats there meets the water at the body's level, not the sheet's under it.
+            Assert.True(BuiltSurfaces.TryLevel(pond.x, pond.z, out float drawn));
+            Assert.True(Until(() => Math.Abs(Floating.GetLiquidLevel(new Vector3(pond.x, drawn - 0.5f, pond.z)) - drawn) < 0.1f, 10f), Start.Type("dalvavo ownwater show"));
         }
         finally { Cheats(false); SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
     }
