@@ -147,9 +147,12 @@ namespace Dalvavo
                 Enclosure r = records[i];
                 if (matched.Contains(r.Id)) continue;
                 // A record is judged only by a covered field holding its box with 4 m to spare on
-                // each side; otherwise it is left as it is this look.
+                // each side, every zone of it looked at this look; otherwise it is left as it is.
                 Raster at = covered.FirstOrDefault(p => p.X0 <= r.X0 - 4f && p.Z0 <= r.Z0 - 4f
                                                         && p.MaxX >= r.MaxX + 4f && p.MaxZ >= r.MaxZ + 4f);
+                for (int zx = ZoneOf(r.X0 - 4f); at != null && zx <= ZoneOf(r.MaxX + 4f); zx++)
+                    for (int zz = ZoneOf(r.Z0 - 4f); at != null && zz <= ZoneOf(r.MaxZ + 4f); zz++)
+                        if (!InLook(zx * 64f, zz * 64f)) at = null;
                 if (at == null) continue;
                 // readBack.Remove runs first on every record judged here, so a read-back record
                 // loses that flag the first time its box is fully covered, even when it stands.

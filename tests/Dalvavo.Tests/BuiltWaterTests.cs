@@ -274,6 +274,21 @@ public class BuiltWaterTests
         Assert.Contains("full in", said);
     }
 
+    // F32: a closed ring across a zone's edge stays closed when its player drifts off and only part of it is looked at.
+    [Fact]
+    public void ARingHalfOutOfTheLookStaysClosed()
+    {
+        Start.World("Kvernfoss7", x: 4195f, z: 1916f);
+        Ready();
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f), "no river lines");
+        var middle = new Vector3(4195f, 0f, 1916f);
+        Ring(4195f, 1916f, 5, 26f, 7);
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f), "not closed");
+        // Held in zone 67, the player looks at zones 66 to 68: the ring's west side, in zone 65 (x under 4192), isn't looked at.
+        var off = new Vector3(4280f, 30f, 1950f);
+        Assert.False(Until(() => { Player.m_localPlayer.transform.position = off; return !Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) || !s.Sealed; }, 15f), Start.Type("dalvavo cofferdam"));
+    }
+
     // F37: the game must have a graphics device (the engine stand-in's is Null, which can't run Custom/Water).
     [Fact]
     public void ADamsPondIsDrawnAsABodyOfItsOwnWhereTheWaterIsFelt()
