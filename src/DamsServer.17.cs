@@ -212,7 +212,7 @@ namespace Dalvavo
             }
             float ocean = ZoneSystem.instance.m_waterLevel;
             float ground = wg.GetHeight(x, z);
-            float river = Cofferdams.RiverLevelAt(x, z);
+            float river = Cofferdams.RiverLevelAt(x, z, true);
             Cofferdams.DatumSource datum = Cofferdams.DatumNow();
             float rise = datum != null ? datum.Rise(x, z) : float.NaN;
             RiverLevels.Plan plan = Cofferdams.Plan;
@@ -238,7 +238,8 @@ namespace Dalvavo
             Spec spec = SpecFor(net, x, z, point, along, natural - 0.5f, FloodTop(ZoneSystem.instance.m_waterLevel, crest, float.NegativeInfinity), null);
             spec.Crest = crest;
             spec.Line = line;
-            spec.Topology = DamsSearch.Snapshot(x, z, spec.Reach, null);
+            // Over the biggest box its pool may grow to, as the server's looks grow it.
+            spec.Topology = DamsSearch.Snapshot(x, z, spec.Reach = MostReach, null);
             return Task.Run(() =>
             {
                 Built built = Build(spec);

@@ -279,6 +279,21 @@ public class BuiltWaterTests
         Assert.Contains("full in", said);
     }
 
+    // F32: a closed ring across a zone's edge stays closed when its player drifts off and only part of it is looked at.
+    [Fact]
+    public void ARingHalfOutOfTheLookStaysClosed()
+    {
+        Start.World("Kvernfoss7", x: 4195f, z: 1916f);
+        Ready();
+        Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 30f, 0.25f, 0.25f), "no river lines");
+        var middle = new Vector3(4195f, 0f, 1916f);
+        Ring(4195f, 1916f, 5, 26f, 7);
+        Assert.True(Until(() => Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) && s.Sealed, 60f, 0.25f, 0.25f), "not closed");
+        // Held in zone 67, the player looks at zones 66 to 68: the ring's west side, in zone 65 (x under 4192), isn't looked at.
+        var off = new Vector3(4280f, 30f, 1950f);
+        Assert.False(Until(() => { Player.m_localPlayer.transform.position = off; return !Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) || !s.Sealed; }, 15f, 0.25f, 0.25f), Start.Type("dalvavo cofferdam"));
+    }
+
     // F37
     [Fact]
     public void ADamsPondIsDrawnAsABodyOfItsOwnWhereTheWaterIsFelt()
@@ -291,6 +306,9 @@ public class BuiltWaterTests
             var down = new Vector2(dam.DownX, dam.DownZ).normalized;
             var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
             Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f, 0.25f, 0.25f), BuiltSurfaces.PondHere(pond) ?? "no pond");
+            // What floats there meets the water at the body's level, not the sheet's under it.
+            Assert.True(BuiltSurfaces.TryLevel(pond.x, pond.z, out float drawn));
+            Assert.True(Until(() => Math.Abs(Floating.GetLiquidLevel(new Vector3(pond.x, drawn - 0.5f, pond.z)) - drawn) < 0.1f, 10f, 0.25f, 0.25f), Start.Type("dalvavo ownwater show"));
         }
         finally { Rights(false); }
     }
