@@ -311,8 +311,9 @@ public partial class FeatureTests
         Vector2 down = flow.normalized;
         Vector3 behind = new Vector3(Reach.x + down.x * 2f, 29f, Reach.y + down.y * 2f);
         Assert.True(CurrentField.TryGet(behind, out Vector2 open));
-        // A wall 4 m across the stream, standing out of the water.
-        Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, 29.3f, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
+        // A wall 4 m across the stream, standing a metre out of the water at whatever level the river has now.
+        float level = TideLevels.SurfaceAt(new Vector3(Reach.x, 0f, Reach.y));
+        Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, level, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
         Time.realtimeSinceStartup += 1.1f;
         Start.Frames(1);
         Assert.True(CurrentField.TryGet(behind, out Vector2 slack));
