@@ -308,14 +308,15 @@ public class WorldGenerator
             };
             river.center = (river.p0 + river.p1) * 0.5f;
             m_rivers.Add(river);
-            // The stream joins the river a third of the way down, coming in from the side.
+            // The stream joins the river a third of the way down, coming in from the side; as the game
+            // lays a stream, its first point is its low end at the join, its last the head inland.
             float t = 0.33f * (river.p1 - river.p0).magnitude;
             Vector2 join = river.p0 + out1 * t + new Vector2(-out1.y, out1.x) * Offset(river, t);
             Vector2 side = new Vector2(-out1.y, out1.x) * (rng.NextDouble() < 0.5 ? -1f : 1f);
             float sw = 8f + 6f * (float)rng.NextDouble();
             var stream = new River
             {
-                p0 = join + (side * 0.8f - out1 * 0.6f) * (500f + 300f * (float)rng.NextDouble()), p1 = join,
+                p0 = join, p1 = join + (side * 0.8f - out1 * 0.6f) * (500f + 300f * (float)rng.NextDouble()),
                 widthMin = sw * 0.8f, widthMax = sw * 1.2f, curveWidth = 4f, curveWavelength = 20f,
             };
             stream.center = (stream.p0 + stream.p1) * 0.5f;

@@ -168,9 +168,12 @@ public class ApiTests
         Vector3? mouth = DalvavoApi.RiverMouth(at);
         Assert.NotNull(mouth);
         Assert.True(Vector2.Distance(new Vector2(mouth.Value.x, mouth.Value.z), r.p1) < 500f, "mouth " + mouth);
-        // From above the stream's join the walk goes on past the water the stream holds, to a mouth.
-        Vector3? far = DalvavoApi.RiverMouth(RiverPoint(0.2f, out _));
-        Assert.True(far.HasValue && DalvavoApi.Outlook(far.Value).FromMouth < 20f, "mouth " + far);
+        // From above the stream's join the walk goes on past the water the stream holds, to the mouth the
+        // outlook names there.
+        Vector3 above = RiverPoint(0.2f, out _);
+        Vector3? far = DalvavoApi.RiverMouth(above);
+        Vector2 named = DalvavoApi.Outlook(above).Mouth;
+        Assert.True(far.HasValue && Vector2.Distance(new Vector2(far.Value.x, far.Value.z), named) < 20f, "mouth " + far + ", the outlook's " + named);
 
         Vector3 land = at + new Vector3(down.y, 0f, -down.x) * 300f;
         Assert.Equal(Vector3.zero, DalvavoApi.DownstreamDirection(land));

@@ -198,9 +198,9 @@ public class BuiltWaterTests
         Assert.True(Until(() => CurrentField.Lines.For(WorldGenerator.instance) != null, 20f, 0.25f, 0.25f), "no river lines");
         try
         {
-            // The river stands at 30.19 here, the sea at 30: a ceiling of half a metre lets a pool
-            // rise no more than 0.31 m however high the dam.
-            WaterCeiling.Ceiling.Value = 0.5f;
+            // The river stands at 30.46 here, the sea at 30: a ceiling of 0.75 m lets a pool
+            // rise no more than 0.29 m however high the dam.
+            WaterCeiling.Ceiling.Value = 0.75f;
             var said = new StringWriter();
             var was = System.Console.Out;
             System.Console.SetOut(said);
@@ -211,13 +211,13 @@ public class BuiltWaterTests
             }
             finally { System.Console.SetOut(was); }
             string flood = said.ToString();
-            Assert.Contains("3.00 m over its ordinary level 30.19", flood);
+            Assert.Contains("3.00 m over its ordinary level 30.46", flood);
             Assert.Contains("+0.05 m: ", flood);
             Assert.DoesNotContain("+0.50 m: ", flood);
             // A built dam's pool too: its tables end at the ceiling over the sea.
             KitDamFound();
             var curve = Dams.Live[0].Pool.Curve;
-            Assert.True(curve.H0 + (curve.V.Length - 1) * curve.Dh < 30.5f + curve.Dh, "tables up to " + (curve.H0 + (curve.V.Length - 1) * curve.Dh));
+            Assert.True(curve.H0 + (curve.V.Length - 1) * curve.Dh < 30.75f + curve.Dh, "tables up to " + (curve.H0 + (curve.V.Length - 1) * curve.Dh));
         }
         finally { WaterCeiling.Ceiling.Value = 16f; Rights(false); }
     }

@@ -123,6 +123,8 @@ public class ConsoleTests
     public void DriftFollowsTheRiverDownForTheMinutesAsked()
     {
         OnTheRiver();
+        // The field's tiles down the river come in on the next renewals.
+        Until(() => false, 3f, 0.1f, 0.6f);
         // One minute when none is given.
         string said = Start.Type("dalvavo drift");
         var m = System.Text.RegularExpressions.Regex.Match(said,
@@ -192,21 +194,21 @@ public class ConsoleTests
         bool was = Rights(true);
         try { Assert.Matches(@"(?m)^kit dam: a \d+ m wall across river 5 at \(45\d\d, -35\d\d\), its crest 32\.\d\d", Start.Type("dalvavo kit dam 2 anyway")); }
         finally { Rights(was); }
-        // The water goes round it there at the river's own level: the server finds it bypassed.
-        WaitFor(() => Dams.Records.Count == 1 && Dams.Records[0].State == Dams.Verdict.Bypassed, "the dam's pool", 60f, ahead: 0.5f);
+        // It holds the river back there: the server works out its pool.
+        WaitFor(() => Dams.Records.Count == 1 && Dams.Records[0].State == Dams.Verdict.Judged, "the dam's pool", 60f, ahead: 0.5f);
 
         string said = Start.Type("dalvavo dam");
         Assert.Contains("dams: the server (this game) knows 1 dam;", said);
         Assert.Matches(@"\n  1: across river 5 at \(45\d\d, -35\d\d\), \d+ m off; crest 32\.\d\d, the river's ordinary level 30\.\d\d", said);
-        // Closed when the server found it, moments ago on the game's clock.
-        Assert.Matches(@"; closed [0-2]\.\d real min ago;", said);
-        Assert.Contains("it holds nothing back: the water goes round it", said);
+        // Closed when the server found it, on the game's clock.
+        Assert.Matches(@"; closed \d+\.\d real min ago;", said);
+        Assert.Contains("it holds back a pool of ", said);
         // The gate with no value is the same report (the server's latest looks may add a line).
         Assert.Contains("dams: the server (this game) knows 1 dam;", Start.Type("dalvavo gate"));
 
         Assert.Contains("dalvavo dam [show | off]: the dams near you", Start.Type("dalvavo dam on"));
         said = Start.Type("dalvavo dam show");
-        Assert.Matches(@"\n  dam 1 leaks round it at 30\.\d\d at \(\d+, -\d+\) \(its way round\), \d+ m from its wall, \d\.\d\d m under its wall's lowest top \(32\.\d\d\): \d+ m [NESW]+ of you", said);
+        Assert.Matches(@"\n  dam 1 spills at 32\.\d\d over its wall at \(\d+, -\d+\): \d+ m [NESW]+ of you", said);
         Assert.Single(Marks());
         // A run at the wall's top whose middle lies on its cells' edge spills over the wall.
         Assert.Equal(Dams.Over.Wall, Dams.Spots(Dams.TestDam(new[] { 36.36f }, new[] { (5f, 7f) }, Dams.Open()))[0].Kind);

@@ -11,7 +11,7 @@ using static Start;
 public partial class FeatureTests
 {
 
-    // A fast reach of the default seed's sixth river (about 1.4 m/s, 2.7 m deep), running east-south-east.
+    // A fast reach of the default seed's sixth river (about 1.4 m/s, 3.1 m deep), running east-south-east.
     static readonly Vector2 Reach = new Vector2(3850.97f, -3049.21f);
 
     /// <summary>
@@ -197,7 +197,7 @@ public partial class FeatureTests
         for (float l = 0f; l < 40f; l += 0.25f)
         {
             Vector2 p = Reach + side * l;
-            if (world.GetHeight(p.x, p.y) >= 29f) return p;
+            if (world.GetHeight(p.x, p.y) >= 29.15f) return p;
         }
         throw new InvalidOperationException("no shallows");
     }
@@ -242,8 +242,8 @@ public partial class FeatureTests
         var ship = Karve(new Vector3(Reach.x, 29.6f, Reach.y), along, Ship.Speed.Stop);
         Vector3 from = ship.transform.position;
         Run(6f);
-        // The rope is twice the depth (2.7 m), at least 4 m, from the bow 4 m ahead of the middle.
-        Assert.True(Flat(ship.transform.position - from).magnitude < 2f * 2.7f + 1f, "dragged " + Flat(ship.transform.position - from));
+        // The rope is twice the depth (3.1 m), at least 4 m, from the bow 4 m ahead of the middle.
+        Assert.True(Flat(ship.transform.position - from).magnitude < 2f * 3.1f + 1f, "dragged " + Flat(ship.transform.position - from));
         With(BoatAnchor.Enabled, false, () =>
         {
             from = ship.transform.position;
@@ -312,7 +312,7 @@ public partial class FeatureTests
         Vector3 behind = new Vector3(Reach.x + down.x * 2f, 29f, Reach.y + down.y * 2f);
         Assert.True(CurrentField.TryGet(behind, out Vector2 open));
         // A wall 4 m across the stream, standing out of the water.
-        Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, 29.3f, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
+        Place<BoxCollider>("stone_wall_4x2", new Vector3(Reach.x, 29.8f, Reach.y), Quaternion.LookRotation(new Vector3(down.x, 0f, down.y)));
         Time.realtimeSinceStartup += 1.1f;
         Start.Frames(1);
         Assert.True(CurrentField.TryGet(behind, out Vector2 slack));
@@ -467,7 +467,7 @@ public partial class FeatureTests
             // The open river, its banks 15 m off: nothing pulls however fast it runs.
             Assert.False(Pulled(150));
             // A slot dug through the reach: banks a metre over the water, a channel about 4 m wide and 4 deep.
-            Level(new Vector3(Reach.x, 31f, Reach.y), 14f);
+            Level(new Vector3(Reach.x, 32.5f, Reach.y), 14f);
             for (float d = -14f; d <= 14f; d += 1f) Level(new Vector3(Reach.x + down.x * d, 26.3f, Reach.y + down.y * d), 1.5f);
             for (int i = 0; i < 20; i++) { Time.realtimeSinceStartup += 0.6f; Start.Frames(1); Thread.Sleep(10); } // the field takes in the new ground
             With(Strid.Strength, 0f, () => Assert.False(Pulled(100)));
