@@ -7,8 +7,12 @@ using UnityEngine;
 using Xunit;
 using static Start;
 
-public class KitTests
+public class KitTests : IDisposable
 {
+    // The kit's checks take seconds of real time while the frames run the game's clock far faster: the player
+    // is kept from drifting off down the river meanwhile, and the current carries players again after.
+    public void Dispose() { if (Dalvavo.CurrentPush.Players != null) Dalvavo.CurrentPush.Players.Value = 1f; }
+
     // River 5 of the test seed runs here, about 30 m wide and 1.2 km above its mouth.
     const float RiverX = 4510f, RiverZ = -3580f;
     // Near river 2's mouth its banks rise gently enough for a basin beside it.
@@ -18,6 +22,7 @@ public class KitTests
     static void Player(float x = RiverX, float z = RiverZ)
     {
         Start.World(x: x, z: z);
+        Dalvavo.CurrentPush.Players.Value = 0f;
         Rights();
         WaitFor(() => Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) != null, "the rivers' lines", 30f);
     }
@@ -44,7 +49,7 @@ public class KitTests
     {
         string said = Start.Type("dalvavo kit dam 3 anyway");
         Assert.Contains("built there whatever that says", said);
-        return said + Awaiting("layout read back");
+        return said + Awaiting("layout read back", 0f, 120f);
     }
 
     // L09
