@@ -317,19 +317,25 @@ public class WaterLevelTests
         });
     }
 
-    // F26
-    [Fact]
-    public void DriftwoodWashesUpNearThePlayerButOutOfSight()
+    // What the rivers bring near the player by the marker: its spots are looked for off the main thread once the
+    // world is ready, and it comes half a minute after.
+    static System.Collections.Generic.List<ZDO> Brought(int marker)
     {
         Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
-        // Its spots are looked for off the main thread once the world is ready; it's brought half a minute after.
         var until = DateTime.UtcNow.AddSeconds(60);
-        while (Marked.All(Driftwood.Marker).Count == 0 && DateTime.UtcNow < until)
+        while (Marked.All(marker).Count == 0 && DateTime.UtcNow < until)
         {
             Seconds(31f, 1f);
             System.Threading.Thread.Sleep(20);
         }
-        var wood = Marked.All(Driftwood.Marker);
+        return Marked.All(marker);
+    }
+
+    // F26
+    [Fact]
+    public void DriftwoodWashesUpNearThePlayerButOutOfSight()
+    {
+        var wood = Brought(Driftwood.Marker);
         Assert.NotEmpty(wood);
         Vector3 me = Player.m_localPlayer.transform.position;
         foreach (ZDO z in wood)
@@ -350,16 +356,7 @@ public class WaterLevelTests
     [Fact]
     public void FishAreKeptAtTheRiversPoolsNearThePlayer()
     {
-        Settled(River, made: () => Hole(new Vector3(River.x, 0f, River.y)));
-        // The spots are looked for off the main thread once the world is ready; the fish come up half a
-        // minute after.
-        var until = DateTime.UtcNow.AddSeconds(60);
-        while (Marked.All(Shoals.Marker).Count == 0 && DateTime.UtcNow < until)
-        {
-            Seconds(31f, 1f);
-            System.Threading.Thread.Sleep(20);
-        }
-        var fish = Marked.All(Shoals.Marker);
+        var fish = Brought(Shoals.Marker);
         Assert.NotEmpty(fish);
         foreach (ZDO z in fish) Assert.True(z.GetPosition().y < 30f, "a fish above the water");
         Assert.Contains("fish: removed " + fish.Count, Start.ServerCommand("fish remove"));
