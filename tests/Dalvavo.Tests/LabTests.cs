@@ -46,9 +46,10 @@ public class LabTests
         Start.World();
         Rights();
         string said = Start.Type("dalvavo damtest");
-        // All but (ck) pass: held to those that do.
+        // Every case passes but (ck), which README names with its reason.
+        Assert.Single(said.Split('\n'), l => l.StartsWith("  FAIL  "));
+        Assert.Contains("  FAIL  (ck) ", said);
         Assert.True(Count(said, "ok") >= 106, said);
-        Assert.Matches(@"ok\s+\(ct\)", said);
     }
 
     [Fact]
