@@ -688,6 +688,8 @@ public class WearNTear : MonoBehaviour
         Vector3 p = transform.position;
         if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(p, out float ground) || p.y - ground < 1.5f) return true;
         Collider mine = GetComponentInChildren<Collider>();
+        Bounds near = mine != null ? mine.bounds : default;
+        near.Expand(0.1f);
         foreach (WearNTear other in s_allInstances)
         {
             if (other == this || other == null) continue;
@@ -695,8 +697,6 @@ public class WearNTear : MonoBehaviour
             Collider theirs = other.GetComponentInChildren<Collider>();
             if (mine != null && theirs != null)
             {
-                Bounds near = mine.bounds;
-                near.Expand(0.1f);
                 if (q.y <= p.y + 0.01f && theirs.bounds.Intersects(near)) return true;
             }
             else if (q.y < p.y && p.y - q.y < 2.5f && Mathf.Abs(q.x - p.x) < 2f && Mathf.Abs(q.z - p.z) < 2f) return true;
