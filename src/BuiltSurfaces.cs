@@ -140,11 +140,18 @@ namespace Dalvavo
         }
 
         /// <summary>
+        /// Set while the sea sheet's bends are worked out (TideLevels): only the sheet leaves a body's water to the body;
+        /// everywhere else the sheet carries it, so the water there is felt at the pond's level.
+        /// </summary>
+        [ThreadStatic] internal static bool Drawing;
+
+        /// <summary>
         /// A key no body has means the sheet carries the point. For a known key, the first matching
         /// pond decides.
         /// </summary>
         internal static bool SheetCarries(WaterKey key, float x, float z)
         {
+            if (!Drawing) return true;
             foreach (var p in ponds)
                 if (p.Key.Equals(key)) return p.Own(x, z) == null;
             return true;

@@ -321,7 +321,7 @@ internal static partial class CurrentField
         {
             var o = points[first[i]];
             // Mouths within 48 m of the ocean bound on either axis count as on the ring.
-            ring[i] = Math.Abs(o.X) >= ocean - 48 || Math.Abs(o.Z) >= ocean - 48;
+            ring[i] = Math.Abs(o.X) >= f.Extent.Edge - 48 || Math.Abs(o.Z) >= f.Extent.Edge - 48;
         });
         // The sea map is built only when some mouth lies off the ring.
         var sea = open.Any(i => !ring[i]) ? SeaReach.Build(f) : null;

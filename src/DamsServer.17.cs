@@ -212,16 +212,26 @@ namespace Dalvavo
             }
             float ocean = ZoneSystem.instance.m_waterLevel;
             float ground = wg.GetHeight(x, z);
-            float river = Cofferdams.RiverLevelAt(x, z, true);
             Cofferdams.DatumSource datum = Cofferdams.DatumNow();
             float rise = datum != null ? datum.Rise(x, z) : float.NaN;
-            RiverLevels.Plan plan = Cofferdams.Plan;
-            float usual = plan != null ? ocean + RiverLevels.Usual(plan, x, z) : float.NaN;
             float pool = Dams.LevelAt(x, z);
-            Status.Write(Invariant($"datumcheck ({x:0}, {z:0}): the ground {ground:0.00}; the river's level there {AsLevel(river)}, ordinarily {AsLevel(usual)}; ")
-                + (datum != null ? Invariant($"the looks' datum {AsLevel(ocean + Math.Max(0f, rise))} ({rise:+0.00;-0.00} over the sea)") : "no datum yet (the rivers' levels not worked out)")
-                + (float.IsNaN(pool) ? "; no dam's pool over it" : Invariant($"; a dam's pool at {pool:0.00} over it"))
-                + Invariant($"; {(float.IsNaN(river) || ground >= river ? "dry" : Invariant($"{river - ground:0.00} m of water"))}"));
+            void Say(float river, RiverLevels.Plan plan)
+            {
+                float usual = plan != null ? ocean + RiverLevels.Usual(plan, x, z) : float.NaN;
+                Status.Write(Invariant($"datumcheck ({x:0}, {z:0}): the ground {ground:0.00}; the river's level there {AsLevel(river)}, ordinarily {AsLevel(usual)}; ")
+                    + (datum != null ? Invariant($"the looks' datum {AsLevel(ocean + Math.Max(0f, rise))} ({rise:+0.00;-0.00} over the sea)") : "no datum yet (the rivers' levels not worked out)")
+                    + (float.IsNaN(pool) ? "; no dam's pool over it" : Invariant($"; a dam's pool at {pool:0.00} over it"))
+                    + Invariant($"; {(float.IsNaN(river) || ground >= river ? "dry" : Invariant($"{river - ground:0.00} m of water"))}"));
+            }
+            if (datum != null) { Say(Cofferdams.RiverLevelAt(x, z, true), Cofferdams.Plan); return; }
+            // Before any look (a server with nobody on it), the rivers' levels are worked out as damflood works them out.
+            Channel[] rivers = RiverSources.Current();
+            RiverLevels.State now = RiverLevels.StateAt(HydrologyClock.Now);
+            Task.Run(() =>
+            {
+                RiverLevels.Plan plan = CurrentField.LevelPlan ?? CurrentField.LevelsFor(wg, rivers, ocean);
+                Say(plan != null ? ocean + Cofferdams.RiseIn(plan, now, x, z) : float.NaN, plan);
+            });
         }
 
         /// <summary>

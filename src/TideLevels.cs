@@ -395,7 +395,11 @@ namespace Dalvavo
         // whirlpool's funnel.
         private static float Lift(float x, float z)
         {
-            float lift = RiverLevels.Here(x, z) + WaterNet.Up(x, z) - Funnels.Dip(x, z);
+            // Under a body of its own a pond's water is drawn by the body, not the sheet.
+            BuiltSurfaces.Drawing = true;
+            float lift;
+            try { lift = RiverLevels.Here(x, z) + WaterNet.Up(x, z) - Funnels.Dip(x, z); }
+            finally { BuiltSurfaces.Drawing = false; }
             return Math.Abs(lift) < BendStep ? 0f : lift;
         }
 

@@ -661,43 +661,66 @@ public class WearNTear : MonoBehaviour
     private float m_support = 100f;
     private float m_unsupported;
 
+    // When a piece was last placed or taken away: support is looked at for a second after that.
+    private static double s_changed = double.NegativeInfinity;
+
+    private Collider m_collider;
+
     private void Awake()
     {
         s_allInstances.Add(this);
         m_nview = GetComponent<ZNetView>();
+        m_collider = GetComponentInChildren<Collider>();
+        s_changed = Time.fixedTimeAsDouble;
     }
 
-    private void OnDestroy() { s_allInstances.Remove(this); }
+    private void OnDestroy() { s_allInstances.Remove(this); s_changed = Time.fixedTimeAsDouble; }
+
+    // How far from the piece's place its collider reaches, at most.
+    private float Reach => m_collider is BoxCollider b ? b.center.magnitude + (b.size * 0.5f).magnitude
+        : (m_collider.bounds.center - transform.position).magnitude + m_collider.bounds.extents.magnitude;
 
     private float Health() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("health", m_health) : m_health; }
     public float GetHealthPercentage() { return m_health > 0f ? Mathf.Clamp01(Health() / m_health) : 0f; }
 
     private void FixedUpdate()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || Time.fixedTimeAsDouble > s_changed + 1.0) return;
         // The game looks at support in batches, a little after a change: a piece falls once it has been
         // without support for a tenth of a second (a piece swapped for another under it doesn't bring it down).
         m_unsupported = HaveSupport() ? 0f : m_unsupported + Time.fixedDeltaTime;
         if (m_unsupported > 0.1f) Remove();
     }
 
-    // Supported on the ground, or by a piece beneath it or beside it that it touches.
+    // Supported on the ground, or resting on a piece under it: one whose collider holds a point just under this piece's
+    // bottom, at its middle or a quarter of its length either way. A piece over a hole in courses stacked straight has
+    // none and falls; one in a bonded course stands on the other half of the piece under it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HaveSupport()
     {
         Vector3 p = transform.position;
         if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(p, out float ground) || p.y - ground < 1.5f) return true;
-        Collider mine = GetComponentInChildren<Collider>();
-        Bounds near = mine != null ? mine.bounds : default;
-        near.Expand(0.1f);
+        Collider mine = m_collider;
+        Vector3[] under = null;
+        if (mine != null)
+        {
+            Bounds box = mine.bounds;
+            Vector3 foot = new Vector3(box.center.x, box.min.y - 0.05f, box.center.z);
+            Vector3 quarter = transform.right * ((mine is BoxCollider b ? b.size.x : box.size.x) * 0.25f);
+            under = new[] { foot, foot - quarter, foot + quarter };
+        }
         foreach (WearNTear other in s_allInstances)
         {
             if (other == this || other == null) continue;
             Vector3 q = other.transform.position;
-            Collider theirs = other.GetComponentInChildren<Collider>();
-            if (mine != null && theirs != null)
+            Collider theirs = other.m_collider;
+            if (under != null && theirs != null)
             {
-                if (q.y <= p.y + 0.01f && theirs.bounds.Intersects(near)) return true;
+                // Only a piece whose collider reaches as far as these points can hold them.
+                float reach = other.Reach + (under[2] - under[0]).magnitude;
+                if ((q - under[0]).sqrMagnitude > reach * reach) continue;
+                foreach (Vector3 u in under)
+                    if ((theirs.ClosestPoint(u) - u).sqrMagnitude < 1e-4f) return true;
             }
             else if (q.y < p.y && p.y - q.y < 2.5f && Mathf.Abs(q.x - p.x) < 2f && Mathf.Abs(q.z - p.z) < 2f) return true;
         }

@@ -1,6 +1,6 @@
 // Stands in for the Unity engine: the player loop, Time, Application, Debug, and the scene namespace.
 // UnityEngine.Loop is the player loop that the host steps: Loop.Frame(seconds) runs one frame
-// (Time advances; FixedUpdate runs for each fixed step due; Start once, then Update and LateUpdate
+// (Time advances, by a third of a second at most; FixedUpdate runs for each fixed step due; Start once, then Update and LateUpdate
 // on live, enabled behaviours of active objects). Loop.Quit() sends OnApplicationQuit;
 // Loop.Reset() destroys every object and sets Time back to zero. The host sets what the engine would know
 // of its start: Time's fields, Application.isBatchMode/platform; the game's start (GameStart.Setup) sets
@@ -16,11 +16,15 @@ namespace UnityEngine
 {
     public static class Loop
     {
+        // As the engine's Time.maximumDeltaTime: a slow frame moves the game on by a third of a second at most, so
+        // the fixed steps it left behind don't make the next frame slower still.
+        const float MaximumDeltaTime = 1f / 3f;
+
         public static void Frame(float seconds)
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = seconds;
-            Time.deltaTime = seconds * Time.timeScale;
+            Time.deltaTime = Math.Min(seconds, MaximumDeltaTime) * Time.timeScale;
             Time.timeAsDouble += Time.deltaTime;
             Time.inFixedTimeStep = true;
             while (Time.fixedDeltaTime > 0f && Time.fixedTimeAsDouble + Time.fixedDeltaTime <= Time.timeAsDouble)

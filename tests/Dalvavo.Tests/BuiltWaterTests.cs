@@ -309,8 +309,35 @@ public class BuiltWaterTests
             // What floats there meets the water at the body's level, not the sheet's under it.
             Assert.True(BuiltSurfaces.TryLevel(pond.x, pond.z, out float drawn));
             Assert.True(Until(() => Math.Abs(Floating.GetLiquidLevel(new Vector3(pond.x, drawn - 0.5f, pond.z)) - drawn) < 0.1f, 10f, 0.25f, 0.25f), Start.Type("dalvavo ownwater show"));
+            // The zone's water (its wave aside) and the API feel it at the pond's level, while the sheet under it isn't drawn up.
+            float level = Dams.Live[0].Level;
+            Assert.True(Math.Abs(TideLevels.SeaSheet(pond).GetWaterSurface(pond, 0f) - level) < 0.05f, BuiltSurfaces.PondHere(pond));
+            Assert.True(Math.Abs(Dalvavo.Api.DalvavoApi.WaterLevel(pond) - level) < 0.05f, $"{Dalvavo.Api.DalvavoApi.WaterLevel(pond)} against {level}");
+            Assert.True(Until(() => TideLevels.DrawnNear(pond, out _) < level - 0.1f, 10f, 0.25f, 0.25f), $"{TideLevels.DrawnNear(pond, out _)} against {level}");
         }
         finally { Rights(false); }
+    }
+
+    // A ring of a few hundred pieces standing in the water, the frames run as host/ runs them (each the time the last took):
+    // the pieces' support is looked at a little after they are placed, not walked through again in every frame, so the
+    // frames go on at their pace (without it a few frames take all the seconds).
+    [Fact]
+    public void AWideRingInTheWaterLeavesTheFramesQuick()
+    {
+        Start.World(x: BankX, z: BankZ);
+        Ring(RiverX, RiverZ, 7, 26.5f, 5);
+        Start.Frames(100);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        double last = 0;
+        int frames = 0;
+        for (; clock.Elapsed.TotalSeconds < 3; frames++)
+        {
+            System.Threading.Thread.Sleep(15);
+            double now = clock.Elapsed.TotalSeconds;
+            Loop.Frame((float)(now - last));
+            last = now;
+        }
+        Assert.True(frames > 40, $"{frames} frames in 3 s");
     }
 
     // A square ring of 1 m wall pieces round (x, z), `half` m out each way, `courses` high from `bottom`.

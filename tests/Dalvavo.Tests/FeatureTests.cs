@@ -212,10 +212,11 @@ public partial class FeatureTests
         Run(0.1f);
         Assert.True(player.InWater() && !player.IsSwimming() && player.IsOnGround(), "not wading at " + player.transform.position);
         Vector3 from = player.transform.position;
-        Run(1f);
+        // Two seconds: at this depth (about 1.2 m, as the river's level stands) the push is some 7 cm a second.
+        Run(2f);
         Vector2 moved = Flat(player.transform.position - from);
         Assert.True(Vector2.Dot(moved, flow.normalized) > 0.1f, "moved " + moved + " in a current of " + flow + " at depth " + (player.GetLiquidLevel() - from.y));
-        Assert.True(moved.magnitude < 0.5f * 1.6f + 0.05f, "faster than half the slowest pace: " + moved);
+        Assert.True(moved.magnitude < 2f * (0.5f * 1.6f) + 0.05f, "faster than half the slowest pace: " + moved);
         With(Wading.Strength, 0f, () =>
         {
             from = player.transform.position;

@@ -101,9 +101,18 @@ public class KitTests : IDisposable
         Assert.True(breach.Success, knocked);
         Start.Frames(2);
         Assert.Equal(before - int.Parse(breach.Groups[1].Value), Piece.s_allPieces.Count);
-        Assert.Contains("kit hole: one piece of kit dam 1 knocked out", Start.Type("dalvavo kit hole"));
+        // What the breach leaves with nothing under it (the gate, when it stood over the gap) falls once the support
+        // check's grace is over; so do the pieces left over the hole, the courses stacked straight.
+        Start.Frames(10);
+        int standing = Piece.s_allPieces.Count;
+        string hole = Start.Type("dalvavo kit hole");
+        Assert.Contains("kit hole: one piece of kit dam 1 knocked out", hole);
         Start.Frames(2);
-        Assert.Equal(before - int.Parse(breach.Groups[1].Value) - 1, Piece.s_allPieces.Count);
+        Assert.Equal(standing - 1, Piece.s_allPieces.Count);
+        var over = Regex.Match(hole, @"(\d+) pieces? over it with nothing under");
+        Assert.True(over.Success, hole);
+        Start.Frames(10);
+        Assert.Equal(standing - 1 - int.Parse(over.Groups[1].Value), Piece.s_allPieces.Count);
     }
 
     // L12

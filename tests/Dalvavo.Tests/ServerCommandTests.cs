@@ -65,6 +65,8 @@ public class ServerCommandTests
         Start.World(dedicated: true);
         string said = Heard("survey", s => s.Contains("currents survey: sea ("), 60);
         Assert.Contains("currents survey: 12 rivers", said);
+        // Its mouths lie far inside the world's edge: none on its ring, each down the sea map's water.
+        Assert.Matches(@"heads: 0 mouths on open sea, [1-9]\d* down wide water", said);
         Assert.Contains("currents survey: tide levels (TideRange", said);
         Assert.Contains("solved with the sea in", said);
         Assert.Contains("currents survey: sea (OceanSpeed", said);
@@ -187,5 +189,16 @@ public class ServerCommandTests
         Assert.Contains("no dam's pool over it", said);
         // Far from the player, where no look has been, the river's level is worked out.
         Assert.True(said.Contains(" m of water"), said);
+    }
+
+    // S08 on a server with nobody on it, where no look has been made: the rivers' levels are worked out for it.
+    [Fact]
+    public void ADatumCheckOnAnEmptyServerGivesTheRiversLevels()
+    {
+        Start.World(dedicated: true);
+        Vector2 at = OnRiver(0.5f);
+        string said = Heard(FormattableString.Invariant($"datumcheck {at.x:0} {at.y:0}"), s => s.Contains("datumcheck ("), 60);
+        Assert.Matches(@"the river's level there \d+\.\d\d, ordinarily \d+\.\d\d; no datum yet", said);
+        Assert.Matches(@"; [\d.]+ m of water", said);
     }
 }
