@@ -702,12 +702,14 @@ public class WearNTear : MonoBehaviour
         if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(p, out float ground) || p.y - ground < 1.5f) return true;
         Collider mine = m_collider;
         Vector3[] under = null;
+        float spread = 0f;
         if (mine != null)
         {
             Bounds box = mine.bounds;
             Vector3 foot = new Vector3(box.center.x, box.min.y - 0.05f, box.center.z);
             Vector3 quarter = transform.right * ((mine is BoxCollider b ? b.size.x : box.size.x) * 0.25f);
             under = new[] { foot, foot - quarter, foot + quarter };
+            spread = quarter.magnitude;
         }
         foreach (WearNTear other in s_allInstances)
         {
@@ -717,7 +719,7 @@ public class WearNTear : MonoBehaviour
             if (under != null && theirs != null)
             {
                 // Only a piece whose collider reaches as far as these points can hold them.
-                float reach = other.Reach + (under[2] - under[0]).magnitude;
+                float reach = other.Reach + spread;
                 if ((q - under[0]).sqrMagnitude > reach * reach) continue;
                 foreach (Vector3 u in under)
                     if ((theirs.ClosestPoint(u) - u).sqrMagnitude < 1e-4f) return true;
