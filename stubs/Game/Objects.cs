@@ -661,8 +661,11 @@ public class WearNTear : MonoBehaviour
     private float m_support = 100f;
     private float m_unsupported;
 
-    // When a piece was last placed or taken away: support is looked at for a second after that.
+    // When a piece was last placed or taken away: support is looked at in every step for a second after that,
+    // and otherwise each piece once a second, in its own step of the second (pieces take turns).
     private static double s_changed = double.NegativeInfinity;
+    private double m_looked;
+    private int m_turn;
 
     private Collider m_collider;
 
@@ -671,7 +674,8 @@ public class WearNTear : MonoBehaviour
         s_allInstances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_collider = GetComponentInChildren<Collider>();
-        s_changed = Time.fixedTimeAsDouble;
+        s_changed = m_looked = Time.fixedTimeAsDouble;
+        m_turn = s_allInstances.Count;
     }
 
     private void OnDestroy() { s_allInstances.Remove(this); s_changed = Time.fixedTimeAsDouble; }
@@ -685,10 +689,15 @@ public class WearNTear : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || Time.fixedTimeAsDouble > s_changed + 1.0) return;
-        // The game looks at support in batches, a little after a change: a piece falls once it has been
-        // without support for a tenth of a second (a piece swapped for another under it doesn't bring it down).
-        m_unsupported = HaveSupport() ? 0f : m_unsupported + Time.fixedDeltaTime;
+        double now = Time.fixedTimeAsDouble;
+        int steps = Mathf.Max(1, Mathf.RoundToInt(1f / Time.fixedDeltaTime));
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()
+            || now > s_changed + 1.0 && (long)Math.Round(now / Time.fixedDeltaTime) % steps != m_turn % steps) return;
+        // The game looks at support in batches: a piece falls once it has been without support for a tenth of
+        // a second (a piece swapped for another under it doesn't bring it down).
+        float since = (float)(now - m_looked);
+        m_looked = now;
+        m_unsupported = HaveSupport() ? 0f : m_unsupported + since;
         if (m_unsupported > 0.1f) Remove();
     }
 

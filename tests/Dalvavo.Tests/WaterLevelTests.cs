@@ -409,9 +409,11 @@ public class WaterLevelTests
         Start.Frames(10);
         Assert.True(ruin.IsValid(), "the ruin fell");
         Assert.False(built.IsValid(), "the player's wall stands in the air");
+        // Saved off long after the last piece was placed: the game still looks at the ruin's support now and then.
+        Start.Frames(100);
         With(StandingRuins.Enabled, false, () =>
         {
-            Start.Frames(10);
+            Start.Frames(75);
             Assert.False(ruin.IsValid(), "the ruin stands with StandingRuins off");
         });
     }
