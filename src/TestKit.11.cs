@@ -74,6 +74,14 @@ namespace Dalvavo
             return !float.IsNaN(level) ? level + DamsServer.PoolAt(p.x, p.y, level) : level;
         }
 
+        // The highest water the server's look lets over a bank at p: the drawn level with the dams'
+        // pool and the tide's allowance (KeptPoolsServer.Lay); NaN with nothing drawn.
+        private static float HighWater(Vector2 p)
+        {
+            var level = Cofferdams.DrawnLevelAt(p.x, p.y);
+            return level + DamsServer.PoolAt(p.x, p.y, level) + Cofferdams.TideAllowance(p.x, p.y);
+        }
+
         private static float Flat(Vector2 v) => v.magnitude;
         private static Vector2 Flat(Vector3 v) => new Vector2(v.x, v.z);
 

@@ -570,6 +570,8 @@ internal static partial class TestKit
         public Vector2 Down;
         public Vector2 Out;
         public float Level;
+        /// <summary>The water a bank must stand over: Level, or the server's highest water there if higher.</summary>
+        public float Bank;
         public float Edge;
         public float Near;
         /// <summary>

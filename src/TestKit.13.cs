@@ -44,8 +44,8 @@ namespace Dalvavo
 				lab);
 			// The channel's ground put back.
 			var wl = WaterNow(open);
-			// With no water reading (NaN), the plan's level stands in before adding Embed.
-			var cut = (float.IsNaN(wl) ? plan.Level : wl) + Embed;
+			// With no water reading (NaN), the plan's level stands in; Embed goes over it or the highest water, whichever is higher.
+			var cut = Math.Max(float.IsNaN(wl) ? plan.Level : wl, plan.Bank) + Embed;
 			// Each vertex goes back to its ground before the channel; where that was under cut, to cut.
 			foreach (var stroke in Dig(plan.Point, plan.Fill, (v, _) => before[v] < cut ? cut : before[v], id, false))
 				if (++step % 8 == 0) yield return 0f;

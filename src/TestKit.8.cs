@@ -278,7 +278,7 @@ namespace Dalvavo
       var id = NextId(at);
       Start(string.Format("kit pool {0}", id), Recipe(plan, id, false), false);
       return FormattableString.Invariant($"kit pool {id}: beside {plan.From}: a 8 x 8 m basin dug at ({plan.Middle.x:0}, {plan.Middle.y:0}), {plan.Near - plan.Edge:0} m of bank between it and the water, ")
-        + FormattableString.Invariant($"its floor 1 m under the water ({plan.Level:0.00}); then a channel to the water as deep as the floor (both with {plan.Op.name}, radius {plan.Op.m_settings.m_levelRadius:0.0}), the server's word, the channel's ground put back vertex by vertex ({plan.Fill.Count} strokes of {plan.Point.name}; none on the basin's own ground, the bank left at least 0.3 m over the water); each step said here and in the status file")
+        + FormattableString.Invariant($"its floor 1 m under the water ({plan.Level:0.00}); then a channel to the water as deep as the floor (both with {plan.Op.name}, radius {plan.Op.m_settings.m_levelRadius:0.0}), the server's word, the channel's ground put back vertex by vertex ({plan.Fill.Count} strokes of {plan.Point.name}; none on the basin's own ground, the bank left at least 0.3 m over the highest water); each step said here and in the status file")
         + (KeptPools.Enabled.Value ? "" : "; [Pools] Enabled is off on the server: no kept pool will come of it");
     }
 
@@ -343,19 +343,21 @@ namespace Dalvavo
       // This direction is the perpendicular to the flow. The side the player stands on is tried
       // first.
       var side = new Vector2(-down.y, down.x);
+      var high = HighWater(water);
+      var bank = float.IsNaN(high) ? level : Math.Max(level, high);
       var toward = Vector2.Dot(new Vector2(at.x, at.z) - water, side) >= 0f ? 1f : -1f;
       // The stroke spacing is the op's radius rounded up, at least 1 m. A radius of 2 gives 2.
       var step = Mathf.Max(1f, Mathf.Ceil(op.m_settings.m_levelRadius));
       var reason = "no bank";
       foreach (var sign in new[] { toward, -toward })
       {
-        var plan = new PoolPlan { From = from, Pond = dam != null, Water = water, Down = down, Out = side * sign, Level = level, Op = op, Point = pointOp, Step = step };
+        var plan = new PoolPlan { From = from, Pond = dam != null, Water = water, Down = down, Out = side * sign, Level = level, Bank = bank, Op = op, Point = pointOp, Step = step };
         plan.Edge = float.NaN;
         // This walks out from the water in 0.5 m steps until the ground stands at least Embed over
-        // the water.
+        // the highest water.
         for (var x = 0f; x <= 60f; x += 0.5f)
         {
-          if (Ground(water + plan.Out * x) >= level + Embed)
+          if (Ground(water + plan.Out * x) >= bank + Embed)
           {
             plan.Edge = x;
             break;
@@ -390,8 +392,8 @@ namespace Dalvavo
       Vector2 Point(float along, float off) => plan.Water + plan.Down * along + plan.Out * off;
 
       var half = 4f;
-      // Probed ground must lie between 0.2 and 6.5 m over the water.
-      var lowest = plan.Level + 0.2f;
+      // Probed ground must lie 0.2 m over the highest water and at most 6.5 m over the water.
+      var lowest = plan.Bank + 0.2f;
       var highest = plan.Level + 6.5f;
       if (Player.m_localPlayer != null)
       {

@@ -664,7 +664,6 @@ public class WearNTear : MonoBehaviour
     // When a piece was last placed or taken away: support is looked at in every step for a second after that,
     // and otherwise each piece once a second, in its own step of the second (pieces take turns).
     private static double s_changed = double.NegativeInfinity;
-    private double m_looked;
     private int m_turn;
 
     private Collider m_collider;
@@ -674,7 +673,7 @@ public class WearNTear : MonoBehaviour
         s_allInstances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_collider = GetComponentInChildren<Collider>();
-        s_changed = m_looked = Time.fixedTimeAsDouble;
+        s_changed = Time.fixedTimeAsDouble;
         m_turn = s_allInstances.Count;
     }
 
@@ -694,10 +693,8 @@ public class WearNTear : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()
             || now > s_changed + 1.0 && (long)Math.Round(now / Time.fixedDeltaTime) % steps != m_turn % steps) return;
         // The game looks at support in batches: a piece falls once it has been without support for a tenth of
-        // a second (a piece swapped for another under it doesn't bring it down).
-        float since = (float)(now - m_looked);
-        m_looked = now;
-        m_unsupported = HaveSupport() ? 0f : m_unsupported + since;
+        // a second after a change (a piece swapped for another under it doesn't bring it down), or at its turn.
+        m_unsupported = HaveSupport() ? 0f : m_unsupported + (now > s_changed + 1.0 ? 1f : Time.fixedDeltaTime);
         if (m_unsupported > 0.1f) Remove();
     }
 

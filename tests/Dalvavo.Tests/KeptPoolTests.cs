@@ -7,20 +7,17 @@ using Xunit;
 
 public class KeptPoolTests
 {
-    // F36, L12, W11: the kit's basin beside river 2, joined by its channel and cut off when it is
+    // F36, L12, W11: the kit's basin beside river 0, joined by its channel and cut off when it is
     // filled, is kept by the server, and saving the world writes it to the world's file.
     [Fact]
     public void KitPoolIsKeptAndSavedWithTheWorld()
     {
         var file = Path.Combine(BepInEx.Paths.ConfigPath, "Dalvavo-water", "Dalvavo.txt");
-        // The look reckons with the tide's high water and a surge over the river's drawn level; the
-        // kit's bank stands 0.3 m over the water as it is now, so both are off here.
-        Start.World(x: -6520f, z: 2707.5f);
-        float range = Dalvavo.TideLevels.Range.Value, surge = Dalvavo.TideLevels.Surge.Value;
+        // The look reckons with the tide's high water and a surge over the river's drawn level, and so does the kit's
+        // bank: here, by a tidal river at low water, a bank 0.3 m over the water as it is now would be overtopped.
+        Start.World("kelpmoor42", x: 5051f, z: 5486f);
         try
         {
-            Dalvavo.TideLevels.Range.Value = 0f;
-            Dalvavo.TideLevels.Surge.Value = 0f;
             if (!Start.Terminal.IsCheatsEnabled()) Start.Type("devcommands");
             var clock = Stopwatch.StartNew();
             // The rivers' lines, levels and sea worked out, so the server's look runs from the start.
@@ -34,7 +31,7 @@ public class KeptPoolTests
             for (int i = 0; i < 6; i++) { Time.realtimeSinceStartup += 2.5f; Start.Frames(1); }
 
             string said = Start.Type("dalvavo kit pool");
-            Assert.Contains("kit pool 1: beside river 2", said);
+            Assert.Contains("kit pool 1: beside river 0", said);
             clock.Restart();
             while (!said.Contains("kit pool 1: done") && !said.Contains("kit pool 1: no kept pool") && !said.Contains("kit pool 1: after 30 s"))
             {
@@ -45,7 +42,7 @@ public class KeptPoolTests
             Assert.Matches(@"kit pool 1: done: kept pool \d+, held at 30\.\d\d", said);
             var pools = Start.Type("dalvavo pools");
             Assert.Contains("the server (this game) keeps 1 pool;", pools);
-            var held = Regex.Match(pools, @"\d+: \(-65\d\d, 26\d\d\), .* held since .* at (30\.\d\d),.*; key ([0-9a-f]+)");
+            var held = Regex.Match(pools, @"\d+: \(50\d\d, 55\d\d\), .* held since .* at (30\.\d\d),.*; key ([0-9a-f]+)");
             Assert.True(held.Success, pools);
 
             ZNet.instance.Save(true);
@@ -54,8 +51,6 @@ public class KeptPoolTests
         }
         finally
         {
-            Dalvavo.TideLevels.Range.Value = range;
-            Dalvavo.TideLevels.Surge.Value = surge;
             if (File.Exists(file)) File.Delete(file);
         }
     }
