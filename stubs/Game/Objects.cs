@@ -689,12 +689,13 @@ public class WearNTear : MonoBehaviour
     private void FixedUpdate()
     {
         double now = Time.fixedTimeAsDouble;
+        bool quiet = now > s_changed + 1.0;
         int steps = Mathf.Max(1, Mathf.RoundToInt(1f / Time.fixedDeltaTime));
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()
-            || now > s_changed + 1.0 && (long)Math.Round(now / Time.fixedDeltaTime) % steps != m_turn % steps) return;
+            || quiet && (long)Math.Round(now / Time.fixedDeltaTime) % steps != m_turn % steps) return;
         // The game looks at support in batches: a piece falls once it has been without support for a tenth of
         // a second after a change (a piece swapped for another under it doesn't bring it down), or at its turn.
-        m_unsupported = HaveSupport() ? 0f : m_unsupported + (now > s_changed + 1.0 ? 1f : Time.fixedDeltaTime);
+        m_unsupported = HaveSupport() ? 0f : m_unsupported + (quiet ? 1f : Time.fixedDeltaTime);
         if (m_unsupported > 0.1f) Remove();
     }
 
