@@ -313,6 +313,9 @@ public class BuiltWaterTests
             float level = Dams.Live[0].Level;
             Assert.True(Math.Abs(TideLevels.SeaSheet(pond).GetWaterSurface(pond, 0f) - level) < 0.05f, BuiltSurfaces.PondHere(pond));
             Assert.True(Math.Abs(Dalvavo.Api.DalvavoApi.WaterLevel(pond) - level) < 0.05f, $"{Dalvavo.Api.DalvavoApi.WaterLevel(pond)} against {level}");
+            // Seen from beside the pond (the sheets nearest the player are bent first, within the frame's budget).
+            var me = Player.m_localPlayer.transform;
+            me.position = new Vector3(pond.x, me.position.y, pond.z);
             Assert.True(Until(() => TideLevels.DrawnNear(pond, out _) < level - 0.1f, 10f, 0.25f, 0.25f), $"{TideLevels.DrawnNear(pond, out _)} against {level}");
         }
         finally { Rights(false); }
