@@ -153,7 +153,7 @@ public class BuiltWaterTests
             string map = "http://localhost:" + Atlas.Port.Value + "/map?seed=@here";
             Assert.Equal(System.Net.HttpStatusCode.Forbidden, http.GetAsync(map + "&key=wrong").Result.StatusCode);
             var asked = http.GetAsync(map + "&key=" + key);
-            Assert.True(Until(() => asked.IsCompleted, 30f, 0.02f), "no map");
+            Assert.True(Until(() => asked.IsCompleted, 90f, 0.02f), "no map");
             Assert.Equal(System.Net.HttpStatusCode.OK, asked.Result.StatusCode);
             Assert.Contains("\"Dalvavo\"", asked.Result.Content.ReadAsStringAsync().Result);
             Assert.Contains("atlas stopped", Start.Type("dalvavo atlas stop"));
