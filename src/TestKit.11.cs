@@ -70,17 +70,19 @@ namespace Dalvavo
         {
             if (Player.m_localPlayer != null)
                 return TideLevels.SurfaceAt(new Vector3(p.x, 0, p.y));
+            return Drawn(p);
+        }
+
+        // The drawn level at p plus the dams' pool there; NaN with nothing drawn.
+        private static float Drawn(Vector2 p)
+        {
             var level = Cofferdams.DrawnLevelAt(p.x, p.y);
             return !float.IsNaN(level) ? level + DamsServer.PoolAt(p.x, p.y, level) : level;
         }
 
         // The highest water the server's look lets over a bank at p: the drawn level with the dams'
         // pool and the tide's allowance (KeptPoolsServer.Lay); NaN with nothing drawn.
-        private static float HighWater(Vector2 p)
-        {
-            var level = Cofferdams.DrawnLevelAt(p.x, p.y);
-            return level + DamsServer.PoolAt(p.x, p.y, level) + Cofferdams.TideAllowance(p.x, p.y);
-        }
+        private static float HighWater(Vector2 p) => Drawn(p) + Cofferdams.TideAllowance(p.x, p.y);
 
         private static float Flat(Vector2 v) => v.magnitude;
         private static Vector2 Flat(Vector3 v) => new Vector2(v.x, v.z);
