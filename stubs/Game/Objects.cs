@@ -660,6 +660,7 @@ public class WearNTear : MonoBehaviour
     private ZNetView m_nview;
     private float m_support = 100f;
     private float m_unsupported;
+    private int m_since;
 
     // When a piece was last placed or taken away: support is looked at in every step for a second after that,
     // and otherwise each piece once a second, in its own step of the second (pieces take turns).
@@ -694,9 +695,12 @@ public class WearNTear : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()
             || quiet && (long)Math.Round(now / Time.fixedDeltaTime) % steps != m_turn % steps) return;
         // The game looks at support in batches: a piece falls once it has been without support for a tenth of
-        // a second after a change (a piece swapped for another under it doesn't bring it down), or at its turn.
-        m_unsupported = HaveSupport() ? 0f : m_unsupported + (quiet ? 1f : Time.fixedDeltaTime);
-        if (m_unsupported > 0.1f) Remove();
+        // a second after a change, and since an earlier frame, so the scene has made the objects of the ZDOs written
+        // meanwhile (a piece swapped for another under it doesn't bring it down, however long the frame); or at its turn.
+        bool held = HaveSupport();
+        if (!held && m_unsupported == 0f) m_since = Time.frameCount;
+        m_unsupported = held ? 0f : m_unsupported + (quiet ? 1f : Time.fixedDeltaTime);
+        if (m_unsupported > 0.1f && (quiet || m_since < Time.frameCount)) Remove();
     }
 
     // Supported on the ground, or resting on a piece under it: one whose collider holds a point just under this piece's

@@ -92,7 +92,12 @@ public class KitTests : IDisposable
         Player();
         Dam();
         int before = Piece.s_allPieces.Count;
-        Assert.Contains("kit gate: kit dam 1's piece at", Start.Type("dalvavo kit gate"));
+        // Looking away from the wall, the gate takes the lowest piece in the middle, under the courses over it; a slow
+        // frame right after the swap runs all its fixed steps before the scene makes the gate's object.
+        Vector3 look = global::Player.m_localPlayer.GetLookDir();
+        global::Player.m_localPlayer.SetLookDir(-look);
+        Assert.Contains("kit gate: kit dam 1's piece at", Start.Printed(() => { Start.Terminal.TryRunCommand("dalvavo kit gate"); Start.Frames(1, 0.3f); }));
+        global::Player.m_localPlayer.SetLookDir(look);
         Start.Frames(2);
         Assert.Single(Piece.s_allPieces, p => p.name.StartsWith("wood_gate"));
         Assert.Equal(before, Piece.s_allPieces.Count);
