@@ -324,6 +324,7 @@ namespace Dalvavo
         {
             public int Cell, Segment;
             public float X, Z;
+            public bool Between;
         }
         private struct Tried
         {

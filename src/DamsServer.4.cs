@@ -508,13 +508,14 @@ namespace Dalvavo
                 float dz = net.Z(next) - z;
                 // Points are sampled every 0.5 m, both ends included, with at least two per
                 // segment. For example, a 3.2 m segment gives 6 intervals and 7 points. Points
-                // outside the raster are dropped.
+                // outside the raster are dropped. The cells between two points are walked too.
                 int count = Math.Max(1, (int)(Mathf.Sqrt(dx * dx + dz * dz) / 0.5f));
                 for (int i = 0; i <= count; i++)
                 {
                     float t = (float)i / count;
                     float px = x + dx * t;
                     float pz = z + dz * t;
+                    if (i > 0) Between(g, x + dx * ((float)(i - 1) / count), z + dz * ((float)(i - 1) / count), px, pz, segment, line);
                     int cell = g.CellAt(px, pz);
                     if (cell >= 0)
                     {
@@ -523,6 +524,29 @@ namespace Dalvavo
                 }
             }
             return lines;
+        }
+
+        /// <summary>
+        /// The cells a step from (ax, az) to (bx, bz) passes through between its ends' own cells, each beside the one
+        /// before it, so that a barrier one cell thick is met wherever the line crosses it; each at the point where the
+        /// step enters it.
+        /// </summary>
+        private static void Between(Cofferdams.Raster g, float ax, float az, float bx, float bz, int segment, List<Step> line)
+        {
+            int cx = (int)Math.Floor((ax - g.X0) / 0.5f), cz = (int)Math.Floor((az - g.Z0) / 0.5f);
+            int ex = (int)Math.Floor((bx - g.X0) / 0.5f), ez = (int)Math.Floor((bz - g.Z0) / 0.5f);
+            int sx = Math.Sign(ex - cx), sz = Math.Sign(ez - cz);
+            while (Math.Abs(ex - cx) + Math.Abs(ez - cz) > 1)
+            {
+                // The boundaries the step meets next, across x and across z, as fractions of it.
+                float tx = sx == 0 ? float.MaxValue : (g.X0 + (cx + (sx > 0 ? 1 : 0)) * 0.5f - ax) / (bx - ax);
+                float tz = sz == 0 ? float.MaxValue : (g.Z0 + (cz + (sz > 0 ? 1 : 0)) * 0.5f - az) / (bz - az);
+                bool alongX = cz == ez || cx != ex && tx <= tz;
+                if (alongX) cx += sx; else cz += sz;
+                float t = Mathf.Clamp01(alongX ? tx : tz);
+                if (cx >= 0 && cz >= 0 && cx < g.W && cz < g.H)
+                    line.Add(new Step { Cell = cz * g.W + cx, Segment = segment, X = ax + (bx - ax) * t, Z = az + (bz - az) * t, Between = true });
+            }
         }
 
         internal static List<(int Ditch, int Barrier, HashSet<int> Cross, int Segment, float Along, float X, float Z, bool Held, bool Fenced)> Cuts(List<List<Step>> lines, Func<int, (float, float, float, float)> segment, int[] body, bool[] barrier, bool[] natural, HashSet<int> claimed, bool[] edge)
@@ -543,6 +567,8 @@ namespace Dalvavo
                 foreach (Step step in line)
                 {
                     int cell = step.Cell;
+                    // A cell passed between two points counts only as a barrier crossed.
+                    if (step.Between && body[cell] >= 0) continue;
                     // Entering a new body records a gap only if there was an earlier body and a
                     // natural barrier was crossed in between. The first body of each line always
                     // records a null gap.

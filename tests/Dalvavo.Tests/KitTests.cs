@@ -19,9 +19,9 @@ public class KitTests : IDisposable
     const float LowBankX = -6520f, LowBankZ = 2707.5f;
 
     /// <summary>A world with the player at (x, z), devcommands on, once the rivers' lines are worked out.</summary>
-    static void Player(float x = RiverX, float z = RiverZ)
+    static void Player(float x = RiverX, float z = RiverZ, string seed = "DalvavoTest")
     {
-        Start.World(x: x, z: z);
+        Start.World(seed, x: x, z: z);
         Dalvavo.CurrentPush.Players.Value = 0f;
         Rights();
         WaitFor(() => Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) != null, "the rivers' lines", 30f);
@@ -64,6 +64,22 @@ public class KitTests : IDisposable
         // The layout read back from the world finds every piece that was laid.
         Assert.Contains("layout read back from " + built.Groups[1].Value + " of " + built.Groups[1].Value + " built pieces", said);
         Assert.Equal(int.Parse(built.Groups[1].Value), Piece.s_allPieces.Count(p => p.name.StartsWith("stone_wall_4x2")));
+    }
+
+    // A kit dam's wall is about one cell of the dams' look thick. On this stretch of Kvernfoss7's river 0, a wall laid
+    // a few centimetres one way or the other along the line was stepped over by the line's points and never found.
+    [Fact]
+    public void KitDamIsFoundWhereverAlongTheRiversLineItsWallStands()
+    {
+        foreach (float t in new[] { 0.5225f, 0.525f, 0.5275f })
+        {
+            float x = 4200.7383f + 7.1889f * t, z = 1917.1213f + 3.5158f * t;
+            Player(x, z, "Kvernfoss7");
+            Transform me = global::Player.m_localPlayer.transform;
+            me.position = new Vector3(x, me.position.y, z);
+            Assert.Matches(@"kit dam: a \d+ m wall across river 0 at \(420[45], 1919\)", Start.Type("dalvavo kit dam"));
+            Awaiting("kit dam 1: the server found it", 0f, 90f);
+        }
     }
 
     [Fact]
