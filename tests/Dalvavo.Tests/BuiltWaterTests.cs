@@ -306,9 +306,8 @@ public class BuiltWaterTests
             var down = new Vector2(dam.DownX, dam.DownZ).normalized;
             var pond = new Vector3(dam.X - 12f * down.x, 31f, dam.Z - 12f * down.y);
             Assert.True(Until(() => (BuiltSurfaces.PondHere(pond) ?? "").StartsWith("Drawn as a body"), 20f, 0.25f, 0.25f), BuiltSurfaces.PondHere(pond) ?? "no pond");
-            // What floats there meets the water at the body's level, not the sheet's under it.
-            Assert.True(BuiltSurfaces.TryLevel(pond.x, pond.z, out float drawn));
-            Assert.True(Until(() => Math.Abs(Floating.GetLiquidLevel(new Vector3(pond.x, drawn - 0.5f, pond.z)) - drawn) < 0.1f, 10f, 0.25f, 0.25f), Start.Type("dalvavo ownwater show"));
+            // What floats there meets the water at the body's level (as it is now: the pond still fills), not the sheet's under it.
+            Assert.True(Until(() => BuiltSurfaces.TryLevel(pond.x, pond.z, out float drawn) && Math.Abs(Floating.GetLiquidLevel(new Vector3(pond.x, drawn - 0.5f, pond.z)) - drawn) < 0.1f, 10f, 0.25f, 0.25f), Start.Type("dalvavo ownwater show"));
             // The zone's water (its wave aside) and the API feel it at the pond's level, while the sheet under it isn't drawn up.
             float level = Dams.Live[0].Level;
             Assert.True(Math.Abs(TideLevels.SeaSheet(pond).GetWaterSurface(pond, 0f) - level) < 0.05f, BuiltSurfaces.PondHere(pond));
