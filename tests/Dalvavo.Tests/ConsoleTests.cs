@@ -194,10 +194,10 @@ public class ConsoleTests
         bool was = Rights(true);
         try { Assert.Matches(@"(?m)^kit dam: a \d+ m wall across river 5 at \(45\d\d, -35\d\d\), its crest 32\.\d\d", Start.Type("dalvavo kit dam 2 anyway")); }
         finally { Rights(was); }
-        // It holds the river back there: the server works out its pool, its flood up the river looking up to 2 km
-        // round it, which takes twenty real seconds or more (the player kept by it meanwhile, as the frames run
-        // the game's clock faster).
-        With(CurrentPush.Players, 0f, () => WaitFor(() => Dams.Records.Count == 1 && Dams.Records[0].State == Dams.Verdict.Judged, "the dam's pool", 180f, ahead: 0.5f));
+        // It holds the river back there: the server works out its pool, its flood up the river in a box that
+        // grows to 4 km round it, which takes minutes of real time on a slow machine, waited on as long as the
+        // kit's own watch (the player kept by it meanwhile, as the frames run the game's clock faster).
+        With(CurrentPush.Players, 0f, () => WaitFor(() => Dams.Records.Count == 1 && Dams.Records[0].State == Dams.Verdict.Judged, "the dam's pool", 600f, ahead: 0.5f));
 
         string said = Start.Type("dalvavo dam");
         Assert.Contains("dams: the server (this game) knows 1 dam;", said);

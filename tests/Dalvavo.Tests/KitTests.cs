@@ -49,7 +49,7 @@ public class KitTests : IDisposable
     {
         string said = Start.Type("dalvavo kit dam 3 anyway");
         Assert.Contains("built there whatever that says", said);
-        return said + Awaiting("layout read back", 0f, 120f);
+        return said + Awaiting("layout read back", 0f, 600f);
     }
 
     // L09
@@ -241,6 +241,8 @@ public class KitTests : IDisposable
         string said = Start.ServerCommand("scenario kitwait " + RiverX + " " + RiverZ + " every 1 radius 8");
         Assert.Contains("scenario kitwait: 1 steps round (4510, -3580), a dump every 1 s (8 m each way)", said);
         Assert.Contains("scenario: kitwait is running", Start.ServerCommand("scenario kitwait"));
+        // The steps wait up to 180 real seconds for the zones, the rivers' lines and the server's plan; the clock skips on after.
+        WaitFor(() => ZoneSystem.instance.IsZoneLoaded(new Vector3(RiverX, 0f, RiverZ)) && Dalvavo.CurrentField.Lines.For(WorldGenerator.instance) != null && Dalvavo.Cofferdams.Plan != null, "the server round the scenario", 180f);
         said += Awaiting("kitwait: over", skip: 1f);
         var over = Regex.Match(said, @"scenario kitwait: over \(its steps are done\): (\d+) frames in (\S+);");
         Assert.True(over.Success, said);
@@ -338,7 +340,7 @@ public class KitTests : IDisposable
     public void KitDamsCheckByAMouthWorksThePoolOutOverABiggerBox()
     {
         Player(5340f, -4240f);
-        string said = Start.Type("dalvavo kit dam 2 anyway") + Awaiting("layout read back", 0f, 120f);
+        string said = Start.Type("dalvavo kit dam 2 anyway") + Awaiting("layout read back", 0f, 600f);
         Assert.Contains("checked first:", said);
         Assert.DoesNotContain("the check failed", said);
     }
