@@ -220,6 +220,8 @@ public class KitTests : IDisposable
     {
         Player();
         Assert.Contains("dalvavo scenedump series <seconds, 1 to 1800>", Start.Type("dalvavo scenedump series 0"));
+        // In real time, so not while the sea is still being solved on the workers the dumps are written on.
+        WaitFor(() => !Dalvavo.CurrentField.SeaPending, "the sea", 180f);
         Assert.Contains("a dump every 1 s (8 m each way) into", Start.Type("dalvavo scenedump series 3 1 8"));
         // In real time: the dumps are written on a worker, one a second.
         string said = Awaiting("scenario series: over");
