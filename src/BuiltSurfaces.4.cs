@@ -134,8 +134,8 @@ internal static partial class BuiltSurfaces
 
         void Solve(float a, float b, float c, out float A, out float B, out float C)
         {
-            A = (a * (p2.z - p0.z) - b * (p1.z - p0.z) + c * (p1.z - p2.z)) / det;
-            B = (b * (p1.x - p0.x) - a * (p2.x - p0.x) + c * (p0.x - p2.x)) / det;
+            A = (a * (p1.z - p2.z) + b * (p2.z - p0.z) + c * (p0.z - p1.z)) / det;
+            B = (a * (p2.x - p1.x) + b * (p0.x - p2.x) + c * (p1.x - p0.x)) / det;
             C = a - A * p0.x - B * p0.z;
         }
     }
