@@ -71,6 +71,12 @@ namespace Dalvavo
                 while (CurrentField.Live == field && waited < 600)
                 {
                     if (field.Ready && field.Levels != null) return field.Levels;
+                    if (field.Ready && !CurrentField.planning)
+                    {
+                        // Nothing is being planned: start it, or stop waiting if it can't start.
+                        CurrentField.WantLevels();
+                        if (!CurrentField.planning && field.Levels == null) break;
+                    }
                     Thread.Sleep(1000);
                     waited++;
                 }
@@ -170,7 +176,7 @@ namespace Dalvavo
                                 }
                                 else z = Mathf.Max(z, points[p].Rise * scale);
                                 wet = true;
-                                if (points[p].Lake && points[p].HalfWidth >= 32f && !full) wide = true;
+                                if (points[p].Lake && points[p].HalfWidth >= 32f) wide = true;
                             }
                         }
                     }
