@@ -167,10 +167,9 @@ namespace Dalvavo
 
         private static void Carry(Site s, Dams.Dam d, double clock, Action change)
         {
-            change();
-            if (d.Pool == null || d.Reach == null) return;
+            if (d.Pool == null || d.Reach == null) { change(); return; }
             // Without a running pool the change stands alone and nothing is marked dirty.
-            Checkpoint(d, clock, d.Pool.Q, null);
+            Checkpoint(d, clock, d.Pool.Q, at => change());
             dirty = true;
         }
 
