@@ -771,7 +771,8 @@ namespace Dalvavo
                 // Redrawing is asked for only when the carry or the offset moved by 1 mm or more
                 // since it was last drawn. NaN in DrawnCarry and DrawnNow after Changed always
                 // forces the first redraw.
-                if (Math.Abs(carry - p.DrawnCarry) >= 0.001f || Math.Abs(cur - p.DrawnNow) >= 0.001f)
+                if (float.IsNaN(p.DrawnCarry) || float.IsNaN(p.DrawnNow) ||
+                    Math.Abs(carry - p.DrawnCarry) >= 0.001f || Math.Abs(cur - p.DrawnNow) >= 0.001f)
                 {
                     p.DrawnCarry = carry;
                     p.DrawnNow = cur;
