@@ -286,7 +286,8 @@ internal static partial class KeptPoolsServer
             }
             var s = new Side { P = pools[k], Self = selves[k], Seeds = seeds[k], E = part, Hash = Identity(g, part, rim) };
             s.Curve = StorageCurve.Of(part, g.Ground, 0.25f, lowest, 0.05f, Rows(lowest, cut));
-            Ends(g, seeds[k], at.M, out s.RimCell, out _);
+            if (seeds[k].Count > 0) Ends(g, seeds[k], at.M, out s.RimCell, out _);
+            else s.RimCell = -1;
             s.Rim = s.RimCell >= 0 ? at.M[s.RimCell] : float.PositiveInfinity;
             sides.Add(s);
         }
