@@ -41,7 +41,7 @@ namespace Dalvavo
         private const int RayBudget = 800;            // rays cast against colliders each scan
 
         // A piece's shape at the waterline is measured once per collider and level and
-        // kept for as long as the world keeps.
+        // kept for as long as the world keeps and the piece stays where it was measured.
         private static WorldGenerator sectionsFor;
         private static readonly Dictionary<(int, int), Section> sections = new Dictionary<(int, int), Section>();
         private static readonly List<Vector2> cut = new List<Vector2>();
@@ -290,7 +290,7 @@ namespace Dalvavo
 
         /// <summary>One disc of an obstacle that the flow is deflected round.</summary>
         private sealed class Circle { public float X, Z, R; public Vector2 U; public float Speed; }
-        private struct Section { public bool Cuts; public Vector3 Centre; public Vector2 Along; public float Length, Width; public float[] Outline; }
+        private struct Section { public bool Cuts; public Vector3 Centre; public Vector2 Along; public float Length, Width; public float[] Outline; public Vector3 At; }
         private sealed class Near { public Circle[] Circles; public Body[] Bodies; public Porous[] Screens = noScreens; }
         private sealed class Porous
         {
@@ -523,7 +523,8 @@ namespace Dalvavo
             // reuses the same measure. A measure that found no cut is kept too, and the collider
             // is not cast at again.
             var key = (c.GetInstanceID(), Mathf.RoundToInt(level * 4f));
-            if (!sections.TryGetValue(key, out var section))
+            // A measure is reused only while the collider's centre stays within 0.1 m of where it was.
+            if (!sections.TryGetValue(key, out var section) || (section.At - world.center).sqrMagnitude >= 0.01f)
             {
                 float step = Mathf.Clamp(reach / 20f, 0.25f, 2f);
                 // Two rays per row along each axis. For a 10 × 4 piece the step is 0.5 and the
@@ -533,6 +534,7 @@ namespace Dalvavo
                 if (spend > rays) return false;
                 rays -= spend;
                 section = Measure(c, world, level - 0.1f, step);
+                section.At = world.center;
                 sections[key] = section;
             }
             if (!section.Cuts) return false;
