@@ -165,9 +165,9 @@ static partial class TestKit
                     float here = Ground(at);
                     bool settled = !float.IsNaN(here);
                     var pond = PondNear(wall, double.NaN);
-                    // A pond that reads its ground at 1 m or less, or NaN, or has its level over
-                    // that ground, still counts as dry here.
-                    bool dry = pond == null || !(pond.Ground > 1f) || pond.Level > pond.Ground;
+                    // A pond that reads its ground at 1 m or less, or NaN, or has its level not
+                    // over that ground, still counts as dry here.
+                    bool dry = pond == null || !(pond.Ground > 1f) || !(pond.Level > pond.Ground);
                     return (settled && Math.Abs(here - floor) < 0.01f && dry,
                         $"{(w.Length == 0 ? (settled ? Invariant($"the stroke reads {here:0.00}") : "the levels aren't back yet") : string.Join("; ", w))}" +
                         (dry ? "" : Invariant($"; the pond ({pond!.Id}) looks at {pond.Ground:0.00} and finds water {pond.Depth:0.00} m over it")),
