@@ -339,7 +339,14 @@ namespace Dalvavo
         // wall, in every course.
         private static string Breach(List<Part> dam, float centre, float width, bool lab, Action<List<Part>> taking = null)
         {
-            Shape wall = ShapeOf(dam.First(p => p.Kind == Wall).Zdo.GetPrefab());
+            Part first = dam.FirstOrDefault(p => p.Kind == Wall);
+
+            if (first == null)
+            {
+                return "kit breach: that dam has no wall pieces left";
+            }
+
+            Shape wall = ShapeOf(first.Zdo.GetPrefab());
             // With no shape, the step is 0 and only pieces whose anchor lies inside the width are
             // taken.
             float step = wall != null ? wall.Pitch : 0f;
