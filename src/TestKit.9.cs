@@ -24,7 +24,7 @@ internal static partial class TestKit
         for (int k = back.Count - 1; k >= 0; k--) // newest first, so an overlap settles back to the older mark
         {
             Dug d = back[k];
-            if (Heightmap.FindHeightmap(new Vector3(d.X, 0, d.Z)) == null) { skipped++; continue; }
+            if (Heightmap.FindHeightmap(new Vector3(d.X, 0, d.Z)) == null) { skipped++; digs.Insert(0, d); continue; }
             // The stroke turned back to level, at that spot's height noted before
             Stroke(d.Op, new Vector3(d.X, d.Before - d.Op.m_settings.m_levelOffset, d.Z));
             n++;

@@ -146,6 +146,26 @@ public class KitTests : IDisposable
         Assert.Contains("its floor 1 m under the water", said);
     }
 
+    // L14: the strokes a clear finds out of the loaded zones stay noted, so a clear from nearer levels them back.
+    [Fact]
+    public void KitClearLevelsBackFromNearerWhatLayOutOfTheLoadedZones()
+    {
+        Player(LowBankX, LowBankZ);
+        Start.Type("dalvavo kit pool");
+        Awaiting("the basin dug");
+        Start.Type("dalvavo kit stop");
+        var me = global::Player.m_localPlayer.transform;
+        Vector3 home = me.position;
+        me.position = home + new Vector3(600f, 0f, 0f);
+        Start.Frames(20);
+        string far = Start.Type("dalvavo kit clear 1000 ground");
+        if (!far.Contains("out of the loaded zones")) far += Awaiting("out of the loaded zones");
+        Assert.Contains("0 strokes of the kit's digging levelled back to the heights noted before; 4 out of the loaded zones left as they are", far);
+        me.position = home;
+        Start.Frames(20);
+        Assert.Contains("levelling back 4 strokes of its digging", Start.Type("dalvavo kit clear 1000 ground"));
+    }
+
     // L13, L14
     [Fact]
     public void KitLogsLaysLogsUpstreamAndKitClearTakesThemAway()
