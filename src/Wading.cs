@@ -39,7 +39,7 @@ internal static class Wading
   /// <summary>
   /// Clamped so it is never negative.
   /// </summary>
-  internal static float SwimFrom(Character c) { return Math.Max(0.0f, c.m_swimDepth - Give); }
+  internal static float SwimFrom(Character c) { return Math.Max(0.0f, c.m_swimDepth); }
 
   // Swim depth and the slowest pace of the local player, or else of the player prefab.
   internal static void Remember()
