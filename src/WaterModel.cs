@@ -109,6 +109,7 @@ internal struct Control
   // The opening at a time: From before the change, Opening after the ramp, linear between.
   internal float OpeningAt(double time)
   {
+    if (time < At) return From;
     if (!(Ramp > 0.0) || time >= At + Ramp) return Opening;
     if (time <= At) return From;
     // From 0 to 1, starting at day 10 over 2 days: at day 11 the opening is 0.5.
