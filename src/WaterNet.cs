@@ -99,7 +99,8 @@ namespace Dalvavo
         private static float boundsAt = float.NegativeInfinity;
         private static readonly List<Jump> bores = new List<Jump>();
         private static readonly List<Jump> unbored = new List<Jump>();
-        private static readonly List<(double, float, float, float)> jumped = new List<(double, float, float, float)>();
+        [ThreadStatic]
+        private static List<(double, float, float, float)> jumped;
         private static readonly HashSet<long> train = new HashSet<long>();
         private static readonly HashSet<long> trained = new HashSet<long>();
         private static readonly Dictionary<long, List<BandNode>> bandOf = new Dictionary<long, List<BandNode>>();
@@ -1137,6 +1138,7 @@ namespace Dalvavo
             Front f = w.Reach.Front;
             if (!w.Runs || w.Change.History == null || f.Points.Length == 0) return;
             float latest = f.Latest(f.Mouth);
+            if (jumped == null) jumped = new List<(double, float, float, float)>();
             w.Change.History.Jumps(now - Math.Min(300.0, (double)(latest + BoreTime)), FrontStep * on.OwnOf(f, 0),
                 jumped);
             if (jumped.Count == 0) return;
