@@ -168,7 +168,7 @@ namespace Dalvavo
 
         static void Fords(StringBuilder json, Field f)
         {
-            jh s = new jh { f = f };
+            FordMeasure s = new FordMeasure { f = f };
             Stopwatch w = Stopwatch.StartNew();
             s.plan = s.f.Levels; s.points = s.f.Points;
             int count = s.points.Length;
@@ -177,7 +177,7 @@ namespace Dalvavo
             // spring-neap 0.2 give 2 + 1.5 × 1.2 = 3.8 m.
             s.limit = (float.IsNaN(wade) ? 2f : wade) + Math.Max(0f, TideLevels.Range.Value) * (1f + Math.Max(0f, TideTime.SpringNeap.Value));
             s.deepest = new float[count];
-            Parallel.For(0, count, Half, s.cug);
+            Parallel.For(0, count, Half, s.Measure);
             var at = new List<int>();
             var deep = new List<ushort>();
             for (int i = 0; i < count; i++)

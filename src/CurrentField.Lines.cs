@@ -407,7 +407,7 @@ namespace Dalvavo
         /// The fords' measure: per river point, the deepest water across it at the river's usual
         /// level, from bank to bank and a margin past them.
         /// </summary>
-        private sealed class jh
+        private sealed class FordMeasure
         {
             public Field f;
             public RiverLevels.Plan plan;
@@ -415,7 +415,7 @@ namespace Dalvavo
             public float limit;
             public float[] deepest;
 
-            internal void cug(int i)
+            internal void Measure(int i)
             {
                 Point p = points[i];
                 // Dry ground is no ford.
