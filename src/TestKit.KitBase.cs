@@ -16,7 +16,7 @@ namespace Dalvavo
             var blocks = new (float x, int[] heights)[] { (-6.50F, new[] { 1, 2, 3 }), (-2.50F, new[] { 0, 1, 2, 3 }), (1.50F, new[] { 0, 1, 2, 3 }),
                 (5.50F, new[] { 0, 1, 2, 3 }), (9.50F, new[] { 1, 2, 3 }), (13.50F, new[] { 2, 3 }) };
             var parts = blocks.SelectMany(c => c.heights.Select(k => (x: c.x, k))).ToList();
-            var corners = parts.Where(q => q.k <= 2).Select(q => (q.k, at: atm(q.x))).ToList();
+            var corners = parts.Where(q => q.k <= 2).Select(q => (q.k, at: SlotIndex(q.x))).ToList();
 
             var run = CornerPieces(parts, 11.5F, 4F, true, 1, out var inMost, out var first, out var last);
             var other = CornerPieces(parts, 7.5F, 4F, false, 1, out var otherMost, out _, out _);
@@ -29,8 +29,8 @@ namespace Dalvavo
             // a second build of the same corner, and one `rebuild` after the first: at
             // the leaving pin the corner must be put back, and at a distant one it must
             // be left alone
-            var put = run.Select(i => (piece: parts[i].k, at: atm(parts[i].x))).ToList();
-            var all = new HashSet<(int, int)>(parts.Select(q => (q.k, at: atm(q.x))).Except(put));
+            var put = run.Select(i => (piece: parts[i].k, at: SlotIndex(parts[i].x))).ToList();
+            var all = new HashSet<(int, int)>(parts.Select(q => (q.k, at: SlotIndex(q.x))).Except(put));
             var back = PutBack(corners, put, all);
             var leftBack = PutBack(corners, Array.Empty<(int, int)>(), all);
 

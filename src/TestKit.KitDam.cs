@@ -248,7 +248,7 @@ internal static partial class TestKit
             // The first place's answer is kept apart for the final report; every later one, the
             // built one included, goes into `tried`.
             if (plan == first) there = got;
-            else tried.Add(Invariant($"{ati(shifted)}, at ({plan.Mid.x:0}, {plan.Mid.y:0}): ") + (got.Verdict == Dams.Verdict.Bypassed
+            else tried.Add(Invariant($"{AlongText(shifted)}, at ({plan.Mid.x:0}, {plan.Mid.y:0}): ") + (got.Verdict == Dams.Verdict.Bypassed
                    ? "the water would go round it too" : got.Words));
             // Only `Judged` counts as holding; with `anyway` the first answer ends the loop, so
             // nothing is shifted.
@@ -262,7 +262,7 @@ internal static partial class TestKit
                 var why = "the river's line ends before it";
                 var shifted2 = line >= 0 ? Site(net, line, i, height, wall, at, lab, out why) : null;
                 // A place `Site` turns down is recorded and skipped without asking the server.
-                if (shifted2 == null) tried.Add(ati(Others[next]) + ": " + why);
+                if (shifted2 == null) tried.Add(AlongText(Others[next]) + ": " + why);
                 else
                 {
                     plan = shifted2;
@@ -289,7 +289,7 @@ internal static partial class TestKit
         }
         // `tried` always holds the built place's own entry here, so the list is shown only when
         // more than one place was tried.
-        var how = plan == first ? "" : Invariant($"; ahead of you, at ({first.Mid.x:0}, {first.Mid.y:0}), it wouldn't hold ({there.Words}), so it's built {ati(shifted)} instead") +
+        var how = plan == first ? "" : Invariant($"; ahead of you, at ({first.Mid.x:0}, {first.Mid.y:0}), it wouldn't hold ({there.Words}), so it's built {AlongText(shifted)} instead") +
                                        (tried.Count > 1 ? " (the places tried: " + string.Join("; ", tried) + ")" : "");
         Say(Raise(at, plan, wall, lab, "; checked first: " + (got.Verdict == Dams.Verdict.Judged ? "" : "it won't hold, built anyway: ") + got.Words + how), lab);
     }

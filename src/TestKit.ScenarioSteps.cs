@@ -415,12 +415,6 @@ internal static partial class TestKit
         return back;
     }
 
-    /// <summary>A slot index for a distance along the wall (the layout's 4 m steps).</summary>
-    private static int atm(float along) => SlotIndex(along);
-
-    /// <summary>A distance along the river in words.</summary>
-    private static string ati(float m) => AlongText(m);
-
     /// <summary>Whether a point lies on a wall's segment: within 4 m of it, flat.</summary>
     private static bool Insegment(float x, float z, Vector2 from, Vector2 to) => Off(new Vector2(x, z), from, to) <= 4f;
 
