@@ -7,7 +7,7 @@ namespace Dalvavo
 {
     internal static partial class DamsServer
     {
-        private sealed partial class pc
+        private sealed partial class SeriesBreachRun
         {
             internal bool Run()
             {
@@ -591,7 +591,7 @@ namespace Dalvavo
             }
         }
 
-        private sealed class pl
+        private sealed class ReachTail
         {
             public WaterKey reach;
             public float tail;

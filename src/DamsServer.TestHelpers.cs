@@ -248,7 +248,7 @@ namespace Dalvavo
 
         internal static (float, float, float, float, bool, bool, float, float) Breach(bool hand, bool own)
         {
-            var a = new oq();
+            var a = new TwoDamScene();
             sites.Clear();
             a.g = new Cofferdams.Raster { X0 = -10f, Z0 = -16f, W = 100, H = ReconciledKept };
             a.w = a.g.W;
@@ -261,13 +261,13 @@ namespace Dalvavo
             for (int c = 0; c < cells; c++)
             {
                 a.g.Datum[c] = 31.09f;
-                a.g.Ground[c] = a.g.Made[c] = BankGround(a.dov(c), a.dow(c));
-                a.g.Shut[c] = Closed(a.dov(c), a.dow(c)) ? Math.Max(33.09f, a.g.Ground[c]) : a.g.Ground[c];
+                a.g.Ground[c] = a.g.Made[c] = BankGround(a.X(c), a.Z(c));
+                a.g.Shut[c] = Closed(a.X(c), a.Z(c)) ? Math.Max(33.09f, a.g.Ground[c]) : a.g.Ground[c];
             }
 
             var lines = new List<List<Step>> { LineAcross(a.g, .25f) };
             Waters waters = WatersOf(a.g);
-            var cuts = Cuts(lines, a.dox, waters.Body, waters.Barrier, waters.Natural, Claimed(a.g), Edges(waters.Body, waters.Bodies, a.w, h));
+            var cuts = Cuts(lines, a.Cut, waters.Body, waters.Barrier, waters.Natural, Claimed(a.g), Edges(waters.Body, waters.Bodies, a.w, h));
             // The scene needs exactly two cuts, one per wall. Any other count returns NaN and
             // false throughout.
             if (cuts.Count != 2)
@@ -284,7 +284,7 @@ namespace Dalvavo
             // and the raster alike, so all three agree.
             if (own)
             {
-                int y = Enumerable.Range(0, a.d1.Wall.Length).First(a.doy);
+                int y = Enumerable.Range(0, a.d1.Wall.Length).First(a.BesideWall);
                 a.d1.Wall[y] = true;
                 first.Stamp[y] = 33.09f;
                 a.g.Shut[a.g.CellAt(a.d1.BX0 + (y % a.d1.BW + .5f) * .5f, a.d1.BZ0 + (y / a.d1.BW + .5f) * .5f)] = 33.09f;
@@ -293,12 +293,12 @@ namespace Dalvavo
             // Sluice cells go back to ground only after the cuts and judging, so the sluice still
             // counted as wall while the dams were being found.
             for (int c = 0; c < cells; c++)
-                if (Sluice(a.dov(c), a.dow(c)) && Math.Abs(a.dow(c)) < 5f) a.g.Shut[c] = a.g.Ground[c];
+                if (Sluice(a.X(c), a.Z(c)) && Math.Abs(a.Z(c)) < 5f) a.g.Shut[c] = a.g.Ground[c];
 
             Check(first, a.g, 1000d);
             Check(second, a.g, 1000d);
             Checkpoint(a.d1, 1000d, 26.9f, null, a.d1.Pool.VolumeAt(32.1f));
-            Checkpoint(a.d2, 1000d, 28.3f, a.doz, a.d2.Pool.VolumeAt(33.45f));
+            Checkpoint(a.d2, 1000d, 28.3f, a.FeedSecond, a.d2.Pool.VolumeAt(33.45f));
 
             float most = float.NegativeInfinity, swing = 0f;
             bool joined = false;
@@ -525,14 +525,14 @@ namespace Dalvavo
             return 13.6f * Mathf.Pow(pond - 27.1f, 1.5f);
         }
 
-        private static void AddZone(int a, int b, ref pk c)
+        private static void AddZone(int a, int b, ref ZoneGrid c)
         {
             // Neighbours outside the grid are dropped, so edge cells add fewer zones.
             if (a < 0 || b < 0 || a >= c.w || b >= c.h) return;
             c.zones.Add(CurrentField.Key(ZoneOf(c.f.X0 + (a + .5f) * 4f), ZoneOf(c.f.Z0 + (b + .5f) * 4f)));
         }
 
-        private static void AddZones(int c, ref pk a)
+        private static void AddZones(int c, ref ZoneGrid a)
         {
             int x = c % a.w, y = c / a.w;
             AddZone(x, y, ref a); AddZone(x - 1, y, ref a); AddZone(x + 1, y, ref a); AddZone(x, y - 1, ref a); AddZone(x, y + 1, ref a);

@@ -628,7 +628,7 @@ namespace Dalvavo
         /// <summary>Two dams in series, the upper breached through a gap into the lower's ring.</summary>
         internal static bool SeriesBreachTest(out string said)
         {
-            var run = new pc { hole = false };
+            var run = new SeriesBreachRun { hole = false };
             bool ok = Isolated(run.Run);
             said = run.words ?? "";
             return ok;
@@ -637,14 +637,14 @@ namespace Dalvavo
         /// <summary>The same with the breach a hole under the wall still standing.</summary>
         internal static bool HoleBreachTest(out string said)
         {
-            var run = new pc { hole = true };
+            var run = new SeriesBreachRun { hole = true };
             bool ok = Isolated(run.Run);
             said = run.words ?? "";
             return ok;
         }
 
         /// <summary>The breach scene's run: whether it breaches through a hole, and what it saw.</summary>
-        private sealed partial class pc
+        private sealed partial class SeriesBreachRun
         {
             internal bool hole;
             internal string words;
@@ -653,7 +653,7 @@ namespace Dalvavo
         /// <summary>The damflood run's ground, made once.</summary>
         private sealed partial class LabTask
         {
-            private Func<float, float, float> dqr;
+            private Func<float, float, float> heightAt;
         }
 
         /// <summary>
@@ -661,24 +661,24 @@ namespace Dalvavo
         /// the line's segment, the first cell beside dam 1's wall on its pond's side, and dam 2's
         /// feed from dam 1 when its pool is laid.
         /// </summary>
-        private sealed class oq
+        private sealed class TwoDamScene
         {
             public Cofferdams.Raster g;
             public int w;
             public Dams.Dam d1, d2;
 
-            internal float dov(int c) => XOf(g, c);
-            internal float dow(int c) => ZOf(g, c);
-            internal (float, float, float, float) dox(int segment) => CutAt(g, segment);
+            internal float X(int c) => XOf(g, c);
+            internal float Z(int c) => ZOf(g, c);
+            internal (float, float, float, float) Cut(int segment) => CutAt(g, segment);
 
-            internal bool doy(int y)
+            internal bool BesideWall(int y)
             {
                 if (d1.Wall[y] || d1.Below[y]) return false;
                 int col = y % d1.BW, row = y / d1.BW;
                 return col + 1 < d1.BW && d1.Wall[row * d1.BW + col + 1];
             }
 
-            internal void doz(double t)
+            internal void FeedSecond(double t)
             {
                 d2.Pool.Fed = Math.Max(-d2.Pool.Q, Dams.OutNow(d1, Dams.StoredOnGrid(d1, t), t, true) - d2.Pool.Q);
             }

@@ -18,8 +18,8 @@ namespace Dalvavo
                 {
                     var plan = CurrentField.LevelPlan
                         ?? CurrentField.LevelsFor(wg, rivers, ocean);
-                    // The height delegate is made once and cached in dqr.
-                    var sea = known ?? OceanCurrents.Solve(dqr ?? (dqr = HeightAt),
+                    // The height delegate is made once and cached in heightAt.
+                    var sea = known ?? OceanCurrents.Solve(heightAt ?? (heightAt = HeightAt),
                         ocean, edge, seed);
                     var lines = CurrentField.Lines.For(wg);
                     if (lines == null) { Status.Write("damflood: the rivers' points aren't worked out here (RiverLevels off?)"); return; }
@@ -113,14 +113,14 @@ namespace Dalvavo
                 return 128f;
             }
         }
-        private sealed class qz
+        private sealed class DamFailures
         {
             public int failed;
             public string after;
             public Dams.Dam d;
             public Dams.Dam taken;
 
-            internal void drl(int n, string why)
+            internal void Fail(int n, string why)
             {
                 failed++;
                 DamsServer.Failed(n, after, d, why);
@@ -129,9 +129,9 @@ namespace Dalvavo
             /// <summary>
             /// This matches only the same Dam instance, not an equal copy.
             /// </summary>
-            internal bool drm(Site o) { return ReferenceEquals(o.Dam, taken); }
+            internal bool Took(Site o) { return ReferenceEquals(o.Dam, taken); }
         }
-        private sealed class rd
+        private sealed class SeriesReadings
         {
             public Site s1;
             public Site s2;
@@ -157,7 +157,7 @@ namespace Dalvavo
             public float fullFree;
             public float fullEnd;
 
-            internal void drp(double t)
+            internal void PushDown(double t)
             {
                 Dams.StoredOnGrid(s1.Dam, t);
                 float arriving = DamsServer.Arriving(s1.Dam.History, t, 0f) - s1.HeldBack;
@@ -168,7 +168,7 @@ namespace Dalvavo
                 if (s2.Coffer < 0) DamsServer.Refeed(s2.Dam, t, arriving, 0f);
             }
 
-            internal bool drq()
+            internal bool Run()
             {
                 // 0.25 is exact in binary, so t lands exactly on 604, 616 and 640. The small
                 // tolerances only fix which side of each bound a window falls on.
@@ -277,7 +277,7 @@ namespace Dalvavo
                     if (!double.IsNaN(full) && Math.Abs(t - (full + 8d)) < 1e-06) fullEnd = level;
                     // The flows are pushed downstream after all of this step's readings, so the
                     // readings see the state before the push.
-                    drp(t);
+                    PushDown(t);
                 }
                 return true;
             }
@@ -334,25 +334,25 @@ namespace Dalvavo
             public int Cells, Reached, Laid, Solids, Points;
             public bool Grew;
         }
-        [StructLayout(LayoutKind.Auto)] private struct md
+        [StructLayout(LayoutKind.Auto)] private struct RaisedCells
         {
             public float[] raised;
         }
-        [StructLayout(LayoutKind.Auto)] private struct mh
+        [StructLayout(LayoutKind.Auto)] private struct Seeding
         {
             public List<int> seeds;
             public bool[] elsewhere;
             public List<int> own;
         }
-        [StructLayout(LayoutKind.Auto)] private struct mz
+        [StructLayout(LayoutKind.Auto)] private struct OnFootprint
         {
             public Storage.Footprint f;
         }
-        [StructLayout(LayoutKind.Auto)] private struct od
+        [StructLayout(LayoutKind.Auto)] private struct Radius
         {
             public float rad;
         }
-        [StructLayout(LayoutKind.Auto)] private struct pk
+        [StructLayout(LayoutKind.Auto)] private struct ZoneGrid
         {
             public int w, h;
             public HashSet<long> zones;
