@@ -136,7 +136,7 @@ namespace Dalvavo
                 CrestLow = 32.15f,
             };
             // What the case reads of its walls, their stones and the river under them.
-            var river = new cj { walls = walls, boxes = boxes, cut = a, axis = axis, wallDown = d2, record = record };
+            var river = new PieceWalls { walls = walls, boxes = boxes, cut = a, axis = axis, wallDown = d2, record = record };
             bool PondToNorth(Vector3 from, Vector3 way, float reach, out Vector3 point, out Vector3 normal) => river.Ray(from, way, reach, out point, out normal);
             float PondDepth(float x, float z) => river.Floor(x, z);
             float PondSurfaceAt(Vector2 at) => river.SolidAt(at);

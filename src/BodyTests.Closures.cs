@@ -8,7 +8,7 @@ namespace Dalvavo;
 
 internal static partial class BodyTests
 {
-  private sealed partial class cj
+  private sealed partial class PieceWalls
   {
     /// <summary>
     /// Returns the nearest hit over all walls; point and normal stay zero when no wall is hit.

@@ -47,7 +47,7 @@ internal static partial class BodyTests
 
   // ------------------------------------------------------------------ what the cases' closures hold
 
-  private sealed partial class cj
+  private sealed partial class PieceWalls
   {
     public List<TestDam> walls;
     public List<BodyMesh.Stone.Box> boxes;

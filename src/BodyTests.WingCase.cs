@@ -33,7 +33,7 @@ namespace Dalvavo
                 H0 = 30.554f, Dh = 0.07f
             };
             var stone = new BodyMesh.Stone(boxes);
-            var standing = new cj { boxes = boxes };
+            var standing = new PieceWalls { boxes = boxes };
             bool Standing(float x, float z, float margin) => standing.InBox(x, z, margin);
             // How far past the wall's back a point lies (the pond's side negative), off the nearest
             // piece, and how far along that piece it is.
@@ -266,7 +266,7 @@ namespace Dalvavo
                 float h = record.Height(x, z);
                 return float.IsNaN(h) ? 32f : h;
             }
-            var built = new cj { walls = walls, boxes = boxes, record = record };
+            var built = new PieceWalls { walls = walls, boxes = boxes, record = record };
             bool CastDown(Vector3 from, Vector3 way, float reach, out Vector3 point, out Vector3 normal) => built.Ray(from, way, reach, out point, out normal);
             // What is solid: a piece's top inside it, the ground elsewhere.
             float HeightAt(float x, float z)
