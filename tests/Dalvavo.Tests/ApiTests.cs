@@ -374,7 +374,7 @@ public class ApiTests
         Assert.False(DalvavoApi.StartTestRain(1f));
     }
 
-    // A04: the tide held at its turns and strengths shows in the queries.
+    // The tide held at its turns and strengths shows in the queries.
     [Fact]
     public void TideHoldsShowInPhaseHeightTurnAndSpringNeap()
     {
@@ -415,7 +415,7 @@ public class ApiTests
         });
     }
 
-    // A10: the tide's events wait out the quiet minute, and a failing handler doesn't stop the others.
+    // The tide's events wait out the quiet minute, and a failing handler doesn't stop the others.
     [Fact]
     public void TideEventsWaitOutTheQuietMinuteAndHandlersStandAlone()
     {

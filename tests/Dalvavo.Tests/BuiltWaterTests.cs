@@ -61,7 +61,7 @@ public class BuiltWaterTests
         finally { Rights(false); if (File.Exists(file)) File.Delete(file); }
     }
 
-    // A14: a gate set in the kit dam is the dam's gate, and the API's dam work there is the gate's.
+    // A gate set in the kit dam is the dam's gate, and the API's dam work there is the gate's.
     [Fact]
     public void AKitGateIsTheDamsGateAndItsWorkIsTold()
     {
@@ -228,7 +228,7 @@ public class BuiltWaterTests
             .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance)
             .GetValue(UnityEngine.Object.FindObjectsOfType<DalvavoPlugin>()[0]);
 
-    // F32, F33, C09, A12: a ring of wall pieces standing over the water in the river is found closed and
+    // A ring of wall pieces standing over the water in the river is found closed and
     // its water drawn down under the water outside; the API and the surface there say so.
     [Fact]
     public void ARingOfWallsInTheRiverIsDrained()
@@ -256,7 +256,7 @@ public class BuiltWaterTests
         Assert.True(TideLevels.SurfaceAt(middle) < before - 0.5f);
         Assert.Contains("1 closed ring", Start.Type("dalvavo cofferdam"));
         Rights(true);
-        // F33: found closed, it is taken as long drained, and the ships' mask lids it.
+        // Found closed, it is taken as long drained, and the ships' mask lids it.
         try { Assert.Contains(": on (1 rectangle)", Start.Type("dalvavo mask")); }
         finally { Rights(false); }
     }
@@ -279,7 +279,7 @@ public class BuiltWaterTests
         Assert.Contains("full in", said);
     }
 
-    // F32: a closed ring across a zone's edge stays closed when its player drifts off and only part of it is looked at.
+    // A closed ring across a zone's edge stays closed when its player drifts off and only part of it is looked at.
     [Fact]
     public void ARingHalfOutOfTheLookStaysClosed()
     {
@@ -294,7 +294,6 @@ public class BuiltWaterTests
         Assert.False(Until(() => { Player.m_localPlayer.transform.position = off; return !Dalvavo.Api.DalvavoApi.Cofferdam(middle, out var s) || !s.Sealed; }, 15f, 0.25f, 0.25f), Start.Type("dalvavo cofferdam"));
     }
 
-    // F37
     [Fact]
     public void ADamsPondIsDrawnAsABodyOfItsOwnWhereTheWaterIsFelt()
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 public class KeptPoolTests
 {
-    // F36, L12, W11: the kit's basin beside river 0, joined by its channel and cut off when it is
+    // The kit's basin beside river 0, joined by its channel and cut off when it is
     // filled, is kept by the server, and saving the world writes it to the world's file.
     [Fact]
     public void KitPoolIsKeptAndSavedWithTheWorld()

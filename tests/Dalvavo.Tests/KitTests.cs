@@ -52,7 +52,6 @@ public class KitTests : IDisposable
         return said + Awaiting("layout read back", 0f, 600f);
     }
 
-    // L09
     [Fact]
     public void KitDamBuildsAWallAcrossTheRiverLaidOnTheHammersSteps()
     {
@@ -101,7 +100,7 @@ public class KitTests : IDisposable
         Assert.Contains("kit torture x z [keep] [minutes] | kit base x z", Start.ServerCommand("kit torture 4510"));
     }
 
-    // L10, L11: both on one kit dam, since a kit dam takes some seconds to build and check.
+    // Both on one kit dam, since a kit dam takes some seconds to build and check.
     [Fact]
     public void KitGateBreachAndHoleWorkOnTheKitDam()
     {
@@ -136,7 +135,6 @@ public class KitTests : IDisposable
         Assert.Equal(standing - 1 - int.Parse(over.Groups[1].Value), Piece.s_allPieces.Count);
     }
 
-    // L12
     [Fact]
     public void KitPoolDigsABasinBesideTheRiver()
     {
@@ -146,7 +144,7 @@ public class KitTests : IDisposable
         Assert.Contains("its floor 1 m under the water", said);
     }
 
-    // L14: the strokes a clear finds out of the loaded zones stay noted, so a clear from nearer levels them back.
+    // The strokes a clear finds out of the loaded zones stay noted, so a clear from nearer levels them back.
     [Fact]
     public void KitClearLevelsBackFromNearerWhatLayOutOfTheLoadedZones()
     {
@@ -166,7 +164,6 @@ public class KitTests : IDisposable
         Assert.Contains("levelling back 4 strokes of its digging", Start.Type("dalvavo kit clear 1000 ground"));
     }
 
-    // L13, L14
     [Fact]
     public void KitLogsLaysLogsUpstreamAndKitClearTakesThemAway()
     {
@@ -179,7 +176,6 @@ public class KitTests : IDisposable
         Assert.Equal(0, UnityEngine.Object.FindObjectsOfType<ZNetView>().Count(v => v.name.StartsWith("FirTree_log")));
     }
 
-    // L15, L16 (stop)
     [Fact]
     public void KitTortureBuildsDamsMeasuresAndSumsUp()
     {
@@ -197,7 +193,6 @@ public class KitTests : IDisposable
         Assert.Contains("kit stop: nothing running", Start.Type("dalvavo kit stop"));
     }
 
-    // L16
     [Fact]
     public void KitStopEndsTheRunningJobsAndKitTestPassesItsLayouts()
     {
@@ -212,7 +207,6 @@ public class KitTests : IDisposable
         Assert.Contains("PASS  (c)", Start.ServerCommand("kit test"));
     }
 
-    // L17
     [Fact]
     public void SceneDumpWritesTheGroundRoundThePlayer()
     {
@@ -234,7 +228,6 @@ public class KitTests : IDisposable
         Assert.Contains("scenedump x z [radius]", Start.ServerCommand("scenedump 4510"));
     }
 
-    // L18
     [Fact]
     public void SceneDumpSeriesDumpsEverySecondIntoOneFolder()
     {
@@ -253,7 +246,6 @@ public class KitTests : IDisposable
         Assert.Equal(int.Parse(over.Groups[1].Value), Directory.GetFiles(over.Groups[2].Value, "0*.json").Length);
     }
 
-    // L19
     [Fact]
     public void AScenarioRunsItsStepsWithADumpEverySecondIntoItsFolder()
     {
@@ -286,7 +278,6 @@ public class KitTests : IDisposable
         Assert.Contains("scenario stop: none running", Start.ServerCommand("scenario stop"));
     }
 
-    // L20
     [Fact]
     public void FlumeChecksPassAndTheStateFileIsWritten()
     {
@@ -303,7 +294,6 @@ public class KitTests : IDisposable
         Assert.Contains("flume configsync | flume net | flume latejoin", Start.ServerCommand("flume spill"));
     }
 
-    // L21
     [Fact]
     public void LookBenchTimesTheServersLook()
     {
@@ -322,7 +312,6 @@ public class KitTests : IDisposable
         Assert.Contains("the levels and the sea ready (Prepared)", said);
     }
 
-    // L22
     [Fact]
     public void BasinBenchTimesThePassesAndTheFlood()
     {
@@ -332,7 +321,6 @@ public class KitTests : IDisposable
         Assert.Matches(@"basinbench: GetHeight [\d.]+ µs a call \(100000 calls\); 16 m pre-pass over the world \d+x\d+ cells \d+ ms; round \(4510, -3580\) 200 m each way: 4 m pass 100x100 cells \d+ ms, plain flood \d+ ms \(\d+ cells under water", said);
     }
 
-    // L23
     [Fact]
     public void ScreensDumpListsEveryPiecePrefabInItsFile()
     {
@@ -344,7 +332,6 @@ public class KitTests : IDisposable
         Assert.Contains("screens:", Start.ServerCommand("screens"));
     }
 
-    // L24
     [Fact]
     public void PerfSaysWhatEachPartCostsAFrame()
     {
@@ -357,7 +344,7 @@ public class KitTests : IDisposable
         Assert.Matches(@"the field ready, \d+ river points", said);
     }
 
-    // L09: by a river's mouth the check's pool reaches past its first box, and is worked out over a bigger one.
+    // By a river's mouth the check's pool reaches past its first box, and is worked out over a bigger one.
     [Fact]
     public void KitDamsCheckByAMouthWorksThePoolOutOverABiggerBox()
     {

@@ -130,7 +130,7 @@ public class ServerCommandTests
         finally { Rocks.Big.Value = ""; }
     }
 
-    // W06: with Rivers and Lakes loaded before the world, the rocks go to its sinks and springs, listed in a file.
+    // With Rivers and Lakes loaded before the world, the rocks go to its sinks and springs, listed in a file.
     [Fact]
     public void RocksAreSetAtRiversAndLakesSinksAndSpringsAndListed()
     {
@@ -191,7 +191,7 @@ public class ServerCommandTests
         Assert.True(said.Contains(" m of water"), said);
     }
 
-    // S08 on a server with nobody on it, where no look has been made: the rivers' levels are worked out for it.
+    // On a server with nobody on it, where no look has been made: the rivers' levels are worked out for it.
     [Fact]
     public void ADatumCheckOnAnEmptyServerGivesTheRiversLevels()
     {

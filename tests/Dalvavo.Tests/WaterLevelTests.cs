@@ -89,7 +89,6 @@ public class WaterLevelTests
         finally { cheat.SetValue(null, was); }
     }
 
-    // F16
     [Fact]
     public void ATestStormSwellsTheRiversAndTheStageRunsThemFaster()
     {
@@ -120,7 +119,6 @@ public class WaterLevelTests
         });
     }
 
-    // F17
     [Fact]
     public void EachFrameTheTideTakesItsAngleAndStrengthFromTheWorldsClock()
     {
@@ -142,7 +140,6 @@ public class WaterLevelTests
         Assert.Equal(Mathf.PI, CurrentField.TideAngle, 4);
     }
 
-    // F18
     [Fact]
     public void TheSeaSheetRisesAtHighTideAndFallsAtLow()
     {
@@ -174,7 +171,6 @@ public class WaterLevelTests
         }));
     }
 
-    // F19
     [Fact]
     public void RiversStandOverTheSeaAtTheirOwnLevelsAndTheFloodReportSaysSo()
     {
@@ -194,7 +190,6 @@ public class WaterLevelTests
         Assert.Contains(FormattableString.Invariant($"drawn +{RiverLevels.Here(me.x, me.z):0.00} (100% present)"), said);
     }
 
-    // F20
     [Fact]
     public void ByTidalWaterTheClockUnderTheMinimapTellsHowTheTideRuns()
     {
@@ -220,7 +215,6 @@ public class WaterLevelTests
         });
     }
 
-    // F22
     [Fact]
     public void ARunningRiverMurmursNearThePlayer()
     {
@@ -244,7 +238,6 @@ public class WaterLevelTests
     static ParticleSystem Particles(string name) =>
         UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Single(p => p.name == name);
 
-    // F23
     [Fact]
     public void MistRisesOnTheWaterAtDawn()
     {
@@ -261,7 +254,6 @@ public class WaterLevelTests
         });
     }
 
-    // F24
     [Fact]
     public void FoamDriftsWithTheCurrentOnTheRiver()
     {
@@ -279,7 +271,6 @@ public class WaterLevelTests
         });
     }
 
-    // F25
     [Fact]
     public void TheFlowOverlayLiesOnTheWaterUntilToggledOff()
     {
@@ -296,7 +287,6 @@ public class WaterLevelTests
         Assert.Null(FlowOverlay.GridCheck(out _));
     }
 
-    // F21
     [Fact]
     public void InWinterAZoneWhoseRiverRunsFastEnoughStaysOpen()
     {
@@ -331,7 +321,6 @@ public class WaterLevelTests
         return Marked.All(marker);
     }
 
-    // F26
     [Fact]
     public void DriftwoodWashesUpNearThePlayerButOutOfSight()
     {
@@ -352,7 +341,6 @@ public class WaterLevelTests
         Assert.Contains("driftwood: removed " + came.Groups[1].Value, Start.ServerCommand("driftwood remove"));
     }
 
-    // F27
     [Fact]
     public void FishAreKeptAtTheRiversPoolsNearThePlayer()
     {
@@ -366,7 +354,6 @@ public class WaterLevelTests
         Assert.Contains("fish: removed " + came.Groups[1].Value, Start.ServerCommand("fish remove"));
     }
 
-    // F28
     [Fact]
     public void ALoadedSwallowHolePullsTheWaterRoundIt()
     {
@@ -390,7 +377,6 @@ public class WaterLevelTests
         Assert.Equal(Vector2.zero, Sinks.At(at.x, at.z));
     }
 
-    // F29
     [Fact]
     public void StoneworkTheWorldPlacedStandsUnsupportedWhatPlayersBuildFalls()
     {
@@ -420,7 +406,6 @@ public class WaterLevelTests
 
     static readonly MethodInfo fishLevel = typeof(Fish).GetMethod("GetWaterLevel", BindingFlags.Instance | BindingFlags.NonPublic);
 
-    // F30
     [Fact]
     public void AFishFindsTheWaterWhereTheTideHasIt()
     {
@@ -435,7 +420,6 @@ public class WaterLevelTests
         With(CreatureWater.FollowTide, false, () => Assert.Equal(30f, (float)fishLevel.Invoke(fish, new object[] { at })));
     }
 
-    // F31
     [Fact]
     public void WithNaturalShelterTheLandCalmsTheWavesInItsLee()
     {
@@ -457,7 +441,6 @@ public class WaterLevelTests
         });
     }
 
-    // F16
     [Fact]
     public void TheRiversRunWithSeasonalitysSeasons()
     {
