@@ -980,7 +980,7 @@ internal static class BodyMesh
 
         if (samples == null || samples.Length == 0 || past > samples.Length * 0.5f)
             return false;
-        var t = Mathf.Clamp(past / 0.5f - 1f, 0f, (float)(samples.Length - 1));
+        var t = Mathf.Clamp(past / 0.5f - 1f, 0f, samples.Length - 1);
         var k = Math.Min((int)t, samples.Length - 1);
         bank = k + 1 < samples.Length ? Mathf.Lerp(samples[k], samples[k + 1], t - k) : samples[k];
         return !float.IsNaN(bank);

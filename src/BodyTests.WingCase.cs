@@ -243,7 +243,7 @@ namespace Dalvavo
             var codes = new byte[176];
             for (int row = 0; row < 11; row++)
                 for (int column = 0; column < 16; column++)
-                    codes[row * 16 + column] = rows[10 - row][column] switch { 'o' => (byte)129, '#' => (byte)0, _ => (byte)255 };
+                    codes[row * 16 + column] = rows[10 - row][column] switch { 'o' => 129, '#' => 0, _ => 255 };
 
             var record = new BodyMesh.Record
             {

@@ -299,7 +299,7 @@ namespace Dalvavo
                     var first0 = new float[n * n];
                     // The base heights are used only when there is exactly one per vertex.
                     // Otherwise the world generator's height at that point is used.
-                    var under = (List<float>)buildOf?.Invoke(hm)?.m_baseHeights;
+                    var under = buildOf?.Invoke(hm)?.m_baseHeights;
                     for (int a = 0; a < n; a++)
                         for (int b = 0; b < n; b++)
                             first0[a * n + b] = under != null && under.Count == n * n

@@ -262,7 +262,7 @@ internal static partial class BuiltSurfaces
         var built = new Built { World = ask.World, Level = ask.Built, Line = ask.Line, Uppers = ask.Uppers, All = ask.All };
         float Ground(int x, int z) => DamBody.ZoneGround(ask.Ground, x, z);
         Func<float, float, float> natural = ask.Pool != null
-            ? (Func<float, float, float>)((x, z) => DamBody.ZoneNode(ask.Natural, x, z))
+            ? ((x, z) => DamBody.ZoneNode(ask.Natural, x, z))
             : (x, z) => DamBody.PoolNode(ask.PoolNodes, ask.NX0, ask.NZ0, ask.NW, ask.NH, x, z);
         BodyMesh.Record record = ask.Pool == null ? null : new BodyMesh.Record
         {

@@ -679,7 +679,7 @@ namespace Dalvavo
             }
             if (all)
             {
-                p.NaturalSeen = p.D != null ? (object)p.D.Natural33 : p.P.Nodes;
+                p.NaturalSeen = p.D != null ? p.D.Natural33 : p.P.Nodes;
                 p.NaturalMoved = false;
             }
 
@@ -727,7 +727,7 @@ namespace Dalvavo
 
         private static bool NaturalMoved(Pond p)
         {
-            object now = p.D != null ? (object)p.D.Natural33 : p.P.Nodes;
+            object now = p.D != null ? p.D.Natural33 : p.P.Nodes;
             // The same object as last seen returns the sticky flag. The flag is cleared only when
             // a full rebuild starts.
             if (now == p.NaturalSeen) return p.NaturalMoved;

@@ -660,7 +660,7 @@ namespace Dalvavo
             var wg = WorldGenerator.instance;
             // A new WorldGenerator instance means a new world, so every plan, sea and surface made
             // for the old one is dropped.
-            if (preparedFor != (object)wg)
+            if (preparedFor != wg)
             {
                 preparedFor = wg;
                 serverPlan = null;

@@ -259,7 +259,7 @@ namespace Dalvavo
                 int below = plan.Below.Length == n ? plan.Below[i] : -1;
                 // For example, a Rise of 1.5 over a point below at 1.2 gives a Delta of 0.3.
                 plan.Delta[i] = points[i].Rise - (below >= 0 ? points[below].Rise : 0d);
-                plan.PointRise[i] = Mathf.Max(0f, (float)points[i].Rise) * scale;
+                plan.PointRise[i] = Mathf.Max(0f, points[i].Rise) * scale;
                 int band; float blend;
                 Stage.Band(points[i].Scale, out band, out blend);
                 plan.PointBand[i] = (byte)band; plan.PointBlend[i] = blend;

@@ -215,7 +215,7 @@ namespace Dalvavo
             WorldGenerator wg = WorldGenerator.instance;
             if (wg == null || rivers == null) { Tell("flow map: no world loaded"); return; }
             // What belongs to the game is read here, on the calling thread.
-            Vector3? you = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : (Vector3?)null;
+            Vector3? you = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : null;
             string world = ZNet.instance != null ? ZNet.instance.GetWorldName() : "";
             float day = EnvMan.instance != null ? EnvMan.instance.GetDayFraction() : 0f;
             double days = TideTime.Days;

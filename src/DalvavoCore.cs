@@ -53,7 +53,7 @@ namespace Dalvavo
 			double bed = 0;
 			for (int j = 0; j < rows; j++)
 			{
-				double q = h0 + (double)j * (double)dh;
+				double q = h0 + j * (double)dh;
 				for (; k < o.Count && e[o[k]] < q; k++)
 				{
 					// The volume at height q is the sum of (q - max(h0, floor)) * cell over the

@@ -195,7 +195,7 @@ static partial class Dams
         // Runs of 400 to 2,000 steps are summed, so a difference in any one run shows in the
         // printed bits.
         for (int run = 1; run <= 5; run++)
-            fingerprint += StorageClock.Advance(weir, 0f, 28.3f, (long)(400 * run));
+            fingerprint += StorageClock.Advance(weir, 0f, 28.3f, 400 * run);
         lines.Add(FormattableString.Invariant($"  NOTE  the clock's fingerprint {BitConverter.ToInt32(BitConverter.GetBytes(fingerprint), 0):x8} ({fingerprint:0.000}): every machine must print the same"));
 
         Surge(Check, lines);

@@ -416,7 +416,7 @@ namespace Dalvavo
             if (topo != null)
             {
                 Fine fine = s.Fine;
-                laid = DamsSearch.Lay(new DamsSearch.Grid { X0 = x0, Z0 = z0, W = side, H = side, Route = f.Route, Other = f.Other, Floor = f.Floor, Bare = bare, Ocean = ocean, Stop = s.Top, OwnBox = s.Own, Own = fine == null ? (Func<int, bool>)null : ci => fine.NotApproach(ci) && fine.CellAt(x0 + (ci % side + .5f) * 4f, z0 + (ci / side + .5f) * 4f) >= 0 }, topo, s.World.GetHeight);
+                laid = DamsSearch.Lay(new DamsSearch.Grid { X0 = x0, Z0 = z0, W = side, H = side, Route = f.Route, Other = f.Other, Floor = f.Floor, Bare = bare, Ocean = ocean, Stop = s.Top, OwnBox = s.Own, Own = fine == null ? null : ci => fine.NotApproach(ci) && fine.CellAt(x0 + (ci % side + .5f) * 4f, z0 + (ci / side + .5f) * 4f) >= 0 }, topo, s.World.GetHeight);
                 if (laid != null)
                 {
                     for (int k = 0; k < laid.Cells.Count; k++)

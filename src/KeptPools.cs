@@ -747,7 +747,7 @@ namespace Dalvavo
             if (live.Length == 0) { moving = false; return; }
             bool still = false, gone = false, drew = false;
             float realNow = Time.realtimeSinceStartup;
-            Vector3? me = Player.m_localPlayer != null ? (Vector3?)Player.m_localPlayer.transform.position : null;
+            Vector3? me = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : null;
             foreach (Pool p in live)
             {
                 Naturals(p, realNow, Close(p, me));
@@ -861,7 +861,7 @@ namespace Dalvavo
                 Dirty(p);
             double now = HydrologyClock.Now;
             float realNow = Time.realtimeSinceStartup;
-            Vector3? me = Player.m_localPlayer != null ? (Vector3?)Player.m_localPlayer.transform.position : null;
+            Vector3? me = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : null;
             // A record the server sent again unchanged keeps the simulation this game already ran
             foreach (Pool p in records)
             {

@@ -219,7 +219,7 @@ namespace Dalvavo
 
         private static float LevelOf(KeptPools.Pool r, double clock)
         {
-            float lw = (byte)r.State == 0
+            float lw = r.State == 0
                 ? r.Level
                 : r.State == KeptPools.Phase.Joined ? r.LastW : KeptPools.LevelNow(r, clock);
             // NaN becomes negative infinity, so the Math.Max in Known ignores pools with no usable
@@ -375,7 +375,7 @@ namespace Dalvavo
                         && r.Cells.MaxZ <= g.MaxZ + 0.01f;
                 // Pools in state 0 get no slack. Other pools get 0.02, which replaces the default
                 // 0.1 within the pool's core box.
-                float cap = (byte)r.State == 0 ? 0f : 0.02f;
+                float cap = r.State == 0 ? 0f : 0.02f;
                 float lw = LevelOf(r, clock);
                 Core(r, out float x0, out float z0, out float x1, out float z1);
                 // The core box is widened by 1.5 on each side, which is three 0.5 cells, and

@@ -207,7 +207,7 @@ namespace Dalvavo
                         taking = KeptPoolsServer.Upgrade(p, now);
                         // Upgrade returns the same instance for a pool already in this version's
                         // way. Any other result counts as taken, and a null result drops the pool.
-                        taken += ((object)taking != (object)p) ? 1 : 0;
+                        taken += (taking != p) ? 1 : 0;
                         if (taking != null)
                         {
                             // Ids are handed out again on every load in file order, and any id the

@@ -64,10 +64,10 @@ namespace Dalvavo {
     // everywhere otherwise.
     internal static Func<float, float, float> ShareIn(WorldGenerator world) {
       // Only the live world gets real shares, because the caches hold only the live world's zones.
-      return Live(world) ? (Func<float, float, float>)Share : (x, z) => 1f;
+      return Live(world) ? Share : (x, z) => 1f;
     }
     internal static Func<float, float, float> StreamIn(WorldGenerator world) {
-      return Live(world) ? (Func<float, float, float>)Stream : (x, z) => 1f;
+      return Live(world) ? Stream : (x, z) => 1f;
     }
 
     internal static bool Live(WorldGenerator world) { return world != null && world == WorldGenerator.instance; }

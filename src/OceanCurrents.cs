@@ -833,7 +833,7 @@ namespace Dalvavo
                 h = (h ^ (int)((uint)h >> 13)) * 1274126177;
                 // The low 24 bits divided by 8388607, minus one, give a range from -1 to just
                 // above 1.
-                return (float)(uint)((h ^ (int)((uint)h >> 16)) & 0xFFFFFF) / 8388607f - 1f;
+                return (uint)((h ^ (int)((uint)h >> 16)) & 0xFFFFFF) / 8388607f - 1f;
             }
 
             public float At(float x, float z)

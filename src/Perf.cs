@@ -439,7 +439,7 @@ namespace Dalvavo
             StringBuilder text = new StringBuilder("what Dalvavo costs in this game, over the last minute: mean, 95th percentile and worst (ms)");
             text.Append(Diagnostics.On ? "; [Diagnostics] PerfCounters is on: the lookups and bytes are timed too (they cost a little on every lookup)" : "; [Diagnostics] PerfCounters is off: the lookups (each call) and bytes allocated aren't timed");
             long frameSince;
-            int frameCount = FramesSince(now - (long)(60 * System.Diagnostics.Stopwatch.Frequency), out frameSince);
+            int frameCount = FramesSince(now - (60 * System.Diagnostics.Stopwatch.Frequency), out frameSince);
             // Under 60 s when the ring is full of newer frames.
             double wallSeconds = (now - frameSince) / (double)System.Diagnostics.Stopwatch.Frequency;
             Section(text, now, FormattableString.Invariant($"each frame ({frameCount} frames in {wallSeconds:0} s; a frame it didn't run in counts as 0):"), m => m.PerFrame);
@@ -454,7 +454,7 @@ namespace Dalvavo
             if (Look.Lifetime().count > 0)
             {
                 Section(text, now, "the server's look (every 2 s round the players, main thread), part by part (each part's own time; the ground read inside it is the ground's):",
-                    (Func<Meter, bool>)IsLook);
+                    IsLook);
                 string seen = Cofferdams.LookCounts();
                 if (seen != null) text.Append("\n   ").Append(seen);
                 string kept = Cofferdams.Keeping();
@@ -572,7 +572,7 @@ namespace Dalvavo
         internal static string Longest(long now)
         {
             int count = frames.Length;
-            long since = now - (long)(60 * System.Diagnostics.Stopwatch.Frequency);
+            long since = now - (60 * System.Diagnostics.Stopwatch.Frequency);
             long longest = 0, longestAt = 0;
             int longestCollections = 0;
             int over50 = 0, over100 = 0, all = 0;
@@ -850,7 +850,7 @@ namespace Dalvavo
             internal Window Recent(long now)
             {
                 Window window = new Window();
-                long since = now - (long)(60 * System.Diagnostics.Stopwatch.Frequency);
+                long since = now - (60 * System.Diagnostics.Stopwatch.Frequency);
                 lock (this)
                 {
                     // It covers a minute, or less when the ring (4096 runs for a per-frame meter, 1024 for others) is full

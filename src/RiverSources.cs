@@ -238,7 +238,7 @@ namespace Dalvavo
             /// <summary>
             /// Going through Read, a search that throws also fails the session.
             /// </summary>
-            internal RiverheimLink Link { get { return Read(found => found, (RiverheimLink) null, "its way in"); } }
+            internal RiverheimLink Link { get { return Read(found => found, null, "its way in"); } }
 
             internal Channel[] Channels(WorldGenerator world)
             {
@@ -249,7 +249,7 @@ namespace Dalvavo
                 {
                     object renderer = found.Renderer(world);
                     return renderer == null ? null : RiverheimSource.Channels(renderer, stretch);
-                }, (Channel[]) null, "its rivers");
+                }, null, "its rivers");
             }
 
             internal bool Made(WorldGenerator world)

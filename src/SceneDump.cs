@@ -528,7 +528,7 @@ namespace Dalvavo
                 RunsOf(rec.Wall, d.Wall.Length, c => d.Wall[c]);
                 var p = d.Pool;
                 if (p != null && p.E != null && !float.IsNaN(d.Level))
-                {   var level = (float)d.Level;
+                {   var level = d.Level;
                     rec.Pool = new CellSet { X0 = p.X0, Z0 = p.Z0, Cell = 4f, W = p.W, H = p.H };
                     // A pool cell is tested at its centre: column c % W and row c / W, each plus
                     // half a 4 m cell.
@@ -643,7 +643,7 @@ namespace Dalvavo
                     SealedAt = e.SealedAt, BrokenAt = e.BrokenAt, Now = e.Now, Drawn = e.Drawn,
                     Fill = e.Fill, FillAt = e.FillAt, FillFrom = e.FillFrom, FillSpeed = e.FillSpeed, FillSource = e.FillSource };
                 // Deficit also sets Full.
-                rec.Deficit = (float)Cofferdams.Deficit(e, s.Hydrology, out rec.Full);
+                rec.Deficit = Cofferdams.Deficit(e, s.Hydrology, out rec.Full);
                 rec.Cells = new CellSet { X0 = e.X0, Z0 = e.Z0, Cell = Step, W = e.W, H = e.H };
                 RunsOf(rec.Cells, e.Inside.Length, i => e.Inside[i]);
                 s.Cofferdams.Add(rec);
@@ -883,7 +883,7 @@ namespace Dalvavo
             var d = f.Drawn;
             j.Obj().Pair("made", f.Made, 3).Pair("columns", d.Columns).Pair("alone", d.Alone).Pair("torn", d.Torn).Pair("flat", d.Flat)
                 .Pair("drowned", d.Drowned).Pair("landed", d.Landed).Pair("solidsKept", f.Kept).Pair("solidsCleared", f.Clears)
-                .Pair("lays", (long)f.Lays).Pair("drapes", (long)f.Drapes);
+                .Pair("lays", f.Lays).Pair("drapes", f.Drapes);
             j.Key("lips").Arr();
             foreach (var c in f.Columns)
             {   j.Arr().Num(c.At, 3).Int(c.Run).Num(c.Top, 4).Num(c.Floor, 4).Num(c.Tail, 4).Num(c.Q, 4).Int(c.Flat ? 1 : 0)

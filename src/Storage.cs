@@ -773,7 +773,7 @@ namespace Dalvavo
                 double ground = Math.Max(h0, f.Floor[cell]);
                 for (int i = 0; i < steps; i++)
                 {
-                    double h = h0 + (double)i * (double)dh;
+                    double h = h0 + i * (double)dh;
                     // A cell is wet only once the level is strictly above its flood level.
                     if (level >= h) continue;
                     wet[i]++;

@@ -392,7 +392,7 @@ internal static partial class TestKit
     private static bool Lay(DamPlan plan, float lo, float hi, Shape wall, out string why, Func<Vector2, float> ground = null)
     {
         why = null;
-        var read = ground ?? (Func<Vector2, float>)Ground;
+        var read = ground ?? Ground;
         // Samples are taken on the wall's two faces and its middle: half its thickness each way,
         // at least 5 cm.
         var deeper = Math.Max(0.05f, 0.5f * wall.Thick);
@@ -493,7 +493,7 @@ internal static partial class TestKit
     /// reaches the crest, in 0.5 m steps up to 48 m; `NaN` where it never does.
     private static float Bank(DamPlan plan, float sign, Func<Vector2, float> ground = null)
     {
-        var read = ground ?? (Func<Vector2, float>)Ground;
+        var read = ground ?? Ground;
         for (var metres = 0.5f; metres <= 48f; metres += 0.5f)
             if (read(plan.Mid + plan.Across * (sign * metres)) >= plan.Crest)
                 return metres;

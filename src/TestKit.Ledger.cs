@@ -341,7 +341,7 @@ namespace Dalvavo
                     .ToList();
                 Note(r, "ledger", j =>
                 {
-                    j.Pair("after", after).Pair("changes", (long)changes).Pair("made", made, 1).Pair("tol", tol, 1).Pair("ok", ok).Key("moves").Arr();
+                    j.Pair("after", after).Pair("changes", changes).Pair("made", made, 1).Pair("tol", tol, 1).Pair("ok", ok).Key("moves").Arr();
                     foreach (var move in moves)
                         j.Str(move);
                     j.EndArr();
@@ -401,7 +401,7 @@ namespace Dalvavo
             {
                 var wrong = new List<string>();
                 string audit;
-                if (!Audit(r, "none", (string)null, out audit))
+                if (!Audit(r, "none", null, out audit))
                     wrong.Add(audit);
                 var walled = Dams.Live.Where(d => d != null && d.Wall != null).ToArray();
                 foreach (var w in r.Walls.Values)

@@ -305,7 +305,7 @@ namespace Dalvavo
         internal static Vector3? LabEye
         {
             // The run is read once so every test sees the same one.
-            get { var r = running; return r != null && r.Headless && r.Water && r.Ready && !r.Closed ? r.Seen : (Vector3?)null; }
+            get { var r = running; return r != null && r.Headless && r.Water && r.Ready && !r.Closed ? r.Seen : null; }
         }
 
         // The game's water failed on the server: off for the rest of the run, and said so

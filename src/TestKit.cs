@@ -352,7 +352,7 @@ namespace Dalvavo
             var counts = Parts(r.At, 400f).GroupBy(p => p.Id).ToDictionary(g => g.Key, g => g.Count());
             j.Key("kit").Obj();
             foreach (var kv in counts.OrderBy(e => e.Key))
-                j.Pair(kv.Key.ToString(Inv), (long)kv.Value);
+                j.Pair(kv.Key.ToString(Inv), kv.Value);
             j.EndObj();
         }
 

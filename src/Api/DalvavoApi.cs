@@ -285,7 +285,7 @@ namespace Dalvavo.Api
             scratch.Clear();
             // scratch is shared between calls. The result is a Vector3 value, taken before this
             // returns.
-            return DownstreamPath(from, 100000, scratch) ? scratch[scratch.Count - 1] : (Vector3?)null;
+            return DownstreamPath(from, 100000, scratch) ? scratch[scratch.Count - 1] : null;
         }
 
         public static int DriftPath(Vector3 from, float seconds, List<Vector3> into,
