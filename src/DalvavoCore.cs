@@ -639,7 +639,7 @@ namespace Dalvavo
 		{
 			// Roller floors the depth after the drop so the root stays real when the drop exceeds
 			// the depth.
-			return Mathf.Clamp(3f * (Mathf.Sqrt(9.81f * deep) - Mathf.Sqrt(9.81f * Math.Max(deep + rise, Roller)))
+			return Mathf.Clamp(3f * (Mathf.Sqrt(Front.G * deep) - Mathf.Sqrt(Front.G * Math.Max(deep + rise, Roller)))
 				* Math.Max(age, 0f), 4f, 60f);
 		}
 

@@ -1040,9 +1040,9 @@ internal static class SheetMesh
                 depth = unit / v;
             }
             // Run off a pond, it goes at what its fall from the pond's level gives, a thin sheet on the ground.
-            if (level - g > 0f && Mathf.Sqrt(2f * 9.81f * (level - g)) > v)
+            if (level - g > 0f && Mathf.Sqrt(2f * G * (level - g)) > v)
             {
-                v = Mathf.Sqrt(2f * 9.81f * (level - g));
+                v = Mathf.Sqrt(2f * G * (level - g));
                 depth = unit / v;
             }
             float wet = water != null ? water(p.x, p.y) : float.NaN;

@@ -16,7 +16,7 @@ internal sealed class WorldExtent
    /// Compared by reference elsewhere, so Live hands back this same instance when the numbers match
    /// Valheim's.
    /// </summary>
-   internal static readonly WorldExtent Valheim = new(10000f, 10500f, 1f, "Valheim's");
+   internal static readonly WorldExtent Valheim = new(ValheimRadius, ValheimEdge, 1f, "Valheim's");
 
    private WorldExtent(float radius, float edge, float stretch, string from)
    {

@@ -621,7 +621,7 @@ namespace Dalvavo.Api
                     new Vector3(p.x, gap, p.z)));
                 // Froude = speed / √(g·depth), with depth floored at 0.5 m. For example, 2 m/s
                 // over 0.2 m uses 0.5 m and gives 2 / 2.215 ≈ 0.90.
-                s.Froude = s.Speed / Mathf.Sqrt(9.81f * Math.Max(s.Depth, 0.5f));
+                s.Froude = s.Speed / Mathf.Sqrt(G * Math.Max(s.Depth, 0.5f));
                 s.SurfaceHeight = gap;
                 s.Kind = WaterKind.Lake;
                 s.Source = WaterSource.OtherWater;
@@ -630,7 +630,7 @@ namespace Dalvavo.Api
             }
             float water;
             s.Depth = CurrentField.WaterDepth(p, out water) ? water : depth;
-            s.Froude = s.Speed / Mathf.Sqrt(9.81f * Math.Max(s.Depth, 0.5f));
+            s.Froude = s.Speed / Mathf.Sqrt(G * Math.Max(s.Depth, 0.5f));
             s.Openness = CurrentField.OpenAt(p);
 
             // ice over fresh water only
