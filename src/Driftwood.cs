@@ -367,13 +367,13 @@ static class Driftwood {
 					if (here.Grid.TryGetValue(CurrentField.Key(cx + dx, cz + dz), out List<int> near)) {
 						foreach (int index in near) {
 							Vector2 spot = at[index];
-							if (!seen.Add(index)) {
-								continue;
-							}
-
 							// 62500 is Near squared: spots in a neighbouring cell but more than
 							// 250 m away are skipped.
 							if ((spot - new Vector2(player.x, player.z)).sqrMagnitude > 62500f) {
+								continue;
+							}
+
+							if (!seen.Add(index)) {
 								continue;
 							}
 

@@ -243,9 +243,9 @@ namespace Dalvavo
                         {
                             Vector3 spot = all[index];
                             Vector2 flat = new Vector2(spot.x, spot.z);
+                            if ((flat - new Vector2(player.x, player.z)).sqrMagnitude > Near * Near) continue;
                             // A spot near two players is topped up only once.
                             if (!visited.Add(index)) continue;
-                            if ((flat - new Vector2(player.x, player.z)).sqrMagnitude > Near * Near) continue;
                             // A spot within Unseen of any player is skipped, so fish never appear
                             // in sight.
                             if (players.Any(p => (flat - new Vector2(p.x, p.z)).sqrMagnitude < Unseen * Unseen)) continue;
