@@ -321,6 +321,11 @@ public class WaterLevelTests
         return Marked.All(marker);
     }
 
+    // A second player in the 250 m cell diagonally next to the spot's, at its far corner: the spot lies among
+    // that player's neighbouring cells but more than 250 m from them.
+    static void JoinInTheNextCellButOne(Vector3 spot)
+        => GameStart.Join("Ann", (Mathf.Floor(spot.x / 250f) + 2f) * 250f - 1f, (Mathf.Floor(spot.z / 250f) + 2f) * 250f - 1f);
+
     [Fact]
     public void DriftwoodWashesUpNearThePlayerButOutOfSight()
     {
@@ -339,9 +344,9 @@ public class WaterLevelTests
         var came = System.Text.RegularExpressions.Regex.Match(Start.ServerCommand("driftwood"), @"driftwood: the rivers brought ([1-9]\d*) branches near 1 player\(s\)");
         Assert.True(came.Success);
         Assert.Contains("driftwood: removed " + came.Groups[1].Value, Start.ServerCommand("driftwood remove"));
-        // A second player more than 250 m off, in the next cell but one: the spot is still filled for the near one.
+        // A second player more than 250 m off: the spot is still filled for the near one.
         Vector3 spot = wood[0].GetPosition();
-        GameStart.Join("Ann", (Mathf.Floor(spot.x / 250f) + 2f) * 250f - 1f, (Mathf.Floor(spot.z / 250f) + 2f) * 250f - 1f);
+        JoinInTheNextCellButOne(spot);
         Assert.Contains("near 2 player(s)", Start.ServerCommand("driftwood"));
         Assert.Contains(Marked.All(Driftwood.Marker), z => Vector2.Distance(new Vector2(z.GetPosition().x, z.GetPosition().z), new Vector2(spot.x, spot.z)) < 0.5f);
     }
@@ -357,10 +362,11 @@ public class WaterLevelTests
         var came = System.Text.RegularExpressions.Regex.Match(Start.ServerCommand("fish"), @"fish: ([1-9]\d*) fish came up to the pools near 1 player\(s\)");
         Assert.True(came.Success);
         Assert.Contains("fish: removed " + came.Groups[1].Value, Start.ServerCommand("fish remove"));
-        // A second player more than 250 m off, in the next cell but one: the pool is still stocked for the near one.
+        // A second player more than 250 m off: the pool is still stocked for the near one.
         int spotAt = "Dalvavo.fishSpotAt".GetStableHashCode();
         Vector3 spot = fish[0].GetVec3(spotAt, Vector3.zero);
-        GameStart.Join("Ann", (Mathf.Floor(spot.x / 250f) + 2f) * 250f - 1f, (Mathf.Floor(spot.z / 250f) + 2f) * 250f - 1f);
+        Assert.NotEqual(Vector3.zero, spot); // the key is Shoals' own, retyped: a stale one would match every fish
+        JoinInTheNextCellButOne(spot);
         Assert.Contains("near 2 player(s)", Start.ServerCommand("fish"));
         Assert.Contains(Marked.All(Shoals.Marker), z => z.GetVec3(spotAt, Vector3.zero) == spot);
     }
